@@ -1,0 +1,12 @@
+namespace Obvolio
+{
+    /// <summary>
+    /// Numbers are set explicitly, so reordering members does not change them.
+    /// </summary>
+    public enum DelayLoadMode
+    {
+        Delayed = 0,
+        Instant = 1,
+        InstantWithPopup = 2,
+    }
+}
