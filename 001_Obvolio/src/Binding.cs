@@ -3120,7 +3120,7 @@ namespace Obvolio
 					// In Half mode the reverse binding is silenced while the target is set, so
 					// this change is not fed back through the reverse link. The finally block
 					// turns it back on even if the setter throws.
-					if (_bidiMode == Core.BindingBidiMode.Half)
+					if (_bidiMode == BindingBidiMode.Half)
 					{
 						_bidiBinding?.HalfSuppress(true);
 					}
@@ -3141,7 +3141,7 @@ namespace Obvolio
 
 					LeaveDispatchingBindingEvent();
 
-					if (_bidiMode == Core.BindingBidiMode.Half)
+					if (_bidiMode == BindingBidiMode.Half)
 					{
 						_bidiBinding?.HalfSuppress(false);
 					}

@@ -434,7 +434,7 @@ namespace Obvolio
          */
         public void InvokeTrigger(string SourceObject, int BindingPointID, int customNumber = 0)
         {
-            if (!Edition.Has(Edition.Feature.ActionItems))
+            if (!Edition.Has(Feature.ActionItems))
                 return;
 
             // Create a scheduler to adjust timings at runtime

@@ -8,5 +8,14 @@ namespace Obvolio
         Delayed = 0,
         Instant = 1,
         InstantWithPopup = 2,
+        Default = Delayed,
+        Normal = Delayed,
+        DelayClick = Delayed,
+        DelayLoadAtEndOfCurrentSong = Delayed,
+        DelayedCallback = Delayed,
+        Immediate = Instant,
+        ForceOff = Instant,
+        InstantLoad = Instant,
+        NoDelayDontWaitForDelayDone = Instant,
     }
 }

@@ -1,4 +1,3 @@
-using Obvolio.Environment;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -21,8 +21,8 @@ namespace Obvolio.Bindable
 			_application = owner;
 			// Raises these events as broadcast triggers, whatever caused them, so the "On ..."
 			// sources fire for actions started from elsewhere too.
-			_application.AllSoundsOff += () => _application.BroadcastTrigger(ClassName, (int)ID.AllSoundsOff);
-			_application.ResetAll += () => _application.BroadcastTrigger(ClassName, (int)ID.ResetAll);
+			_application.AllSoundsOff += () => _application.BroadcastTrigger(ClassName, (int)ID.AllSoundsOff, false);
+			_application.ResetAll += () => _application.BroadcastTrigger(ClassName, (int)ID.ResetAll, false);
 			_application.KeyRangesChanged += OnKeyRangesChanged;
 		}
 
@@ -228,7 +228,7 @@ namespace Obvolio.Bindable
 			List<byte> data=new List<byte>();
 			foreach (var r in routes)
 			{
-				if (r.KeyRangeColor == KeyRangeColor.UseObject)
+				if (r.KeyRangeColor == BasicColor.Automatic)
 				{
 					// Lookup object
 					var o = r.Owner.Owner.FindObject(r.TargetKind, r.TargetName);

@@ -5,7 +5,6 @@ using Obvolio.Bindable;
 using Obvolio.Racks;
 using Obvolio.Core;
 using Topten.GuiKit;
-using Obvolio.Song;
 
 namespace Obvolio.Bindable
 {

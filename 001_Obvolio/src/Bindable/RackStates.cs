@@ -15,7 +15,7 @@ namespace Obvolio.Bindable
         public RackStates(Obvolio.Racks.Rack rack)
         {
             _rack = rack;
-            this.MonitorRack(_rack);
+            this.MonitorRack(_rack, null);
         }
 
         protected override RackBase ResolveTarget()

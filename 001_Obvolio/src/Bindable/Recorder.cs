@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Obvolio.Core;
 using Obvolio.Bindable;
 using Topten.GuiKit;
-using Obvolio.Song;
 using Obvolio.Recordings;
 
 namespace Obvolio.Bindable

@@ -1,7 +1,5 @@
 using Topten.GuiKit;
 using Obvolio.Core;
-using Obvolio.Environment;
-using Obvolio.Json;
 using Obvolio.SetLists;
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,4 @@
 using Obvolio.Racks;
-using Obvolio.Tools;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -4,8 +4,7 @@ using Topten.GuiKit.Primitives;
 using Topten.JsonKit;
 using Obvolio.Core;
 using Obvolio.Recordings;
-using Obvolio.Automation;
-using Obvolio.Tools;
+using Ease;
 
 namespace Obvolio.Network
 {

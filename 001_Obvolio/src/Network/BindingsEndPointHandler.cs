@@ -1,6 +1,5 @@
 using Obvolio.Core;
 using Obvolio.Racks;
-using Obvolio.Util;
 using Ease;
 using System;
 using System.Collections.Generic;

@@ -39,7 +39,7 @@ namespace Obvolio.Network
             }
 
             // Serve the file
-            await ctx.SendFileAsync(imageFile, serveFilenameFromUrl: true);
+            await ctx.SendFileAsync(imageFile);
         }
 
         /// <summary>

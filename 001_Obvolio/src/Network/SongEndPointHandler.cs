@@ -1,7 +1,6 @@
 using Ease;
 using Obvolio.Racks;
 using System.IO;
-using Obvolio.Environment;
 using System.Web;
 
 namespace Obvolio.Network

@@ -1,4 +1,3 @@
-using Obvolio.Audio.Peaks;
 using Obvolio.Core;
 using System;
 using System.Linq;

@@ -452,7 +452,7 @@ namespace Obvolio.Racks
             _newTarget = newTarget?.Name;
             // A null target is recorded as kind Null with a null name, which clears the route's
             // target.
-            _newTargetKind = newTarget?.Kind ?? RoutableObjectKind.Null;
+            _newTargetKind = newTarget?.Kind ?? RoutableObjectKind.None;
             _newTargetPort = newTargetPort;
 
             _oldTarget = route.TargetName;

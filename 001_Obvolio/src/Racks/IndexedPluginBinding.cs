@@ -1,6 +1,4 @@
 using Obvolio.Core;
-using Obvolio.App.ViewModels;
-using Obvolio.Web;
 
 namespace Obvolio.Racks
 {

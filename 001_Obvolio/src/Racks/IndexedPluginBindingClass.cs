@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Obvolio.Core;
-using Obvolio.App.ViewModels;
 using Obvolio.Ports;
 
 namespace Obvolio.Racks

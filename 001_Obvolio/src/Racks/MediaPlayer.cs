@@ -1,6 +1,5 @@
 using Obvolio.Core;
-using Obvolio.Core.Profiler;
-using Obvolio.Tools;
+using static Obvolio.Core.Profiler;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -1285,7 +1284,7 @@ namespace Obvolio.Racks
         {
             return new SavedState
             {
-                SavedBehaviour = New.StateBehaviourSet(Behaviour.SelectedFile),
+                SavedBehaviour = Behaviour.SelectedFile,
                 SelectedFileName = null,
             };
         }

@@ -75,6 +75,16 @@ namespace Obvolio.Racks
         {
             yield break;
         }
+
+        public IAudioPortChannelAssignment CreateAssignment()
+        {
+            throw new System.NotSupportedException();
+        }
+
+        public void SetAssignments(object config, IEnumerable<IAudioPortChannelAssignment> assignments)
+        {
+            throw new System.NotSupportedException();
+        }
     }
 
 }

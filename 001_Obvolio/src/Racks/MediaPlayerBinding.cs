@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using Obvolio.Core;
 using Obvolio.Utils;
 using System.Collections;
-using Obvolio.Web;
-using Obvolio.Core.AudioFiles;
 using System.ComponentModel;
 using Topten.JsonKit;
 using System.Linq;

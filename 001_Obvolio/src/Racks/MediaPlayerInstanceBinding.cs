@@ -1,4 +1,3 @@
-using Obvolio.AppModel;
 using Obvolio.Core;
 
 namespace Obvolio.Racks

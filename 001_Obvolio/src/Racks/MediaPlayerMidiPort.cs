@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Obvolio.Core;
-using Obvolio.App.ViewModels;
 using Topten.JsonKit;
 using Obvolio.Ports;
 

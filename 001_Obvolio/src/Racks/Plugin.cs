@@ -1,4 +1,4 @@
-using Obvolio.Core.Profiler;
+using static Obvolio.Core.Profiler;
 using Ease;
 using System;
 using Topten.JsonKit;
@@ -13,7 +13,6 @@ using Topten.GuiKit;
 using Obvolio.Core;
 using Obvolio.Utils;
 using Obvolio.Plugins;
-using Obvolio.Environment;
 
 namespace Obvolio.Racks
 {
@@ -981,7 +980,7 @@ namespace Obvolio.Racks
                 RandomizeSettingsChanged();
 
             // Capture undo state
-            PostedCallback.Invoke(new Action(CaptureUndoState));
+            ObvolioApp.Instance.PostedCallback(new Action(CaptureUndoState));
         }
 
         // Called when a plugin's parameter changes
@@ -2209,7 +2208,7 @@ namespace Obvolio.Racks
         {
             get
             {
-                return Obvolio.Environment.Edition.Has(Obvolio.Environment.Feature.HasBindingExport);
+                return Edition.Has(Feature.HasBindingExport);
             }
         }
 

@@ -1,5 +1,4 @@
 using Obvolio.Core;
-using Obvolio.Proxies;
 using System.Collections.Generic;
 
 namespace Obvolio.Racks

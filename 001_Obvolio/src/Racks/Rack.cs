@@ -1,6 +1,6 @@
 using Obvolio.Bindable;
 using Obvolio.Core;
-using Obvolio.Core.Profiler;
+using static Obvolio.Core.Profiler;
 using System;
 using System.Collections.Generic;
 using Topten.JsonKit;
@@ -414,7 +414,7 @@ namespace Obvolio.Racks
         {
             // The state object is built only for editions that have modifier states; the level
             // object is always offered. Both are created once and reused.
-            if (Edition.Has(Edition.Feature.BasicModifierStates))
+            if (Edition.Has(Feature.BasicModifierStates))
             {
                 if (_rackStateAssignments == null)
                     _rackStateAssignments = new RackStates(this);

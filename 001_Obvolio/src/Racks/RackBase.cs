@@ -5,10 +5,6 @@ using System.Linq;
 using System.Threading;
 using Obvolio.Bindable;
 using Obvolio.Core;
-using Obvolio.MultiChannel;
-using Obvolio.Plugin.VST3.Wrapper;
-using Obvolio.Tools;
-using Obvolio.Utility;
 using Topten.JsonKit;
 
 namespace Obvolio.Racks
@@ -573,7 +569,7 @@ namespace Obvolio.Racks
         }
 
         // Load a state triggered by the current owning host
-        public void LoadStateInteractive(State value, DelayLoadMode mode)
+        public void LoadStateInteractive(State value, DelayLoadMode mode = DelayLoadMode.InstantWithPopup)
         {
             // A state that belongs to another rack is ignored; null passes this check but is
             // dereferenced below, so callers must pass a state.
@@ -596,7 +592,7 @@ namespace Obvolio.Racks
 
             // Load state
             _currentDelayedState = value;
-            var kind = IsSong ? Transport.DelayLoadKind.Song : Transport.DelayLoadKind.Rack;
+            var kind = IsSong ? DelayLoadKind.SongState : DelayLoadKind.RackState;
             ObvolioApp.Instance.DoDelayedLoad(mode, kind, programNumber + value.Name, Binding.CreateTrackBindingsCallback(() =>
             {
                 // Rack may have been deactivated between async call schedule and execution

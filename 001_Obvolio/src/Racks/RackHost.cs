@@ -5,7 +5,6 @@ using Obvolio.Core;
 using Obvolio.Utils;
 using System.IO;
 using Topten.JsonKit;
-using Ease.Primitives;
 using Topten.GuiKit.Primitives;
 // ReSharper disable InconsistentNaming
 
@@ -16,7 +15,7 @@ namespace Obvolio.Racks
     /// a song that has been opened.  It stores information about a rack instance in a
     /// song such as its saved state, default routing, MIDI port mappings etc...
     /// </summary>
-	public class RackHost : RoutableObject, IObjectWithState, IStateManagerSite<RackHost.SavedState>, IObjectWithSoloControl, IBindingClass, IBlockable, IJsonLoaded, IGenericBindableObject, IObjectWithObjects
+	public class RackHost : RoutableObject, ISongObject, IObjectWithState, IStateManagerSite<RackHost.SavedState>, IObjectWithSoloControl, IBindingClass, IBlockable, IJsonLoaded, IGenericBindableObject, IObjectWithObjects
 	{
 		public RackHost()
 		{
@@ -40,6 +39,7 @@ namespace Obvolio.Racks
 		// The state manager for this rack host
 		[JsonAttribute("stateManager", KeepInstance = true)]
 		StateManager<SavedState> _stateManager;
+		public IStateManager StateManager => _stateManager;
 
 		#region SlotColor
 

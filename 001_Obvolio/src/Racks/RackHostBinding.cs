@@ -1,5 +1,4 @@
 using Obvolio.Core;
-using Obvolio.Tools;
 using Ease;
 using System;
 using System.Collections.Generic;

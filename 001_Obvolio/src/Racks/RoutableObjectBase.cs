@@ -9,18 +9,6 @@ using Obvolio.Utils;
 namespace Obvolio.Racks
 {
     /// <summary>
-    /// Represents the 'kind' of routable objects for serialization purposes
-    /// </summary>
-    public enum RoutableObjectKind
-    {
-        InputPortProvider,
-        OutputPortProvider,
-        Plugin,
-        MediaPlayer,
-        RackHost,
-    }
-
-    /// <summary>
     /// The base class for all types that can have routings
     /// </summary>
     public abstract class RoutableObject : IJsonWriting, IObjectWithBasicColor

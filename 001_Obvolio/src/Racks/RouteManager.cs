@@ -272,14 +272,14 @@ namespace Obvolio.Racks
             // Fire engine stop
             if (_engineStopping)
             {
-                ObvolioApp.Instance.BroadcastTrigger(Bindable.Engine.ClassName, Bindable.Engine.Trigger.Stop, false, 0);
+                ObvolioApp.Instance.BroadcastTrigger(Bindable.Engine.ClassName, (int)Bindable.Engine.ID.EngineStop, false, 0);
                 _engineStopping = false;
             }
 
             // Fire application stop
             if (_applicationStopping)
             {
-                ObvolioApp.Instance.BroadcastTrigger(Bindable.Engine.ClassName, Bindable.Engine.Trigger.ApplicationStop, false, 0);
+                ObvolioApp.Instance.BroadcastTrigger(Bindable.Engine.ClassName, (int)Bindable.Engine.ID.ApplicationStop, false, 0);
                 _applicationStopping = false;
             }
 
@@ -500,12 +500,12 @@ namespace Obvolio.Racks
             // Fire engine/application started trigger
             if (_applicationStarting)
             {
-                ObvolioApp.Instance.BroadcastTrigger(Bindable.Engine.ClassName, Bindable.Engine.Trigger.ApplicationStart, false, 0);
+                ObvolioApp.Instance.BroadcastTrigger(Bindable.Engine.ClassName, (int)Bindable.Engine.ID.ApplicationStart, false, 0);
                 _applicationStarting = false;
             }
             if (_engineStarting)
             {
-                ObvolioApp.Instance.BroadcastTrigger(Bindable.Engine.ClassName, Bindable.Engine.Trigger.Start, false, 0);
+                ObvolioApp.Instance.BroadcastTrigger(Bindable.Engine.ClassName, (int)Bindable.Engine.ID.EngineStart, false, 0);
                 _engineStarting = false;
             }
 

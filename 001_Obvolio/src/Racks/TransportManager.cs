@@ -1,5 +1,3 @@
-using Obvolio.Racks.Items;
-using Obvolio.Serialization;
 using System;
 using System.Collections.Generic;
 using System.Linq;

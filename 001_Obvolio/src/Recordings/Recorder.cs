@@ -1,8 +1,7 @@
 using Obvolio.Core;
-using Obvolio.Core.Profiler;
+using static Obvolio.Core.Profiler;
 using Obvolio.Ports;
 using Obvolio.Utils;
-using Obvolio.WorksetModel;
 using Ease;
 using System;
 using System.Collections.Generic;

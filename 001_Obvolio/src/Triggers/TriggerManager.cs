@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Topten.JsonKit;
-using Utils;
 
 namespace Obvolio.Triggers
 {

@@ -1,0 +1,11 @@
+// Plain stand-in for the maker's GUI toolkit (Topten.GuiKit), written from its callers in this tree.
+namespace Topten.GuiKit
+{
+    public enum AutomationControlType
+    {
+        Custom,
+        Separator,
+        Button,
+        Text,
+    }
+}

@@ -1,0 +1,14 @@
+// Plain stand-in for the maker's GUI toolkit (Topten.GuiKit), written from its callers in this tree.
+namespace Topten.GuiKit
+{
+    public enum CursorKind
+    {
+        Arrow,
+        ResizeWE,
+        ResizeLeftRight = ResizeWE,
+        HorizontalResize = ResizeWE,
+        HSplit,
+        SizeAll,
+        Crosshair,
+    }
+}

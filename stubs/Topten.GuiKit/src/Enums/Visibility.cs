@@ -1,0 +1,10 @@
+// Plain stand-in for the maker's GUI toolkit (Topten.GuiKit), written from its callers in this tree.
+namespace Topten.GuiKit
+{
+    public enum Visibility
+    {
+        Visible,
+        Hidden,
+        Gone,
+    }
+}

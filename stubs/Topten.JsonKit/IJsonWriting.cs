@@ -1,0 +1,13 @@
+// Replacement for the maker's JSON library (Topten.JsonKit), written from its callers in this tree.
+// Tokenizing and writing hand on to Newtonsoft.Json; the object-mapping rules are its own.
+
+namespace Topten.JsonKit
+{
+    /// <summary>
+    /// Called on an object before its members are written; may write leading keys.
+    /// </summary>
+    public interface IJsonWriting
+    {
+        void OnJsonWriting(IJsonWriter w);
+    }
+}
