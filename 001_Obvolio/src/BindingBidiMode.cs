@@ -11,5 +11,6 @@ namespace Obvolio
         Disabled = 0,
         Half = 1,
         Full = 2,
+        None = Disabled,
     }
 }

@@ -77,7 +77,7 @@ namespace Obvolio.Core
 		/// </summary>
 		/// <param name="source">The source to disconnect all inputs from</param>
 		/// <param name="nonBlocking">True if only non-blocking inputs are to be stopped</param>
-		public void DisconnectSource(IAudioSource source, bool nonBlocking)
+		public void DisconnectSource(IAudioSource source, bool nonBlocking = false)
 		{
             foreach (var channel in Channels)
                 channel.Entries.RemoveAll(x => x.Source == source);

@@ -79,6 +79,74 @@ namespace Obvolio.Core
         Mapping,
         EncodedMapping,
         EncodedIndex,
+        UseSourceValue,
+
+        NotSupported = Invalid,
+        InvokeValueFromHighPressed = LatchMode,
+        ToggleSwitch = Invertable,
+        InvokeValueFromSequence = SingleValue,
+        InvokeValueFromLowFive = OnOffValue,
+        InvokeValueFromHighFive = InvokeOnOff,
+        InvokeValueFromHighOneAndMapRange = Mapping,
+        ApplyRelativeControllerDelta = EncodedMapping,
+        ToggleSwitchPosNeg = EncodedIndex,
+
+        ButtonToTrigger = InvokeValueFromHighFive,
+        ButtonToToggle = InvokeValueFromHighPressed,
+        ButtonToState = ToggleSwitch,
+        ButtonToCarry = UseSourceValue,
+        ButtonToSelect = InvokeValueFromSequence,
+        ButtonToSelectState = InvokeValueFromLowFive,
+        ButtonToAdvance = InvokeValueFromHighFive,
+        ButtonToTranspose = InvokeValueFromSequence,
+        ButtonToTransposeState = InvokeValueFromLowFive,
+        ButtonToBPM = InvokeValueFromSequence,
+        ButtonToBPMState = InvokeValueFromLowFive,
+        ButtonToSlotMute = InvokeValueFromHighPressed,
+        ButtonToParameter = InvokeValueFromLowFive,
+
+        PadNoteToTrigger = InvokeValueFromHighFive,
+        PadNoteToCarry = UseSourceValue,
+        PadNoteToSelect = InvokeValueFromSequence,
+        PadNoteToAdvance = InvokeValueFromHighFive,
+        PadNoteToTranspose = InvokeValueFromSequence,
+        PadNoteToBPM = InvokeValueFromSequence,
+        PadNoteToSlotMute = InvokeValueFromHighPressed,
+        PadNoteToParameter = InvokeValueFromHighOneAndMapRange,
+
+        PedalToTrigger = InvokeValueFromHighFive,
+        PedalToCarry = UseSourceValue,
+        PedalToSelect = InvokeValueFromHighOneAndMapRange,
+        PedalToAdvance = InvokeValueFromHighOneAndMapRange,
+        PedalToTranspose = InvokeValueFromHighOneAndMapRange,
+        PedalToBPM = InvokeValueFromHighOneAndMapRange,
+        PedalToSlotMute = InvokeValueFromHighPressed,
+        PedalToParameter = InvokeValueFromHighOneAndMapRange,
+
+        KnobToCarry = UseSourceValue,
+        KnobToSelect = InvokeValueFromHighOneAndMapRange,
+        KnobToAdvance = InvokeValueFromHighOneAndMapRange,
+        KnobToTranspose = InvokeValueFromHighOneAndMapRange,
+        KnobToBPM = InvokeValueFromHighOneAndMapRange,
+        KnobToParameter = InvokeValueFromHighOneAndMapRange,
+
+        FaderToCarry = UseSourceValue,
+        FaderToSelect = InvokeValueFromHighOneAndMapRange,
+        FaderToAdvance = InvokeValueFromHighOneAndMapRange,
+        FaderToTranspose = InvokeValueFromHighOneAndMapRange,
+        FaderToBPM = InvokeValueFromHighOneAndMapRange,
+        FaderToParameter = InvokeValueFromHighOneAndMapRange,
+
+        RelativeToTrigger = InvokeValueFromHighFive,
+        RelativeToCarry = UseSourceValue,
+        RelativeToSelect = ToggleSwitchPosNeg,
+        RelativeToAdvance = ToggleSwitchPosNeg,
+        RelativeToParameter = ApplyRelativeControllerDelta,
+
+        EncoderToTrigger = InvokeValueFromHighFive,
+        EncoderToSelect = ToggleSwitchPosNeg,
+        EncoderToAdvance = ToggleSwitchPosNeg,
+        EncoderToParameter = ApplyRelativeControllerDelta,
     };
 
     [Obfuscation(Exclude = true, ApplyToMembers = true)]
@@ -106,6 +174,7 @@ namespace Obvolio.Core
         InverseEnhance,
         Select,
         InverseSelect,
+        DefaultValue = ExpandCompress,
     }
 
     /// <summary>
@@ -137,6 +206,7 @@ namespace Obvolio.Core
         AbortOnManagedException = 0x00020000,
         LogMidiDeviceManager = 0x00040000,
         LogBindings = 0x00080000,
+        TraceBindings = LogBindings,
         MidiInPortRecorder = 0x00400000,
         PumpingSyncContext = 0x01000000,
 
@@ -237,6 +307,8 @@ namespace Obvolio.Core
         On,
         Off,
         Toggle,
+        HighPressedLowNotPressed = On,
+        LowPressedHighNotPressed = Off,
     }
 
     public enum LogLevel : int
@@ -246,6 +318,8 @@ namespace Obvolio.Core
         Info,
         Trace,
         Verbose,
+        Debug = Trace,
+        Notice = Info,
     }
 
     /// <summary>
@@ -308,6 +382,7 @@ namespace Obvolio.Core
         Sensitive,
         Balanced,
         Stable,
+        Normal = Balanced,
     }
 
     public static class MidiController
@@ -393,6 +468,36 @@ namespace Obvolio.Core
         ClockStart,
         ClockContinue,
         ClockStop,
+
+        KeyAftertouch,
+        PerNoteController,
+        ControlChange7,
+        RPN,
+        NRPN,
+
+        CC = Controller,
+        ControlChange = Controller,
+        ControlChange14 = FineController,
+        ControlButton = ControllerButton,
+        ControlSwitch = ControllerSwitch,
+        ControlToggle = ControllerNonEdgeButton,
+        NoteOn = Note,
+        Program = ProgramChange,
+        RPNCoarse = RpnCoarse,
+        RPNFine = RpnFine,
+        NRPNCoarse = NRpnCoarse,
+        NRPNFine = NRpnFine,
+        SysexExpression = SysEx,
+        External = ExecuteExternal,
+        Play = TransportPlay,
+        Stop = TransportStop,
+        Pause = TransportPause,
+        FineControlChange = FineController,
+        BankedProgram = BankedProgramChange,
+        RegisteredParameterCoarse = RpnCoarse,
+        RegisteredParameterFine = RpnFine,
+        NonRegisteredParameterCoarse = NRpnCoarse,
+        NonRegisteredParameterFine = NRpnFine,
     }
 
     public delegate void MidiDataCallback(MIDIEVENT midiData);
@@ -468,6 +573,9 @@ namespace Obvolio.Core
         Continue,
         Suppress,
         Blocking,
+        Exclusive = Suppress,
+        HookAndDiscard = Suppress,
+        HighPriority = Blocking,
     }
 
     public struct MidiPortInfo

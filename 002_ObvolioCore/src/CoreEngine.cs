@@ -402,6 +402,20 @@ namespace Obvolio.Core
 
 
         bool _started = false;
+        public void Start()
+        {
+            Log.WriteLine("Engine starting");
+            using (Log.Indent())
+            {
+                Invoke((int)InvokeID.Start);
+                _started = true;
+                // One audio cycle in milliseconds, the unit the engine reports its load in.
+                _audioCycleDuration = AudioDriver.ActualBufferSize * 1000.0 / AudioDriver.ActualSampleRate;
+            }
+            _profiler.StartStop();
+            Log.WriteLine("Engine started");
+        }
+
         public void Stop()
         {
             Log.WriteLine("Engine stopping");
@@ -526,6 +540,15 @@ namespace Obvolio.Core
             get
             {
                 return _fastForwardMetrics;
+            }
+            set
+            {
+                // The engine copies the metrics from the pointer during the call.
+                _fastForwardMetrics = value;
+                unsafe
+                {
+                    Invoke((int)InvokeID.SetFastForwardMetrics, (IntPtr)(&value));
+                }
             }
         }
 

@@ -56,7 +56,9 @@ public enum OutOfRangeMode
 {
     Discard = 0,
     Clamp = 1,
-    Slide = 2
+    Slide = 2,
+    Pass = 3,
+    Clip = Clamp
 }
 
 /// <summary>
@@ -111,7 +113,16 @@ public enum PluginCategory
     Shell = 10,
     Generator = 11,
     NotAPlugin = -1,
-    PresetOrBank = -2
+    PresetOrBank = -2,
+    Instrument = Synth,
+    None = Unknown,
+    Fx = Effect,
+    Analyzer = Analysis,
+    Spatial = Spacializer,
+    Surround = SurroundFx,
+    Source = Generator,
+    Multi = Shell,
+    NotFound = NotAPlugin
 }
 
 public enum PluginDpiMode
@@ -124,7 +135,8 @@ public enum PluginDpiMode
 public enum PluginTechnology
 {
     Vst2,
-    Vst3
+    Vst3,
+    Vst2x = Vst2
 }
 
 public enum PresetModel
@@ -175,7 +187,9 @@ public enum SampleType
     Int32LSB18 = 25,
     Int32LSB20 = 26,
     Int32LSB24 = 27,
-    Int8LSB = -8
+    Int8LSB = -8,
+    S16 = Int16LSB,
+    Float32 = Float32LSB
 }
 
 [System.Flags]
@@ -300,7 +314,55 @@ public enum SpeakerMask : ulong
     /// Twenty-four channels. Each named speaker bit is set once, with S and Cs counted as the one
     /// shared bit.
     /// </summary>
-    arr222 = L | R | C | Lfe | Ls | Rs | Lc | Rc | Cs | Sl | Sr | Tm | Tfl | Tfc | Tfr | Trl | Trc | Trr | Lfe2 | Tsl | Tsr | Bfl | Bfc | Bfr
+    arr222 = L | R | C | Lfe | Ls | Rs | Lc | Rc | Cs | Sl | Sr | Tm | Tfl | Tfc | Tfr | Trl | Trc | Trr | Lfe2 | Tsl | Tsr | Bfl | Bfc | Bfr,
+    Empty = arrEmpty,
+    Mono = arrMono,
+    Stereo = arrStereo,
+    Stereo_LsRs = arrStereoSurround,
+    Stereo_LcRc = arrStereoCenter,
+    Stereo_SlSr = arrStereoSide,
+    Stereo_CLfe = arrStereoCLfe,
+    LRC = arr30Cine,
+    LRS = arr30Music,
+    LRC_Lfe = arr31Cine,
+    LRS_Lfe = arr31Music,
+    LRCS = arr40Cine,
+    Quadro = arr40Music,
+    LRCS_Lfe = arr41Cine,
+    Quadro_Lfe = arr41Music,
+    Cine_50 = arr50,
+    Cine_51 = arr51,
+    Cine_60 = arr60Cine,
+    Music_60 = arr60Music,
+    Cine_61 = arr61Cine,
+    Music_61 = arr61Music,
+    Cine_70 = arr70Cine,
+    Music_70 = arr70Music,
+    Cine_71 = arr71Cine,
+    Cine_71_FullRear = arr71CineFullRear,
+    Music_71 = arr71Music,
+    Cine_80 = arr80Cine,
+    Music_80 = arr80Music,
+    Cine_81 = arr81Cine,
+    Music_81 = arr81Music,
+    BFormat = arrBFormat,
+    Cube_80 = arr80Cube,
+    Cine_71_CTop = arr71CineTopCenter,
+    Cine_71_CHigh = arr71CineCenterHigh,
+    Cine_71_FHigh = arr71CineFrontHigh,
+    Cine_71_SHigh = arr71CineSideHigh,
+    MPEG_81 = arr81MPEG3D,
+    Ext_90 = arr90,
+    Ext_91 = arr91,
+    Ext_100 = arr100,
+    Ext_101 = arr101,
+    Ext_102 = arr102,
+    Ext_110 = arr110,
+    Ext_111 = arr111,
+    Ext_122 = arr122,
+    Ext_130 = arr130,
+    Ext_131 = arr131,
+    Ext_222 = arr222
 }
 
 [System.Reflection.Obfuscation(Exclude = true, ApplyToMembers = true)]
@@ -308,7 +370,8 @@ public enum SrcQuality
 {
     Fast = 0,
     Good = 1,
-    High = 2
+    High = 2,
+    BestQuality = High
 }
 
 [System.Reflection.Obfuscation(Exclude = true, ApplyToMembers = true)]
@@ -325,7 +388,9 @@ public enum SwitchMode
     Normal = 0,
     Inverted = 1,
     AutoRepeatFast = 2,
-    AutoRepeatSlow = 3
+    AutoRepeatSlow = 3,
+    Invert = Inverted,
+    AutoRepeat = AutoRepeatSlow
 }
 
 [System.Reflection.Obfuscation(Exclude = true, ApplyToMembers = true)]
@@ -389,7 +454,15 @@ public enum TransportPlayMode
     RealtimeFastForwardSpeed1,
     RealtimeRewindSpeed1,
     RealtimeFastForwardSpeed2,
-    RealtimeRewindSpeed2
+    RealtimeRewindSpeed2,
+    MusicalForward1 = MusicalFastForwardSpeed1,
+    MusicalReverse1 = MusicalRewindSpeed1,
+    MusicalForward2 = MusicalFastForwardSpeed2,
+    MusicalReverse2 = MusicalRewindSpeed2,
+    RealTimeForward1 = RealtimeFastForwardSpeed1,
+    RealTimeReverse1 = RealtimeRewindSpeed1,
+    RealTimeForward2 = RealtimeFastForwardSpeed2,
+    RealTimeReverse2 = RealtimeRewindSpeed2
 }
 
 [System.Reflection.Obfuscation(Exclude = true, ApplyToMembers = true)]
@@ -397,7 +470,9 @@ public enum TransportSlaveMode
 {
     None = 0,
     Realtime = 1,
-    MusicalTime = 2
+    MusicalTime = 2,
+    SlaveRealtime = Realtime,
+    SlaveMusicalTime = MusicalTime
 }
 
 [System.Reflection.Obfuscation(Exclude = true, ApplyToMembers = true)]
@@ -414,7 +489,11 @@ public enum TransportTriggerKind
     CrossPosition,
     Range,
     BeforeAfter,
-    Section
+    Section,
+    AtPosition = Position,
+    ReachPosition = BeforeAfter,
+    InRange = Range,
+    ExactRange = Section
 }
 
 /// <summary>

@@ -16,6 +16,9 @@ namespace Obvolio.Core
         [DllImport(core, EntryPoint = "Interop_Construct")]
         public static extern IntPtr Construct(ObjectID id, IntPtr param);
 
+        public static IntPtr Construct(ObjectID id) => Construct(id, IntPtr.Zero);
+        public static IntPtr Construct(ObjectID id, int param) => Construct(id, (IntPtr)param);
+
         [DllImport(core)]
         public static extern void Interop_GetErrorString(int error, ActionStr callback);
         /// <summary>

@@ -60,6 +60,17 @@ namespace Obvolio.Core
                 }
             }
 
+            /// <summary>
+            /// Whether the track carries events worth routing to a port by default.
+            /// </summary>
+            public bool ShouldRoute
+            {
+                get
+                {
+                    return Invoke((int)InvokeID.GetShouldRoute).ToInt32() != 0;
+                }
+            }
+
 
             #region IMidiSource members
 

@@ -45,6 +45,21 @@ namespace Obvolio.Core
         public MIDICONTROLLERMAPPING Mapping
         {
             get { return _mapping; }
+            // The native object copies the marshalled mapping during the call.
+            set
+            {
+                _mapping = value;
+                var ptr = System.Runtime.InteropServices.Marshal.AllocHGlobal(System.Runtime.InteropServices.Marshal.SizeOf<MIDICONTROLLERMAPPING>());
+                try
+                {
+                    System.Runtime.InteropServices.Marshal.StructureToPtr(_mapping, ptr, false);
+                    Invoke((uint)InvokeID.SetMapping, ptr);
+                }
+                finally
+                {
+                    System.Runtime.InteropServices.Marshal.FreeHGlobal(ptr);
+                }
+            }
         }
 
         public byte[] SysexData

@@ -20,6 +20,30 @@ namespace Obvolio.Core
             this.data = null;
         }
 
+        /// <summary>
+        /// A channel mask selecting all 16 MIDI channels.
+        /// </summary>
+        public const uint ChannelAll = 0xFFFF;
+
+        /// <summary>
+        /// The inverse of ToMIDIEVENT: a sys-ex payload is copied out of the native buffer, which
+        /// is only valid during the call that passed it.
+        /// </summary>
+        internal MidiEvent(MIDIEVENT me)
+        {
+            this.b1 = me.b1;
+            this.b2 = me.b2;
+            this.b3 = me.b3;
+            this.b4 = me.b4;
+            this.timeStamp = me.timeStamp;
+            this.data = null;
+            if (me.pData != IntPtr.Zero && me.cbData > 0)
+            {
+                this.data = new byte[me.cbData];
+                Marshal.Copy(me.pData, this.data, 0, (int)me.cbData);
+            }
+        }
+
         internal MIDIEVENT ToMIDIEVENT()
         {
             MIDIEVENT me = new MIDIEVENT();

@@ -117,6 +117,50 @@ namespace Obvolio.Core
             SetSuppressNotesMode        = 95,
             MaxPolyphony                = 96,
             MaxNoteAge                  = 97,
+            NoteMapItemChanged          = 98,
+            NoteMapValueChanged         = 99,
+        }
+
+        /// <summary>
+        /// The ids the filter items pass by their native names; each is the InvokeID of the same
+        /// setting.
+        /// </summary>
+        protected static class NativeCode
+        {
+            public const int ObvolioCoreSetChannelMask = (int)InvokeID.ChannelMask;
+            public const int ObvolioCoreSetController = (int)InvokeID.SourceController;
+            public const int ObvolioCoreSetTargetController = (int)InvokeID.TargetController;
+            public const int ObvolioCoreSetFlag = (int)InvokeID.PassthroughOriginalEvent;
+            public const int ObvolioCoreSetChannel = (int)InvokeID.TargetChannel;
+            public const int ObvolioCoreSetEventMask = (int)InvokeID.EventMask;
+            public const int ObvolioCoreSetControllers = (int)InvokeID.Controllers;
+            public const int ObvolioCoreSetNotes = (int)InvokeID.Notes;
+            public const int ObvolioCoreSetCCBankAControllers = (int)InvokeID.BankAControllers;
+            public const int ObvolioCoreGetCCBankAControllers = (int)InvokeID.GetBankAControllers;
+            public const int ObvolioCoreSetCCBankABase = (int)InvokeID.BankABase;
+            public const int ObvolioCoreSetCCBankAMultiplier = (int)InvokeID.BankAMultiplier;
+            public const int ObvolioCoreSetCCBankBControllers = (int)InvokeID.BankBControllers;
+            public const int ObvolioCoreGetCCBankBControllers = (int)InvokeID.GetBankBControllers;
+            public const int ObvolioCoreSetCCBankBBase = (int)InvokeID.BankBBase;
+            public const int ObvolioCoreSetCCBankBMultiplier = (int)InvokeID.BankBMultiplier;
+            public const int ObvolioCoreSetCCBankEventType = (int)InvokeID.EventType;
+            public const int ObvolioCoreSetCCBankEventController = (int)InvokeID.EventController;
+            public const int ObvolioCoreSetAfterTouchSourceKind = (int)InvokeID.SourceKind;
+            public const int ObvolioCoreSetAfterTouchSourceNote = (int)InvokeID.SourceNote;
+            public const int ObvolioCoreSetControllerKind = (int)InvokeID.SourceControllerKind;
+            public const int ObvolioCoreSetDecodeTargetControllerKind = (int)InvokeID.TargetControllerKind;
+            public const int ObvolioCoreSetAllowControllers = (int)InvokeID.SetAllowControllers;
+            public const int ObvolioCoreSetAllowNotes = (int)InvokeID.SetAllowNotes;
+            public const int ObvolioCoreSetSuppressMidiClockEvents = (int)InvokeID.SetSuppressMidiClockEvents;
+            public const int ObvolioCoreSetProgramMapTargetProgram = (int)InvokeID.TargetProgram;
+            public const int ObvolioCoreSetSysexPattern = (int)InvokeID.SysexPattern;
+            public const int ObvolioCoreSetCCToSysexValue = (int)InvokeID.Value;
+            public const int ObvolioCoreSetSysexPatternEncode = (int)InvokeID.EncodePattern;
+            public const int ObvolioCoreSetSysexPatternRegisterCount = (int)InvokeID.SetRegisterCount;
+            public const int ObvolioCoreSetCCToNoteVelocity = (int)InvokeID.Velocity;
+            public const int ObvolioCoreSetCCToNoteReleaseMode = (int)InvokeID.ReleaseMode;
+            public const int ObvolioCoreSetCCToNoteSuppressOriginalEvent = (int)InvokeID.SuppressOriginalEvent;
+            public const int ObvolioCoreSetSuppressNotesMode = (int)InvokeID.SetSuppressNotesMode;
         }
 
         /// <summary>

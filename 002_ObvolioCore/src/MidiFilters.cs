@@ -44,7 +44,7 @@ namespace Obvolio.Core
             {
                 // The field is assigned before ModInvoke runs, so the value passed to the native
                 // side and the stored value always match.
-                ModInvoke(MidiFilterItem.InvokeID.SetChannelMask, _channelMask = value);
+                ModInvoke((int)MidiFilterItem.InvokeID.ChannelMask, _channelMask = value);
             }
         }
 
@@ -58,7 +58,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(MidiFilterItem.InvokeID.SetKeyRangeLow, _keyRangeLow = value);
+                ModInvoke((int)MidiFilterItem.InvokeID.KeyRangeLow, _keyRangeLow = value);
             }
         }
 
@@ -72,7 +72,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(MidiFilterItem.InvokeID.SetKeyRangeHigh, _keyRangeHigh = value);
+                ModInvoke((int)MidiFilterItem.InvokeID.KeyRangeHigh, _keyRangeHigh = value);
             }
         }
 
@@ -86,7 +86,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(MidiFilterItem.InvokeID.SetTargetNote, _targetNote = value);
+                ModInvoke((int)MidiFilterItem.InvokeID.TargetNote, _targetNote = value);
             }
         }
 
@@ -100,7 +100,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(MidiFilterItem.InvokeID.SetRetriggerable, _retriggerable = value);
+                ModInvoke((int)MidiFilterItem.InvokeID.Retriggerable, _retriggerable = value);
             }
         }
 
@@ -114,7 +114,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(MidiFilterItem.InvokeID.SetSuppressOutOfRangeNotes, _suppressOutOfRangeNotes = value);
+                ModInvoke((int)MidiFilterItem.InvokeID.SuppressOutOfRangeNotes, _suppressOutOfRangeNotes = value);
             }
         }
 
@@ -187,7 +187,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(MidiFilterItem.InvokeID.SetChannelMask, _channelMask = value);
+                ModInvoke((int)MidiFilterItem.InvokeID.ChannelMask, _channelMask = value);
             }
         }
 
@@ -221,7 +221,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(MidiFilterItem.InvokeID.SetMaxPolyphony, _maxPolyphony = value);
+                ModInvoke((int)MidiFilterItem.InvokeID.MaxPolyphony, _maxPolyphony = value);
             }
         }
 
@@ -235,7 +235,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(MidiFilterItem.InvokeID.SetMaxNoteAge, _maxNoteAge = value);
+                ModInvoke((int)MidiFilterItem.InvokeID.MaxNoteAge, _maxNoteAge = value);
             }
         }
 
@@ -249,7 +249,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(MidiFilterItem.InvokeID.SetRetriggerable, _retriggerable = value);
+                ModInvoke((int)MidiFilterItem.InvokeID.Retriggerable, _retriggerable = value);
             }
         }
 
@@ -266,7 +266,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(MidiFilterItem.InvokeID.SetReleaseNote, _releaseNote = value);
+                ModInvoke((int)MidiFilterItem.InvokeID.ReleaseNote, _releaseNote = value);
             }
         }
 
@@ -280,7 +280,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(MidiFilterItem.InvokeID.SetReleaseCC, _releaseCC = value);
+                ModInvoke((int)MidiFilterItem.InvokeID.ReleaseCC, _releaseCC = value);
             }
         }
 
@@ -340,7 +340,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(MidiFilterItem.InvokeID.SetChannelMask, _channelMask = value);
+                ModInvoke((int)MidiFilterItem.InvokeID.ChannelMask, _channelMask = value);
             }
         }
 
@@ -354,7 +354,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(MidiFilterItem.InvokeID.SetTargetChannelMask, _targetChannelMask = value);
+                ModInvoke((int)MidiFilterItem.InvokeID.TargetChannels, _targetChannelMask = value);
             }
         }
 
@@ -411,7 +411,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(MidiFilterItem.InvokeID.SetChannelMask, _channelMask = value);
+                ModInvoke((int)MidiFilterItem.InvokeID.ChannelMask, _channelMask = value);
             }
         }
 

@@ -91,6 +91,14 @@ namespace Obvolio.Core
             Invoke(InvokeID.WaitUntilClear);
         }
 
+        /// <summary>
+        /// True when no injected event or callback is still waiting to be delivered.
+        /// </summary>
+        public bool IsClear
+        {
+            get { return Invoke(InvokeID.IsClear).ToInt32() != 0; }
+        }
+
         public void Inject(MidiEvent e)
         {
             Inject(null, true, e);

@@ -63,6 +63,14 @@ namespace Obvolio.Core
             Invoke((int)InvokeID.Stop);
         }
 
+        /// <summary>
+        /// Asks an instance already serving ServerName to come forward; true if there was one.
+        /// </summary>
+        public bool ActivateExistingInstance()
+        {
+            return Invoke((int)InvokeID.ActivateExistingInstance).ToInt32() != 0;
+        }
+
         Action _onActivateInstance;
         public Action OnActivateInstance
         { 

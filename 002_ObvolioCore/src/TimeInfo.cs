@@ -5,24 +5,6 @@ using System.Runtime.InteropServices;
 namespace Obvolio.Core
 {
 	/// <summary>
-	/// Bit values must match the native engine's flags, so gaps in the numbering are left as they
-	/// are.
-	/// </summary>
-	[Flags]
-	[Obfuscation(Exclude = true, ApplyToMembers = true)]
-	public enum TimeInfoFlags : int
-	{
-		TransportPlaying = 0x001,	///< currently playing
-		TransportCycleActive = 0x004,	///< currently cycling
-		TransportChanged = 0x008,	///< Indicates that play, cycle or record state has changed
-		TempoValid = 0x020,		///< Valid tempo in #tempoBPM
-		BarPositionValid = 0x040,	///< Valid new time signature in #timeSigNumerator and #timeSigDenominator
-		PPQPositionValid = 0x080,	///< Valid position in #ppqPos
-		SMPTEValid = 0x1000,	///< Valid SMPTE (fps) in fps
-		PlaybackSpeedValid = 0x4000,	///< Valid playback speed in playbackSpeed
-    }
-
-	/// <summary>
 	/// Sequential layout lets this struct be passed to and from the native engine; field order and
 	/// types must not change.
 	/// </summary>

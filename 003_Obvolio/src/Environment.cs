@@ -1,5 +1,5 @@
 using Obvolio.Core;
-using Obvolio.Core.Profiler;
+using static Obvolio.Core.Profiler;
 using Obvolio.Drivers;
 using Obvolio.Ports;
 using Obvolio.Utils;
@@ -1298,7 +1298,7 @@ namespace Obvolio
 		public VariableResolver VariableResolver { get; private set; }
 		public VariableScope VariableScope { get; private set; }
 
-		public void WriteStatusText(string message, LogLevel level)
+		public void WriteStatusText(string message, LogLevel level = LogLevel.Info)
 		{
 			// Send to anything interested
 			if (StatusText != null)

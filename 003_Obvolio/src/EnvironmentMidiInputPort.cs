@@ -233,7 +233,7 @@ namespace Obvolio
         /// <summary>
         /// Returns null whenever the port is not started.
         /// </summary>
-        MidiMuxer IBindableMidiSource.GetMidiSource()
+        public MidiMuxer GetMidiSource()
         {
             return _deviceMuxer;
         }

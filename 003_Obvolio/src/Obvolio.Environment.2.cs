@@ -289,12 +289,12 @@ namespace Obvolio
         /// <summary>
         /// The overloads without a channel argument default to MIDI channel 1.
         /// </summary>
-        public object cc(int ccNumber)
+        public IValue cc(int ccNumber)
         {
             return cc(ccNumber, 1);
         }
 
-        public object cc(int ccNumber, int midiChannel)
+        public IValue cc(int ccNumber, int midiChannel)
         {
             checkChannelNumber(midiChannel);
 
@@ -307,12 +307,12 @@ namespace Obvolio
         }
 
 
-        public object finecc(int ccNumber)
+        public IValue finecc(int ccNumber)
         {
             return finecc(ccNumber, 1);
         }
 
-        public object finecc(int ccNumber, int midiChannel)
+        public IValue finecc(int ccNumber, int midiChannel)
         {
             checkChannelNumber(midiChannel);
 
@@ -326,24 +326,24 @@ namespace Obvolio
         }
 
 
-        public object program()
+        public IValue program()
         {
             return program(1);
         }
 
-        public object program(int midiChannel)
+        public IValue program(int midiChannel)
         {
             checkChannelNumber(midiChannel);
             return _programValueMap.Get(midiChannel, 0);
         }
 
 
-        public object bankedProgram()
+        public IValue bankedProgram()
         {
             return bankedProgram(1);
         }
 
-        public object bankedProgram(int midiChannel)
+        public IValue bankedProgram(int midiChannel)
         {
             checkChannelNumber(midiChannel);
             return _bankedProgramValueMap.Get(midiChannel, 0);
@@ -351,23 +351,23 @@ namespace Obvolio
 
 
 
-        public object pitchBend()
+        public IValue pitchBend()
         {
             return pitchBend(1);
         }
 
-        public object pitchBend(int midiChannel)
+        public IValue pitchBend(int midiChannel)
         {
             checkChannelNumber(midiChannel);
             return _pitchBendValueMap.Get(midiChannel, 0);
         }
 
-        public object channelPressure()
+        public IValue channelPressure()
         {
             return channelPressure(1);
         }
 
-        public object channelPressure(int midiChannel)
+        public IValue channelPressure(int midiChannel)
         {
             checkChannelNumber(midiChannel);
             return _channelPressureValueMap.Get(midiChannel, 0);
@@ -375,12 +375,12 @@ namespace Obvolio
 
 
 
-        public object rpnCoarse(int paramNumber)
+        public IValue rpnCoarse(int paramNumber)
         {
             return rpnCoarse(paramNumber, 1);
         }
 
-        public object rpnCoarse(int paramNumber, int midiChannel)
+        public IValue rpnCoarse(int paramNumber, int midiChannel)
         {
             checkChannelNumber(midiChannel);
             checkParameterNumber(paramNumber);
@@ -389,12 +389,12 @@ namespace Obvolio
         }
 
 
-        public object rpnFine(int paramNumber)
+        public IValue rpnFine(int paramNumber)
         {
             return rpnFine(paramNumber, 1);
         }
 
-        public object rpnFine(int paramNumber, int midiChannel)
+        public IValue rpnFine(int paramNumber, int midiChannel)
         {
             checkChannelNumber(midiChannel);
             checkParameterNumber(paramNumber);
@@ -403,12 +403,12 @@ namespace Obvolio
 
 
 
-        public object nrpnCoarse(int paramNumber)
+        public IValue nrpnCoarse(int paramNumber)
         {
             return nrpnCoarse(paramNumber, 1);
         }
 
-        public object nrpnCoarse(int paramNumber, int midiChannel)
+        public IValue nrpnCoarse(int paramNumber, int midiChannel)
         {
             checkChannelNumber(midiChannel);
             checkParameterNumber(paramNumber);
@@ -416,12 +416,12 @@ namespace Obvolio
         }
 
 
-        public object nrpnFine(int paramNumber)
+        public IValue nrpnFine(int paramNumber)
         {
             return nrpnFine(paramNumber, 1);
         }
 
-        public object nrpnFine(int paramNumber, int midiChannel)
+        public IValue nrpnFine(int paramNumber, int midiChannel)
         {
             checkChannelNumber(midiChannel);
             checkParameterNumber(paramNumber);

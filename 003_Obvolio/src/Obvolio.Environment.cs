@@ -1,5 +1,4 @@
 using Obvolio.Core;
-using Obvolio.Edition;
 using Obvolio.Ports;
 using Obvolio.Utils;
 using System;
@@ -72,6 +71,11 @@ namespace Obvolio
 
     public struct BindingPoint
     {
+        public BindingPoint(long id, string uniqueName, string displayName)
+            : this(id, uniqueName, displayName, BindingPointKind.Command)
+        {
+        }
+
         public BindingPoint(long id, string uniqueName, string displayName, BindingPointKind kind)
         {
             Id = id;

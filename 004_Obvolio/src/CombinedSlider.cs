@@ -1,4 +1,5 @@
 using System;
+using Obvolio.Core;
 using Topten.GuiKit;
 
 namespace Obvolio

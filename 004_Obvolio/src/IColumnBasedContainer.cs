@@ -1,5 +1,3 @@
-using Topten.GuiKit.ColumnHeaders;
-
 namespace Obvolio
 {
     /// <summary>

@@ -1,5 +1,4 @@
 using Topten.GuiKit;
-using Topten.GuiKit.Platform;
 using Topten.GuiKit.Input;
 using Obvolio.Utils;
 

@@ -5,7 +5,6 @@ using Topten.GuiKit.Animation;
 using Topten.GuiKit.Input;
 using Topten.GuiKit.Transition;
 using Topten.GuiKit.Primitives;
-using Topten.GuiKit.Platform;
 
 namespace Obvolio
 {

@@ -1,5 +1,3 @@
-using Obvolio.DocumentModel;
-using Obvolio.Threading;
 using System;
 using System.Linq;
 using Topten.GuiKit;

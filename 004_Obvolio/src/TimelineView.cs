@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
+using Obvolio.Core;
 using Topten.GuiKit;
 
 namespace Obvolio

@@ -10,6 +10,7 @@
 #include <time.h>
 #include <math.h>
 #include <sys/stat.h>
+#include <unistd.h>
 
 static pthread_mutex_t g_lock;
 static pthread_once_t g_once = PTHREAD_ONCE_INIT;
@@ -192,7 +193,7 @@ int item_index(Obj* o, void* item)
 }
 
 /* ---- per-kind dispatch ---- */
-static double curve_point(Obj* o, double x)
+double curve_point(Obj* o, double x)
 {
     double inMin = vd(o, 0, 0), inMax = vd(o, 1, 1), outMin = vd(o, 2, 0), outMax = vd(o, 3, 1);
     int kind = (int)vi(o, 4, -1);
@@ -220,6 +221,7 @@ static intptr_t engine_invoke(Obj* o, int id, Val* v)
     case 2: o->tstate = 1; o->tstart = now_s(); return 1; /* Start */
     case 3: o->tstate = 0; return 0;                    /* Stop */
     case 13: return (intptr_t)o;                        /* AsIAudioSource */
+    case 16: case 17: return read_activity(o, id == 17);  /* ReadMidiIn/OutActivity */
     case 27: {                                          /* GetCoreObjectCount */
         int n = 0;
         for (int i = 0; i < obj_count(); i++) if (!obj_at(i)->dead) n++;
@@ -275,7 +277,7 @@ static intptr_t dispatch(Obj* o, int id, Val* v)
             if (id == 4) o->blocked = 0;
         }
         return 0;
-    case K_AudioPlayer: case K_MidiPlayer: return id >= 2000 || o->kind == K_AudioPlayer || id < 2 ? player_invoke(o, id, v) : 0;
+    case K_AudioPlayer: case K_MidiPlayer: return player_invoke(o, id, v);
     case K_Track: return id == 0 ? (intptr_t)o : 0;
     case K_ExecutionGroup:
         if (id == 0) o->tstate = 1;
@@ -285,8 +287,7 @@ static intptr_t dispatch(Obj* o, int id, Val* v)
         return id == 0 || id == 2 || id == 3 ? 1 : 0;
     case K_ShellServer:
         return 0;                                       /* no other instance; registration succeeds */
-    case K_MidiControllerHookHandler:
-        return id == 4 ? vi(o, 5, 0) : 0;
+    case K_MidiControllerHookHandler: return handler_invoke(o, id, v);
     case K_MidiFilterItem:
         return id == 1 ? (intptr_t)o : 0;
     case K_MetronomeSounds:
@@ -301,9 +302,6 @@ static intptr_t dispatch(Obj* o, int id, Val* v)
     case K_PluginHost: return plugin_invoke(o, id, v);
     case K_PluginView: return 0;
     case K_RecorderController: return recorder_invoke(o, id, v);
-    case K_TransportGroup:
-        if (id == 0) { Obj* e = engine_obj(); if (e) transport_client_changed(NULL, 0); }
-        return 0;
     default:
         return midi_invoke(o, id, v);
     }
@@ -386,16 +384,32 @@ EXPORT void Interop_GetString(void* h, int32_t id, int32_t index, ActionStr cb)
             break;
         }
         case K_ServerHost: {
+            /* the scan helper: a ready line, then one reply per path written */
             if (id != 4) break;
             const c16* path = vs(o, 2);
             if (!path) { call_ascii(cb, "ready"); break; }
             char* p = c16utf8(path);
+            size_t n = strlen(p);
+            while (n && (p[n - 1] == '\n' || p[n - 1] == '\r' || p[n - 1] == ' ')) p[--n] = 0;
+            char* gt = strchr(p, '>');
+            if (gt) *gt = 0;
+            char name[256];
             const char* base = strrchr(p, '/') ? strrchr(p, '/') + 1 : p;
+            size_t k = 0;
+            for (const char* q = base; *q && *q != '.' && k < sizeof name - 2; q++) {
+                if (*q == '"' || *q == '\\') name[k++] = '\\';
+                name[k++] = (unsigned char)*q < 0x20 ? ' ' : *q;
+            }
+            name[k] = 0;
             unsigned hash = 2166136261u;
-            for (const char* q = base; *q; q++) hash = (hash ^ (unsigned char)*q) * 16777619u;
+            for (const char* q = base; *q && *q != '.'; q++) hash = (hash ^ (unsigned char)*q) * 16777619u;
             char buf[1024];
-            snprintf(buf, sizeof buf, "{\"id\":\"%08X\",\"name\":\"%s\",\"vendor\":\"Stand-in\",\"numInputs\":2,"
-                     "\"numOutputs\":2,\"category\":1,\"platform\":\"x64\"}", hash, base);
+            if (access(p, F_OK) != 0)
+                snprintf(buf, sizeof buf, "{\"error\":\"The plugin file could not be found\"}");
+            else
+                snprintf(buf, sizeof buf, "{\"id\":\"%08X\",\"name\":\"%s\",\"vendor\":\"Stand-in\",\"product\":\"%s\","
+                         "\"version\":\"1.0\",\"numInputs\":2,\"numOutputs\":2,\"wantsMidi\":true,\"sendsMidi\":false,"
+                         "\"category\":1,\"platform\":\"x64\",\"audio64\":false}", hash, name, name);
             call_ascii(cb, buf);
             free(p);
             break;

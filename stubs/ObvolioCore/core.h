@@ -60,17 +60,16 @@ typedef struct Obj {
     void** items; int nitems, citems;
     c16* debugName;
     /* transport */
-    int tstate; int64_t tbase; double tstart; struct Obj* client; int speed;
+    int tstate; int64_t tbase, lastPos; double tstart; int speed;
     /* recorder controller / midi recorder hook */
     int recording; double recStart, recElapsed; int recHasTake;
     RecEvent* rec; int nrec, crec;
-    /* plugin */
-    double params[8]; int program;
+    void* ext;          /* kind-specific state (plugin) */
     /* controller decoder state per channel */
     int msb[16][32]; int rpn[16], nrpn[16], lastParam[16], dataMsb[16], bankMsb[16], bankLsb[16];
     /* midi clock listener */
     double lastClock; int clocks;
-    int blocked;
+    int blocked, activity, stamp;
 } Obj;
 
 /* core.c */
@@ -118,12 +117,21 @@ int plugin_get_string(Obj* o, int id, int index, ActionStr cb);
 double plugin_get_double(Obj* o, int id, int index);
 int plugin_get_bytes(Obj* o, int id, void (*cb)(int32_t, const void*));
 int plugin_set_bytes(Obj* o, int id, int len, const void* p);
+void plugin_midi(Obj* port, const MIDIEVENT* e);
+
+/* exports used inside */
+void Interop_InsertItem(void* h, int32_t pos, void* item);
+void Interop_RemoveItem(void* h, int32_t pos);
 
 /* midi.c */
 intptr_t midi_invoke(Obj* o, int id, Val* v);
 void midi_deliver(Obj* from, const MIDIEVENT* e);
 void midi_receive(Obj* o, const MIDIEVENT* e);
+void midi_send(Obj* target, const MIDIEVENT* e);
 int decode_event(Obj* st, const MIDIEVENT* e, CtlEvent* out, int max);
 intptr_t recorder_invoke(Obj* o, int id, Val* v);
+int read_activity(Obj* o, int engineOut);
+intptr_t handler_invoke(Obj* o, int id, Val* v);
+double curve_point(Obj* o, double x);
 
 #endif

@@ -22,6 +22,7 @@ namespace Topten.JsonKit
             {
                 reader.DateParseHandling = DateParseHandling.None;
                 reader.FloatParseHandling = FloatParseHandling.Double;
+                reader.MaxDepth = null;
                 if (!ReadSkippingComments(reader))
                     throw new InvalidDataException("JSON text is empty");
                 var root = ReadNode(reader);

@@ -8,7 +8,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Linq;
 using System.IO;
-using Topten.Utils;
 using Topten.GuiKit;
 using Obvolio.Core;
 using Obvolio.Utils;

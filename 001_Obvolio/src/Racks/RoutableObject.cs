@@ -48,6 +48,10 @@ namespace Obvolio.Racks
         IgnoreRedundant = 4,
         Reset = 8,
         MergeExternalState = 16,
+        LoadExternal = MergeExternalState,
+        NoResetState = Reset,
+        LoadInternal = 32,
+        SuspendListeners = 64,
     }
 
     [Obfuscation(Exclude = true, ApplyToMembers = true)]
@@ -97,6 +101,9 @@ namespace Obvolio.Racks
         /// value is 116 + 512 + 128 + 256 = 1012.
         /// </summary>
         DontConnect = ErrorFlags | RouteDisabled | SourceDisabled | TargetDisabled,
+        None = 0,
+        CircularRoute = CircularTransient,
+        TargetMissingOrCircular = Circular,
     }
 
     public enum MediaFileType
@@ -208,6 +215,9 @@ namespace Obvolio.Racks
         StateLocked,
         StateResetOnLoad,
         PrimaryView,
+        ExplicitGui = SignificantBase,
+        PluginData = PluginModifiedInsignificant,
+        PluginDataSignificant = SignificantBase,
     }
 
 

@@ -394,7 +394,7 @@ namespace Obvolio.Wiring
         /// <summary>
         /// Returns (-1, -1) for a node that was never resolved or placed.
         /// </summary>
-        public (int column,int row) GetNodePlacement(object o)
+        public (int x,int y) GetNodePlacement(object o)
         {
             if (!_nodeMap.TryGetValue(o, out var op))
                 throw new InvalidOperationException("Unknown node");

@@ -118,6 +118,20 @@ namespace Obvolio.Wiring
             set;
         }
 
+        // Vertical offsets of the ports of an environment-port component in its port area, by
+        // port index; 0 means the port has not been placed yet.
+        System.Collections.Generic.Dictionary<int, double> _portOffsets = new System.Collections.Generic.Dictionary<int, double>();
+
+        public virtual double GetOffsetOfPort(int portIndex)
+        {
+            return _portOffsets.TryGetValue(portIndex, out var offset) ? offset : 0;
+        }
+
+        public virtual void SetOffsetOfPort(int portIndex, double offset)
+        {
+            _portOffsets[portIndex] = offset;
+        }
+
 
         /// <summary>
         /// Returns the first port that matches both kind and name, or -1. Both are compared with

@@ -29,8 +29,22 @@ namespace Topten.GuiKit
 
         public IDrawable Recolor(Color color) => new ShapeDrawable(color, PointSize, CornerRadius, Outline);
 
+        readonly System.Collections.Generic.List<(ControlState state, Color color)> _states = new System.Collections.Generic.List<(ControlState, Color)>();
+
+        /// <summary>Use another colour in a state (the first state listed that applies wins).</summary>
+        public ShapeDrawable With(ControlState state, Color color)
+        {
+            _states.Add((state, color));
+            return this;
+        }
+
         public Color ColorFor(ControlState state)
         {
+            foreach (var s in _states)
+            {
+                if ((state & s.state) == s.state)
+                    return s.color;
+            }
             var c = Color;
             if ((state & (ControlState.Pressed | ControlState.Selected | ControlState.Checked)) != 0)
                 c = Color.Blend(c, new Color(255, 255, 255, 90));

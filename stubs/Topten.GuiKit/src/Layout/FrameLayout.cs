@@ -1,0 +1,8 @@
+// Plain stand-in for the maker's GUI toolkit (Topten.GuiKit), written from its callers in this tree.
+namespace Topten.GuiKit
+{
+    /// <summary>Stacks its subviews on top of each other, each placed by its gravity and margins.</summary>
+    public class FrameLayout : View
+    {
+    }
+}

@@ -1,0 +1,19 @@
+// Plain stand-in for the maker's GUI toolkit (Topten.GuiKit), written from its callers in this tree.
+using System;
+
+namespace Topten.GuiKit
+{
+    /// <summary>A menu item; Invoke() does what choosing it does.</summary>
+    public class MenuItem
+    {
+        public MenuItem(string title)
+        {
+            Title = title;
+        }
+
+        public string Title { get; set; }
+        public Action<MenuItem> Clicked;
+
+        public void Invoke() => Clicked?.Invoke(this);
+    }
+}
