@@ -243,7 +243,7 @@ static intptr_t player_invoke(Obj* o, int id, Val* v)
         switch (id) {
         case 0: return (intptr_t)o;
         case 1: return 2;                              /* stereo */
-        case 2: return engine_sample_rate();
+        case 2: return node_sample_rate(o);
         case 3: return 19;                             /* Float32LSB */
         default: return 0;
         }
@@ -280,6 +280,10 @@ static intptr_t dispatch(Obj* o, int id, Val* v)
     case K_AudioPlayer: case K_MidiPlayer: return player_invoke(o, id, v);
     case K_Track: return id == 0 ? (intptr_t)o : 0;
     case K_ExecutionGroup:
+        if (id == 2 || id == 3) {                       /* AddNode / RemoveNode */
+            Obj* n = live(v->p);
+            if (n) { Val* g = val_put(n, NODE_GROUP, 0); g->set = 1; g->p = id == 2 ? o : NULL; }
+        }
         if (id == 0) o->tstate = 1;
         if (id == 1) { o->tstate = 0; if (v->p) ((ActionV)v->p)(); }      /* Stop: done at once */
         return 0;
@@ -371,7 +375,7 @@ EXPORT void Interop_GetString(void* h, int32_t id, int32_t index, ActionStr cb)
             if (id == 2001) {
                 char buf[256];
                 char* f = c16utf8(vs(o, 2000));
-                snprintf(buf, sizeof buf, "%s, %d Hz", f, engine_sample_rate());
+                snprintf(buf, sizeof buf, "%s, %d Hz", f, node_sample_rate(o));
                 call_ascii(cb, buf);
                 free(f);
             }
@@ -395,14 +399,15 @@ EXPORT void Interop_GetString(void* h, int32_t id, int32_t index, ActionStr cb)
             if (gt) *gt = 0;
             char name[256];
             const char* base = strrchr(p, '/') ? strrchr(p, '/') + 1 : p;
+            const char* end = strrchr(base, '.') && strrchr(base, '.') != base ? strrchr(base, '.') : base + strlen(base);
             size_t k = 0;
-            for (const char* q = base; *q && *q != '.' && k < sizeof name - 2; q++) {
+            for (const char* q = base; q < end && k < sizeof name - 2; q++) {
                 if (*q == '"' || *q == '\\') name[k++] = '\\';
                 name[k++] = (unsigned char)*q < 0x20 ? ' ' : *q;
             }
             name[k] = 0;
             unsigned hash = 2166136261u;
-            for (const char* q = base; *q && *q != '.'; q++) hash = (hash ^ (unsigned char)*q) * 16777619u;
+            for (const char* q = base; q < end; q++) hash = (hash ^ (unsigned char)*q) * 16777619u;   /* as the plugin's id */
             char buf[1024];
             if (access(p, F_OK) != 0)
                 snprintf(buf, sizeof buf, "{\"error\":\"The plugin file could not be found\"}");
@@ -465,8 +470,10 @@ EXPORT int64_t Interop_GetInt64(void* h, int32_t id, int64_t arg)
     Obj* o = live(h);
     int64_t r = 0;
     if (o && o->kind == K_Transport) r = transport_get_int64(o, id, arg);
-    if (o && o->kind == K_CoreEngine && id == 19 && o->tstate)     /* audio thread calls so far */
-        r = (int64_t)((now_s() - o->tstart) * engine_sample_rate() / engine_buffer_size());
+    if (o && o->kind == K_CoreEngine && id == 19 && o->tstate) {   /* audio thread calls so far */
+        Obj* d = live(vp(o, 5));                                    /* this engine's driver */
+        r = (int64_t)((now_s() - o->tstart) * (d ? vi(d, 6, 48000) : 48000) / (d ? vi(d, 3, 256) : 256));
+    }
     unlock();
     return r;
 }

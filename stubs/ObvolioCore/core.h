@@ -103,6 +103,9 @@ int file_exists_c16(const c16* path);
 /* system.c */
 int engine_sample_rate(void);
 int engine_buffer_size(void);
+int node_sample_rate(Obj* o);
+int node_buffer_size(Obj* o);
+#define NODE_GROUP (-100)       /* value id where a node keeps the execution group it is in */
 void set_error(const char* msg);
 
 /* transport.c */

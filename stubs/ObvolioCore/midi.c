@@ -479,11 +479,11 @@ static void le32(FILE* f, uint32_t v) { le16(f, v & 0xFFFF); le16(f, v >> 16); }
 static void be16(FILE* f, unsigned v) { fputc((v >> 8) & 0xFF, f); fputc(v & 0xFF, f); }
 static void be32(FILE* f, uint32_t v) { be16(f, v >> 16); be16(f, v & 0xFFFF); }
 
-static int write_wav(const char* path, Obj* rec, int64_t frames)
+static int write_wav(const char* path, Obj* c, Obj* rec, int64_t frames)
 {
     FILE* f = fopen(path, "wb");
     if (!f) return 1;
-    int channels = 2 * rec->nitems, fmt = (int)vi(rec, 0, 16), bits = sample_bits(fmt), sr = engine_sample_rate();
+    int channels = 2 * rec->nitems, fmt = (int)vi(rec, 0, 16), bits = sample_bits(fmt), sr = node_sample_rate(c);
     int block = channels * bits / 8;
     uint32_t data = (uint32_t)(frames * block);
     fwrite("RIFF", 1, 4, f); le32(f, 36 + data); fwrite("WAVEfmt ", 1, 8, f);
@@ -579,11 +579,11 @@ intptr_t recorder_invoke(Obj* c, int id, Val* v)
         size_t bl = strlen(base);
         char* path = malloc(bl + 8);
         int err = 0;
-        int64_t frames = (int64_t)(rec_elapsed(c) * engine_sample_rate());
+        int64_t frames = (int64_t)(rec_elapsed(c) * node_sample_rate(c));
         for (int i = 0; i < c->nitems; i++) {
             Obj* r = live(c->items[i]);
             if (!r || r->nitems == 0) continue;
-            if (r->kind == K_AudioRecorder) { sprintf(path, "%s.wav", base); err |= write_wav(path, r, frames); }
+            if (r->kind == K_AudioRecorder) { sprintf(path, "%s.wav", base); err |= write_wav(path, c, r, frames); }
             if (r->kind == K_MidiRecorder) { sprintf(path, "%s.mid", base); err |= write_mid(path, r, 120.0); }
         }
         if (err) set_error("Failed to write the recording");
@@ -594,7 +594,7 @@ intptr_t recorder_invoke(Obj* c, int id, Val* v)
         clear_take(c);
         c->recHasTake = 0; c->recElapsed = 0;
         return 0;
-    case 6: return (intptr_t)(rec_elapsed(c) * engine_sample_rate() / engine_buffer_size());   /* GetRecordedCycles */
+    case 6: return (intptr_t)(rec_elapsed(c) * node_sample_rate(c) / node_buffer_size(c));   /* GetRecordedCycles */
     case 7: return c->recording;                                   /* GetIsRecording */
     default: return 0;
     }

@@ -36,6 +36,18 @@ static Obj* current_driver(void)
 int engine_sample_rate(void) { Obj* d = current_driver(); return d ? (int)vi(d, 6, 48000) : 48000; }
 int engine_buffer_size(void) { Obj* d = current_driver(); return d ? (int)vi(d, 3, 256) : 256; }
 
+/* The driver of the engine that runs o's execution group, else the current one. */
+static Obj* driver_of(Obj* o)
+{
+    Obj* g = o ? live(vp(o, NODE_GROUP)) : NULL;
+    Obj* e = g ? live(vp(g, 0)) : NULL;
+    Obj* d = e ? live(vp(e, 5)) : NULL;
+    return d ? d : current_driver();
+}
+
+int node_sample_rate(Obj* o) { Obj* d = driver_of(o); return d ? (int)vi(d, 6, 48000) : 48000; }
+int node_buffer_size(Obj* o) { Obj* d = driver_of(o); return d ? (int)vi(d, 3, 256) : 256; }
+
 EXPORT void EnumerateAudioDrivers(void (*cb)(int32_t, const c16*, const c16*))
 {
     c16* id = c16from(kDriverId);

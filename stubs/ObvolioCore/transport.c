@@ -60,7 +60,7 @@ static int mode_speed(int mode)
 static int64_t position(Obj* t)
 {
     if (t->tstate != 1) return t->tbase;
-    int64_t p = t->tbase + (int64_t)((now_s() - t->tstart) * engine_sample_rate() * mode_speed(t->speed));
+    int64_t p = t->tbase + (int64_t)((now_s() - t->tstart) * node_sample_rate(t) * mode_speed(t->speed));
     return p < 0 ? 0 : p;
 }
 
@@ -128,7 +128,7 @@ static void set_state(Obj* t, int state)
 
 static void fill_timeinfo(Obj* t, TimeInfo* ti)
 {
-    int sr = engine_sample_rate(), num, den;
+    int sr = node_sample_rate(t), num, den;
     double tempo = tempo_of(t);
     timesig_of(t, &num, &den);
     int64_t pos = position(t);
@@ -186,7 +186,7 @@ intptr_t transport_invoke(Obj* t, int id, Val* v)
 
 int64_t transport_get_int64(Obj* t, int id, int64_t arg)
 {
-    int sr = engine_sample_rate();
+    int sr = node_sample_rate(t);
     switch (id) {
     case T_GetPosition: { int64_t p = position(t); return p; }
     case T_PositionToMicros: return (int64_t)((double)arg * 1e6 / sr);
@@ -247,7 +247,7 @@ EXPORT MusicalPosition ConvertPositionToMusicalPosition(void* h, int64_t pos)
     if (t) {
         int num, den;
         timesig_of(t, &num, &den);
-        double ppq = (double)pos / engine_sample_rate() * tempo_of(t) / 60.0;
+        double ppq = (double)pos / node_sample_rate(t) * tempo_of(t) / 60.0;
         double qpb = num * 4.0 / den;
         int bar = (int)floor(ppq / qpb + 1e-9);
         mp.barNumber = bar;
@@ -266,7 +266,7 @@ EXPORT int64_t ConvertMusicalPositionToPosition(void* h, MusicalPosition* mp)
         int num, den;
         timesig_of(t, &num, &den);
         double ppq = mp->barNumber * (num * 4.0 / den) + mp->beat * 4.0 / den;
-        r = (int64_t)(ppq * 60.0 / tempo_of(t) * engine_sample_rate());
+        r = (int64_t)(ppq * 60.0 / tempo_of(t) * node_sample_rate(t));
     }
     unlock();
     return r;
