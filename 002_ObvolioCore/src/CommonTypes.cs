@@ -92,7 +92,7 @@ namespace Obvolio.Core
         ToggleSwitchPosNeg = EncodedIndex,
 
         ButtonToTrigger = InvokeValueFromHighFive,
-        ButtonToToggle = InvokeValueFromHighPressed,
+        ButtonToToggle = InvokeValueFromLowFive,
         ButtonToState = ToggleSwitch,
         ButtonToCarry = UseSourceValue,
         ButtonToSelect = InvokeValueFromSequence,
@@ -102,7 +102,7 @@ namespace Obvolio.Core
         ButtonToTransposeState = InvokeValueFromLowFive,
         ButtonToBPM = InvokeValueFromSequence,
         ButtonToBPMState = InvokeValueFromLowFive,
-        ButtonToSlotMute = InvokeValueFromHighPressed,
+        ButtonToSlotMute = InvokeValueFromHighOneAndMapRange,
         ButtonToParameter = InvokeValueFromLowFive,
 
         PadNoteToTrigger = InvokeValueFromHighFive,
@@ -111,7 +111,7 @@ namespace Obvolio.Core
         PadNoteToAdvance = InvokeValueFromHighFive,
         PadNoteToTranspose = InvokeValueFromSequence,
         PadNoteToBPM = InvokeValueFromSequence,
-        PadNoteToSlotMute = InvokeValueFromHighPressed,
+        PadNoteToSlotMute = InvokeValueFromHighFive,
         PadNoteToParameter = InvokeValueFromHighOneAndMapRange,
 
         PedalToTrigger = InvokeValueFromHighFive,
@@ -120,7 +120,7 @@ namespace Obvolio.Core
         PedalToAdvance = InvokeValueFromHighOneAndMapRange,
         PedalToTranspose = InvokeValueFromHighOneAndMapRange,
         PedalToBPM = InvokeValueFromHighOneAndMapRange,
-        PedalToSlotMute = InvokeValueFromHighPressed,
+        PedalToSlotMute = InvokeValueFromHighOneAndMapRange,
         PedalToParameter = InvokeValueFromHighOneAndMapRange,
 
         KnobToCarry = UseSourceValue,
@@ -140,7 +140,7 @@ namespace Obvolio.Core
         RelativeToTrigger = InvokeValueFromHighFive,
         RelativeToCarry = UseSourceValue,
         RelativeToSelect = ToggleSwitchPosNeg,
-        RelativeToAdvance = ToggleSwitchPosNeg,
+        RelativeToAdvance = InvokeValueFromHighOneAndMapRange,
         RelativeToParameter = ApplyRelativeControllerDelta,
 
         EncoderToTrigger = InvokeValueFromHighFive,

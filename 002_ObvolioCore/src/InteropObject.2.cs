@@ -34,17 +34,8 @@ namespace Obvolio.Core
         internal IntPtr Invoke(uint id, float value) => Invoke((int)id, value);
         internal IntPtr Invoke(uint id, double value) => Invoke((int)id, value);
         internal IntPtr Invoke(uint id, string value) => Invoke((int)id, value);
-        internal IntPtr Invoke(uint id, InteropObject value) => Invoke((int)id, value);
         internal IntPtr Invoke(uint id, IntPtr value) => Invoke((int)id, value);
-        internal IntPtr Invoke(uint id, IntPtr ptr1, IntPtr ptr2) => Invoke((int)id, ptr1, ptr2);
         internal IntPtr Invoke(uint id, Delegate value) => Invoke((int)id, value);
-        internal string GetString(uint id, int index = 0) => GetString((int)id, index);
-        internal float GetFloat(uint id, int index = 0) => GetFloat((int)id, index);
-        internal double GetDouble(uint id, int index = 0) => GetDouble((int)id, index);
-        internal double ConvertDouble(uint id, double dbl) => ConvertDouble((int)id, dbl);
-        internal Int64 GetInt64(uint id, Int64 arg = 0) => GetInt64((int)id, arg);
-        internal byte[] GetByteArray(uint id) => GetByteArray((int)id);
-        internal void SetByteArray(uint id, byte[] data) => SetByteArray((int)id, data);
 
         // The same calls with a wrapper's own InvokeID enum passed as it is.
         internal IntPtr Invoke<E>(E id) where E : struct, Enum => Invoke(Convert.ToInt32(id));
@@ -54,14 +45,11 @@ namespace Obvolio.Core
         internal IntPtr Invoke<E>(E id, float value) where E : struct, Enum => Invoke(Convert.ToInt32(id), value);
         internal IntPtr Invoke<E>(E id, double value) where E : struct, Enum => Invoke(Convert.ToInt32(id), value);
         internal IntPtr Invoke<E>(E id, string value) where E : struct, Enum => Invoke(Convert.ToInt32(id), value);
-        internal IntPtr Invoke<E>(E id, InteropObject value) where E : struct, Enum => Invoke(Convert.ToInt32(id), value);
         internal IntPtr Invoke<E>(E id, IntPtr value) where E : struct, Enum => Invoke(Convert.ToInt32(id), value);
-        internal IntPtr Invoke<E>(E id, IntPtr ptr1, IntPtr ptr2) where E : struct, Enum => Invoke(Convert.ToInt32(id), ptr1, ptr2);
         internal IntPtr Invoke<E>(E id, Delegate value) where E : struct, Enum => Invoke(Convert.ToInt32(id), value);
         internal string GetString<E>(E id, int index = 0) where E : struct, Enum => GetString(Convert.ToInt32(id), index);
         internal float GetFloat<E>(E id, int index = 0) where E : struct, Enum => GetFloat(Convert.ToInt32(id), index);
         internal double GetDouble<E>(E id, int index = 0) where E : struct, Enum => GetDouble(Convert.ToInt32(id), index);
-        internal double ConvertDouble<E>(E id, double dbl) where E : struct, Enum => ConvertDouble(Convert.ToInt32(id), dbl);
         internal Int64 GetInt64<E>(E id, Int64 arg = 0) where E : struct, Enum => GetInt64(Convert.ToInt32(id), arg);
         internal byte[] GetByteArray<E>(E id) where E : struct, Enum => GetByteArray(Convert.ToInt32(id));
         internal void SetByteArray<E>(E id, byte[] data) where E : struct, Enum => SetByteArray(Convert.ToInt32(id), data);

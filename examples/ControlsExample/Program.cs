@@ -43,7 +43,7 @@ namespace ControlsExample
             tabs.SubViews.Add(new TabBar.Button("Routing", new View()));
             tabs.SubViews.Add(new TabBar.Button("Notes", new View()));
 
-            var timeline = new TimelineView { Height = 80, Timescale = new DemoTimeScale() };
+            var timeline = new TimelineView { Height = 80, Timescale = new DemoTimeScale(), ContentRenderer = new DemoRenderer() };
 
             var wiring = new WiringView { Height = 170, Site = new DemoWiringSite() };
             var synth = new DemoComponent("Synth", new string[0], new[] { "Out L", "Out R" }) { Position = new Vector(120, 60) };

@@ -213,6 +213,47 @@ double curve_point(Obj* o, double x)
     return outMin + t * (outMax - outMin);
 }
 
+/* ---- tempo map: entries are copies of TimeScaleEntry (position in samples, beat in 16ths) ---- */
+typedef struct { int64_t timePosition; int32_t beatNumber, num, den; double tempo; } TimeScaleEntry;
+
+static TimeScaleEntry* tse(Obj* m, int i) { return (TimeScaleEntry*)m->items[i]; }
+
+/* Tempo from entry i to the next (the last keeps the one before it); -1 is the tempo before the
+ * first entry, running from position 0 at beat 0. */
+static double map_tempo(Obj* m, int i)
+{
+    int n = m->nitems, sr = node_sample_rate(m);
+    if (n == 0) return 120.0;
+    if (i < 0) {
+        TimeScaleEntry* a = tse(m, 0);
+        if (a->timePosition <= 0) return map_tempo(m, 0);
+        return a->beatNumber / 4.0 / ((double)a->timePosition / sr) * 60.0;
+    }
+    if (i >= n - 1) return n >= 2 ? map_tempo(m, n - 2) : tse(m, 0)->timePosition > 0 ? map_tempo(m, -1) : 120.0;
+    TimeScaleEntry *a = tse(m, i), *b = tse(m, i + 1);
+    double secs = (double)(b->timePosition - a->timePosition) / sr;
+    return secs > 0 ? (b->beatNumber - a->beatNumber) / 4.0 / secs * 60.0 : 120.0;
+}
+
+/* Bars and beats (beats of the running time signature) across the map's signature changes; a
+ * change takes effect at the bar line at or after its entry. */
+static int map_convert(Obj* m, int value, int toBar)
+{
+    int num = 4, den = 4, seg16 = 0, segBeat = 0, segBar = 0;
+    for (int i = 0; i < m->nitems; i++) {
+        TimeScaleEntry* e = tse(m, i);
+        if (e->num <= 0 || e->den <= 0) continue;                /* no signature change here */
+        int beats = (e->beatNumber - seg16) * den / 16;
+        int bars = beats > 0 ? (beats + num - 1) / num : 0;
+        int eBeat = segBeat + bars * num, eBar = segBar + bars;
+        if (toBar ? value < eBeat : value < eBar) break;
+        seg16 += bars * num * 16 / den;
+        segBeat = eBeat; segBar = eBar;
+        num = e->num; den = e->den;
+    }
+    return toBar ? segBar + (value - segBeat) / num : segBeat + (value - segBar) * num;
+}
+
 static intptr_t engine_invoke(Obj* o, int id, Val* v)
 {
     static int rootParallelItem;
@@ -305,6 +346,7 @@ static intptr_t dispatch(Obj* o, int id, Val* v)
         return 0;
     case K_PluginHost: return plugin_invoke(o, id, v);
     case K_PluginView: return 0;
+    case K_TempoMap: return id == 2 || id == 3 ? map_convert(o, (int)v->i, id == 2) : 0;
     case K_RecorderController: return recorder_invoke(o, id, v);
     default:
         return midi_invoke(o, id, v);
@@ -446,10 +488,7 @@ EXPORT double Interop_GetDouble(void* h, int32_t id, int32_t index)
     Obj* o = live(h);
     double r = 0;
     if (o && o->kind == K_PluginHost) r = plugin_get_double(o, id, index);
-    if (o && o->kind == K_TempoMap && id == 1) {
-        /* Tempo of the transport that uses this map is not known here; the stand-in default. */
-        r = 120.0;
-    }
+    if (o && o->kind == K_TempoMap && id == 1) r = map_tempo(o, index);
     unlock();
     return r;
 }
@@ -519,13 +558,25 @@ static void items_insert(Obj* o, int pos, void* item)
     o->nitems++;
 }
 
-EXPORT void Interop_InsertItem(void* h, int32_t pos, void* item) { lock(); Obj* o = live(h); if (o) items_insert(o, pos, item); unlock(); }
+/* A tempo map keeps its own copy of each entry it is given. */
+static void* own_item(Obj* o, void* item)
+{
+    if (o->kind != K_TempoMap || !item) return item;
+    void* copy = malloc(sizeof(TimeScaleEntry));
+    memcpy(copy, item, sizeof(TimeScaleEntry));
+    return copy;
+}
+
+EXPORT void Interop_InsertItem(void* h, int32_t pos, void* item) { lock(); Obj* o = live(h); if (o) items_insert(o, pos, own_item(o, item)); unlock(); }
 
 EXPORT void Interop_UpdateItem(void* h, int32_t pos, void* item)
 {
     lock();
     Obj* o = live(h);
-    if (o && pos >= 0 && pos < o->nitems) o->items[pos] = item;
+    if (o && pos >= 0 && pos < o->nitems) {
+        if (o->kind == K_TempoMap) free(o->items[pos]);
+        o->items[pos] = own_item(o, item);
+    }
     unlock();
 }
 
@@ -534,6 +585,7 @@ EXPORT void Interop_RemoveItem(void* h, int32_t pos)
     lock();
     Obj* o = live(h);
     if (o && pos >= 0 && pos < o->nitems) {
+        if (o->kind == K_TempoMap) free(o->items[pos]);
         memmove(&o->items[pos], &o->items[pos + 1], (o->nitems - pos - 1) * sizeof(void*));
         o->nitems--;
     }

@@ -63,9 +63,9 @@ namespace Obvolio.Tests
             Assert.Equal(0.5, knob.Value);
             Assert.Empty(PopupWindow.OpenWindows);
 
-            host.SendKey(Key.Down(KeyCode.PageUp));
+            host.PressKey(KeyCode.PageUp);
             Assert.Equal(0.6, knob.Value, 6);
-            host.SendKey(Key.Down(KeyCode.End));
+            host.PressKey(KeyCode.End);
             Assert.Equal(1.0, knob.Value);
         }
 
@@ -183,7 +183,7 @@ namespace Obvolio.Tests
             Assert.True(Application.IsTextFieldFocused);
 
             host.TypeText("-3");                                    // replaces the selected text
-            host.SendKey(Key.Down(KeyCode.Return));                 // commits: focus goes, field re-formats
+            host.PressKey(KeyCode.Return);                          // commits: focus goes, field re-formats
             Assert.Equal("-3.0 dB", field.Text);
             Assert.False(Application.IsTextFieldFocused);
 

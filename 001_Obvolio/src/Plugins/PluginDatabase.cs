@@ -32,12 +32,14 @@ namespace Obvolio.Plugins
 
         string DatabaseFile => _app.PluginsFile;
 
+        string CacheFile => Path.ChangeExtension(DatabaseFile, ".cache.json");
+
         string UserDataFile => Path.ChangeExtension(DatabaseFile, ".user.json");
 
         /// <summary>
         /// Reads the user data and the plugin list. The list is read from the last scan when
         /// skipPluginScan is set and there is one; otherwise the folders are scanned, the scanner
-        /// reusing its cache for files that haven't changed.
+        /// reusing its cache, when there is one, for files that haven't changed.
         /// </summary>
         public void Load(bool skipPluginScan)
         {
@@ -63,7 +65,7 @@ namespace Obvolio.Plugins
             else
             {
                 var folders = Folders ?? new List<string>() { PluginUtils.DefaultVst2PluginPath, PluginUtils.DefaultVst3PluginPath };
-                plugins = PluginScanner.Scan(DatabaseFile, string.Join(";", folders), true, null);
+                plugins = PluginScanner.Scan(DatabaseFile, string.Join(";", folders), File.Exists(CacheFile), null);
             }
 
             _plugins = plugins;

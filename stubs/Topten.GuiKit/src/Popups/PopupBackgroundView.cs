@@ -2,7 +2,7 @@
 namespace Topten.GuiKit
 {
     /// <summary>The framed background of a popup around its content view.</summary>
-    public class PopupBackgroundView : View
+    public class PopupBackgroundView : FrameLayout
     {
         View _contentView;
 

@@ -470,16 +470,9 @@ namespace Topten.GuiKit
 
         internal RectangleI LayoutBounds => OnGetLayoutBounds();
 
-        /// <summary>The base layout stacks each subview in the layout bounds by its gravity and margins.</summary>
+        /// <summary>Place the subviews. A plain view leaves them where their frames put them; layouts override this.</summary>
         protected virtual void OnLayoutSubviews()
         {
-            var bounds = OnGetLayoutBounds();
-            foreach (var v in SubViews)
-            {
-                if (v.Gone)
-                    continue;
-                LayoutChildInRect(v, bounds);
-            }
         }
 
         /// <summary>Measure a child and place it inside a rectangle by its gravity and margins.</summary>

@@ -1,0 +1,91 @@
+using System;
+using System.IO;
+using System.Runtime.InteropServices;
+using Obvolio.Core;
+using Obvolio.SetLists;
+using Topten.GuiKit;
+
+namespace Obvolio
+{
+    /// <summary>
+    /// The program's start: runs Obvolio headless on the UI run loop until Ctrl-C or SIGTERM.
+    /// </summary>
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            ObvolioApp app = null;
+            Application.Post(() =>
+            {
+                app = Start(args.Length > 0 ? args[0] : null);
+                if (app == null)
+                    Application.Quit();
+            });
+
+            Console.CancelKeyPress += (sender, e) => { e.Cancel = true; Application.Quit(); };
+            using (PosixSignalRegistration.Create(PosixSignal.SIGTERM, ctx => { ctx.Cancel = true; Application.Quit(); }))
+                Application.Run();
+
+            if (app != null)
+                Shutdown(app);
+            return 0;
+        }
+
+        /// <summary>
+        /// Creates the application, gives it its host hooks, starts it and opens the file given.
+        /// Returns null when another instance took over. Runs on the UI thread.
+        /// </summary>
+        public static ObvolioApp Start(string file)
+        {
+            var app = new ObvolioApp();
+            ObvolioApp.Instance = app;
+            app.ShowError = message =>
+            {
+                Log.WriteError("{0}", message);
+                Console.Error.WriteLine(message);
+            };
+            app.ShowBindingUpgradeError = rack => app.ShowError(string.Format("The bindings of {0} need upgrading", rack.DisplayName));
+            app.ShowLoadPopup = text => Console.WriteLine(text);
+            app.PostCallback = () => Application.Post(app.CompletePostedCallbacks);
+            app.PrepareSetList = setList =>
+            {
+                setList.LoadSong = (reason, song, state) => app.OpenSong(song.SongFile, state);
+                return true;
+            };
+            app.ShellServer.OnOpenDocument = document => Application.Post(() => Open(app, document));
+
+            if (!app.Init(null, null))
+                return null;
+            app.LoadSettings();
+            // A first run has no driver or ports chosen yet
+            app.Environment.CreateDefaults();
+            app.Start(true, false);
+            if (file != null)
+                Open(app, file);
+            return app;
+        }
+
+        /// <summary>
+        /// Opens a set list, an old rack or a song, by its extension.
+        /// </summary>
+        public static bool Open(ObvolioApp app, string file)
+        {
+            file = Path.GetFullPath(file);
+            switch (Path.GetExtension(file).ToLowerInvariant())
+            {
+                case ".obvoliosetlist":
+                    return app.OpenSetList(file);
+                case ".obvoliorack":
+                    return app.OpenRackAsNewSong(file);
+                default:
+                    return app.OpenSong(file, null);
+            }
+        }
+
+        public static void Shutdown(ObvolioApp app)
+        {
+            app.Stop();
+            app.Close();
+        }
+    }
+}
