@@ -45,7 +45,7 @@ namespace ControlsExample
 
             var timeline = new TimelineView { Height = 80, Timescale = new DemoTimeScale(), ContentRenderer = new DemoRenderer() };
 
-            var wiring = new WiringView { Height = 170, Site = new DemoWiringSite() };
+            var wiring = new WiringView { Height = 220, Site = new DemoWiringSite() };
             var synth = new DemoComponent("Synth", new string[0], new[] { "Out L", "Out R" }) { Position = new Vector(120, 60) };
             var reverb = new DemoComponent("Reverb", new[] { "In L", "In R" }, new[] { "Out L", "Out R" }) { Position = new Vector(380, 70) };
             wiring.AddComponent(synth);
@@ -95,7 +95,7 @@ namespace ControlsExample
                 },
             };
 
-            var host = new ViewHost(root, 760, 800);
+            var host = new ViewHost(root, 760, 850);
             tabs.SelectedTabIndex = 1;
             for (int i = 0; i < 30; i++)
                 host.TickAnimation();

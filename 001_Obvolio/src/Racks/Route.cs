@@ -22,10 +22,6 @@ namespace Obvolio.Racks
             Enabled = 1,
         }
 
-        public Route()
-        {
-        }
-
         /// <summary>
         /// Unique within the owner's routes (checked by the owner when the route is added); part
         /// of the route's state id.

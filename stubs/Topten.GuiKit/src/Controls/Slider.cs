@@ -196,7 +196,6 @@ namespace Topten.GuiKit
             public IColor FillColor = new StateColor(new Color(80, 160, 230));
             public IColor ThumbColor = new StateColor(new Color(220, 220, 228));
             public IColor TickColor = new StateColor(new Color(150, 150, 160));
-            public Font TickFont = new Font(null, 8, false);
         }
 
         ThemeData _themeData;

@@ -30,8 +30,6 @@ namespace Topten.GuiKit
         bool _tracking;
         bool _dragging;
 
-        public bool IsDragging => _dragging;
-
         public override void Update(Touch touch)
         {
             switch (touch.State)

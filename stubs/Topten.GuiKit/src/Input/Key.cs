@@ -4,7 +4,6 @@ namespace Topten.GuiKit
     /// <summary>A key event: key down/up (KeyCode) or a typed character (Characters).</summary>
     public class Key
     {
-        public const int TAB = Topten.GuiKit.KeyCode.Tab;
         public const int RETURN = Topten.GuiKit.KeyCode.Return;
         public const int SHIFT = Topten.GuiKit.KeyCode.Shift;
         public const int CONTROL = Topten.GuiKit.KeyCode.Control;
@@ -31,7 +30,6 @@ namespace Topten.GuiKit
         public int CharCode => string.IsNullOrEmpty(Characters) ? 0 : Characters[0];
 
         public bool IsPress => EventKind == KeyEventKind.KeyDown;
-        public bool IsRelease => EventKind == KeyEventKind.KeyUp;
 
         /// <summary>Set by a handler that used the event, so it goes no further.</summary>
         public bool Handled { get; set; }

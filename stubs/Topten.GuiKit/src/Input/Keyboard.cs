@@ -11,20 +11,15 @@ namespace Topten.GuiKit
         public const int ControlKey = 0x11;
         public const int AltKey = 0x12;
         public const int LeftArrowKey = 0x25;
-        public const int UpArrowKey = 0x26;
         public const int RightArrowKey = 0x27;
-        public const int DownArrowKey = 0x28;
 
         public const int VK_SHIFT = 0x10;
-        public const int VK_CONTROL = 0x11;
         public const int VK_PAGE_UP = 0x21;
         public const int VK_PAGE_DOWN = 0x22;
         public const int VK_END = 0x23;
         public const int VK_HOME = 0x24;
         public const int VK_LEFT = 0x25;
-        public const int VK_UP = 0x26;
         public const int VK_RIGHT = 0x27;
-        public const int VK_DOWN = 0x28;
 
         static readonly HashSet<int> _pressed = new HashSet<int>();
 

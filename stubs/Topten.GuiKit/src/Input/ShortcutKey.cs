@@ -64,26 +64,5 @@ namespace Topten.GuiKit
                 return 0x70 + f - 1;
             return 0;
         }
-
-        /// <summary>The text of a token, in the form ParseKeyToToken reads.</summary>
-        public static string FormatToken(int token)
-        {
-            if (token == 0)
-                return "";
-            var mods = (KeyModifier)(token >> 16);
-            int code = token & 0xFFFF;
-            string name = null;
-            foreach (var kv in _names)
-            {
-                if (kv.Value == code)
-                {
-                    name = kv.Key;
-                    break;
-                }
-            }
-            if (name == null)
-                name = code >= 0x70 && code < 0x70 + 24 ? "F" + (code - 0x70 + 1) : ((char)code).ToString();
-            return (mods.HasFlag(KeyModifier.Control) ? "Ctrl+" : "") + (mods.HasFlag(KeyModifier.Shift) ? "Shift+" : "") + (mods.HasFlag(KeyModifier.Alt) ? "Alt+" : "") + name;
-        }
     }
 }

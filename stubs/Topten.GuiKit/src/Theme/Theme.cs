@@ -119,10 +119,10 @@ namespace Topten.GuiKit
             t.Set("LevelMeter", "MajorTickColor", new Color(170, 170, 180));
             t.Set("LevelMeter", "MinorTickColor", new Color(110, 110, 120));
 
-            t.Set("PlayPositionIndicator", "Background", new ShapeDrawable(new Color(235, 235, 240), null, 0));
-            t.Set("CursorIndicator", "Background", new ShapeDrawable(new Color(150, 150, 160, 160), null, 0));
-            t.Set("RangeLeftIndicator", "Background", new ShapeDrawable(new Color(230, 170, 40), null, 0));
-            t.Set("RangeRightIndicator", "Background", new ShapeDrawable(new Color(230, 170, 40), null, 0));
+            t.Set("PlayPositionIndicator", "Background", new MarkerDrawable(new Color(235, 235, 240)));
+            t.Set("CursorIndicator", "Background", new MarkerDrawable(new Color(150, 150, 160, 160)));
+            t.Set("RangeLeftIndicator", "Background", new MarkerDrawable(new Color(230, 170, 40), true));
+            t.Set("RangeRightIndicator", "Background", new MarkerDrawable(new Color(230, 170, 40), true));
 
             t.Set("KeyRangeIndicator", "Frame", new ShapeDrawable(new Color(20, 21, 25), null, 2));
             t.Set("KeyRangeIndicator", "KeyRangeIndicator", new ShapeDrawable(t.AccentColor, null, 2));

@@ -5,8 +5,6 @@ namespace Topten.GuiKit
     public class AutomationPeerView
     {
         protected virtual AutomationControlType GetControlType() => AutomationControlType.Custom;
-
-        public AutomationControlType ControlType => GetControlType();
     }
 
     /// <summary>An automation peer for a view of type T.</summary>

@@ -258,9 +258,7 @@ namespace Topten.GuiKit
             set { _margins = value; InvalidateMeasure(); }
         }
 
-        public double MarginLeft { get => _margins.Left; set { _margins.Left = value; InvalidateMeasure(); } }
         public double MarginTop { get => _margins.Top; set { _margins.Top = value; InvalidateMeasure(); } }
-        public double MarginRight { get => _margins.Right; set { _margins.Right = value; InvalidateMeasure(); } }
         public double MarginBottom { get => _margins.Bottom; set { _margins.Bottom = value; InvalidateMeasure(); } }
 
         public EdgeInsets Padding
@@ -1023,8 +1021,6 @@ namespace Topten.GuiKit
         public virtual string GetTooltipPlaceholder(string name) => null;
 
         protected virtual AutomationPeerView OnCreateAutomationPeer() => new AutomationPeerView();
-
-        public AutomationPeerView CreateAutomationPeer() => OnCreateAutomationPeer();
 
         #endregion
 
