@@ -24,7 +24,7 @@ namespace Topten.GuiKit
         /// <summary>True while a text field holds the keyboard focus.</summary>
         public static bool IsTextFieldFocused => TextField.FocusedField != null;
 
-        /// <summary>True on the thread running the loop (or when no loop runs yet).</summary>
+        /// <summary>True on the thread running the loop (or on any thread while no loop runs).</summary>
         public static bool IsUIThread => _uiThread == null || _uiThread == Thread.CurrentThread;
 
         /// <summary>True while Run() is running.</summary>
@@ -107,6 +107,7 @@ namespace Topten.GuiKit
                 lock (_lock)
                     _quit = false;
                 IsRunning = false;
+                _uiThread = null;
                 SynchronizationContext.SetSynchronizationContext(oldContext);
             }
         }

@@ -51,8 +51,13 @@ namespace Topten.GuiKit
         {
             if (IsOpen || Content == null)
                 return;
-            OnWillOpen();
             var dpi = _anchorView?.ViewHost?.Dpi ?? ScaleFactor.One;
+            Host = new ViewHost(Content, 1, 1, dpi.Value)
+            {
+                Window = this,
+                Theme = _anchorView?.Theme,
+            };
+            OnWillOpen();
             var size = Content.Measure(dpi, MeasureKind.Normal, -1, -1);
             if (size.Width <= 0) size.Width = dpi.ToPixels(100);
             if (size.Height <= 0) size.Height = dpi.ToPixels(24);
@@ -76,13 +81,11 @@ namespace Topten.GuiKit
             if (ah == Gravity.Right) x -= size.Width; else if (ah == Gravity.CenterH) x -= size.Width / 2;
             if (av == Gravity.Bottom) y -= size.Height; else if (av == Gravity.CenterV) y -= size.Height / 2;
 
-            Host = new ViewHost(Content, dpi.ToPoints(size.Width), dpi.ToPoints(size.Height), dpi.Value)
-            {
-                Window = this,
-                ScreenOrigin = new VectorI(x, y),
-                Theme = _anchorView?.Theme,
-            };
+            Host.SizePoints = new Size(dpi.ToPoints(size.Width), dpi.ToPoints(size.Height));
+            Host.ScreenOrigin = new VectorI(x, y);
             Host.Layout();
+            if (Host.FocusedView == null)
+                Content.TakeFocus(true);
             _open.Add(this);
             OnDidOpen();
         }
@@ -92,6 +95,7 @@ namespace Topten.GuiKit
         {
             if (!_open.Remove(this))
                 return;
+            Host.SetFocus(null);
             Content._host = null;
             OnDidClose();
         }
