@@ -2070,8 +2070,15 @@ namespace Obvolio
 				var sourcePoint = ResolveSourceBindingPoint();
 				var targetPoint = ResolveTargetBindingPoint();
 				// Indexed by the source's ConvertedKind, which is Switch when a condition is set,
-				// and by the target's Kind.
-				var km=BindingPointKindMapping.Table[(int)sourcePoint.ConvertedKind, (int)targetPoint.Kind];
+				// and by the target's Kind. Kinds past the table's ends are looked up as what they
+				// carry: a pitch bend or program number source as an integer, a data source on the
+				// carry row, a target past the last column (sys-ex expression...) as an object.
+				int sourceKind = (int)sourcePoint.ConvertedKind, targetKind = (int)targetPoint.Kind;
+				if (sourceKind >= BindingPointKindMapping.Table.GetLength(0))
+					sourceKind = sourcePoint.ConvertedKind <= BindingPointKind.BankedProgramNumber ? (int)BindingPointKind.Integer : (int)BindingPointKind.Midi;
+				if (targetKind >= BindingPointKindMapping.Table.GetLength(1))
+					targetKind = (int)BindingPointKind.Object;
+				var km=BindingPointKindMapping.Table[sourceKind, targetKind];
 
 				// Upgrade range mapping to relative controller delta if the source is a midi controller
 				if (km == BindingMappingKind.InvokeValueFromHighOneAndMapRange &&

@@ -116,7 +116,7 @@ namespace Obvolio.Core
 
         PedalToTrigger = InvokeValueFromHighFive,
         PedalToCarry = UseSourceValue,
-        PedalToSelect = InvokeValueFromHighOneAndMapRange,
+        PedalToSelect = InvokeValueFromSequence,
         PedalToAdvance = InvokeValueFromHighOneAndMapRange,
         PedalToTranspose = InvokeValueFromHighOneAndMapRange,
         PedalToBPM = InvokeValueFromHighOneAndMapRange,
@@ -124,14 +124,14 @@ namespace Obvolio.Core
         PedalToParameter = InvokeValueFromHighOneAndMapRange,
 
         KnobToCarry = UseSourceValue,
-        KnobToSelect = InvokeValueFromHighOneAndMapRange,
+        KnobToSelect = InvokeValueFromHighPressed,
         KnobToAdvance = InvokeValueFromHighOneAndMapRange,
         KnobToTranspose = InvokeValueFromHighOneAndMapRange,
         KnobToBPM = InvokeValueFromHighOneAndMapRange,
         KnobToParameter = InvokeValueFromHighOneAndMapRange,
 
         FaderToCarry = UseSourceValue,
-        FaderToSelect = InvokeValueFromHighOneAndMapRange,
+        FaderToSelect = InvokeValueFromSequence,
         FaderToAdvance = InvokeValueFromHighOneAndMapRange,
         FaderToTranspose = InvokeValueFromHighOneAndMapRange,
         FaderToBPM = InvokeValueFromHighOneAndMapRange,
@@ -139,7 +139,7 @@ namespace Obvolio.Core
 
         RelativeToTrigger = InvokeValueFromHighFive,
         RelativeToCarry = UseSourceValue,
-        RelativeToSelect = ToggleSwitchPosNeg,
+        RelativeToSelect = InvokeValueFromSequence,
         RelativeToAdvance = InvokeValueFromHighOneAndMapRange,
         RelativeToParameter = ApplyRelativeControllerDelta,
 

@@ -247,10 +247,12 @@ static int hook_process(Obj* hook, const MIDIEVENT* e)
             out.kind = (int)vi(en, E_Kind, out.kind);
             /* "any note" entries take the note number as their value */
             if ((ce[i].kind == CK_Note || ce[i].kind == CK_NoteOff) && vi(en, E_Controller, -1) < 0) out.value = out.controller;
+            /* a button entry takes the press (64 and up), not the release */
+            int press = !(vi(en, E_Kind, 0) == CK_ControllerButton && ce[i].value < 64);
             CtlCallback cb = (CtlCallback)vp(en, E_Callback);
-            if (cb) cb(out);
+            if (cb && press) cb(out);
             Obj* handler = live(vp(en, E_Handler));
-            if (handler) handler_deliver(handler, &ce[i], e);
+            if (handler && press) handler_deliver(handler, &ce[i], e);
             int mode = (int)vi(en, E_RoutingMode, 0);
             if (mode == 2) hook->blocked = 1;        /* Blocking: held until ReleaseBlock */
             if (mode == 1 || mode >= 3) pass = 0;

@@ -120,6 +120,10 @@ namespace Obvolio.Tests
             var percent = new Obvolio.Slider { Kind = SliderKind.Percent };
             Assert.Equal(11, percent.InplaceTicks.Count);
             Assert.Equal(0.25, percent.ParseValue("25"), 9);
+
+            Obvolio.Slider.DefaultGainCurve = ControlCurve.LinearStub;   // live gain sliders follow
+            Assert.Equal(1, gain.ValueToPosition(1), 9);
+            Assert.Equal(0.5, tempo.ValueToPosition(152.5), 6);
         }
 
         [Fact]
@@ -171,6 +175,19 @@ namespace Obvolio.Tests
             Assert.Equal(62.5, pos.Value.RealTimeValue, 6);
             pos.Text = "0.1";
             Assert.False(pos.IsValid);
+
+            var mask = new ProgramMaskField(false) { Value = ProgramMask.Make(4, -1, 2) };
+            Assert.Equal("2.-.5", mask.Text);
+            mask.Text = "Any";
+            Assert.Equal(-1, mask.Value);
+            mask.Text = "1.2.129";
+            Assert.False(mask.IsValid);
+
+            var rpn = new RpnNumberField { Value = (1 << 7) | 5 };
+            Assert.Equal("1.5", rpn.Text);
+            rpn.Text = "127.127";
+            rpn.Spin(1);
+            Assert.Equal(RpnNumber.MaxValue, rpn.Value);
         }
 
         [Fact]

@@ -9,7 +9,7 @@ namespace Obvolio.Bindable
 	/// Binding class for the song metronome and the tempo indicator; the same instance serves as
 	/// the class and its only bindable, since CreateInstance returns this.
 	/// </summary>
-	public class Metronome : IBindingClass, IBindableValue
+	public class Metronome : IBindingClass, IBindableValue, IBindableValueChangeSource
 	{
 		/// <summary>
 		/// The numeric values of these members are the binding point ids passed as longs, so
@@ -587,17 +587,17 @@ namespace Obvolio.Bindable
 				yield return new BindingPoint((long)ID.NextTempoPreset, "nextTempoPreset", Translation.T("Next Tempo Preset"), BindingPointKind.Trigger);
 				yield return new BindingPoint((long)ID.PreviousTempoPreset, "previousTempoPreset", Translation.T("Previous Tempo Preset"), BindingPointKind.Trigger);
 				yield return new BindingPoint((long)ID.SelectTempoPreset, "selectTempoPreset", Translation.T("Select Tempo Preset (Scaled)"), BindingPointKind.Scaled);
-				yield return new BindingPoint((long)ID.SelectTempoPresetIndexed, "selectTempoPresetIndexed", Translation.T("Select Tempo Preset"), BindingPointKind.Indexed);
+				yield return new BindingPoint((long)ID.SelectTempoPresetIndexed, "selectTempoPresetIndexed", Translation.T("Select Tempo Preset"), BindingPointKind.Program);
 
 				yield return new BindingPoint((long)ID.NextTimeSignaturePreset, "nextTimeSignaturePreset", Translation.T("Next Time Signature Preset"), BindingPointKind.Trigger);
 				yield return new BindingPoint((long)ID.PreviousTimeSignaturePreset, "previousTimeSignaturePreset", Translation.T("Previous Time Signature Preset"), BindingPointKind.Trigger);
 				yield return new BindingPoint((long)ID.SelectTimeSignaturePreset, "selectTimeSignaturePreset", Translation.T("Select Time Signature Preset (Scaled)"), BindingPointKind.Scaled);
-				yield return new BindingPoint((long)ID.SelectTimeSignaturePresetIndexed, "selectTimeSignaturePresetIndexed", Translation.T("Select Time Signature Preset"), BindingPointKind.Indexed);
+				yield return new BindingPoint((long)ID.SelectTimeSignaturePresetIndexed, "selectTimeSignaturePresetIndexed", Translation.T("Select Time Signature Preset"), BindingPointKind.Program);
 			}
 
             yield return new BindingPoint((long)ID.EnableSounds, "enableSounds", Translation.T("Sounds On/Off"), BindingPointKind.Switch);
             yield return new BindingPoint((long)ID.Tempo, "tempo", Translation.T("Tempo"), BindingPointKind.Scaled);
-            yield return new BindingPoint((long)ID.Volume, "volume", Translation.T("Volume"), BindingPointKind.Knob);
+            yield return new BindingPoint((long)ID.Volume, "volume", Translation.T("Volume"), BindingPointKind.Gain);
             yield return new BindingPoint((long)ID.MeasureBeatBalance, "measureBeatBalance", Translation.T("Measure/Beat Balance"), BindingPointKind.Scaled);
 			yield return new BindingPoint((long)ID.EnableTempoFlash, "enableTempoFlash", Translation.T("Flash Tempo On/Off"), BindingPointKind.Switch);
 			yield return new BindingPoint((long)ID.FlashTempoWhenStopped, "flashTempoWhenStopped", Translation.T("Flash Tempo When Stopped"), BindingPointKind.Switch);

@@ -9,7 +9,7 @@ namespace Obvolio.Bindable
 	/// drive it as targets, and state and time values are reported back through change
 	/// notifications and an expiry event.
 	/// </summary>
-	public class CountdownTimer : IBindingClass, IBindableValue, IBindableEventSource
+	public class CountdownTimer : IBindingClass, IBindableValue, IBindableEventSource, IBindableValueChangeSource
 	{
 		public static string ClassName = "global.countdownTimer";
 

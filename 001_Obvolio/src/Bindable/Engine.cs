@@ -9,7 +9,7 @@ namespace Obvolio.Bindable
 	/// Binding object for application-wide engine actions, plus sources for engine events,
 	/// per-route key range data and live string expressions.
 	/// </summary>
-	public class Engine : IBindingClass, IBindableValue, IBindableObjectValue, IBindableEventSource
+	public class Engine : IBindingClass, IBindableValue, IBindableObjectValue, IBindableEventSource, IBindableValueChangeSource
 	{
 		public static string ClassName = "global.engine";
 

@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace Obvolio.Bindable
 {
-    public class MasterLevels : IBindingClass, IBindableValue, IBindableIdRemapping, IBindableEventSource
+    public class MasterLevels : IBindingClass, IBindableValue, IBindableIdRemapping, IBindableEventSource, IBindableValueChangeSource
     {
         ObvolioApp _application;
 
@@ -80,8 +80,8 @@ namespace Obvolio.Bindable
 
         public IEnumerable<BindingPoint> GetBindingPoints(bool sources, bool targets)
         {
-            yield return new BindingPoint((long)ID.OutputGain, "outputGain", Translation.T("Output Gain"), BindingPointKind.Continuous);
-            yield return new BindingPoint((long)ID.InputGain, "inputGain", Translation.T("Input Gain"), BindingPointKind.Continuous);
+            yield return new BindingPoint((long)ID.OutputGain, "outputGain", Translation.T("Output Gain"), BindingPointKind.Gain);
+            yield return new BindingPoint((long)ID.InputGain, "inputGain", Translation.T("Input Gain"), BindingPointKind.Gain);
 
             if (sources)
             {
@@ -92,12 +92,12 @@ namespace Obvolio.Bindable
             // Only enabled ports are offered, matching PortFromKey, which ignores disabled ports.
             foreach (var port in _application.Environment.AudioInputPorts.Where(x => x.Enabled))
             {
-                yield return new BindingPoint(IdOfPort(port), string.Format("audioPort.in.{0}", port.Name), string.Format(Translation.T("Port '{0}' Input Gain"), port.Name), BindingPointKind.Continuous);
+                yield return new BindingPoint(IdOfPort(port), string.Format("audioPort.in.{0}", port.Name), string.Format(Translation.T("Port '{0}' Input Gain"), port.Name), BindingPointKind.Gain);
             }
 
             foreach (var port in _application.Environment.AudioOutputPorts.Where(x => x.Enabled))
             {
-                yield return new BindingPoint(IdOfPort(port), string.Format("audioPort.out.{0}", port.Name), string.Format(Translation.T("Port '{0}' Output Gain"), port.Name), BindingPointKind.Continuous);
+                yield return new BindingPoint(IdOfPort(port), string.Format("audioPort.out.{0}", port.Name), string.Format(Translation.T("Port '{0}' Output Gain"), port.Name), BindingPointKind.Gain);
             }
         }
 

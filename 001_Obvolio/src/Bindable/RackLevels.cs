@@ -164,11 +164,11 @@ namespace Obvolio.Bindable
 
         public IEnumerable<BindingPoint> GetBindingPoints(bool sources, bool targets)
         {
-            yield return new BindingPoint((long)ID.OutputGain, "outputGain", Translation.T("Output Gain"), BindingPointKind.Continuous);
+            yield return new BindingPoint((long)ID.OutputGain, "outputGain", Translation.T("Output Gain"), BindingPointKind.Gain);
             // External gain is shown as the outer output gain; its id sits between input and
             // output but it is listed second.
-            yield return new BindingPoint((long)ID.ExternalGain, "externalGain", Translation.T("Output Gain (Outer)"), BindingPointKind.Continuous);
-            yield return new BindingPoint((long)ID.InputGain, "inputGain", Translation.T("Input Gain"), BindingPointKind.Continuous);
+            yield return new BindingPoint((long)ID.ExternalGain, "externalGain", Translation.T("Output Gain (Outer)"), BindingPointKind.Gain);
+            yield return new BindingPoint((long)ID.InputGain, "inputGain", Translation.T("Input Gain"), BindingPointKind.Gain);
             if (sources)
             {
                 // Load and unload are offered only as sources; nothing in this class raises them.

@@ -602,6 +602,14 @@ namespace Obvolio.Bindable
 					return new VariableRange(0, 1);
 				case ID.SelectedStateScaled:
 					return new VariableRange(0, 1);
+				// Program numbers and indexes span a MIDI program change, as the set list's do.
+				case ID.LoadStateByProgramDelayed:
+				case ID.LoadStateByProgramInstant:
+				case ID.LoadStateByIndexDelayed:
+				case ID.LoadStateByIndexInstant:
+				case ID.SelectedStateIndex:
+				case ID.SelectedStateProgram:
+					return new VariableRange(0, 127);
 			}
 
 			throw new NotImplementedException("States::GetRange()");

@@ -124,7 +124,7 @@ namespace Obvolio.Racks
             // If our id is now not used, then delete the state
             if (context.StateUsage(_oldId) == 1)
             {
-                var first = context.States.FirstOrDefault(x => x.id == _state.id);
+                var first = context.States.FirstOrDefault(x => x.id == _oldId);
                 _otherNonLinkedState = context.ExportStateID(first.idNonLinked);
                 context.CollpaseNonLinkedState(first);
             }
@@ -137,7 +137,7 @@ namespace Obvolio.Racks
             if (context.StateUsage(_oldId) == 1)
             {
                 // Yes, we need to give t a non-linked state
-                var first = context.States.FirstOrDefault(x => x.id == _state.id);
+                var first = context.States.FirstOrDefault(x => x.id == _oldId);
                 first.idNonLinked = context.ImportStateID(_otherNonLinkedState);
             }
 

@@ -271,7 +271,7 @@ namespace Obvolio.Racks
             }
 
             yield return new BindingPoint((long)ID.SelectPresetScaled, "selectPresetScaled", Translation.T("Select Preset Scaled"), BindingPointKind.NormalizedSourceOnly);
-            yield return new BindingPoint((long)ID.SelectPresetByProgram, "selectPresetByProgram", Translation.T("Select Preset Indexed"), BindingPointKind.IndexedSource);
+            yield return new BindingPoint((long)ID.SelectPresetByProgram, "selectPresetByProgram", Translation.T("Select Preset Indexed"), BindingPointKind.Program);
 
             if (sources)
             {

@@ -413,12 +413,12 @@ namespace Obvolio.Racks
                 yield return new BindingPoint((int)ID.PlayPause, "playPause", Translation.T("Play/Pause"), BindingPointKind.Toggle);
                 yield return new BindingPoint((int)ID.PlayStop, "playStop", Translation.T("Play/Stop"), BindingPointKind.Toggle);
             }
-            yield return new BindingPoint((int)ID.Gain, "gain", Translation.T("Gain"), BindingPointKind.Level);
+            yield return new BindingPoint((int)ID.Gain, "gain", Translation.T("Gain"), BindingPointKind.Gain);
             yield return new BindingPoint((int)ID.Speed, "speed", Translation.T("Speed"), BindingPointKind.Math);
             yield return new BindingPoint((int)ID.Pan, "pan", Translation.T("Pan"), BindingPointKind.Math);
             yield return new BindingPoint((int)ID.Fade, "fade", Translation.T("Fade"), BindingPointKind.Math);
             yield return new BindingPoint((int)ID.SelectedFileScaled, "selectFileScaled", Translation.T("Select File Scaled"), BindingPointKind.Math);
-            yield return new BindingPoint((int)ID.SelectedFileIndex, "selectFileIndexes", Translation.T("Select File Indexed"), BindingPointKind.Class);
+            yield return new BindingPoint((int)ID.SelectedFileIndex, "selectFileIndexes", Translation.T("Select File Indexed"), BindingPointKind.Program);
             if (sources)
             {
                 yield return new BindingPoint((int)ID.SelectedFileName, "selectedFileName", Translation.T("Selected File Name"), BindingPointKind.ObjectValue);
@@ -430,7 +430,7 @@ namespace Obvolio.Racks
                 yield return new BindingPoint((int)ID.NextPlayRange, "nextPlayRange", Translation.T("Next Play Range"), BindingPointKind.Switch);
                 yield return new BindingPoint((int)ID.PreviousPlayRange, "previousPlayRange", Translation.T("Previous Play Range"), BindingPointKind.Switch);
                 yield return new BindingPoint((int)ID.SelectPlayRangeScaled, "selectPlayRangeScaled", Translation.T("Select Play Range Scaled"), BindingPointKind.Math);
-                yield return new BindingPoint((int)ID.SelectPlayRangeIndex, "selectPlayRangeIndexed", Translation.T("Select Play Range Indexed"), BindingPointKind.Class);
+                yield return new BindingPoint((int)ID.SelectPlayRangeIndex, "selectPlayRangeIndexed", Translation.T("Select Play Range Indexed"), BindingPointKind.Program);
                 yield return new BindingPoint((int)ID.ClearPlayRange, "clearPlayRange", Translation.T("Clear Play Range"), BindingPointKind.Switch);
                 yield return new BindingPoint((int)ID.PlayNextPreset, "playNextFile", Translation.T("Play Next File"), BindingPointKind.Switch);
                 yield return new BindingPoint((int)ID.PlayPreviousPreset, "playPreviousFile", Translation.T("Play Previous File"), BindingPointKind.Switch);

@@ -418,7 +418,7 @@ namespace Obvolio.Racks
 			yield return new BindingPoint((long)ID.SoloControl, "soloControl", Translation.T("Solo Control"), BindingPointKind.Switch);
 
 
-            yield return new BindingPoint((long)ID.Gain, "gain", Translation.T("Gain"), BindingPointKind.Float);
+            yield return new BindingPoint((long)ID.Gain, "gain", Translation.T("Gain"), BindingPointKind.Gain);
 			yield return new BindingPoint((long)ID.WetDry, "wetDry", Translation.T("Wet/Dry"), BindingPointKind.Continuous);
 			yield return new BindingPoint((long)ID.Pan, "pan", Translation.T("Pan"), BindingPointKind.Continuous);
 			yield return new BindingPoint((long)ID.Fade, "fade", Translation.T("Fade"), BindingPointKind.Continuous);
@@ -434,7 +434,7 @@ namespace Obvolio.Racks
 				yield return new BindingPoint((long)ID.PreviousPreset, "previousPreset", Translation.T("Previous Preset"), BindingPointKind.Momentary);
 				yield return new BindingPoint((long)ID.SelectSpecificPreset, "selectSpecificPreset", Translation.T("Select Specific Preset"), BindingPointKind.Momentary) { ParameterKind = BindingPointParameterKind.IntegerWithParameters };
 				yield return new BindingPoint((long)ID.SelectPresetScaled, "selectPresetScaled", Translation.T("Select Preset Scaled"), BindingPointKind.Continuous);
-				yield return new BindingPoint((long)ID.SelectPresetByProgram, "selectPresetByProgram", Translation.T("Select Preset Indexed"), BindingPointKind.Integer);
+				yield return new BindingPoint((long)ID.SelectPresetByProgram, "selectPresetByProgram", Translation.T("Select Preset Indexed"), BindingPointKind.Program);
 
 				yield return new BindingPoint((long)ID.ShowGuiEditor, "showGuiEditor", Translation.T("Show GUI Editor"), BindingPointKind.Switch);
 				yield return new BindingPoint((long)ID.ShowParametersEditor, "showParametersEditor", Translation.T("Show Parameters Editor"), BindingPointKind.Switch);
@@ -449,7 +449,7 @@ namespace Obvolio.Racks
 			{
 				// Source points reuse the target IDs under different names, so a preset change
 				// fires to readers of either name.
-				yield return new BindingPoint((long)ID.SelectPresetByProgram, "selectedPresetIndex", Translation.T("Selected Preset Index"), BindingPointKind.Integer);
+				yield return new BindingPoint((long)ID.SelectPresetByProgram, "selectedPresetIndex", Translation.T("Selected Preset Index"), BindingPointKind.Program);
 				yield return new BindingPoint((long)ID.SelectPresetScaled, "selectedPresetScaled", Translation.T("Selected Preset Scaled"), BindingPointKind.Continuous);
 				yield return new BindingPoint((long)ID.SelectedPresetName, "selectedPresetName", Translation.T("Selected Preset Name"), BindingPointKind.String);
 				yield return new BindingPoint((long)ID.IsRunning, "isRunning", Translation.T("Is Running"), BindingPointKind.Switch);

@@ -867,6 +867,8 @@ namespace Obvolio.ShowNotes
             else
             {
                 Json.ParseInto(_oldState, _note);
+                // The text is read into its field, past the Text setter: tokenize it again
+                _note.StartStopMonitoring();
             }
             // The state from before this call becomes the snapshot that the next Do or Undo
             // restores.

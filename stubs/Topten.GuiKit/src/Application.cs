@@ -40,7 +40,7 @@ namespace Topten.GuiKit
             }
         }
 
-        /// <summary>Run an action on the UI thread and wait for it.</summary>
+        /// <summary>Run an action on the UI thread and wait for it; an exception it throws is rethrown here.</summary>
         public static void Invoke(Action action)
         {
             if (IsUIThread)
@@ -59,7 +59,7 @@ namespace Topten.GuiKit
                 });
                 done.Wait();
                 if (error != null)
-                    throw new AggregateException(error);
+                    System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
             }
         }
 

@@ -585,6 +585,8 @@ namespace Topten.GuiKit
                     return;
                 var old = _controlState;
                 _controlState = value;
+                // Controls read their theme data when their state changes, so load it first
+                EnsureTheme();
                 OnControlStateChanged(old);
                 Invalidate();
             }
