@@ -2080,6 +2080,11 @@ namespace Obvolio
 					targetKind = (int)BindingPointKind.Object;
 				var km=BindingPointKindMapping.Table[sourceKind, targetKind];
 
+				// A switch source resolves to a range of 0..0, so it is not mapped by range: it
+				// sends off/on as the target's minimum/maximum, or sets a switch target.
+				if (km == BindingMappingKind.InvokeValueFromHighOneAndMapRange && sourcePoint.ConvertedKind == BindingPointKind.Switch)
+					return targetPoint.Kind == BindingPointKind.Switch ? BindingMappingKind.ToggleSwitch : BindingMappingKind.InvokeValueFromLowFive;
+
 				// Upgrade range mapping to relative controller delta if the source is a midi controller
 				if (km == BindingMappingKind.InvokeValueFromHighOneAndMapRange &&
 					ResolveSourceBindingPoint().IsMidi &&

@@ -124,6 +124,8 @@ namespace Obvolio.Core
         PedalToParameter = InvokeValueFromHighOneAndMapRange,
 
         KnobToCarry = UseSourceValue,
+        // The *ToSelect names fill the trigger-source row of the mapping table: a switch target
+        // toggles (by latch mode), value targets step through the target sequence.
         KnobToSelect = InvokeValueFromHighPressed,
         KnobToAdvance = InvokeValueFromHighOneAndMapRange,
         KnobToTranspose = InvokeValueFromHighOneAndMapRange,

@@ -2,12 +2,14 @@
  * ObvolioCore stand-in (plain stand-in for the native audio engine): MIDI. Injected events walk the
  * object graph synchronously (sources set on nodes, muxer inputs, router entries, monitor ports),
  * reaching monitors, controller hooks, recorder hooks and clock listeners. Also the blobs, the
- * controller decoder and the recorder controller with its WAV / MIDI files.
+ * controller decoder and the recorder controller with its WAV / MIDI files and MIDI auto-record.
  */
 #include "core.h"
 #include <stdlib.h>
 #include <string.h>
 #include <stdio.h>
+#include <pthread.h>
+#include <unistd.h>
 
 /* ---- blobs: a reference count in front of the copied bytes ---- */
 typedef struct { int32_t refs; int32_t cb; } BlobHdr;
@@ -281,10 +283,51 @@ static Obj* recorder_of_hook(Obj* h)
     return NULL;
 }
 
+static void clear_take(Obj* c);
+
+/* Auto-record: MIDI through a hook flagged AutoRecord (its id 0) starts its controller recording
+ * when the controller is armed (id 1); a watcher thread stops it once the timeout (id 0, in ms)
+ * passes with no more such MIDI. */
+enum { AUTO_LAST = 1000, AUTO_ON = 1001 };
+
+static void* auto_watch(void* arg)
+{
+    Obj* c = arg;
+    for (;;) {
+        usleep(10000);
+        lock();
+        int on = live(c) && c->recording && vi(c, AUTO_ON, 0);
+        int expired = on && now_s() - vd(c, AUTO_LAST, 0) >= vi(c, 0, 5000) / 1000.0;
+        ActionV cb = expired ? (ActionV)vp(c, 8) : NULL;
+        if (expired) { c->recElapsed = now_s() - c->recStart; c->recording = 0; }
+        if (live(c) && !(on && !expired)) val_put(c, AUTO_ON, 0)->i = 0;
+        unlock();
+        if (cb) cb();
+        if (!on || expired) return NULL;
+    }
+}
+
+static void auto_record(Obj* hook, Obj* c, const MIDIEVENT* e)
+{
+    if (!c || !vi(hook, 0, 0) || !vi(c, 1, 0) || e->b1 >= 0xF8) return;
+    Val* last = val_put(c, AUTO_LAST, 0);
+    last->set = 1; last->d = now_s();
+    if (c->recording) return;
+    clear_take(c);
+    c->recording = 1; c->recStart = now_s(); c->recElapsed = 0; c->recHasTake = 1;
+    Val* on = val_put(c, AUTO_ON, 0);
+    on->set = 1; on->i = 1;
+    pthread_t th;
+    if (pthread_create(&th, NULL, auto_watch, c) == 0) pthread_detach(th);
+    ActionV cb = (ActionV)vp(c, 8);
+    if (cb) cb();
+}
+
 static void record_event(Obj* hook, const MIDIEVENT* e)
 {
     Obj* r = recorder_of_hook(hook);
     Obj* c = r ? controller_of_recorder(r) : NULL;
+    auto_record(hook, c, e);
     if (!c || !c->recording) return;
     if (hook->nrec == hook->crec) { hook->crec = hook->crec ? hook->crec * 2 : 64; hook->rec = realloc(hook->rec, hook->crec * sizeof(RecEvent)); }
     RecEvent* re = &hook->rec[hook->nrec++];

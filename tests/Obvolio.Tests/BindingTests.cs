@@ -102,107 +102,303 @@ namespace Obvolio.Tests
             }
         }
 
+        const string MainKeyboard = "\"sourceObject\":\"InputPortProvider.InputPort.midiSource.Main Keyboard\",\"sourceBindingPointName\":\"omni\",";
+        const string ToOnscreenKeyboard = "\"targetObject\":\"OutputPortProvider.OutputPort.midiTarget.Onscreen Keyboard\",";
+
         [Fact]
-        public void Explore()
+        public void MidiRemapAndParameterFeedbackReachTheOutputPort()
         {
             var app = TestApp.App;
-            const string kb = "\"sourceObject\":\"InputPortProvider.InputPort.midiSource.Main Keyboard\",\"sourceBindingPointName\":\"omni\",";
-            var file = WriteSong(Folder, "Explore",
-                "{" + kb + "\"sourceMidiEventKind\":\"ControlChange\",\"sourceController\":20,\"targetObject\":\"OutputPortProvider.OutputPort.midiTarget.Onscreen Keyboard\",\"targetBindingPointName\":\"Ch3\",\"targetMidiEventKind\":\"ControlChange\",\"targetParameter\":21}",
-                "{\"sourceObject\":\"plugin.Synth\",\"sourceBindingPointName\":\"param4\",\"targetObject\":\"OutputPortProvider.OutputPort.midiTarget.Onscreen Keyboard\",\"targetBindingPointName\":\"Ch4\",\"targetMidiEventKind\":\"ControlChange\",\"targetParameter\":30}",
-                "{" + kb + "\"sourceMidiEventKind\":\"ControlButton\",\"sourceController\":64,\"targetObject\":\"global.metronome\",\"targetBindingPointName\":\"tapTempoDirect\"}",
-                "{" + kb + "\"sourceMidiEventKind\":\"ControlButton\",\"sourceController\":65,\"targetObject\":\"plugin.Synth\",\"targetBindingPointName\":\"bypass\"}",
-                "{" + kb + "\"sourceMidiEventKind\":\"ControlChange\",\"sourceController\":66,\"controllerEncoding\":\"RelativeMode1\",\"targetObject\":\"plugin.Synth\",\"targetBindingPointName\":\"param5\"}",
-                "{" + kb + "\"sourceMidiEventKind\":\"ControlChange\",\"sourceController\":67,\"targetObject\":\"global.metronome\",\"targetBindingPointName\":\"tempo\"}"
-                );
-            string info = TestApp.Run(() =>
+            var file = WriteSong(Folder, "Feedback",
+                "{" + MainKeyboard + "\"sourceMidiEventKind\":\"ControlChange\",\"sourceController\":20," +
+                ToOnscreenKeyboard + "\"targetBindingPointName\":\"Ch3\",\"targetMidiEventKind\":\"ControlChange\",\"targetParameter\":21}",
+                "{\"sourceObject\":\"plugin.Synth\",\"sourceBindingPointName\":\"param4\"," +
+                ToOnscreenKeyboard + "\"targetBindingPointName\":\"Ch4\",\"targetMidiEventKind\":\"ControlChange\",\"targetParameter\":30}");
+            var osk = app.Environment.OnscreenKeyboardDevice;
+            TestApp.Run(() =>
             {
-                app.DebugFlags |= DebugFlags.TraceBindings;
                 app.OpenSong(file, null);
-                var s = string.Join(",", app.Song.Bindings.AllBindings.Select(b => b.State + ":" + b.MappingKind));
-                var ph = app.Song.Objects.OfType<Plugin>().Single().PluginHost;
-                s += " p5=" + ph.ParameterById(5).Value;
                 PlayOnMainKeyboard(app, MidiEvent.MakeController(0, 20, 77));
-                s += " osk30a=" + app.Environment.OnscreenKeyboardDevice.cc(30, 4).Value + " p4=" + ph.ParameterById(4).Value + " src=" + app.Song.Bindings.AllBindings.ElementAt(1).GetSourceValue();
-                app.Song.Bindings.AllBindings.ElementAt(1).Rebind();
-                s += " osk30b=" + app.Environment.OnscreenKeyboardDevice.cc(30, 4).Value;
-                ph.ParameterById(4).Value = 0.25;
-                ph.ParameterById(4).FireChange();
-                for (int i = 0; i < 4; i++)
-                    PlayOnMainKeyboard(app, MidiEvent.MakeController(0, 64, 127, (uint)(1000 + 400 * i)));
+                var parameter = app.Song.Objects.OfType<Plugin>().Single().PluginHost.ParameterById(4);
+                parameter.Value = 0.25;
+                parameter.FireChange();
+            });
+            try
+            {
+                Assert.True(WaitFor(() => Equals(osk.cc(21, 3).Value, 77)));
+                Assert.True(WaitFor(() => Equals(osk.cc(30, 4).Value, 32)));
+            }
+            finally
+            {
+                TestApp.Run(() => app.CloseSong());
+            }
+        }
+
+        // A button (press and release) toggles a switch once; a program change (a source kind past the
+        // mapping table's rows) selects a preset by program; a string source feeds a sys-ex target
+        // (past its columns), and the song still opens with all of them bound
+        [Fact]
+        public void ButtonTogglesSwitchAndProgramChangeSelectsPreset()
+        {
+            var app = TestApp.App;
+            var file = WriteSong(Folder, "Buttons",
+                "{" + MainKeyboard + "\"sourceMidiEventKind\":\"ControlButton\",\"sourceController\":65,\"targetObject\":\"plugin.Synth\",\"targetBindingPointName\":\"bypass\"}",
+                "{" + MainKeyboard + "\"sourceMidiEventKind\":\"ProgramChange\",\"sourceController\":-1,\"targetObject\":\"plugin.Synth\",\"targetBindingPointName\":\"selectPresetByProgram\"}",
+                "{\"sourceObject\":\"plugin.Synth\",\"sourceBindingPointName\":\"name\"," + ToOnscreenKeyboard +
+                "\"targetBindingPointName\":\"Ch1\",\"targetMidiEventKind\":\"SysEx\",\"stringParameter\":\"SysExExpression:x\\\"F0 7D\\\" x\\\"F7\\\"\"}");
+            Plugin plugin = null;
+            TestApp.Run(() =>
+            {
+                app.OpenSong(file, null);
+                Assert.Equal(new[] { BindingState.Active, BindingState.Active, BindingState.Active }, app.Song.Bindings.AllBindings.Select(b => b.State));
+                plugin = app.Song.Objects.OfType<Plugin>().Single();
+                Assert.False(plugin.AudioBypass);
                 PlayOnMainKeyboard(app, MidiEvent.MakeController(0, 65, 127));
                 PlayOnMainKeyboard(app, MidiEvent.MakeController(0, 65, 0));
-                PlayOnMainKeyboard(app, MidiEvent.MakeController(0, 66, 1));
-                PlayOnMainKeyboard(app, MidiEvent.MakeController(0, 66, 1));
-                return s;
+                PlayOnMainKeyboard(app, MidiEvent.MakeProgramChange(0, 3));
             });
-            Thread.Sleep(500);
-            info += TestApp.Run(() =>
+            try
             {
-                var osk = app.Environment.OnscreenKeyboardDevice;
-                var pl = app.Song.Objects.OfType<Plugin>().Single();
-                var s = " osk21=" + osk.cc(21, 3).Value + " osk30=" + osk.cc(30, 4).Value + " tempo=" + app.Song.Metronome.Tempo + " bypass=" + pl.AudioBypass + " p5=" + pl.PluginHost.ParameterById(5).Value;
-                PlayOnMainKeyboard(app, MidiEvent.MakeController(0, 67, 127));
-                return s;
-            });
-            Thread.Sleep(300);
-            info += TestApp.Run(() => " tempo2=" + app.Song.Metronome.Tempo);
-            TestApp.Run(() => app.CloseSong());
-            File.WriteAllText("/tmp/h/out4.txt", info);
+                Assert.True(WaitFor(() => plugin.SelectedProgram == 3));
+                Assert.True(TestApp.Run(() => plugin.AudioBypass));
+            }
+            finally
+            {
+                TestApp.Run(() => app.CloseSong());
+            }
         }
 
         [Fact]
-        public void Explore2()
+        public void CountdownTimerStateAndExpiryDriveTheirBindings()
         {
             var app = TestApp.App;
-            const string kb = "\"sourceObject\":\"InputPortProvider.InputPort.midiSource.Main Keyboard\",\"sourceBindingPointName\":\"omni\",";
-            var file = WriteSong(Folder, "Explore2",
-                "{" + kb + "\"sourceMidiEventKind\":\"ProgramChange\",\"sourceController\":-1,\"targetObject\":\"global.states\",\"targetBindingPointName\":\"loadStateByProgramInstant\"}",
-                "{\"sourceObject\":\"plugin.Synth\",\"sourceBindingPointName\":\"name\",\"targetObject\":\"OutputPortProvider.OutputPort.midiTarget.Onscreen Keyboard\",\"targetBindingPointName\":\"Ch4\",\"targetMidiEventKind\":\"SysEx\",\"stringParameter\":\"SysExExpression:x'F0 01' x'F7'\"}",
-                "{" + kb + "\"sourceMidiEventKind\":\"PitchBend\",\"targetObject\":\"plugin.Synth\",\"targetBindingPointName\":\"param6\"}"
-                );
-            string info = "";
-            try {
-            info = TestApp.Run(() =>
+            var file = WriteSong(Folder, "Countdown",
+                "{\"sourceObject\":\"global.countdownTimer\",\"sourceBindingPointName\":\"onExpired\"," +
+                "\"targetObject\":\"global.transport\",\"targetBindingPointName\":\"play\"}",
+                "{\"sourceObject\":\"global.countdownTimer\",\"sourceBindingPointName\":\"isRunning\"," + ToOnscreenKeyboard +
+                "\"targetBindingPointName\":\"Ch2\",\"targetMidiEventKind\":\"ControlChange\",\"targetParameter\":50}");
+            var osk = app.Environment.OnscreenKeyboardDevice;
+            int period = 0;
+            TestApp.Run(() =>
             {
                 app.OpenSong(file, null);
-                var s = "song=" + (app.Song != null) + " " + string.Join(",", app.Song.Bindings.AllBindings.Select(b => b.State.ToString()));
-                foreach (var b in app.Song.Bindings.AllBindings) { try { s += " " + b.MappingKind; } catch (Exception x) { s += " MK:" + x.GetType().Name; } }
-                s += " n=" + app.Song.Bindings.AllBindings.Count();
-                return s;
+                period = app.CountdownTimer.Period;
+                app.CountdownTimer.Period = 1;
+                app.CountdownTimer.Start();
+                Assert.Equal(TransportState.Stopped, app.Environment.MasterTransport.State);
             });
-            } catch (Exception x) { info += x.ToString(); }
-            TestApp.Run(() => app.CloseSong());
-            File.WriteAllText("/tmp/h/out5.txt", info);
-        }
-
-        [Fact]
-        public void Explore3()
-        {
-            var app = TestApp.App;
-            var file = WriteSong(Folder, "Explore3");
-            var info = TestApp.Run(() =>
+            try
             {
-                app.OpenSong(file, null);
-                var sb = new System.Text.StringBuilder();
-                foreach (var c in app.Song.GetBindableObjects(false))
+                Assert.True(WaitFor(() => Equals(osk.cc(50, 2).Value, 127)));
+                Assert.True(WaitFor(() => app.Environment.MasterTransport.State == TransportState.Playing));
+                Assert.Equal(CountdownTimerState.Expired, TestApp.Run(() => app.CountdownTimer.State));
+                Assert.True(WaitFor(() => Equals(osk.cc(50, 2).Value, 0)));
+            }
+            finally
+            {
+                TestApp.Run(() =>
                 {
-                    IBindable inst = null;
-                    try { inst = c.CreateInstance(c.GetIndexCount() == 0 ? null : new object[] { 0 }); } catch (Exception x) { sb.AppendLine(c.Name + " inst " + x.GetType().Name); continue; }
-                    if (inst == null) continue;
-                    foreach (var bp in inst.GetBindingPoints(true, true))
-                    {
-                        if (bp.Kind == BindingPointKind.Float || bp.Kind == BindingPointKind.Integer)
-                        {
-                            try { var r = ((IBindableValue)inst).GetBindableRange(bp.Id); }
-                            catch (Exception x) { sb.AppendLine(c.Name + "." + bp.UniqueName + " " + x.GetType().Name + " " + x.Message); }
-                        }
-                    }
-                }
-                app.CloseSong();
-                return sb.ToString();
+                    app.Environment.MasterTransport.StopPlay();
+                    app.CountdownTimer.Stop();
+                    app.CountdownTimer.Period = period;
+                    app.CloseSong();
+                });
+            }
+        }
+
+        // A song saved with the old triggers opens with them upgraded to bindings
+        [Fact]
+        public void OldTransportTriggerIsUpgradedToABindingThatSendsItsController()
+        {
+            var app = TestApp.App;
+            var file = WriteSong(Folder, "OldTriggers");
+            File.WriteAllText(file, File.ReadAllText(file).TrimEnd('}') + ",\"triggers\":[{\"eventKind\":\"TransportPlay\",\"enabled\":true," +
+                "\"action\":\"Controller\",\"controller\":22,\"controllerValue\":99,\"targetKind\":\"OutputPortProvider\"," +
+                "\"targetName\":\"OutputPort\",\"targetPort\":\"Onscreen Keyboard\",\"targetChannel\":4}]}");
+            var osk = app.Environment.OnscreenKeyboardDevice;
+            TestApp.Run(() =>
+            {
+                app.OpenSong(file, null);
+                var binding = app.Song.Bindings.AllBindings.Single();
+                Assert.Equal(("global.transport", "triggerPlay", "Ch5"), (binding.SourceObject, binding.SourceBindingPoint, binding.TargetBindingPoint));
+                app.Environment.MasterTransport.Play();
             });
-            File.WriteAllText("/tmp/h/out6.txt", info);
+            try
+            {
+                Assert.True(WaitFor(() => Equals(osk.cc(22, 5).Value, 99)));
+            }
+            finally
+            {
+                TestApp.Run(() =>
+                {
+                    app.Environment.MasterTransport.StopPlay();
+                    app.CloseSong();
+                });
+            }
+        }
+
+        // A condition turns a controller into a switch that fires a trigger once per crossing; a button
+        // steps a parameter through a target sequence; a binding by slot reaches the song's first plugin;
+        // a PC key press fires its binding
+        [Fact]
+        public void ConditionSequenceSlotAndKeyBindingsDriveThePlugin()
+        {
+            var app = TestApp.App;
+            var file = WriteSong(Folder, "Modes",
+                "{" + MainKeyboard + "\"sourceMidiEventKind\":\"ControlChange\",\"sourceController\":30,\"condition\":{\"op1\":\"GreaterThan\",\"operand1\":64}," +
+                "\"targetObject\":\"global.triggers\",\"targetBindingPointName\":\"specificCustomEvent\",\"targetParameter\":9}",
+                "{\"sourceObject\":\"global.triggers\",\"sourceBindingPointName\":\"triggerSpecificCustomEvent\",\"sourceController\":9,\"targetObject\":\"plugin.Synth\",\"targetBindingPointName\":\"nextPreset\"}",
+                "{" + MainKeyboard + "\"sourceMidiEventKind\":\"ControlButton\",\"sourceController\":31,\"targetObject\":\"plugin.Synth\",\"targetBindingPointName\":\"param7\",\"targetSequence\":[0.25,0.75]}",
+                "{" + MainKeyboard + "\"sourceMidiEventKind\":\"ControlChange\",\"sourceController\":32,\"targetObject\":\"global.indexedPlugin\",\"targetIndicies\":[0,0],\"targetBindingPointName\":\"wetDry\"}",
+                "{\"sourceObject\":\"global.pckeyboard\",\"sourceBindingPointName\":\"keyPress\",\"sourceParameter\":\"F5\",\"targetObject\":\"plugin.Synth\",\"targetBindingPointName\":\"bypass\"}");
+            Plugin plugin = null;
+            TestApp.Run(() =>
+            {
+                app.OpenSong(file, null);
+                plugin = app.Song.Objects.OfType<Plugin>().Single();
+                foreach (var value in new[] { 100, 110, 10, 120 })
+                    PlayOnMainKeyboard(app, MidiEvent.MakeController(0, 30, value));
+                for (int i = 0; i < 3; i++)
+                    PlayOnMainKeyboard(app, MidiEvent.MakeController(0, 31, 127));
+                PlayOnMainKeyboard(app, MidiEvent.MakeController(0, 32, 32));
+                Assert.True(app.PCKeyboardBindings.Fire((int)Bindable.PCKeyboard.ID.KeyPress, Bindable.PCKeyboard.KEYINFO.Parse("F5").Token));
+            });
+            try
+            {
+                Assert.True(WaitFor(() => plugin.SelectedProgram == 2 && Math.Abs(plugin.WetDryBalance - 32 / 127f) < 1e-4));
+                TestApp.Run(() =>
+                {
+                    Assert.Equal(0.25, plugin.PluginHost.ParameterById(7).Value, 4);
+                    Assert.True(plugin.AudioBypass);
+                });
+            }
+            finally
+            {
+                TestApp.Run(() => app.CloseSong());
+            }
+        }
+
+        [Fact]
+        public void CountdownTimerPeriodIsSavedWithTheSettings()
+        {
+            var app = TestApp.App;
+            var settings = TestApp.Run(() =>
+            {
+                var period = app.CountdownTimer.Period;
+                app.CountdownTimer.Period = 90;
+                app.SaveSettings();
+                app.CountdownTimer.Period = period;
+                var text = File.ReadAllText(app.SettingsFile);
+                app.SaveSettings();
+                return Newtonsoft.Json.Linq.JObject.Parse(text);
+            });
+            Assert.Equal(90, (int)settings["application"]["countdownTimer"]["period"]);
+        }
+
+        // A binding inserted into the open song is bound at once; undo unbinds it and redo binds it again
+        [Fact]
+        public void InsertedBindingIsBoundAndUndoRedoUnbindsAndRebindsIt()
+        {
+            var app = TestApp.App;
+            var file = WriteSong(Folder, "Manage");
+            PluginParameter parameter = null;
+            Func<int, bool> drives = value =>
+            {
+                TestApp.Run(() => PlayOnMainKeyboard(app, MidiEvent.MakeController(0, 40, value)));
+                return WaitFor(() => Math.Abs(parameter.Value - value / 127.0) < 1e-4);
+            };
+            TestApp.Run(() =>
+            {
+                app.OpenSong(file, null);
+                parameter = app.Song.Objects.OfType<Plugin>().Single().PluginHost.ParameterById(1);
+                var binding = new Binding();
+                app.Song.Bindings.InsertBinding(null, -1, binding);
+                binding.SourceObject = "InputPortProvider.InputPort.midiSource.Main Keyboard";
+                binding.SourceBindingPoint = "omni";
+                binding.SourceMidiEventKind = MidiControllerEventKind.ControlChange;
+                binding.SourceController = 40;
+                binding.TargetObject = "plugin.Synth";
+                binding.TargetBindingPoint = "param1";
+            });
+            try
+            {
+                Assert.True(drives(100));
+                TestApp.Run(() =>
+                {
+                    while (app.Song.UndoManager.CanUndo && app.Song.Bindings.AllBindings.Any())
+                        app.Song.UndoManager.Undo();
+                    Assert.Empty(app.Song.Bindings.AllBindings);
+                });
+                TestApp.Run(() => PlayOnMainKeyboard(app, MidiEvent.MakeController(0, 40, 20)));
+                System.Threading.Thread.Sleep(100);
+                Assert.Equal(100 / 127.0, TestApp.Run(() => parameter.Value), 4);
+                TestApp.Run(() => Assert.True(app.Song.UndoManager.Redo()));
+                Assert.True(drives(50));
+            }
+            finally
+            {
+                TestApp.Run(() => app.CloseSong());
+            }
+        }
+
+        // A full bidirectional binding from the on-screen keyboard's input drives a parameter and sends
+        // the parameter's changes back out to the on-screen keyboard's output
+        [Fact]
+        public void BidirectionalBindingSendsParameterChangesBack()
+        {
+            var app = TestApp.App;
+            var file = WriteSong(Folder, "Bidi",
+                "{\"sourceObject\":\"InputPortProvider.InputPort.midiSource.Onscreen Keyboard\",\"sourceBindingPointName\":\"Ch1\"," +
+                "\"sourceMidiEventKind\":\"ControlChange\",\"sourceController\":33,\"targetObject\":\"plugin.Synth\",\"targetBindingPointName\":\"param6\",\"bidiBindingMode\":\"Full\"}");
+            var osk = app.Environment.OnscreenKeyboardDevice;
+            PluginParameter parameter = null;
+            TestApp.Run(() =>
+            {
+                app.OpenSong(file, null);
+                Assert.Null(app.Song.Bindings.AllBindings.Single().BidiBindingError);
+                parameter = app.Song.Objects.OfType<Plugin>().Single().PluginHost.ParameterById(6);
+                osk.Injector.Inject(MidiEvent.MakeController(0, 33, 127));
+            });
+            try
+            {
+                Assert.True(WaitFor(() => Math.Abs(parameter.Value - 1) < 1e-4));
+                TestApp.Run(() =>
+                {
+                    parameter.Value = 0.5;
+                    parameter.FireChange();
+                });
+                Assert.True(WaitFor(() => Equals(osk.cc(33, 1).Value, 64)));
+            }
+            finally
+            {
+                TestApp.Run(() => app.CloseSong());
+            }
+        }
+
+        // A text expression of variables, sent as sys-ex built from an expression, reaches the output
+        // port when bound
+        [Fact]
+        public void StringExpressionIsSentAsSysEx()
+        {
+            var app = TestApp.App;
+            var file = WriteSong(Folder, "Display",
+                "{\"sourceObject\":\"global.engine\",\"sourceBindingPointName\":\"stringExpression\",\"sourceParameter\":\"<$(SongTitle)>\"," + ToOnscreenKeyboard +
+                "\"targetBindingPointName\":\"Ch1\",\"targetMidiEventKind\":\"SysEx\",\"stringParameter\":\"SysExExpression:x\\\"F0 7D\\\" value x\\\"F7\\\"\"}");
+            var osk = app.Environment.OnscreenKeyboardDevice;
+            var received = new System.Collections.Concurrent.ConcurrentQueue<byte[]>();
+            Action<MidiEvent> onEvent = e => { if (e.data != null) received.Enqueue(e.data); };
+            osk.MidiEventReceived += onEvent;
+            try
+            {
+                TestApp.Run(() => app.OpenSong(file, null));
+                var expected = new byte[] { 0xF0, 0x7D }.Concat(System.Text.Encoding.ASCII.GetBytes("<Display>")).Concat(new byte[] { 0xF7 });
+                Assert.True(WaitFor(() => received.Any(x => x.SequenceEqual(expected))));
+            }
+            finally
+            {
+                osk.MidiEventReceived -= onEvent;
+                TestApp.Run(() => app.CloseSong());
+            }
         }
     }
 }

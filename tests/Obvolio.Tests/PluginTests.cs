@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Obvolio.Tests
 {
-    // Hosting (stand-in) plugins in a song on the running application
+    // Hosting (stand-in) plugins and media players in a song on the running application
     public class PluginTests
     {
         static readonly string Folder = Path.Combine(Path.GetTempPath(), "obvolio-plugins-" + Guid.NewGuid().ToString("N"));
@@ -19,6 +19,13 @@ namespace Obvolio.Tests
 
         static Obvolio.Core.PluginParameter Cutoff(Plugin plugin) => plugin.PluginHost.Parameters.Single(x => x.Name == "Cutoff");
 
+        // As a binding or the parameter editor sets it
+        static void SetCutoff(Plugin plugin, double value)
+        {
+            Cutoff(plugin).Value = value;
+            Cutoff(plugin).FireChange();
+        }
+
         [Fact]
         public void PluginFoundByIdKeepsItsProgramAndParametersAcrossSaveRunModeAndIsReplaced()
         {
@@ -27,6 +34,8 @@ namespace Obvolio.Tests
             TestApp.Run(() =>
             {
                 var oldFolders = app.PluginDatabase.Folders;
+                var oldLocate = Plugin.LocatePlugin;
+                Plugin.LocatePlugin = app.PluginDatabase.FindById;   // another test's app may have set it
                 try
                 {
                     Directory.CreateDirectory(Folder);
@@ -66,6 +75,8 @@ namespace Obvolio.Tests
                 {
                     app.CloseSong();
                     app.PluginDatabase.Folders = oldFolders;
+                    app.PluginDatabase.Load(false);
+                    Plugin.LocatePlugin = oldLocate;
                 }
             });
 
@@ -102,8 +113,9 @@ namespace Obvolio.Tests
                 song.Save(file, true);
                 app.OpenSong(file, null);
                 player = app.Song.Objects.OfType<MediaPlayer>().Single();
+                player.SyncMode = SyncMode.Master;
                 player.Play();
-                seen.Add(player.SelectedFileName + " " + player.TransportState);
+                seen.Add(player.SelectedFileName + " " + player.TransportState + " " + app.Environment.VariableResolver.Resolve("$(MasterMediaFileTitle) $(TransportState)"));
             });
             try
             {
@@ -132,7 +144,90 @@ namespace Obvolio.Tests
             {
                 TestApp.Run(() => app.CloseSong());
             }
-            Assert.Equal(new[] { "Backing Playing", "True", "Stopped", "1: Backing (Chorus)", "1: Backing (Verse) 1000-5000", "Midi Drums" }, seen);
+            Assert.Equal(new[] { "Backing Playing Backing Playing", "True", "Stopped", "1: Backing (Chorus)", "1: Backing (Verse) 1000-5000", "Midi Drums" }, seen);
+        }
+
+        [Fact]
+        public void ABankFileReplacesAPluginWithThePluginItWasSavedFrom()
+        {
+            var app = TestApp.App;
+            var seen = new List<string>();
+            TestApp.Run(() =>
+            {
+                var oldFolders = app.PluginDatabase.Folders;
+                try
+                {
+                    Directory.CreateDirectory(Folder);
+                    File.WriteAllText(Path.Combine(Folder, "Organ.dll"), "stand-in plugin");
+                    File.WriteAllText(Path.Combine(Folder, "Flanger.dll"), "stand-in plugin");
+                    app.PluginDatabase.Folders = new List<string> { Folder };
+                    app.PluginDatabase.Load(false);
+
+                    var song = new Song();
+                    song.Objects.Add(new Plugin { Name = "Organ", PluginPath = Path.Combine(Folder, "Organ.dll") });
+                    song.Objects.Add(new Plugin { Name = "Flanger", PluginPath = Path.Combine(Folder, "Flanger.dll") });
+                    var file = Path.Combine(Folder, "Bank.obvolioSong");
+                    song.Save(file, true);
+                    app.OpenSong(file, null);
+                    var organ = app.Song.Objects.OfType<Plugin>().Single(x => x.Name == "Organ");
+                    organ.SelectedProgram = 2;
+                    organ.PluginHost.SetPresetName("Drawbars", true);
+                    Cutoff(organ).Value = 0.75;
+                    var bank = Path.Combine(Folder, "Organ.fxb");
+                    organ.PluginHost.SaveBank(bank);
+
+                    var flanger = app.Song.Objects.OfType<Plugin>().Single(x => x.Name == "Flanger");
+                    flanger.ReplacePlugin(bank);
+                    seen.Add(flanger.Name + " " + flanger.PluginHost.PluginName + " " + flanger.PluginHost.GetProgramName(2));
+                    flanger.SelectedProgram = 2;
+                    seen.Add(Cutoff(flanger).Value.ToString());
+                }
+                finally
+                {
+                    app.CloseSong();
+                    app.PluginDatabase.Folders = oldFolders;
+                    app.PluginDatabase.Load(false);
+                }
+            });
+
+            Assert.Equal(new[] { "Organ 2 Organ Drawbars", "0.75" }, seen);
+        }
+
+        [Fact]
+        public void MorphPositionBlendsTheParameterValuesSetAtEachEnd()
+        {
+            var app = TestApp.App;
+            var values = new List<double>();
+            TestApp.Run(() =>
+            {
+                try
+                {
+                    Directory.CreateDirectory(Folder);
+                    var song = new Song();
+                    song.Objects.Add(new Plugin { Name = "Pad", PluginPath = Path.Combine(Folder, "Pad.dll") });
+                    File.WriteAllText(Path.Combine(Folder, "Pad.dll"), "stand-in plugin");
+                    var file = Path.Combine(Folder, "Morph.obvolioSong");
+                    song.Save(file, true);
+                    app.OpenSong(file, null);
+                    var pad = app.Song.Objects.OfType<Plugin>().Single();
+                    pad.MorphMode = true;
+                    pad.MorphPosition = 0;
+                    SetCutoff(pad, 0.2);
+                    pad.MorphPosition = 1;
+                    SetCutoff(pad, 0.6);
+                    pad.MorphPosition = 0.25f;
+                    values.Add(Cutoff(pad).Value);
+                    pad.SwapMorph();
+                    values.Add(Cutoff(pad).Value);
+                }
+                finally
+                {
+                    app.CloseSong();
+                }
+            });
+
+            Assert.Equal(0.3, values[0], 6);
+            Assert.Equal(0.5, values[1], 6);
         }
     }
 }

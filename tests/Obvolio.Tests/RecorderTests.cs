@@ -1,9 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Obvolio.Core;
-using Obvolio.Ports;
 using Xunit;
 
 namespace Obvolio.Tests
@@ -19,31 +17,92 @@ namespace Obvolio.Tests
         }
 
         [Fact]
-        public void Explore()
+        public void RecordingIntoASetSavesNumberedFilesThenRenamesAndDeletes()
         {
             var app = TestApp.App;
             Directory.CreateDirectory(Folder);
+            var takes = Path.Combine(Folder, "Takes");
             var setFile = Path.Combine(Folder, "Gig.obvolioRecSet");
-            File.WriteAllText(setFile, "{\"recordingFolder\":" + Newtonsoft.Json.JsonConvert.ToString(Path.Combine(Folder, "Takes")) +
+            File.WriteAllText(setFile, "{\"recordingFolder\":" + Newtonsoft.Json.JsonConvert.ToString(takes) +
                 ",\"recordingFilename\":\"Take $(###)\",\"counter\":7,\"recordPorts\":[\"in:midi:Main Keyboard\",\"in:audio:Main Microphone\"]}");
-            string info = TestApp.Run(() =>
+            float minimumLength = 0;
+            TestApp.Run(() =>
             {
+                minimumLength = app.Recorder.MinimumRecordingLength;
                 app.Recorder.MinimumRecordingLength = 0;
-                var ok = app.OpenRecordingSet(setFile, false);
-                var s = "ok=" + ok + " can=" + app.Recorder.CanStartRecording + " ports=" + string.Join(",", app.Recorder.RecordPorts);
+                Assert.True(app.OpenRecordingSet(setFile, false));
                 app.Recorder.StartRecording();
-                var port = (EnvironmentMidiInputPort)app.Environment.MidiInputPorts.First(x => x.Name == "Main Keyboard");
-                app.Environment.MidiInjector.Inject(port.LoopMuxer, true, MidiEvent.MakeNoteOn(0, 60, 100));
-                return s;
+                Assert.True(app.Recorder.IsRecording);
+                BindingTests.PlayOnMainKeyboard(app, MidiEvent.MakeNoteOn(0, 60, 100));
             });
-            Thread.Sleep(300);
-            info += TestApp.Run(() => " rec=" + app.Recorder.IsRecording);
-            TestApp.Run(() => app.Recorder.StopRecording());
-            Thread.Sleep(300);
-            info += TestApp.Run(() => " rec=" + app.Recorder.IsRecording + " n=" + app.RecordingSet.Recordings.Count + " counter=" + app.RecordingSet.Counter + " files=" + string.Join(",", Directory.Exists(Path.Combine(Folder, "Takes")) ? Directory.GetFiles(Path.Combine(Folder, "Takes")).Select(Path.GetFileName) : new string[0]));
-            TestApp.Run(() => app.CloseRecordingSet());
-            info += "\n" + File.ReadAllText(setFile);
-            File.WriteAllText("/tmp/h/out3.txt", info);
+            try
+            {
+                System.Threading.Thread.Sleep(100);
+                TestApp.Run(() =>
+                {
+                    app.Recorder.StopRecording();
+                    Assert.False(app.Recorder.IsRecording);
+                    Assert.Equal(new[] { "Take 007.mid", "Take 007.wav" }, Directory.GetFiles(takes).Select(Path.GetFileName).OrderBy(x => x));
+                    var set = app.RecordingSet;
+                    Assert.Equal(8, set.Counter);
+                    Assert.Contains("Take 007", File.ReadAllText(setFile));
+
+                    var recording = set.Recordings.Single();
+                    set.RenameRecording(recording, "Encore");
+                    Assert.Equal(new[] { "Encore.mid", "Encore.wav" }, Directory.GetFiles(takes).Select(Path.GetFileName).OrderBy(x => x));
+                    set.DeleteRecording(recording);
+                    Assert.Empty(Directory.GetFiles(takes));
+                    Assert.Empty(set.Recordings);
+                });
+            }
+            finally
+            {
+                TestApp.Run(() =>
+                {
+                    app.CloseRecordingSet();
+                    app.Recorder.MinimumRecordingLength = minimumLength;
+                });
+            }
+        }
+
+        // MIDI on an auto-record port of an armed set starts a recording, which ends and is saved
+        // once the timeout passes with no more
+        [Fact]
+        public void AutoRecordStartsOnMidiAndStopsAfterTheTimeout()
+        {
+            var app = TestApp.App;
+            var folder = Path.Combine(Folder, "Auto");
+            Directory.CreateDirectory(folder);
+            var setFile = Path.Combine(folder, "Auto.obvolioRecSet");
+            File.WriteAllText(setFile, "{\"recordingFolder\":" + Newtonsoft.Json.JsonConvert.ToString(folder) + ",\"recordingFilename\":\"Auto $(##)\",\"enableAutoRecord\":true," +
+                "\"autoRecordPorts\":[\"in:midi:Main Keyboard\"],\"recordPorts\":[\"in:midi:Main Keyboard\"]}");
+            float minimumLength = 0, timeout = 0;
+            TestApp.Run(() =>
+            {
+                minimumLength = app.Recorder.MinimumRecordingLength;
+                timeout = app.Recorder.AutoRecordTimeout;
+                app.Recorder.MinimumRecordingLength = 0;
+                app.Recorder.AutoRecordTimeout = 0.2f;
+                Assert.True(app.OpenRecordingSet(setFile, false));
+                Assert.True(app.Recorder.EnableAutoRecord);
+                Assert.False(app.Recorder.IsRecording);
+                BindingTests.PlayOnMainKeyboard(app, MidiEvent.MakeNoteOn(0, 60, 100));
+                Assert.True(app.Recorder.IsRecording);
+            });
+            try
+            {
+                Assert.True(BindingTests.WaitFor(() => !app.Recorder.IsRecording && app.RecordingSet.Recordings.Count == 1));
+                Assert.True(File.Exists(Path.Combine(folder, "Auto 01.mid")));
+            }
+            finally
+            {
+                TestApp.Run(() =>
+                {
+                    app.CloseRecordingSet();
+                    app.Recorder.MinimumRecordingLength = minimumLength;
+                    app.Recorder.AutoRecordTimeout = timeout;
+                });
+            }
         }
     }
 }

@@ -90,6 +90,19 @@ namespace Obvolio.Tests
             File.WriteAllText(file, "{\"songs\":[{\"songFile\":" + Newtonsoft.Json.JsonConvert.ToString(song) + ",\"programNumber\":3}]}");
             TestApp.Run(() =>
             {
+                // The host may refuse a set list
+                var prepare = App.PrepareSetList;
+                App.PrepareSetList = setList => false;
+                try
+                {
+                    Assert.False(App.OpenSetList(file));
+                    Assert.Null(App.SetList);
+                }
+                finally
+                {
+                    App.PrepareSetList = prepare;
+                }
+
                 Assert.True(App.OpenSetList(file));
                 var entry = Assert.IsType<SetListSong>(Assert.Single(App.SetList.Entries));
                 Assert.Equal(song, entry.SongFile);
@@ -205,6 +218,15 @@ namespace Obvolio.Tests
                 Assert.True(songs.All(x => x.PreloadedSong != null && App.RackManager.IsLoaded(x.SongFile)));
                 setList.LoadSongDirect(SwitchSongReason.General, songs[1]);
                 Assert.Same(songs[1].PreloadedSong, App.Song);
+                App.Song.RenameObject(App.Song.OutputPorts, "Outs");
+                Assert.True(songs[1].Modified);
+
+                // Save As while preloading saves a copy and opens it; the list keeps its own song
+                var copy = Path.Combine(Folder, "Pre Copy.obvolioSong");
+                Assert.True(App.SaveSong(copy));
+                Assert.Equal(copy, App.Song.FileName);
+                Assert.NotSame(songs[1].PreloadedSong, App.Song);
+                setList.LoadSongDirect(SwitchSongReason.General, songs[1]);
 
                 setList.Preload = false;
                 Assert.False(App.RackManager.IsLoaded(songs[0].SongFile));

@@ -138,7 +138,6 @@ namespace Obvolio.Tests
                 App.RackManager.Unload(again);
                 Assert.True(App.RackManager.IsLoaded(file));
 
-                host.Rack.ModifiedBehaviour = ModifiedBehaviour.AnyChange;
                 host.Rack.SetCustomButton(1, new Rack.CustomButtonInfo { title = "Next" });
                 App.CloseSong();
                 Assert.False(App.RackManager.IsLoaded(file));
@@ -153,7 +152,7 @@ namespace Obvolio.Tests
             {
                 App.NewSong(null);
                 var song = App.Song;
-                var intro = song.InsertState("Intro", 1, null, false, false);
+                song.InsertState("Intro", 1, null, false, false);
                 var verse = song.InsertState("Verse", 2, null, false, false);
                 var clone = song.InsertState("Verse again", 3, verse, false, false);
                 Assert.Equal(verse.id, clone.id);
@@ -181,8 +180,6 @@ namespace Obvolio.Tests
                 song.DeleteState(clone);
                 Assert.Equal(2, song.States.Count);
 
-                int changes = 0;
-                song.CurrentStateChanged += old => changes++;
                 song.LoadFirstState(DelayLoadMode.Instant);
             });
             // Interactive loads run as posted callbacks on the loop
@@ -204,12 +201,13 @@ namespace Obvolio.Tests
         public void EngineStopsStartsRestartsAndResetAllReloadsTheState()
         {
             int stops = 0, starts = 0, resets = 0, soundsOff = 0;
+            Action stopped = () => stops++, started = () => starts++, reset = () => resets++, silenced = () => soundsOff++;
             TestApp.Run(() =>
             {
-                App.Environment.DidStop += () => stops++;
-                App.Environment.DidStart += () => starts++;
-                App.ResetAll += () => resets++;
-                App.AllSoundsOff += () => soundsOff++;
+                App.Environment.DidStop += stopped;
+                App.Environment.DidStart += started;
+                App.ResetAll += reset;
+                App.AllSoundsOff += silenced;
                 App.StopEngine();
                 Assert.False(App.Environment.IsStarted);
                 App.StartEngine();
@@ -231,6 +229,10 @@ namespace Obvolio.Tests
                 Assert.Equal(0, route.Transpose);
                 Assert.Equal((1, 1), (resets, soundsOff));
                 App.CloseSong();
+                App.Environment.DidStop -= stopped;
+                App.Environment.DidStart -= started;
+                App.ResetAll -= reset;
+                App.AllSoundsOff -= silenced;
             });
         }
 
@@ -293,6 +295,16 @@ namespace Obvolio.Tests
                 Assert.True(File.Exists(rack.FileName));
                 Assert.Equal(int.MaxValue, rack.SortOrder);
                 Assert.True(App.RackManager.IsLoaded(rack.FileName));
+
+                // Choosing another file swaps the racks; an empty choice is the default file again
+                var other = Path.Combine(Folder, "Other Background.obvolioRack");
+                App.BackgroundRackFile = other;
+                Assert.True(File.Exists(other));
+                Assert.Equal(other, App.BackgroundRack.FileName);
+                Assert.False(App.RackManager.IsLoaded(rack.FileName));
+                App.BackgroundRackFile = null;
+                Assert.Equal(rack.FileName, App.BackgroundRack.FileName);
+                Assert.False(App.RackManager.IsLoaded(other));
             });
         }
 
@@ -301,9 +313,12 @@ namespace Obvolio.Tests
         {
             var baseFolder = Path.Combine(Folder, "settings");
             var folder = Path.Combine(baseFolder, "Obvolio 4.0 (x64)");
-            Directory.CreateDirectory(folder);
             var settingsFile = Path.Combine(folder, "settings.json");
-            File.WriteAllText(settingsFile, "{\"application\":{\"lastRunVersion\":\"4.0.3100\",\"wrapAtEndOfSetList\":true}}");
+            // A first run of this version copies the settings of version 3
+            var oldFolder = Path.Combine(baseFolder, "Obvolio 3.0 (x64)");
+            Directory.CreateDirectory(oldFolder);
+            File.WriteAllText(Path.Combine(oldFolder, "Old Background.obvolioRack"), "{}");
+            File.WriteAllText(Path.Combine(oldFolder, "settings.json"), "{\"application\":{\"lastRunVersion\":\"4.0.3100\",\"wrapAtEndOfSetList\":true}}");
             // A control curve beside the program is found as a resource
             var curveFile = Path.Combine(Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location), "Stage Test.obvolioControlCurve");
             File.WriteAllText(curveFile, "{\"name\":\"Obvolio (Classic)\",\"points\":[{\"position\":0,\"scalar\":0},{\"position\":1,\"scalar\":1}]}");
@@ -314,6 +329,7 @@ namespace Obvolio.Tests
                 try
                 {
                     Assert.True(app.Init(null, baseFolder));
+                    Assert.True(File.Exists(Path.Combine(folder, "Old Background.obvolioRack")));
                     Assert.True(File.Exists(Path.Combine(folder, "settings.lastgood.json")));
                     Assert.True(File.Exists(Path.Combine(folder, "Old Settings", "settings.3100.json")));
                     Assert.Equal("Obvolio (Classic)", app.PrimaryGainControlCurve.Name);
@@ -322,8 +338,10 @@ namespace Obvolio.Tests
                     app.LoadSettings();
                     Assert.True(app.WrapAtEndOfSetList);
                     Assert.True(app.ShowLoopBackPorts);     // builds before 3209 show them
+                    Assert.True(app.SetPatchListFileName("OutputPortProvider.OutputPort.midiTarget.Synth", "Synth Patches.txt"));
                     app.SaveSettings();
                     var json = File.ReadAllText(settingsFile);
+                    Assert.Contains("\"Synth\": \"Synth Patches.txt\"", json);
                     Assert.Contains("\"lastRunVersion\": \"" + Edition.FullVersion + "\"", json);
                     Assert.Contains("\"showLoopbackPorts\": true", json);
 
@@ -389,29 +407,23 @@ namespace Obvolio.Tests
         [Fact]
         public void LoadingAStateFiresTheSongStateTriggers()
         {
+            const string keyboard = "\"targetObject\":\"OutputPortProvider.OutputPort.midiTarget.Onscreen Keyboard\",\"targetBindingPointName\":\"Ch5\",\"targetMidiEventKind\":\"ControlChange\",";
             var file = WriteSong("Triggered",
-                "{\"sourceObject\":\"global.states\",\"sourceBindingPointName\":\"triggerLoad\",\"targetObject\":\"global.countdownTimer\",\"targetBindingPointName\":\"start\"}," +
-                "{\"sourceObject\":\"global.states\",\"sourceBindingPointName\":\"triggerUnload\",\"targetObject\":\"global.countdownTimer\",\"targetBindingPointName\":\"stop\"}");
-            try
+                "{\"sourceObject\":\"global.states\",\"sourceBindingPointName\":\"triggerUnload\"," + keyboard + "\"targetParameter\":20,\"targetRangeMax\":11}," +
+                "{\"sourceObject\":\"global.states\",\"sourceBindingPointName\":\"triggerLoad\"," + keyboard + "\"targetParameter\":21,\"targetRangeMax\":22}");
+            var keys = TestApp.App.Environment.OnscreenKeyboardDevice;
+            TestApp.Run(() =>
             {
-                TestApp.Run(() =>
-                {
-                    App.OpenSong(file, null);
-                    App.CountdownTimer.Stop();
-                    App.Song.LoadStateDirect(App.Song.States[1], LoadStateFlags.FireSongStateEvents);
-                });
-                for (int i = 0; i < 100 && TestApp.Run(() => App.CountdownTimer.State) != CountdownTimerState.Running; i++)
-                    System.Threading.Thread.Sleep(10);
-                Assert.Equal(CountdownTimerState.Running, TestApp.Run(() => App.CountdownTimer.State));
-            }
-            finally
+                App.OpenSong(file, null);
+                App.Song.LoadStateDirect(App.Song.States[1], LoadStateFlags.FireSongStateEvents);
+            });
+            for (int i = 0; i < 100 && TestApp.Run(() => keys.cc(21, 5).Value) is not 22; i++)
+                System.Threading.Thread.Sleep(10);
+            TestApp.Run(() =>
             {
-                TestApp.Run(() =>
-                {
-                    App.CountdownTimer.Stop();
-                    App.CloseSong();
-                });
-            }
+                Assert.Equal((11, 22), ((int)keys.cc(20, 5).Value, (int)keys.cc(21, 5).Value));
+                App.CloseSong();
+            });
         }
 
         [Fact]
@@ -457,13 +469,144 @@ namespace Obvolio.Tests
                 var host = song.Objects.OfType<RackHost>().Single();
                 host.Rack.LoadStateDirect(host.Rack.FindState("Soft"), LoadStateFlags.AutoSave);
                 song.InsertState("A", 0, null, false, false);
-                host.Rack.LoadStateDirect(host.Rack.FindState("Bright"), LoadStateFlags.AutoSave);
                 song.InsertState("B", 0, null, false, false);
+                // An edit to the current song state is kept when the song leaves it
+                host.Rack.LoadStateDirect(host.Rack.FindState("Bright"), LoadStateFlags.AutoSave);
 
                 song.LoadStateDirect(song.FindState("A"), LoadStateFlags.AutoSave);
                 Assert.Equal(("Soft", "Soft"), (host.RackState, host.Rack.CurrentState.Name));
                 song.LoadStateDirect(song.FindState("B"), LoadStateFlags.AutoSave);
                 Assert.Equal("Bright", host.Rack.CurrentState.Name);
+                App.CloseSong();
+            });
+        }
+
+        [Fact]
+        public void LinkedClonesShareAllButTheirNonLinkedSettings()
+        {
+            App.DefaultNonLinkedStateBehaviours["MidiRoute"] = MidiRoute.Behaviour.Transpose;
+            try
+            {
+                MidiRoute route = null;
+                TestApp.Run(() =>
+                {
+                    App.NewSong(null);
+                    route = AddRoute(App.Song);
+                    var verse = App.Song.InsertState("Verse", 0, null, false, false);
+                    App.Song.InsertState("Verse 2", 0, verse, false, false);
+                });
+                TestApp.Run(() =>
+                {
+                    var song = App.Song;
+                    Assert.Equal("Verse 2", song.CurrentState.Name);
+                    route.Enabled = false;
+                    route.Transpose = 5;
+                    song.LoadStateDirect(song.States[0], LoadStateFlags.AutoSave);
+                    Assert.Equal((false, 0), (route.Enabled, route.Transpose));
+                    song.LoadStateDirect(song.States[1], LoadStateFlags.AutoSave);
+                    Assert.Equal((false, 5), (route.Enabled, route.Transpose));
+                    App.CloseSong();
+                });
+            }
+            finally
+            {
+                App.DefaultNonLinkedStateBehaviours.Remove("MidiRoute");
+            }
+        }
+
+        [Fact]
+        public void OldSongFilesHaveTheirTriggersMadeIntoBindingsAndTheirStatesLocked()
+        {
+            var file = Path.Combine(Folder, "Old Triggers.obvolioSong");
+            File.WriteAllText(file, "{\"objects\":[{\"kind\":\"InputPortProvider\",\"name\":\"InputPort\",\"uniqueId\":1}," +
+                "{\"kind\":\"OutputPortProvider\",\"name\":\"OutputPort\",\"uniqueId\":2}]," +
+                "\"states\":[{\"id\":1,\"name\":\"A\"},{\"id\":2,\"name\":\"B\"}],\"currentState\":\"A\",\"autoSaveStates\":false," +
+                "\"triggers\":[{\"eventKind\":\"SongStateLoad\",\"enabled\":true,\"uniqueID\":1,\"action\":\"ControlChange\",\"controller\":7,\"controllerValue\":100," +
+                "\"targetKind\":\"OutputPortProvider\",\"targetName\":\"OutputPort\",\"targetPort\":\"Onscreen Keyboard\",\"targetChannel\":3," +
+                "\"stateManager\":{\"states\":{\"1\":{\"enabled\":false},\"2\":{\"enabled\":true,\"action\":\"ControlChange\",\"controller\":7,\"controllerValue\":100}}}}]}");
+            TestApp.Run(() =>
+            {
+                App.OpenSong(file, null);
+                var song = App.Song;
+                Assert.True(song.States.All(x => x.Locked));
+                var binding = song.Bindings.AllBindings.Single();
+                Assert.Equal(("global.states", "OutputPortProvider.OutputPort.midiTarget.Onscreen Keyboard"), (binding.SourceObject, binding.TargetObject));
+                song.LoadStateDirect(song.States[1], LoadStateFlags.FireSongStateEvents);
+            });
+            for (int i = 0; i < 100 && TestApp.Run(() => App.Environment.OnscreenKeyboardDevice.cc(7, 4).Value) is not 100; i++)
+                System.Threading.Thread.Sleep(10);
+            TestApp.Run(() =>
+            {
+                Assert.Equal(100, App.Environment.OnscreenKeyboardDevice.cc(7, 4).Value);
+                App.CloseSong();
+            });
+        }
+
+        [Fact]
+        public void ARackSharedByTwoPreloadedSongsIsLoadedOnceAndTakesEachSongsState()
+        {
+            var rackFile = Path.Combine(Folder, "Shared.obvolioRack");
+            var setListFile = Path.Combine(Folder, "Shared.obvolioSetList");
+            TestApp.Run(() =>
+            {
+                var rack = new Rack();
+                rack.InsertState("Soft", 0, null, false, false);
+                rack.InsertState("Bright", 0, null, false, false);
+                rack.Save(rackFile, true);
+                App.NewSetList(null);
+                foreach (var state in new[] { "Soft", "Bright" })
+                {
+                    App.NewSong(null);
+                    App.Song.InsertRack(rackFile);
+                    var host = App.Song.Objects.OfType<RackHost>().Single();
+                    host.Rack.LoadStateDirect(host.Rack.FindState(state), LoadStateFlags.AutoSave);
+                    App.Song.InsertState("Part", 0, null, false, false);
+                    App.SaveSong(Path.Combine(Folder, "Shared " + state + ".obvolioSong"));
+                    App.SetList.InsertEntry(-1, new Obvolio.SetLists.SetListSong { SongFile = App.Song.FileName });
+                }
+                App.CloseSong();
+                App.SaveSetList(setListFile);
+                App.OpenSetList(setListFile);
+                App.SetList.Preload = true;
+
+                var songs = App.SetList.JustSongs;
+                var shared = App.RackManager.Get<Rack>(rackFile);
+                Assert.All(songs, x => Assert.Same(shared, x.PreloadedSong.Objects.OfType<RackHost>().Single().Rack));
+                foreach (var i in new[] { 0, 1, 0 })
+                {
+                    App.SetList.LoadSongDirect(Obvolio.SetLists.SwitchSongReason.General, songs[i]);
+                    Assert.Equal(i == 0 ? "Soft" : "Bright", shared.CurrentState.Name);
+                    Assert.Same(App.Song, shared.PrimaryHost.Owner);
+                }
+                App.CloseSetList();
+                App.CloseSong();
+                Assert.False(App.RackManager.IsLoaded(rackFile));
+            });
+        }
+
+        [Fact]
+        public void ALockedStateKeepsItsSettingsUntilSavedExplicitly()
+        {
+            TestApp.Run(() =>
+            {
+                App.NewSong(null);
+                var song = App.Song;
+                var route = AddRoute(song);
+                var verse = song.InsertState("Verse", 0, null, false, false);
+                var chorus = song.InsertState("Chorus", 0, null, false, false);
+                song.LockState(verse, true);
+                song.LoadStateDirect(verse, LoadStateFlags.AutoSave);
+
+                route.Transpose = 4;
+                song.LoadStateDirect(chorus, LoadStateFlags.AutoSave);
+                song.LoadStateDirect(verse, LoadStateFlags.AutoSave);
+                Assert.Equal(0, route.Transpose);
+
+                route.Transpose = 4;
+                verse.Save();
+                route.Transpose = 9;
+                song.ResetCurrentState();
+                Assert.Equal(4, route.Transpose);
                 App.CloseSong();
             });
         }

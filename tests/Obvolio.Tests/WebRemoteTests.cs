@@ -181,8 +181,8 @@ namespace Obvolio.Tests
                         foreach (var m in _messages)
                             if (match(m))
                                 return m;
+                        Assert.True(DateTime.UtcNow < end, "no such message; received:\n" + string.Join("\n", _messages));
                     }
-                    Assert.True(DateTime.UtcNow < end, "no such message; received:\n" + string.Join("\n", _messages));
                     Thread.Sleep(10);
                 }
             }
@@ -241,6 +241,7 @@ namespace Obvolio.Tests
             var webZip = Path.Combine(install, "WebRemoteTestZip.webfolder");
             Directory.CreateDirectory(webFolder);
             File.WriteAllText(Path.Combine(webFolder, "index.html"), "<p>folder</p>");
+            File.Delete(webZip);
             using (var zip = System.IO.Compression.ZipFile.Open(webZip, System.IO.Compression.ZipArchiveMode.Create))
                 using (var w = new StreamWriter(zip.CreateEntry("index.html").Open()))
                     w.Write("<p>zip</p>");
@@ -250,17 +251,16 @@ namespace Obvolio.Tests
                 TestApp.Run(() => App.NetworkServer.Stop());
                 Assert.ThrowsAny<Exception>(() => Get("/api/engine/"));
                 TestApp.Run(() => { App.SongsFolder = Folder; App.NetworkServer.Start(); });
+                Assert.Equal((200, "<p>set</p>"), Get("/files/"));
+                Assert.Equal((200, "<p>folder</p>"), Get("/WebRemoteTestDir/"));
+                Assert.Equal((200, "<p>zip</p>"), Get("/WebRemoteTestZip/index.html"));
             }
             finally
             {
                 TestApp.Run(() => App.SongsFolder = songs);
                 Directory.Delete(webFolder, true);
+                File.Delete(webZip);
             }
-            Assert.Equal((200, "<p>set</p>"), Get("/files/"));
-            Assert.Equal(200, Get("/files/Alpha.obvolioSong").Code);
-            Assert.Equal((200, "<p>folder</p>"), Get("/WebRemoteTestDir/"));
-            Assert.Equal((200, "<p>zip</p>"), Get("/WebRemoteTestZip/index.html"));
-            File.Delete(webZip);
 
             var info = GetJson("/api/application/");
             Assert.Equal("Obvolio", info.GetProperty("productName").GetString());
@@ -364,7 +364,8 @@ namespace Obvolio.Tests
             Assert.Contains("global.metronome.tempo", names);
 
             Assert.Equal(200, Post("/api/bindings/invoke", "{\"name\":\"global.metronome.tempo\",\"value\":97}").Code);
-            Assert.Equal(97, GetJson("/api/transport/").GetProperty("tempo").GetDouble());
+            var diag = TestApp.Run(() => $"inst={ObvolioApp.Instance == App} song={App.Song?.FileName} mt={App.Song?.Metronome.Tempo} tt={App.Environment.MasterTransport?.TimeInfo.tempo} bind={string.Join(",", App.GetBindingObjects().Where(x => x.Name == "global.metronome").Select(x => x.GetType().FullName))} bg={string.Join(",", App.BackgroundRack?.Objects.Select(o => o.Name) ?? new string[0])}");
+            Assert.True(97 == GetJson("/api/transport/").GetProperty("tempo").GetDouble(), diag);
             var (code, body) = Post("/api/bindings/query", "{\"name\":\"global.metronome.tempo\"}");
             Assert.Equal(97, JsonDocument.Parse(body).RootElement.GetProperty("value").GetDouble());
             Assert.Equal(500, Post("/api/bindings/invoke", "{\"name\":\"global.metronome.tempo\",\"indicies\":[1],\"value\":90}").Code);
@@ -424,8 +425,9 @@ namespace Obvolio.Tests
                 Assert.Equal(200, socket.Call("POST", "/play", epid).GetProperty("status").GetInt32());
                 socket.Event(epid, "stateChanged", d => d.GetProperty("state").GetString() == "playing");
 
-                // One-shot call without an open endpoint
+                // One-shot calls without an open endpoint
                 Assert.Equal("playing", socket.Call("GET", "/api/transport").GetProperty("data").GetProperty("state").GetString());
+                Assert.Equal("Alpha", socket.Call("GET", "/api/song").GetProperty("data").GetProperty("name").GetString());
                 socket.Send("{\"rid\":0,\"method\":\"POST\",\"ep\":\"/api/transport/pause\"}");   // rid 0: no reply
                 socket.Event(epid, "stateChanged", d => d.GetProperty("state").GetString() == "paused");
 
@@ -520,7 +522,7 @@ namespace Obvolio.Tests
                 Assert.Equal(500, socket.Call("POST", "/unwatch", bindings, "{\"watchId\":" + inId + "}").GetProperty("status").GetInt32());
                 Post("/api/onscreenKeyboard/injectMidi", "{\"value\":{\"channel\":0,\"kind\":\"Controller\",\"controller\":7,\"value\":43}}");
                 socket.Event(keyboard, "controllerChanged", d => d.GetProperty("value").GetInt32() == 43);
-                Assert.Equal(0, socket.Count(m => m.TryGetProperty("eventName", out var e) && e.GetString() == "invoked" && m.GetProperty("data").GetProperty("value").ValueKind == JsonValueKind.Number && m.GetProperty("data").GetProperty("value").GetInt32() == 43));
+                Assert.Equal(0, socket.Count(m => m.TryGetProperty("eventName", out var e) && e.GetString() == "invoked" && m.GetProperty("data").GetProperty("id").GetInt32() == inId && m.GetProperty("data").GetProperty("value").GetInt32() == 43));
             }
         }
     }

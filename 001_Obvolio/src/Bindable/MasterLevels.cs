@@ -85,8 +85,8 @@ namespace Obvolio.Bindable
 
             if (sources)
             {
-                yield return new BindingPoint((long)ID.OutputAudioLevels, "outputAudioLevel", Translation.T("Output Audio Level"), BindingPointKind.Continuous) { IsEvent = true };
-                yield return new BindingPoint((long)ID.InputAudioLevels, "inputAudioLevel", Translation.T("Input Audio Level"), BindingPointKind.Continuous) { IsEvent = true };
+                yield return new BindingPoint((long)ID.OutputAudioLevels, "outputAudioLevel", Translation.T("Output Audio Level"), BindingPointKind.GainSourceOnly) { IsEvent = true };
+                yield return new BindingPoint((long)ID.InputAudioLevels, "inputAudioLevel", Translation.T("Input Audio Level"), BindingPointKind.GainSourceOnly) { IsEvent = true };
             }
 
             // Only enabled ports are offered, matching PortFromKey, which ignores disabled ports.

@@ -267,10 +267,21 @@ namespace Obvolio.Network
                     throw new HttpException(404, "No '" + message.method + "' handler for '" + message.ep + "'");
                 }
 
-                // Invoke handler
+                // Invoke handler; a call on an endpoint that isn't open is a one-shot call, set up
+                // like a REST call
                 return await RunOnUIThread(() =>
                 {
-                    return hi.methodInfo.Invoke(this, parameters);
+                    if (epid == 0)
+                        OnPreRest();
+                    try
+                    {
+                        return hi.methodInfo.Invoke(this, parameters);
+                    }
+                    finally
+                    {
+                        if (epid == 0)
+                            OnPostRest();
+                    }
                 });
             }
         }

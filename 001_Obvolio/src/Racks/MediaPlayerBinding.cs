@@ -476,7 +476,7 @@ namespace Obvolio.Racks
             {
                 // Audio level is delivered as an event through the peak listener path, not by
                 // polling values.
-                yield return new BindingPoint((int)ID.AudioLevel, "audioLevel", Translation.T("Audio Level"), BindingPointKind.Level)
+                yield return new BindingPoint((int)ID.AudioLevel, "audioLevel", Translation.T("Audio Level"), BindingPointKind.GainSourceOnly)
                 {
                     IsEvent = true,
                 };

@@ -458,7 +458,7 @@ namespace Obvolio.Racks
 				yield return new BindingPoint((long)ID.RunMode, "runMode", Translation.T("Run Mode"), BindingPointKind.Enumeration);
 				// Audio level is delivered through IBindableEventSource, not through value change
 				// notifications.
-				yield return new BindingPoint((long)ID.AudioLevel, "audioLevel", Translation.T("Audio Level"), BindingPointKind.Float) { IsEvent = true };
+				yield return new BindingPoint((long)ID.AudioLevel, "audioLevel", Translation.T("Audio Level"), BindingPointKind.GainSourceOnly) { IsEvent = true };
 			}
 
 			yield return new BindingPoint((long)ID.Name, "name", Translation.T("Name"), BindingPointKind.String);

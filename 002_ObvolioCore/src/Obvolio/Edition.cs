@@ -27,9 +27,10 @@ namespace Obvolio
         public static string CopyrightMessage => "Copyright (C) " + ApplicationName;
 
         /// <summary>
-        /// The folder for the user's songs, racks and recordings.
+        /// The folder for the user's songs, racks and recordings (named even while the documents
+        /// folder doesn't exist yet; it is created when first written to).
         /// </summary>
-        public static string UserFolder => Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments), ApplicationName);
+        public static string UserFolder => Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.MyDocuments, System.Environment.SpecialFolderOption.DoNotVerify), ApplicationName);
 
         /// <summary>
         /// This build carries no branding bundle.
