@@ -47,10 +47,17 @@ namespace Obvolio
             app.ShowBindingUpgradeError = rack => app.ShowError(string.Format("The bindings of {0} need upgrading", rack.DisplayName));
             app.ShowLoadPopup = text => Console.WriteLine(text);
             app.PostCallback = () => Application.Post(app.CompletePostedCallbacks);
+            Func<SwitchSongReason, SetListSong, string, bool> loadSong = (reason, song, state) => app.OpenSong(song.SongFile, state);
             app.PrepareSetList = setList =>
             {
-                setList.LoadSong = (reason, song, state) => app.OpenSong(song.SongFile, state);
+                setList.LoadSong = loadSong;
                 return true;
+            };
+            // A set list made by NewSetList isn't prepared: it gets LoadSong when it becomes current
+            app.SetListChanged += oldSetList =>
+            {
+                if (app.SetList != null)
+                    app.SetList.LoadSong = loadSong;
             };
             app.ShellServer.OnOpenDocument = document => Application.Post(() => Open(app, document));
 

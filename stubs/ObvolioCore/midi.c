@@ -8,8 +8,6 @@
 #include <stdlib.h>
 #include <string.h>
 #include <stdio.h>
-#include <pthread.h>
-#include <unistd.h>
 
 /* ---- blobs: a reference count in front of the copied bytes ---- */
 typedef struct { int32_t refs; int32_t cb; } BlobHdr;
@@ -286,30 +284,27 @@ static Obj* recorder_of_hook(Obj* h)
 static void clear_take(Obj* c);
 
 /* Auto-record: MIDI through a hook flagged AutoRecord (its id 0) starts its controller recording
- * when the controller is armed (id 1); a watcher thread stops it once the timeout (id 0, in ms)
- * passes with no more such MIDI. */
+ * when the controller is armed (id 1). Once the timeout (id 0, in ms) has passed with no more
+ * such MIDI, the recording ends at the next call on the controller (a read of its state or
+ * length) or at the next event reaching it, on that caller's thread. */
 enum { AUTO_LAST = 1000, AUTO_ON = 1001 };
 
-static void* auto_watch(void* arg)
+static void auto_expire(Obj* c)
 {
-    Obj* c = arg;
-    for (;;) {
-        usleep(10000);
-        lock();
-        int on = live(c) && c->recording && vi(c, AUTO_ON, 0);
-        int expired = on && now_s() - vd(c, AUTO_LAST, 0) >= vi(c, 0, 5000) / 1000.0;
-        ActionV cb = expired ? (ActionV)vp(c, 8) : NULL;
-        if (expired) { c->recElapsed = now_s() - c->recStart; c->recording = 0; }
-        if (live(c) && !(on && !expired)) val_put(c, AUTO_ON, 0)->i = 0;
-        unlock();
-        if (cb) cb();
-        if (!on || expired) return NULL;
-    }
+    if (!c->recording || !vi(c, AUTO_ON, 0)) return;
+    if (now_s() - vd(c, AUTO_LAST, 0) < vi(c, 0, 5000) / 1000.0) return;
+    val_put(c, AUTO_ON, 0)->i = 0;
+    c->recElapsed = now_s() - c->recStart;
+    c->recording = 0;
+    ActionV cb = (ActionV)vp(c, 8);
+    if (cb) cb();
 }
 
 static void auto_record(Obj* hook, Obj* c, const MIDIEVENT* e)
 {
-    if (!c || !vi(hook, 0, 0) || !vi(c, 1, 0) || e->b1 >= 0xF8) return;
+    if (!c) return;
+    auto_expire(c);
+    if (!vi(hook, 0, 0) || !vi(c, 1, 0) || e->b1 >= 0xF8) return;
     Val* last = val_put(c, AUTO_LAST, 0);
     last->set = 1; last->d = now_s();
     if (c->recording) return;
@@ -317,8 +312,6 @@ static void auto_record(Obj* hook, Obj* c, const MIDIEVENT* e)
     c->recording = 1; c->recStart = now_s(); c->recElapsed = 0; c->recHasTake = 1;
     Val* on = val_put(c, AUTO_ON, 0);
     on->set = 1; on->i = 1;
-    pthread_t th;
-    if (pthread_create(&th, NULL, auto_watch, c) == 0) pthread_detach(th);
     ActionV cb = (ActionV)vp(c, 8);
     if (cb) cb();
 }
@@ -604,6 +597,7 @@ static void clear_take(Obj* c)
 /* Ids: see RecorderController.cs */
 intptr_t recorder_invoke(Obj* c, int id, Val* v)
 {
+    auto_expire(c);
     ActionV cb = (ActionV)vp(c, 8);
     switch (id) {
     case 2:                                                         /* StartRecording */

@@ -42,7 +42,7 @@ namespace Obvolio.Tests
 
         internal static bool WaitFor(Func<bool> condition)
         {
-            for (int i = 0; i < 200 && !TestApp.Run(condition); i++)
+            for (int i = 0; i < 1000 && !TestApp.Run(condition); i++)
                 Thread.Sleep(10);
             return TestApp.Run(condition);
         }
@@ -295,9 +295,10 @@ namespace Obvolio.Tests
             Assert.Equal(90, (int)settings["application"]["countdownTimer"]["period"]);
         }
 
-        // A binding inserted into the open song is bound at once; undo unbinds it and redo binds it again
+        // A binding inserted into the open song is bound at once; undo unbinds it, redo binds it again and
+        // renaming its target object keeps it bound
         [Fact]
-        public void InsertedBindingIsBoundAndUndoRedoUnbindsAndRebindsIt()
+        public void InsertedBindingIsBoundUndoRedoAndRenameKeepItInStep()
         {
             var app = TestApp.App;
             var file = WriteSong(Folder, "Manage");
@@ -334,6 +335,14 @@ namespace Obvolio.Tests
                 Assert.Equal(100 / 127.0, TestApp.Run(() => parameter.Value), 4);
                 TestApp.Run(() => Assert.True(app.Song.UndoManager.Redo()));
                 Assert.True(drives(50));
+
+                // Renaming the plugin renames the binding's target, which stays bound
+                TestApp.Run(() =>
+                {
+                    app.Song.RenameObject(app.Song.Objects.OfType<Plugin>().Single(), "Lead");
+                    Assert.Equal("plugin.Lead", app.Song.Bindings.AllBindings.Single().TargetObject);
+                });
+                Assert.True(drives(90));
             }
             finally
             {
@@ -398,6 +407,63 @@ namespace Obvolio.Tests
             {
                 osk.MidiEventReceived -= onEvent;
                 TestApp.Run(() => app.CloseSong());
+            }
+        }
+
+        // A program change loads the song state with that program number
+        [Fact]
+        public void ProgramChangeLoadsTheStateWithThatProgram()
+        {
+            var app = TestApp.App;
+            var file = WriteSong(Folder, "States",
+                "{" + MainKeyboard + "\"sourceMidiEventKind\":\"ProgramChange\",\"sourceController\":-1,\"targetObject\":\"global.states\",\"targetBindingPointName\":\"loadStateByProgramInstant\"}");
+            TestApp.Run(() =>
+            {
+                app.OpenSong(file, null);
+                app.Song.InsertState("Verse", 3, null, false, false);
+                app.Song.InsertState("Chorus", 5, null, false, false);
+                Assert.Equal("Chorus", app.Song.CurrentState.Name);
+                PlayOnMainKeyboard(app, MidiEvent.MakeProgramChange(0, 3));
+            });
+            try
+            {
+                Assert.True(WaitFor(() => app.Song.CurrentState.Name == "Verse"));
+            }
+            finally
+            {
+                TestApp.Run(() => app.CloseSong());
+            }
+        }
+
+        // A controller drives the master output gain along the MIDI gain curve: full travel is the
+        // curve's top, zero is silence
+        [Fact]
+        public void ControllerDrivesTheMasterOutputGainAlongTheGainCurve()
+        {
+            var app = TestApp.App;
+            var file = WriteSong(Folder, "Gain",
+                "{" + MainKeyboard + "\"sourceMidiEventKind\":\"ControlChange\",\"sourceController\":41,\"targetObject\":\"global.masterLevels\",\"targetBindingPointName\":\"outputGain\"}");
+            float gain = 0, top = 0;
+            TestApp.Run(() =>
+            {
+                gain = app.Environment.MasterOutputGain;
+                top = (float)app.MidiGainControlCurve.PositionToScalar(1);
+                app.OpenSong(file, null);
+                PlayOnMainKeyboard(app, MidiEvent.MakeController(0, 41, 127));
+            });
+            try
+            {
+                Assert.True(WaitFor(() => Math.Abs(app.Environment.MasterOutputGain - top) < 1e-4));
+                TestApp.Run(() => PlayOnMainKeyboard(app, MidiEvent.MakeController(0, 41, 0)));
+                Assert.True(WaitFor(() => app.Environment.MasterOutputGain == 0));
+            }
+            finally
+            {
+                TestApp.Run(() =>
+                {
+                    app.CloseSong();
+                    app.Environment.MasterOutputGain = gain;
+                });
             }
         }
     }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Obvolio.Core;
+using Obvolio.Recordings;
 using Xunit;
 
 namespace Obvolio.Tests
@@ -26,8 +27,10 @@ namespace Obvolio.Tests
             File.WriteAllText(setFile, "{\"recordingFolder\":" + Newtonsoft.Json.JsonConvert.ToString(takes) +
                 ",\"recordingFilename\":\"Take $(###)\",\"counter\":7,\"recordPorts\":[\"in:midi:Main Keyboard\",\"in:audio:Main Microphone\"]}");
             float minimumLength = 0;
+            RecordingSet previous = null;
             TestApp.Run(() =>
             {
+                previous = app.RecordingSet;
                 minimumLength = app.Recorder.MinimumRecordingLength;
                 app.Recorder.MinimumRecordingLength = 0;
                 Assert.True(app.OpenRecordingSet(setFile, false));
@@ -59,14 +62,14 @@ namespace Obvolio.Tests
             {
                 TestApp.Run(() =>
                 {
-                    app.CloseRecordingSet();
+                    app.RecordingSet = previous;
                     app.Recorder.MinimumRecordingLength = minimumLength;
                 });
             }
         }
 
         // MIDI on an auto-record port of an armed set starts a recording, which ends and is saved
-        // once the timeout passes with no more
+        // after the timeout with no more
         [Fact]
         public void AutoRecordStartsOnMidiAndStopsAfterTheTimeout()
         {
@@ -77,8 +80,10 @@ namespace Obvolio.Tests
             File.WriteAllText(setFile, "{\"recordingFolder\":" + Newtonsoft.Json.JsonConvert.ToString(folder) + ",\"recordingFilename\":\"Auto $(##)\",\"enableAutoRecord\":true," +
                 "\"autoRecordPorts\":[\"in:midi:Main Keyboard\"],\"recordPorts\":[\"in:midi:Main Keyboard\"]}");
             float minimumLength = 0, timeout = 0;
+            RecordingSet previous = null;
             TestApp.Run(() =>
             {
+                previous = app.RecordingSet;
                 minimumLength = app.Recorder.MinimumRecordingLength;
                 timeout = app.Recorder.AutoRecordTimeout;
                 app.Recorder.MinimumRecordingLength = 0;
@@ -91,16 +96,63 @@ namespace Obvolio.Tests
             });
             try
             {
-                Assert.True(BindingTests.WaitFor(() => !app.Recorder.IsRecording && app.RecordingSet.Recordings.Count == 1));
+                // Reading the controller's state ends the recording once the timeout has passed
+                Assert.True(BindingTests.WaitFor(() => !app.Recorder.Controller.IsRecording && app.RecordingSet.Recordings.Count == 1));
+                Assert.False(TestApp.Run(() => app.Recorder.IsRecording));
                 Assert.True(File.Exists(Path.Combine(folder, "Auto 01.mid")));
             }
             finally
             {
                 TestApp.Run(() =>
                 {
-                    app.CloseRecordingSet();
+                    app.RecordingSet = previous;
                     app.Recorder.MinimumRecordingLength = minimumLength;
                     app.Recorder.AutoRecordTimeout = timeout;
+                });
+            }
+        }
+
+        // With per-song recording sets, opening a song switches to a copy of the default set bound to
+        // the song's .obvolioRecSet, recording into the user's documents folder
+        [Fact]
+        public void PerSongRecordingSetFollowsTheOpenSong()
+        {
+            var app = TestApp.App;
+            var song = TestApp.WriteSongFile(Path.Combine(Folder, "PerSong"), "Ballad");
+            var recordings = Path.Combine(TestApp.Home, "Documents", "Obvolio", "Recordings");
+            float minimumLength = 0;
+            RecordingSet previous = null;
+            TestApp.Run(() =>
+            {
+                previous = app.RecordingSet;
+                minimumLength = app.Recorder.MinimumRecordingLength;
+                app.Recorder.MinimumRecordingLength = 0;
+                app.DefaultRecordingSet.RecordPorts = new[] { "in:midi:Main Keyboard" };
+                app.DefaultRecordingSet.RecordingFileNameFormat = "Ballad $(###)";
+                app.UsePerSongRecordingSets = true;
+                app.OpenSong(song, null);
+            });
+            try
+            {
+                TestApp.Run(() =>
+                {
+                    Assert.Equal(Path.ChangeExtension(song, "obvolioRecSet"), app.RecordingSet.FileName);
+                    app.Recorder.StartRecording();
+                    BindingTests.PlayOnMainKeyboard(app, MidiEvent.MakeNoteOn(0, 64, 90));
+                    app.Recorder.StopRecording();
+                });
+                Assert.True(File.Exists(Path.Combine(recordings, "Ballad 001.mid")));
+                Assert.True(File.Exists(Path.ChangeExtension(song, "obvolioRecSet")));
+            }
+            finally
+            {
+                TestApp.Run(() =>
+                {
+                    app.CloseSong();
+                    app.UsePerSongRecordingSets = false;
+                    app.DefaultRecordingSet = null;
+                    app.RecordingSet = previous;
+                    app.Recorder.MinimumRecordingLength = minimumLength;
                 });
             }
         }

@@ -19,6 +19,9 @@ namespace Obvolio.Tests
 
         static ObvolioApp CreateApp()
         {
+            // The global binding targets are built once per process, by the first application asked:
+            // let that be TestApp's, which the other test classes bind through
+            TestApp.Run(() => TestApp.App.GetBindingObjects().ToList());
             var app = new ObvolioApp();
             ObvolioApp.Instance = app;
             Assert.True(app.Init(null, Folder));

@@ -324,6 +324,8 @@ namespace Obvolio.Tests
             File.WriteAllText(curveFile, "{\"name\":\"Obvolio (Classic)\",\"points\":[{\"position\":0,\"scalar\":0},{\"position\":1,\"scalar\":1}]}");
             TestApp.Run(() =>
             {
+                // The global binding targets belong to the first application asked: keep them TestApp's
+                TestApp.App.GetBindingObjects().ToList();
                 var app = new ObvolioApp();
                 ObvolioApp.Instance = app;
                 try

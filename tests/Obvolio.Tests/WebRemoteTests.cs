@@ -364,8 +364,7 @@ namespace Obvolio.Tests
             Assert.Contains("global.metronome.tempo", names);
 
             Assert.Equal(200, Post("/api/bindings/invoke", "{\"name\":\"global.metronome.tempo\",\"value\":97}").Code);
-            var diag = TestApp.Run(() => $"inst={ObvolioApp.Instance == App} song={App.Song?.FileName} mt={App.Song?.Metronome.Tempo} tt={App.Environment.MasterTransport?.TimeInfo.tempo} bind={string.Join(",", App.GetBindingObjects().Where(x => x.Name == "global.metronome").Select(x => x.GetType().FullName))} bg={string.Join(",", App.BackgroundRack?.Objects.Select(o => o.Name) ?? new string[0])}");
-            Assert.True(97 == GetJson("/api/transport/").GetProperty("tempo").GetDouble(), diag);
+            Assert.Equal(97, GetJson("/api/transport/").GetProperty("tempo").GetDouble());
             var (code, body) = Post("/api/bindings/query", "{\"name\":\"global.metronome.tempo\"}");
             Assert.Equal(97, JsonDocument.Parse(body).RootElement.GetProperty("value").GetDouble());
             Assert.Equal(500, Post("/api/bindings/invoke", "{\"name\":\"global.metronome.tempo\",\"indicies\":[1],\"value\":90}").Code);
