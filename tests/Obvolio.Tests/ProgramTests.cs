@@ -34,6 +34,7 @@ namespace Obvolio.Tests
                         Assert.Contains("\"isStarted\": true", Get(http, "/api/engine/"));
                         Assert.Contains("\"productName\": \"Obvolio\"", Get(http, "/api/application/"));
                         Assert.Contains("\"name\": \"Opening Song\"", Get(http, "/api/song/"));
+                        Assert.Contains("<title>Obvolio Remote</title>", Get(http, "/"));
                     }
                     Process.Start("kill", new[] { "-INT", process.Id.ToString() }).WaitForExit();
                     Assert.True(process.WaitForExit(30000));
