@@ -20,15 +20,6 @@ namespace Obvolio
         int _blockCount;
         List<Action> _queued = new List<Action>();
 
-        public bool IsBlocked
-        {
-            get
-            {
-                lock (_lock)
-                    return _blockCount > 0;
-            }
-        }
-
         public void Block()
         {
             lock (_lock)

@@ -12,7 +12,7 @@ namespace Obvolio
     /// While running it ticks ten times a second, on the synchronization context it was created
     /// on (the UI thread) when there is one.
     /// </summary>
-    public class CountdownTimer : IDisposable
+    public class CountdownTimer
     {
         public CountdownTimer(ObvolioApp owner)
         {
@@ -107,11 +107,6 @@ namespace Obvolio
             _runTime.Reset();
             SetState(CountdownTimerState.Paused);
             Update();
-        }
-
-        public void Dispose()
-        {
-            StopTicking();
         }
 
         void OnTick(object state)

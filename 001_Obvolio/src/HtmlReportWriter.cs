@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Net;
 using System.Text;
 
@@ -35,8 +33,6 @@ namespace Obvolio
         Stack<Section> _stack = new Stack<Section>();
 
         Section Current => _stack.Peek();
-
-        public bool AnyErrors => _root.Error;
 
         public void StartSection(string title, string cssClass)
         {
@@ -77,13 +73,11 @@ namespace Obvolio
                 content.Add(new StringBuilder(text));
         }
 
-        public string Title { get; set; } = "Verification Report";
-
         public string ToHtml()
         {
             var sb = new StringBuilder();
             sb.Append("<!DOCTYPE html>\n<html>\n<head>\n<meta charset=\"utf-8\">\n");
-            sb.AppendFormat("<title>{0}</title>\n", Encode(Title));
+            sb.Append("<title>Verification Report</title>\n");
             sb.Append("<style>\n");
             sb.Append("body { font-family: sans-serif; font-size: 10pt; }\n");
             sb.Append(".section { margin: 4px 0 4px 16px; }\n");
@@ -97,16 +91,6 @@ namespace Obvolio
             WriteContent(sb, _root);
             sb.Append("</body>\n</html>\n");
             return sb.ToString();
-        }
-
-        public void Save(string filename)
-        {
-            File.WriteAllText(filename, ToHtml(), Encoding.UTF8);
-        }
-
-        public override string ToString()
-        {
-            return ToHtml();
         }
 
         void WriteContent(StringBuilder sb, Section section)

@@ -23,7 +23,6 @@ namespace Obvolio
         public bool CanUndo => _undoStack.Count > 0 && _groupDepth == 0;
         public bool CanRedo => _redoStack.Count > 0 && _groupDepth == 0;
         public string UndoDescription => _undoStack.Count > 0 ? _undoStack[_undoStack.Count - 1].Unit.Description : null;
-        public string RedoDescription => _redoStack.Count > 0 ? _redoStack[_redoStack.Count - 1].Unit.Description : null;
 
         /// <summary>
         /// Runs the unit and records it. A unit whose Do throws RedundantUndoOperation is not
@@ -90,42 +89,32 @@ namespace Obvolio
 
         public bool Undo()
         {
-            if (!CanUndo)
-                return false;
-
-            var entry = _undoStack[_undoStack.Count - 1];
-            _undoStack.RemoveAt(_undoStack.Count - 1);
-            StartOperation?.Invoke();
-            try
-            {
-                entry.Unit.Undo(entry.Context);
-            }
-            finally
-            {
-                EndOperation?.Invoke();
-            }
-            _redoStack.Add(entry);
-            Modified?.Invoke();
-            return true;
+            return CanUndo && Replay(_undoStack, _redoStack, true);
         }
 
         public bool Redo()
         {
-            if (!CanRedo)
-                return false;
+            return CanRedo && Replay(_redoStack, _undoStack, false);
+        }
 
-            var entry = _redoStack[_redoStack.Count - 1];
-            _redoStack.RemoveAt(_redoStack.Count - 1);
+        // Moves the last step of one stack to the other, undoing or redoing it on the way
+        bool Replay(List<Entry> from, List<Entry> to, bool undo)
+        {
+            var entry = from[from.Count - 1];
+            from.RemoveAt(from.Count - 1);
             StartOperation?.Invoke();
             try
             {
-                entry.Unit.Do(entry.Context);
+                if (undo)
+                    entry.Unit.Undo(entry.Context);
+                else
+                    entry.Unit.Do(entry.Context);
             }
             finally
             {
                 EndOperation?.Invoke();
             }
-            _undoStack.Add(entry);
+            to.Add(entry);
             Modified?.Invoke();
             return true;
         }

@@ -18,7 +18,7 @@ namespace Obvolio.Core
             SetTimeSignature = 2003,
         }
 
-        // The engine starts every transport at 120 BPM in 4/4, so the cached values start there.
+        // The engine starts every transport at 120 BPM, so the cached tempo starts there.
         private double _tempo = 120;
         public double Tempo
         {
@@ -26,25 +26,11 @@ namespace Obvolio.Core
             set { Invoke(InvokeID.SetTempo, _tempo = value); }
         }
 
-        private int _timeSignatureNumerator = 4;
-        public int TimeSignatureNumerator
-        {
-            get { return _timeSignatureNumerator; }
-        }
-
-        private int _timeSignatureDenominator = 4;
-        public int TimeSignatureDenominator
-        {
-            get { return _timeSignatureDenominator; }
-        }
-
         /// <summary>
         /// Numerator in the high 16 bits and denominator in the low 16, as for players.
         /// </summary>
         public void SetTimeSignature(int numerator, int denominator)
         {
-            _timeSignatureNumerator = numerator;
-            _timeSignatureDenominator = denominator;
             Invoke(InvokeID.SetTimeSignature, (numerator << 16) | (denominator & 0xFFFF));
         }
     }

@@ -474,10 +474,6 @@ EXPORT float Interop_GetFloat(void* h, int32_t id, int32_t index)
     Obj* o = live(h);
     float r = 0;
     if (o && o->kind == K_PluginView && (id == 5 || id == 6)) r = (float)vd(o, id - 2, id == 5 ? 400 : 300);
-    if (o && o->kind == K_AudioPeakReader && id == 3) {
-        const char* e = getenv("OBVOLIO_STUB_PEAK");
-        r = e ? (float)atof(e) : 0.0f;
-    }
     unlock();
     return r;
 }

@@ -482,9 +482,6 @@ intptr_t midi_invoke(Obj* o, int id, Val* v)
         return id == 9 ? (intptr_t)o : 0;
     case K_MidiMuxer: return id == 0 || id == 1 ? (intptr_t)o : id == 2 ? read_activity(o, 0) : 0;
     case K_MidiDeviceOut: return id >= 3 && id <= 5 ? (intptr_t)o : 0;
-    case K_MidiDeviceIn:
-        if (id == 4) return 1;                                      /* the stand-in device is present */
-        return 0;
     case K_MidiFilter:
         if (id == 1) return (intptr_t)o;
         if (id >= 2 && id <= 4) return (intptr_t)child(o, K_SourcePort, id, 0);

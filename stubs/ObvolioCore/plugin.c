@@ -20,7 +20,7 @@ typedef struct {
     int nprog, program;
     double values[MAXPROG][NPARAM];
     c16* names[MAXPROG];
-    uint8_t used[MAXPROG], locked[MAXPROG], custom[MAXPROG];
+    uint8_t used[MAXPROG], locked[MAXPROG];
 } Plugin;
 
 static const char* kParamNames[NPARAM] = { "Gain", "Pan", "Cutoff", "Resonance", "Attack", "Decay", "Sustain", "Release" };
@@ -198,7 +198,7 @@ static int put_program(Plugin* p, int prog, uint8_t* b)
     size_t len = c16len(p->names[prog]);
     put32(b + n, (uint32_t)len); n += 4;
     memcpy(b + n, p->names[prog] ? p->names[prog] : (c16*)"", len * 2); n += (int)len * 2;
-    b[n++] = p->used[prog]; b[n++] = p->custom[prog];
+    b[n++] = p->used[prog];
     return n;
 }
 
@@ -208,7 +208,7 @@ static int get_program(Plugin* p, int prog, const uint8_t* b, int avail)
     if (avail < need) return -1;
     memcpy(p->values[prog], b, sizeof p->values[prog]);
     uint32_t len = get32(b + sizeof p->values[prog]);
-    if (avail < need + (int)len * 2 + 2) return -1;
+    if (avail < need + (int)len * 2 + 1) return -1;
     free(p->names[prog]);
     p->names[prog] = NULL;
     if (len) {
@@ -216,8 +216,7 @@ static int get_program(Plugin* p, int prog, const uint8_t* b, int avail)
         memcpy(p->names[prog], b + need, len * 2);
     }
     p->used[prog] = b[need + len * 2];
-    p->custom[prog] = b[need + len * 2 + 1];
-    return need + (int)len * 2 + 2;
+    return need + (int)len * 2 + 1;
 }
 
 static uint8_t* make_chunk(Obj* o, int bank, int* size)
@@ -323,13 +322,10 @@ intptr_t plugin_invoke(Obj* o, int id, Val* v)
         p->names[p->program] = c16dup(v->s);
         p->used[p->program] = 1;
         return 0;
-    case 44: p->custom[p->program] = v->i != 0; return 0;
-    case 45: return p->custom[p->program];
-    case 46: return 1;
     case 47:                                            /* ClearPreset(i) */
         if (v->i >= 0 && v->i < p->nprog) {
             free(p->names[v->i]); p->names[v->i] = NULL;
-            p->used[v->i] = 0; p->custom[v->i] = 0;
+            p->used[v->i] = 0;
             memcpy(p->values[v->i], kDefaults, sizeof kDefaults);
         }
         return 0;

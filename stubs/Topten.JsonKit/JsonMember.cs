@@ -24,7 +24,6 @@ namespace Topten.JsonKit
         public bool KeepInstance;
         public bool Deprecated;
         public bool ExcludeIfNull;
-        public bool HasExcludeIfEquals;
         public object ExcludeIfEquals;
 
         public bool CanRead => Field != null || Property.GetGetMethod(true) != null;
@@ -44,31 +43,17 @@ namespace Topten.JsonKit
         }
 
         /// <summary>
-        /// True when the value equals the ExcludeIfEquals constant, converted to the member's type.
+        /// True when the value is null and ExcludeIfNull is set, or equals the ExcludeIfEquals constant,
+        /// converted to the member's type (an enum or a number).
         /// </summary>
         public bool IsExcludedValue(object value)
         {
             if (ExcludeIfNull && value == null)
                 return true;
-            if (!HasExcludeIfEquals)
+            if (ExcludeIfEquals == null || value == null)
                 return false;
-            if (value == null || ExcludeIfEquals == null)
-                return value == null && ExcludeIfEquals == null;
-            object cmp;
-            try
-            {
-                var t = Nullable.GetUnderlyingType(MemberType) ?? MemberType;
-                if (t.IsEnum)
-                    cmp = Enum.ToObject(t, ExcludeIfEquals);
-                else if (t == typeof(object))
-                    cmp = ExcludeIfEquals;
-                else
-                    cmp = Convert.ChangeType(ExcludeIfEquals, t, System.Globalization.CultureInfo.InvariantCulture);
-            }
-            catch (Exception)
-            {
-                cmp = ExcludeIfEquals;
-            }
+            var cmp = MemberType.IsEnum ? Enum.ToObject(MemberType, ExcludeIfEquals)
+                : Convert.ChangeType(ExcludeIfEquals, MemberType, System.Globalization.CultureInfo.InvariantCulture);
             return object.Equals(value, cmp);
         }
 
@@ -142,7 +127,6 @@ namespace Topten.JsonKit
                         m.KeepInstance = attr.KeepInstance;
                         m.Deprecated = attr.Deprecated;
                         m.ExcludeIfNull = attr.ExcludeIfNull;
-                        m.HasExcludeIfEquals = attr.ExcludeIfEquals != null;
                         m.ExcludeIfEquals = attr.ExcludeIfEquals;
                     }
                     if (!seenKeys.Add(m.Key))

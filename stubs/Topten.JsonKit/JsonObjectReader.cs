@@ -81,13 +81,6 @@ namespace Topten.JsonKit
                 throw Mismatch(node, type);
             }
 
-            if (type == typeof(char))
-            {
-                if (node is string cs && cs.Length == 1)
-                    return cs[0];
-                throw Mismatch(node, type);
-            }
-
             if (type.IsPrimitive || type == typeof(decimal))
             {
                 if (node is Dictionary<string, object> || node is List<object>)
@@ -99,27 +92,6 @@ namespace Topten.JsonKit
             {
                 if (node is string ds)
                     return DateTime.Parse(ds, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
-                throw Mismatch(node, type);
-            }
-
-            if (type == typeof(DateTimeOffset))
-            {
-                if (node is string ds)
-                    return DateTimeOffset.Parse(ds, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
-                throw Mismatch(node, type);
-            }
-
-            if (type == typeof(TimeSpan))
-            {
-                if (node is string ts)
-                    return TimeSpan.Parse(ts, CultureInfo.InvariantCulture);
-                throw Mismatch(node, type);
-            }
-
-            if (type == typeof(Guid))
-            {
-                if (node is string gs)
-                    return Guid.Parse(gs);
                 throw Mismatch(node, type);
             }
 
@@ -154,23 +126,12 @@ namespace Topten.JsonKit
             {
                 if (!(node is Dictionary<string, object> entries))
                     throw Mismatch(node, type);
-                var instance = existing ?? JsonTypes.Create(type);
+                var dict = (IDictionary)(existing ?? JsonTypes.Create(type));
                 var args = dictType?.GetGenericArguments() ?? new[] { typeof(string), typeof(object) };
-                if (instance is IDictionary dict)
-                {
-                    dict.Clear();
-                    foreach (var e in entries)
-                        dict[Read(e.Key, args[0])] = Read(e.Value, args[1]);
-                }
-                else
-                {
-                    var kvpCollection = typeof(ICollection<>).MakeGenericType(typeof(KeyValuePair<,>).MakeGenericType(args));
-                    kvpCollection.GetMethod("Clear").Invoke(instance, null);
-                    var indexer = dictType.GetProperty("Item");
-                    foreach (var e in entries)
-                        indexer.SetValue(instance, Read(e.Value, args[1]), new[] { Read(e.Key, args[0]) });
-                }
-                return instance;
+                dict.Clear();
+                foreach (var e in entries)
+                    dict[Read(e.Key, args[0])] = Read(e.Value, args[1]);
+                return dict;
             }
 
             var enumerableType = JsonTypes.FindGeneric(type, typeof(IEnumerable<>));
@@ -187,13 +148,6 @@ namespace Topten.JsonKit
                     var add = collectionType.GetMethod("Add");
                     foreach (var item in items)
                         add.Invoke(instance, new[] { Read(item, elementType) });
-                    return instance;
-                }
-                if (instance is IList list)
-                {
-                    list.Clear();
-                    foreach (var item in items)
-                        list.Add(item);
                     return instance;
                 }
                 throw new InvalidDataException(string.Format("Can't fill a {0} from a JSON array", type));

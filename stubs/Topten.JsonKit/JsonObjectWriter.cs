@@ -3,7 +3,6 @@
 
 using System;
 using System.Collections;
-using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using Newtonsoft.Json;
@@ -84,36 +83,12 @@ namespace Topten.JsonKit
                 case DateTime dt:
                     _writer.WriteValue(dt.ToString("o", CultureInfo.InvariantCulture));
                     return;
-                case DateTimeOffset dto:
-                    _writer.WriteValue(dto.ToString("o", CultureInfo.InvariantCulture));
-                    return;
-                case TimeSpan ts:
-                    _writer.WriteValue(ts.ToString("c", CultureInfo.InvariantCulture));
-                    return;
-                case Guid g:
-                    _writer.WriteValue(g.ToString());
-                    return;
                 case byte[] bytes:
                     _writer.WriteValue(Convert.ToBase64String(bytes));
                     return;
                 case IDictionary dict:
                     WriteDictionary(dict);
                     return;
-            }
-
-            var type = value.GetType();
-            var dictType = JsonTypes.FindGeneric(type, typeof(IDictionary<,>));
-            if (dictType != null)
-            {
-                _writer.WriteStartObject();
-                foreach (var kvp in (IEnumerable)value)
-                {
-                    var kt = kvp.GetType();
-                    _writer.WritePropertyName(KeyToString(kt.GetProperty("Key").GetValue(kvp)));
-                    WriteValue(kt.GetProperty("Value").GetValue(kvp));
-                }
-                _writer.WriteEndObject();
-                return;
             }
 
             if (value is IEnumerable items)

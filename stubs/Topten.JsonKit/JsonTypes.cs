@@ -35,16 +35,12 @@ namespace Topten.JsonKit
         {
             if (type.IsInterface)
             {
-                var dictType = FindGeneric(type, typeof(IDictionary<,>)) ?? FindGeneric(type, typeof(IReadOnlyDictionary<,>));
+                var dictType = FindGeneric(type, typeof(IDictionary<,>));
                 if (dictType != null)
                     return Activator.CreateInstance(typeof(Dictionary<,>).MakeGenericType(dictType.GetGenericArguments()));
                 var enumType = FindGeneric(type, typeof(IEnumerable<>));
                 if (enumType != null)
                     return Activator.CreateInstance(typeof(List<>).MakeGenericType(enumType.GetGenericArguments()));
-                if (type == typeof(System.Collections.IDictionary))
-                    return new Dictionary<string, object>();
-                if (type == typeof(System.Collections.IEnumerable) || type == typeof(System.Collections.IList))
-                    return new List<object>();
             }
             return Activator.CreateInstance(type, true);
         }

@@ -38,9 +38,7 @@ namespace Obvolio.Utils
             if (Path.IsPathRooted(rel))
                 return target;
 
-            if (rel == "..")
-                return rel;
-            if (rel.StartsWith(".." + Path.DirectorySeparatorChar))
+            if (rel == ".." || rel.StartsWith(".." + Path.DirectorySeparatorChar))
                 return rel;
             if (rel == ".")
                 return "." + Path.DirectorySeparatorChar;

@@ -45,11 +45,6 @@ namespace Obvolio.Utils
                 _taps.RemoveAt(0);
         }
 
-        public void Reset()
-        {
-            _taps.Clear();
-        }
-
         /// <summary>
         /// True once two taps of a series have been made
         /// </summary>

@@ -37,12 +37,9 @@ namespace Obvolio
         [Json("uiKinds")]
         public Dictionary<string, UIKind> UIKinds { get; set; } = new Dictionary<string, UIKind>();
 
-        /// <summary>One point of the curve: a position and its level (as a scalar or in dB).</summary>
-        public class Point
+        /// <summary>A level, read as a scalar or in dB.</summary>
+        public class Level
         {
-            [Json("position")]
-            public double Position { get; set; }
-
             [Json("scalar")]
             public double Scalar { get; set; }
 
@@ -56,6 +53,13 @@ namespace Obvolio
                         Scalar = Decibel.ToScalar(value.Value);
                 }
             }
+        }
+
+        /// <summary>One point of the curve: a position and its level.</summary>
+        public class Point : Level
+        {
+            [Json("position")]
+            public double Position { get; set; }
         }
 
         public enum UITickKind
@@ -68,24 +72,10 @@ namespace Obvolio
         }
 
         /// <summary>A tick (or marker) of a kind of control, at a level.</summary>
-        public class UITick
+        public class UITick : Level
         {
             [Json("kind")]
             public UITickKind Kind { get; set; }
-
-            [Json("scalar")]
-            public double Scalar { get; set; }
-
-            [Json("db", ExcludeIfNull = true)]
-            public double? Db
-            {
-                get => null;
-                set
-                {
-                    if (value.HasValue)
-                        Scalar = Decibel.ToScalar(value.Value);
-                }
-            }
 
             [Json("label", ExcludeIfNull = true)]
             public string Label { get; set; }

@@ -43,16 +43,11 @@ namespace Obvolio
             return 1.0f;
         }
 
-        // Maps the linear closeness (0 = far side, 1 = on or beyond this side) to a gain.
+        // Maps the linear closeness (0 = far side, 1 = on or beyond this side) to a gain; the
+        // only law, Linear, keeps it as it is.
         static float ApplyLaw(PanningLaw law, float closeness)
         {
-            closeness = Math.Clamp(closeness, 0.0f, 1.0f);
-            switch (law)
-            {
-                case PanningLaw.Linear:
-                    return closeness;
-            }
-            return closeness;
+            return Math.Clamp(closeness, 0.0f, 1.0f);
         }
 
         /// <summary>

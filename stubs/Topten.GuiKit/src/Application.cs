@@ -18,17 +18,11 @@ namespace Topten.GuiKit
         static Thread _uiThread;
         static bool _quit;
 
-        /// <summary>The run loop's context: Post/Send queue work onto the UI thread.</summary>
-        public static SynchronizationContext SynchronizationContext => _context;
-
         /// <summary>True while a text field holds the keyboard focus.</summary>
         public static bool IsTextFieldFocused => TextField.FocusedField != null;
 
         /// <summary>True on the thread running the loop (or on any thread while no loop runs).</summary>
         public static bool IsUIThread => _uiThread == null || _uiThread == Thread.CurrentThread;
-
-        /// <summary>True while Run() is running.</summary>
-        public static bool IsRunning { get; private set; }
 
         /// <summary>Queue an action to run on the UI thread.</summary>
         public static void Post(Action action)
@@ -71,7 +65,6 @@ namespace Topten.GuiKit
             var oldContext = SynchronizationContext.Current;
             _uiThread = Thread.CurrentThread;
             SynchronizationContext.SetSynchronizationContext(_context);
-            IsRunning = true;
             try
             {
                 while (true)
@@ -106,7 +99,6 @@ namespace Topten.GuiKit
             {
                 lock (_lock)
                     _quit = false;
-                IsRunning = false;
                 _uiThread = null;
                 SynchronizationContext.SetSynchronizationContext(oldContext);
             }
@@ -120,30 +112,6 @@ namespace Topten.GuiKit
                 _quit = true;
                 Monitor.PulseAll(_lock);
             }
-        }
-
-        /// <summary>
-        /// Run posted work and due timers now, on the calling thread, without a loop
-        /// (for programs and tests that drive the UI thread themselves). Returns the count run.
-        /// </summary>
-        public static int DoEvents()
-        {
-            int count = 0;
-            while (true)
-            {
-                Action work = null;
-                lock (_lock)
-                {
-                    if (_queue.Count > 0)
-                        work = _queue.Dequeue();
-                }
-                if (work == null)
-                    break;
-                work();
-                count++;
-            }
-            count += Timer.FireDue();
-            return count;
         }
 
         /// <summary>Wake the loop so it recomputes its wait (a timer was added or changed).</summary>

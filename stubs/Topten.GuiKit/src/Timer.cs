@@ -98,7 +98,7 @@ namespace Topten.GuiKit
             }
         }
 
-        internal static int FireDue()
+        internal static void FireDue()
         {
             List<Timer> due;
             double now = TimeStamp;
@@ -127,7 +127,6 @@ namespace Topten.GuiKit
                     }
                 }
             }
-            return due.Count;
         }
     }
 }

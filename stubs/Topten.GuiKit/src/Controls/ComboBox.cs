@@ -35,11 +35,8 @@ namespace Topten.GuiKit
             set => SelectedItem = value >= 0 && value < Items.Count ? Items[value] : default(T);
         }
 
-        public event Action SelectionChanged;
-
         protected virtual string OnFormatItem(T item) => item?.ToString();
 
-        public string FormatItem(T item) => OnFormatItem(item);
 
         /// <summary>Select by user action: next/previous item (Up/Down keys).</summary>
         protected override void OnKey(Key key)
@@ -48,7 +45,6 @@ namespace Topten.GuiKit
             {
                 int i = Math.Clamp(SelectedIndex + (key.KeyCode == KeyCode.Down ? 1 : -1), 0, Items.Count - 1);
                 SelectedItem = Items[i];
-                SelectionChanged?.Invoke();
                 key.Handled = true;
                 return;
             }

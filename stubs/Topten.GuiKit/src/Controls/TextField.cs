@@ -6,7 +6,7 @@ namespace Topten.GuiKit
     /// <summary>
     /// A one-line text entry. Typed characters edit the text (focus selects it all, so typing
     /// replaces it), Backspace deletes, Return commits; Up/Down (or the spinner) step it.
-    /// Setting Text from code doesn't raise TextChanged; user edits do (OnTextChanged).
+    /// Setting Text from code doesn't call OnTextChanged; user edits do.
     /// </summary>
     public class TextField : View
     {
@@ -41,14 +41,9 @@ namespace Topten.GuiKit
         /// <summary>Steps the text: (text, delta) gives the new text (a Func&lt;string, int, string&gt;).</summary>
         public object SpinnerFunction { get; set; }
 
-        public event Action TextChanged;
-
         bool _selectAll;
 
-        protected virtual void OnTextChanged()
-        {
-            TextChanged?.Invoke();
-        }
+        protected virtual void OnTextChanged() { }
 
         /// <summary>Step the value: the spinner's arrows, or Up/Down.</summary>
         public void Spin(int delta)

@@ -51,8 +51,6 @@ namespace Topten.GuiKit
         /// <summary>How the text sits in the view (default: left, vertically centred).</summary>
         public Gravity TextAlignment { get; set; } = Gravity.CenterLeft;
 
-        public Color? TextColor { get; set; }
-
         protected class TextThemeData
         {
             public IColor TextColor;
@@ -69,7 +67,7 @@ namespace Topten.GuiKit
 
         protected Color ResolveTextColor()
         {
-            return TextColor ?? _themeData?.TextColor?.Resolve(ControlState) ?? Theme.TextColor;
+            return _themeData?.TextColor?.Resolve(ControlState) ?? Theme.TextColor;
         }
 
         protected override SizeI OnMeasureContent(ScaleFactor dpi, MeasureKind measureKind, int parentWidth, int parentHeight)

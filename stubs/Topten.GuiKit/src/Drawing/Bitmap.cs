@@ -38,14 +38,6 @@ namespace Topten.GuiKit
             return new BitmapDrawingContext(canvas, Scale);
         }
 
-        /// <summary>Write the image as a PNG file.</summary>
-        public void SavePng(string fileName)
-        {
-            using (var data = SKBitmap.Encode(SKEncodedImageFormat.Png, 100))
-            using (var fs = System.IO.File.Create(fileName))
-                data.SaveTo(fs);
-        }
-
         public void Dispose()
         {
             SKBitmap?.Dispose();

@@ -33,7 +33,6 @@ namespace Topten.GuiKit
         public static readonly Color White = new Color(255, 255, 255);
         public static readonly Color Red = new Color(255, 0, 0);
         public static readonly Color Green = new Color(0, 128, 0);
-        public static readonly Color Blue = new Color(0, 0, 255);
         public static readonly Color Gray = new Color(128, 128, 128);
         public static readonly Color Clear = new Color(0, 0, 0, 0);
 

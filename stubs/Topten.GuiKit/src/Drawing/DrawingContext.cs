@@ -32,12 +32,6 @@ namespace Topten.GuiKit
                 Canvas.DrawRect(r.ToSK(), paint);
         }
 
-        public void DrawLine(Vector a, Vector b, Color c, double width = 1)
-        {
-            using (var paint = new SKPaint { Color = c.ToSK(), IsStroke = true, StrokeWidth = (float)width, IsAntialias = true })
-                Canvas.DrawLine(a.ToSK(), b.ToSK(), paint);
-        }
-
         public void DrawDrawable(IDrawable d, Rectangle r)
         {
             d?.Draw(this, r, null);

@@ -13,14 +13,9 @@ namespace Topten.GuiKit
 
         public SKSurface Surface { get; }
 
-        /// <summary>Disposing a context that owns its surface releases it.</summary>
-        internal bool OwnsSurface;
-
         public override void Dispose()
         {
             Surface.Canvas.Flush();
-            if (OwnsSurface)
-                Surface.Dispose();
         }
     }
 }

@@ -5,7 +5,5 @@ namespace Topten.GuiKit
     {
         Custom,
         Separator,
-        Button,
-        Text,
     }
 }

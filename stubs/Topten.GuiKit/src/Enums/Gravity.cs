@@ -14,7 +14,6 @@ namespace Topten.GuiKit
         Left = 1,
         Right = 2,
         CenterH = Left | Right,
-        CenterHorizontal = CenterH,
         HorizontalMask = CenterH,
         Top = 4,
         Bottom = 8,
@@ -25,14 +24,10 @@ namespace Topten.GuiKit
         Center = CenterH | CenterV,
         TopLeft = Top | Left,
         TopCenter = Top | CenterH,
-        TopRight = Top | Right,
         CenterLeft = CenterV | Left,
         CentreLeft = CenterLeft,
         VCenterLeft = CenterLeft,
         CenterRight = CenterV | Right,
         CentreRight = CenterRight,
-        BottomLeft = Bottom | Left,
-        BottomCenter = Bottom | CenterH,
-        BottomRight = Bottom | Right,
     }
 }

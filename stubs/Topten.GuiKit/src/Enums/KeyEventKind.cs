@@ -6,7 +6,6 @@ namespace Topten.GuiKit
         KeyDown,
         Down = KeyDown,
         KeyUp,
-        Up = KeyUp,
         Character,
     }
 }

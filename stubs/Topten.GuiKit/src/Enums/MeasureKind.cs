@@ -5,6 +5,5 @@ namespace Topten.GuiKit
     public enum MeasureKind
     {
         Normal,
-        Minimum,
     }
 }

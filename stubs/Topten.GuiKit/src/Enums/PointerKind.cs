@@ -5,7 +5,5 @@ namespace Topten.GuiKit
     {
         Mouse,
         Touch,
-        Pen,
-        Keyboard,
     }
 }

@@ -3,8 +3,6 @@ namespace Topten.GuiKit
 {
     public enum ScrollBarStyle
     {
-        Auto,
         None,
-        Always,
     }
 }

@@ -5,7 +5,6 @@ namespace Topten.GuiKit
     public enum SelectMode
     {
         None,
-        Single,
         Extend,
         Toggle,
     }

@@ -8,7 +8,5 @@ namespace Topten.GuiKit
     {
         None = 0,
         HandledByView = 1,
-        Captured = 2,
-        PropagationStopped = 4,
     }
 }

@@ -74,8 +74,6 @@ namespace Topten.GuiKit
             return new Rectangle(Left - dx, Top - dy, Width + dx * 2, Height + dy * 2);
         }
 
-        public Rectangle Offset(double dx, double dy) => new Rectangle(Left + dx, Top + dy, Width, Height);
-
         public bool IntersectsWith(Rectangle r)
         {
             return r.Left < Right && Left < r.Right && r.Top < Bottom && Top < r.Bottom;

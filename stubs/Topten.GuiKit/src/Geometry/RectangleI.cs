@@ -33,10 +33,6 @@ namespace Topten.GuiKit
             set => Height = value - Top;
         }
 
-        public bool IsEmpty => Width <= 0 || Height <= 0;
-        public SizeI Size => new SizeI(Width, Height);
-        public VectorI TopLeft => new VectorI(Left, Top);
-
         public bool Contains(VectorI pt) => pt.X >= Left && pt.X < Right && pt.Y >= Top && pt.Y < Bottom;
 
         public RectangleI ApplyInsets(EdgeInsetsI e)

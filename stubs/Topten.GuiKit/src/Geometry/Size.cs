@@ -17,8 +17,6 @@ namespace Topten.GuiKit
 
         public static readonly Size Empty = new Size(0, 0);
 
-        public bool IsEmpty => Width <= 0 || Height <= 0;
-
         public static Size operator /(Size a, double f) => new Size(a.Width / f, a.Height / f);
         public static Size operator *(Size a, double f) => new Size(a.Width * f, a.Height * f);
         public static Size operator +(Size a, Size b) => new Size(a.Width + b.Width, a.Height + b.Height);

@@ -17,8 +17,6 @@ namespace Topten.GuiKit
 
         public static readonly SizeI Empty = new SizeI(0, 0);
 
-        public bool IsEmpty => Width <= 0 || Height <= 0;
-
         public static SizeI operator +(SizeI a, SizeI b) => new SizeI(a.Width + b.Width, a.Height + b.Height);
         public static bool operator ==(SizeI a, SizeI b) => a.Width == b.Width && a.Height == b.Height;
         public static bool operator !=(SizeI a, SizeI b) => !(a == b);

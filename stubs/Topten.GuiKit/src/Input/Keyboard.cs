@@ -9,7 +9,6 @@ namespace Topten.GuiKit
         public const int TabKey = 0x09;
         public const int ShiftKey = 0x10;
         public const int ControlKey = 0x11;
-        public const int AltKey = 0x12;
         public const int LeftArrowKey = 0x25;
         public const int RightArrowKey = 0x27;
 
@@ -43,18 +42,6 @@ namespace Topten.GuiKit
                     _pressed.Add(keyCode);
                 else
                     _pressed.Remove(keyCode);
-            }
-        }
-
-        public static KeyModifier Modifiers
-        {
-            get
-            {
-                var m = KeyModifier.None;
-                if (IsKeyPressed(ShiftKey)) m |= KeyModifier.Shift;
-                if (IsKeyPressed(ControlKey)) m |= KeyModifier.Control;
-                if (IsKeyPressed(AltKey)) m |= KeyModifier.Alt;
-                return m;
             }
         }
     }

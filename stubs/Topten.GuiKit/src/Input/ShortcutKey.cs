@@ -23,13 +23,10 @@ namespace Topten.GuiKit
             { "Delete", KeyCode.Delete }, { "Del", KeyCode.Delete },
         };
 
-        public static int TokenOf(int keyCode, KeyModifier modifiers)
+        static int TokenOf(int keyCode, KeyModifier modifiers)
         {
             return keyCode == 0 ? 0 : (keyCode & 0xFFFF) | ((int)modifiers << 16);
         }
-
-        /// <summary>The token of a key event (its code and modifiers).</summary>
-        public static int TokenOf(Key key) => TokenOf(key.KeyCode, key.Modifiers);
 
         /// <summary>Parse "Modifier+...+Key"; 0 when the text names no key.</summary>
         public static int ParseKeyToToken(string text)

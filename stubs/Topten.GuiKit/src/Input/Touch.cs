@@ -19,7 +19,6 @@ namespace Topten.GuiKit
 
         /// <summary>Where the touch is, in screen pixels.</summary>
         public Vector ScreenPixels { get; internal set; }
-        public Vector StartScreenPixels { get; internal set; }
 
         internal View CaptureView;
         internal View Transferred;

@@ -13,8 +13,7 @@ namespace Topten.GuiKit
 
         public ScrollView()
         {
-            HorizontalScrollbar = new ScrollBar(this, true);
-            VerticalScrollbar = new ScrollBar(this, false);
+            HorizontalScrollbar = new ScrollBar(this);
         }
 
         public View ContentView
@@ -30,7 +29,6 @@ namespace Topten.GuiKit
         }
 
         public ScrollBar HorizontalScrollbar { get; }
-        public ScrollBar VerticalScrollbar { get; }
         public ScrollBarStyle HorizontalScrollBarStyle { get; set; }
         public ScrollBarStyle VerticalScrollBarStyle { get; set; }
         public bool HorizontalMouseWheel { get; set; }
@@ -80,16 +78,6 @@ namespace Topten.GuiKit
             var s = _contentView.Measure(dpi, MeasureKind.Normal, b.Width, b.Height);
             var off = dpi.ToPixels(_offset);
             PlaceChild(_contentView, new RectangleI(b.Left + off.X, b.Top + off.Y, Math.Max(s.Width, b.Width), Math.Max(s.Height, b.Height)));
-        }
-
-        protected override void OnWheel(Vector pt, Vector delta)
-        {
-            OnUserScrollStarted();
-            if (HorizontalMouseWheel && delta.X == 0)
-                ScrollTo(new Vector(_offset.X + delta.Y * 20, _offset.Y));
-            else
-                ScrollTo(new Vector(_offset.X + delta.X * 20, _offset.Y + delta.Y * 20));
-            OnUserScrollFinished();
         }
     }
 }

@@ -12,7 +12,6 @@ namespace Topten.GuiKit
         public class Column
         {
             public string Title { get; set; }
-            public string Id { get; set; }
 
             double _width = 80;
             public double Width

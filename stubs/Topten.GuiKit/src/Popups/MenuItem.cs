@@ -3,7 +3,7 @@ using System;
 
 namespace Topten.GuiKit
 {
-    /// <summary>A menu item; Invoke() does what choosing it does.</summary>
+    /// <summary>A menu item; Clicked is what choosing it does.</summary>
     public class MenuItem
     {
         public MenuItem(string title)
@@ -13,7 +13,5 @@ namespace Topten.GuiKit
 
         public string Title { get; set; }
         public Action<MenuItem> Clicked;
-
-        public void Invoke() => Clicked?.Invoke(this);
     }
 }

@@ -16,10 +16,8 @@ namespace Topten.GuiKit
 
         public PopupWindow(bool modal)
         {
-            Modal = modal;
         }
 
-        public bool Modal { get; }
         public View Content { get; set; }
         public bool Transparent { get; set; }
         public string ThemeScope { get; set; }

@@ -151,13 +151,6 @@ namespace Topten.GuiKit
 
         internal void SendHostAttached() => OnHostAttached();
 
-        /// <summary>Send a message to this view and every descendant.</summary>
-        public void Broadcast(object obj)
-        {
-            foreach (var v in AllSubViews(true))
-                v.OnBroadcast(obj);
-        }
-
         protected virtual void OnBroadcast(object obj) { }
 
         #endregion
@@ -380,7 +373,6 @@ namespace Topten.GuiKit
 
         #region Measure and layout
 
-        bool _measureValid;
         bool _layoutValid;
 
         /// <summary>
@@ -414,7 +406,6 @@ namespace Topten.GuiKit
                 : content.Height;
             w = Math.Max(w, dpi.ToPixels(MinWidth));
             h = Math.Max(h, dpi.ToPixels(MinHeight));
-            _measureValid = true;
             return new SizeI(w, h);
         }
 
@@ -436,7 +427,6 @@ namespace Topten.GuiKit
 
         public void InvalidateMeasure()
         {
-            _measureValid = false;
             for (var v = this; v != null; v = v.Superview)
                 v._layoutValid = false;
             Invalidate();
@@ -465,8 +455,6 @@ namespace Topten.GuiKit
         {
             return new RectangleI(0, 0, FramePixels.Width, FramePixels.Height).ApplyInsets(DpiContent.ToPixels(Padding));
         }
-
-        internal RectangleI LayoutBounds => OnGetLayoutBounds();
 
         /// <summary>Place the subviews. A plain view leaves them where their frames put them; layouts override this.</summary>
         protected virtual void OnLayoutSubviews()
@@ -685,8 +673,6 @@ namespace Topten.GuiKit
             return AllSubViews(false).FirstOrDefault(x => x.TakesFocus && x.IsSuperVisible && x.Enabled);
         }
 
-        internal View ResolveFocusTarget() => FindViewToTakeFocus();
-
         /// <summary>Move the keyboard focus to this view (or the descendant it picks).</summary>
         public virtual bool TakeFocus(bool active)
         {
@@ -747,8 +733,6 @@ namespace Topten.GuiKit
             Cursor = CursorKind.Arrow;
         }
 
-        internal void SetCursorAt(Vector pt) => OnSetCursor(pt);
-
         #endregion
 
         #region Input
@@ -801,8 +785,6 @@ namespace Topten.GuiKit
                 Superview.OnWheel(ConvertCoordsTo(Superview, pt), delta);
         }
 
-        internal void DispatchWheel(Vector pt, Vector delta) => OnWheel(pt, delta);
-
         /// <summary>A key for the focused view; the base passes it on to the superview.</summary>
         protected virtual void OnKey(Key key)
         {
@@ -813,9 +795,6 @@ namespace Topten.GuiKit
 
         /// <summary>A key seen by each superview of the focused view (outermost first) before it gets it.</summary>
         protected virtual void OnPreviewKey(Key key) { }
-
-        internal void DispatchKey(Key key) => OnKey(key);
-        internal void DispatchPreviewKey(Key key) => OnPreviewKey(key);
 
         /// <summary>Deliver a key to this view as if typed while it had the focus.</summary>
         public void SendKey(Key key)
@@ -843,12 +822,9 @@ namespace Topten.GuiKit
 
         internal void DispatchContextMenu(PointerKind kind, View sub, Vector? pt) => OnContextMenu(kind, sub, pt);
 
-        /// <summary>Show a menu at a point; the stand-in records it on the host (no window).</summary>
+        /// <summary>Show a menu at a point; the stand-in has no menu window and shows none.</summary>
         public void TrackPopupMenu(Menu menu, Vector pt, PointerKind pointerKind)
         {
-            var host = ViewHost;
-            if (host != null)
-                host.LastMenu = menu;
         }
 
         #endregion
@@ -953,12 +929,9 @@ namespace Topten.GuiKit
 
         public RenderMode RenderMode { get; set; }
 
-        /// <summary>Mark this view as needing to be drawn again.</summary>
+        /// <summary>Mark this view as needing to be drawn again (the stand-in's host draws the whole tree on every Render).</summary>
         public void Invalidate()
         {
-            var host = ViewHost;
-            if (host != null)
-                host.NeedsRender = true;
         }
 
         /// <summary>Draw the view: the base draws the Background over the visible bounds.</summary>

@@ -24,7 +24,6 @@ namespace Topten.GuiKit
                 v.EnsureTheme();
             foreach (var v in root.AllSubViews(true))
                 v.SendHostAttached();
-            NeedsRender = true;
         }
 
         public View RootView { get; }
@@ -38,17 +37,9 @@ namespace Topten.GuiKit
         /// <summary>Top-left of this host in screen pixels.</summary>
         public VectorI ScreenOrigin { get; internal set; }
 
-        public bool NeedsRender { get; set; }
-
-        /// <summary>The last menu a view asked to show (there is no real menu window).</summary>
-        public Menu LastMenu { get; set; }
-
-        /// <summary>The touch last shown as a tap overlay (null when hidden).</summary>
-        public Touch TapOverlay { get; private set; }
-
+        /// <summary>Show (or hide, for null) a tap overlay: the stand-in draws none.</summary>
         public void ShowTapOverlay(Touch touch)
         {
-            TapOverlay = touch;
         }
 
         public SizeI SizePixels => Dpi.ToPixels(SizePoints);
@@ -73,7 +64,6 @@ namespace Topten.GuiKit
                 var ctx = new SkiaDrawingContext(surface, Dpi);
                 RootView.Render(ctx);
                 ctx.Dispose();
-                NeedsRender = false;
                 return surface.Snapshot();
             }
         }
@@ -181,7 +171,6 @@ namespace Topten.GuiKit
                 IsAlternate = alternate,
                 TapCount = tapCount,
                 ScreenPixels = new Vector(screen.X, screen.Y),
-                StartScreenPixels = new Vector(screen.X, screen.Y),
                 TargetView = target,
                 State = TouchState.Start,
             };
@@ -259,17 +248,6 @@ namespace Topten.GuiKit
             {
                 touch.IsFinished = true;
             }
-        }
-
-        /// <summary>Turn the mouse wheel over a point (points, host coordinates).</summary>
-        public void Wheel(Vector pt, Vector delta)
-        {
-            Layout();
-            var screen = ToScreen(pt);
-            var host = HostAt(this, screen);
-            var target = host.RootView.HitTest(PointerKind.Mouse, new VectorI(screen.X - host.ScreenOrigin.X, screen.Y - host.ScreenOrigin.Y), true);
-            if (target != null)
-                target.DispatchWheel(target.FromHostPixels(new Vector(screen.X - host.ScreenOrigin.X, screen.Y - host.ScreenOrigin.Y)), delta);
         }
 
         /// <summary>
