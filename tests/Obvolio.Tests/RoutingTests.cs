@@ -22,6 +22,23 @@ namespace Obvolio.Tests
 
         // Saves a song with a plugin "Piano" (any file loads as a stand-in plugin) fed from the
         // onscreen keyboard by a split route, and opens it
+        // Saves and opens a song holding a stand-in plugin (any file loads as one) of each name
+        static Song OpenSongWithPlugins(ObvolioApp app, string songName, params string[] pluginNames)
+        {
+            Directory.CreateDirectory(Folder);
+            var song = new Song();
+            foreach (var name in pluginNames)
+            {
+                var pluginFile = Path.Combine(Folder, name + ".dll");
+                File.WriteAllText(pluginFile, "stand-in plugin");
+                song.Objects.Add(new Plugin { Name = name, PluginPath = pluginFile });
+            }
+            var file = Path.Combine(Folder, songName + ".obvolioSong");
+            song.Save(file, true);
+            app.OpenSong(file, null);
+            return app.Song;
+        }
+
         static MidiRoute OpenSplitSong()
         {
             Directory.CreateDirectory(Folder);
@@ -163,18 +180,7 @@ namespace Obvolio.Tests
             {
                 try
                 {
-                    Directory.CreateDirectory(Folder);
-                    var song = new Song();
-                    foreach (var name in new[] { "Lead", "Pad" })
-                    {
-                        var pluginFile = Path.Combine(Folder, name + ".dll");
-                        File.WriteAllText(pluginFile, "stand-in plugin");
-                        song.Objects.Add(new Plugin { Name = name, PluginPath = pluginFile });
-                    }
-                    var file = Path.Combine(Folder, "Solo.obvolioSong");
-                    song.Save(file, true);
-                    app.OpenSong(file, null);
-                    song = app.Song;
+                    var song = OpenSongWithPlugins(app, "Solo", "Lead", "Pad");
                     var plugins = song.Objects.OfType<Plugin>().ToList();
                     foreach (var p in plugins)
                         p.Routes.Add(new AudioRoute { SourcePort = p.GetAudioSources(false).Single(), TargetKind = song.OutputPorts.Kind, TargetName = song.OutputPorts.Name, TargetPort = "Main Speakers" });
@@ -291,18 +297,7 @@ namespace Obvolio.Tests
             {
                 try
                 {
-                    Directory.CreateDirectory(Folder);
-                    var song = new Song();
-                    foreach (var name in new[] { "Echo", "Verb" })
-                    {
-                        var pluginFile = Path.Combine(Folder, name + ".dll");
-                        File.WriteAllText(pluginFile, "stand-in plugin");
-                        song.Objects.Add(new Plugin { Name = name, PluginPath = pluginFile });
-                    }
-                    var file = Path.Combine(Folder, "Loop.obvolioSong");
-                    song.Save(file, true);
-                    app.OpenSong(file, null);
-                    song = app.Song;
+                    var song = OpenSongWithPlugins(app, "Loop", "Echo", "Verb");
                     var echo = song.Objects.OfType<Plugin>().Single(x => x.Name == "Echo");
                     var verb = song.Objects.OfType<Plugin>().Single(x => x.Name == "Verb");
                     Func<string> states = () => $"{echo.Routes[0].State} {(echo.Routes[0].RouteFlags & RouteFlags.Circular) != 0}, {verb.Routes[0].State}";
