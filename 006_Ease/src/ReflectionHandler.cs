@@ -110,11 +110,11 @@ namespace Ease
             {
                 // The call runs on the main scheduler and its result is awaited here, so
                 // exceptions surface in this pipeline.
-                r = await Task.Factory.StartNew(() => _method.Invoke(_instance, p), CancellationToken.None, TaskCreationOptions.None, scheduler);
+                r = await Task.Factory.StartNew(() => _method.Invoke(_instance, BindingFlags.DoNotWrapExceptions, null, p, null), CancellationToken.None, TaskCreationOptions.None, scheduler);
             }
             else
             {
-                r = _method.Invoke(_instance, p);
+                r = _method.Invoke(_instance, BindingFlags.DoNotWrapExceptions, null, p, null);
             }
 
 

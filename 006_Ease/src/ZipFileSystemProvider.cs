@@ -90,7 +90,8 @@ namespace Ease
 				var fileName = i.FullName.Replace('/', Path.DirectorySeparatorChar);
 				// Add throws ArgumentException if two entries differ only in case, because lookups
 				// ignore case.
-				_files.Add(fileName, i);
+				if (!fileName.EndsWith(Path.DirectorySeparatorChar))
+					_files.Add(fileName, i);
 
                 // Extract and add folder names
                 var folderNames = fileName.Split(Path.DirectorySeparatorChar);

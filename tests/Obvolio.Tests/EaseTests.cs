@@ -149,6 +149,9 @@ namespace Obvolio.Tests
 
             [HttpPost, HttpRoute("/items")]
             public Task<string> Add(string name, int count) => Task.FromResult($"added {count} {name}");
+
+            [HttpRoute("/busy")]
+            public string Busy() => throw new HttpException(409, "busy");
         }
 
         [Fact]
@@ -163,6 +166,7 @@ namespace Obvolio.Tests
             // GET is not allowed on Add, and a missing int parameter declines the request.
             Assert.Equal(HttpStatusCode.NotFound, (await Get(host.Url + "/api/items?name=pens&count=3")).code);
             Assert.Equal(HttpStatusCode.NotFound, (await Send(HttpMethod.Post, host.Url + "/api/items?name=pens")).code);
+            Assert.Equal(HttpStatusCode.Conflict, (await Get(host.Url + "/api/busy")).code);
         }
 
         static string TempFolder()
@@ -217,6 +221,8 @@ namespace Obvolio.Tests
             {
                 using (var w = new StreamWriter(a.CreateEntry("index.html").Open())) w.Write("zip home");
                 using (var w = new StreamWriter(a.CreateEntry("css/site.css").Open())) w.Write("body{}");
+                a.CreateEntry("guide/");
+                using (var w = new StreamWriter(a.CreateEntry("guide/index.html").Open())) w.Write("guide");
             }
             var router = new Router();
             router.Mount("/ui/", new FileSystemHandler(new ZipFileSystemProvider(zip)));
@@ -231,6 +237,7 @@ namespace Obvolio.Tests
             using (var r = await Http.GetAsync(host.Url + "/ui/css"))
                 Assert.Equal("/ui/css/", r.Headers.Location.OriginalString);
             Assert.Equal(HttpStatusCode.NotFound, (await Get(host.Url + "/ui/nope.js")).code);
+            Assert.Equal((HttpStatusCode.OK, "guide"), await Get(host.Url + "/ui/guide/"));
         }
 
         [Fact]

@@ -378,6 +378,8 @@ namespace Obvolio.Tests
             var (code, body) = Post("/api/onscreenKeyboard/queryController", "{\"channel\":2,\"kind\":\"Controller\",\"controller\":11}");
             Assert.Equal(200, code);
             Assert.Equal(77, JsonDocument.Parse(body).RootElement.GetProperty("value").GetProperty("Value").GetInt32());
+            Post("/api/onscreenKeyboard/injectMidi", "{\"value\":{\"channel\":0,\"kind\":\"RpnCoarse\",\"controller\":5,\"value\":42}}");
+            Assert.Equal(42, JsonDocument.Parse(Post("/api/onscreenKeyboard/queryController", "{\"channel\":0,\"kind\":\"RpnCoarse\",\"controller\":5}").Body).RootElement.GetProperty("value").GetProperty("Value").GetInt32());
             Assert.Equal(200, Post("/api/onscreenKeyboard/injectMidi", "{\"value\":[240,67,16,247]}").Code);
             Assert.Equal(500, Post("/api/onscreenKeyboard/injectMidi", "{\"value\":\"junk\"}").Code);
             Assert.Equal(500, Post("/api/onscreenKeyboard/queryController", "{\"channel\":0,\"kind\":\"ChannelPressure\"}").Code);
@@ -475,6 +477,16 @@ namespace Obvolio.Tests
                 TestApp.Run(() => App.CloseSetList());
                 socket.Event(setList, "setListChanged", d => d.ValueKind == JsonValueKind.Null);
             }
+        }
+
+        [Fact]
+        public void OneShotSocketWatchIsRefusedAndTheValueStillChanges()
+        {
+            TestApp.Run(() => App.OpenSong(SongFile("Beta"), "Verse"));
+            using (var socket = new SocketClient())
+                Assert.Equal(500, socket.Call("POST", "/api/variables/watch", 0, "{\"pattern\":\"$(State)\"}").GetProperty("status").GetInt32());
+            Assert.Equal(200, Post("/api/songstates/loadStateByIndex", "{\"index\":1}").Code);
+            Assert.Equal(1, CurrentStateIndex());
         }
 
         [Fact]

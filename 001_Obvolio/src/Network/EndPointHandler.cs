@@ -313,7 +313,7 @@ namespace Obvolio.Network
         {
             get
             {
-                return _socketConnection != null;
+                return _socketConnection != null && epid != 0;
             }
         }
 

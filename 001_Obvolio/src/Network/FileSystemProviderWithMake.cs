@@ -50,11 +50,11 @@ namespace Obvolio.Network
 
             try
             {
-                p.StartInfo.FileName = "cmd.exe";
+                p.StartInfo.FileName = System.OperatingSystem.IsWindows() ? "cmd.exe" : "/bin/sh";
                 p.StartInfo.WorkingDirectory = SourceFolder;
                 // /C runs the command and exits. The command is wrapped in another pair of quotes
                 // so cmd keeps the inner quoted path intact.
-                p.StartInfo.Arguments = "/C \"" + fileWithToken + "\"";
+                p.StartInfo.Arguments = System.OperatingSystem.IsWindows() ? "/C \"" + fileWithToken + "\"" : "-c \"" + fileWithToken.Replace("\"", "\\\"") + "\"";
                 p.StartInfo.RedirectStandardError = true;
                 p.StartInfo.RedirectStandardOutput = true;
                 p.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;

@@ -76,7 +76,7 @@ namespace Obvolio.Network
 
         /// <summary>
         /// Clients send zero-based channels while the keyboard device takes one-based ones, so
-        /// channel 0 becomes 1. The controller number is only used by the two CC kinds.
+        /// channel 0 becomes 1. The controller number is used by the CC, RPN and NRPN kinds.
         /// </summary>
         private IValue ResolveValue(int channel, OnscreenKeyboardControllerKind kind, int controllerNumber)
         {
@@ -98,16 +98,16 @@ namespace Obvolio.Network
                     return _osk.pitchBend(channel + 1);
 
                 case OnscreenKeyboardControllerKind.RpnCoarse:
-                    return _osk.rpnCoarse(channel + 1);
+                    return _osk.rpnCoarse(controllerNumber, channel + 1);
 
                 case OnscreenKeyboardControllerKind.RpnFine:
-                    return _osk.rpnFine(channel + 1);
+                    return _osk.rpnFine(controllerNumber, channel + 1);
 
                 case OnscreenKeyboardControllerKind.NRpnCoarse:
-                    return _osk.nrpnCoarse(channel + 1);
+                    return _osk.nrpnCoarse(controllerNumber, channel + 1);
 
                 case OnscreenKeyboardControllerKind.NRpnFine:
-                    return _osk.nrpnFine(channel + 1);
+                    return _osk.nrpnFine(controllerNumber, channel + 1);
             }
             // Reached only for a kind not listed above, which turns an unknown kind into an error
             // for the client.

@@ -263,8 +263,8 @@ namespace Obvolio.Network
         public object RenderShowNote(ShowNote note)
         {
             // Resolve any tokens
-            string resolved = note.Text;
-            // Watched notes show their last resolved text; all other notes show their raw text.
+            string resolved = _vr.Resolve(note.Text);
+            // Watched notes show their last resolved text; all other notes are resolved here.
             if (_watchers.TryGetValue(note, out ShowNoteWatcher watcher))
                 resolved = watcher.Resolved;
 
