@@ -2081,9 +2081,9 @@ namespace Obvolio
 				var km=BindingPointKindMapping.Table[sourceKind, targetKind];
 
 				// A switch source resolves to a range of 0..0, so it is not mapped by range: it
-				// sends off/on as the target's minimum/maximum, or sets a switch target.
+				// sends off/on as the target's minimum/maximum.
 				if (km == BindingMappingKind.InvokeValueFromHighOneAndMapRange && sourcePoint.ConvertedKind == BindingPointKind.Switch)
-					return targetPoint.Kind == BindingPointKind.Switch ? BindingMappingKind.ToggleSwitch : BindingMappingKind.InvokeValueFromLowFive;
+					return BindingMappingKind.InvokeValueFromLowFive;
 
 				// Upgrade range mapping to relative controller delta if the source is a midi controller
 				if (km == BindingMappingKind.InvokeValueFromHighOneAndMapRange &&
@@ -2623,7 +2623,13 @@ namespace Obvolio
 								}
 								else
 								{
-									floatValue = (_boundTargetPoint.Object as IBindableValue).GetBindableValue(_boundTargetPoint.Id) == 0 ? 1 : 0;
+									try
+									{
+										floatValue = (_boundTargetPoint.Object as IBindableValue).GetBindableValue(_boundTargetPoint.Id) == 0 ? 1 : 0;
+									}
+									catch (NotImplementedException)
+									{
+									}
 								}
 								break;
 						}

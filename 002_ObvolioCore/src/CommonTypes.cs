@@ -127,7 +127,7 @@ namespace Obvolio.Core
         // The *ToSelect names fill the trigger-source row of the mapping table: a switch target
         // toggles (by latch mode), value targets step through the target sequence.
         KnobToSelect = InvokeValueFromHighPressed,
-        KnobToAdvance = InvokeValueFromHighOneAndMapRange,
+        KnobToAdvance = ToggleSwitch,
         KnobToTranspose = InvokeValueFromHighOneAndMapRange,
         KnobToBPM = InvokeValueFromHighOneAndMapRange,
         KnobToParameter = InvokeValueFromHighOneAndMapRange,

@@ -205,9 +205,8 @@ double curve_point(Obj* o, double x)
     switch (kind) {
     case 0: t = pow(t, k); break;                       /* ExpandCompress */
     case 1: t = 1 - pow(1 - t, k); break;              /* Enhance */
-    case 2: t = 1 - pow(t, k); break;                  /* InverseExpandCompress */
-    case 3: t = pow(1 - t, k); break;                  /* InverseEnhance */
-    case 5: t = 1 - t; break;                          /* InverseSelect */
+    case 2: t = pow(t, 1 / k); break;                  /* InverseExpandCompress */
+    case 3: t = 1 - pow(1 - t, 1 / k); break;          /* InverseEnhance */
     default: break;
     }
     return outMin + t * (outMax - outMin);

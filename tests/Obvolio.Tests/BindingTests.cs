@@ -33,6 +33,23 @@ namespace Obvolio.Tests
             return file;
         }
 
+        // A song made and saved by the program's own code, with the given bindings
+        static string SaveSong(string name, Action<Song> build, params string[] bindings)
+        {
+            var file = Path.Combine(Folder, name + ".obvolioSong");
+            TestApp.Run(() =>
+            {
+                Directory.CreateDirectory(Folder);
+                var song = new Song();
+                build(song);
+                song.Save(file, true);
+            });
+            var json = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(file));
+            json["bindings"] = Newtonsoft.Json.Linq.JArray.Parse("[" + string.Join(",", bindings) + "]");
+            File.WriteAllText(file, json.ToString());
+            return file;
+        }
+
         // Plays an event on the Main Keyboard environment port (into its loop input, ahead of its controller hook)
         internal static void PlayOnMainKeyboard(ObvolioApp app, MidiEvent e)
         {
@@ -373,10 +390,10 @@ namespace Obvolio.Tests
                 Assert.True(WaitFor(() => Math.Abs(parameter.Value - 1) < 1e-4));
                 TestApp.Run(() =>
                 {
-                    parameter.Value = 0.5;
+                    parameter.Value = 32 / 127.0;
                     parameter.FireChange();
                 });
-                Assert.True(WaitFor(() => Equals(osk.cc(33, 1).Value, 64)));
+                Assert.True(WaitFor(() => Equals(osk.cc(33, 1).Value, 32)));
             }
             finally
             {
@@ -464,6 +481,142 @@ namespace Obvolio.Tests
                     app.CloseSong();
                     app.Environment.MasterOutputGain = gain;
                 });
+            }
+        }
+
+        // A button toggles the transport between playing and paused, its playing state goes out as
+        // on/off, and a controller spreads over a rack's states
+        [Fact]
+        public void ButtonTogglesTransportPlayingGoesOutOnOffAndControllerSelectsRackStateScaled()
+        {
+            var app = TestApp.App;
+            var file = SaveSong("Toggles", song =>
+            {
+                song.InsertEmbeddedRack(new Rack());
+                var states = song.Objects.OfType<RackHost>().Single().Rack;
+                foreach (var name in new[] { "A", "B", "C" })
+                    states.InsertState(name, states.States.Count, null, false, false);
+            },
+                "{" + MainKeyboard + "\"sourceMidiEventKind\":\"ControlButton\",\"sourceController\":66,\"targetObject\":\"global.transport\",\"targetBindingPointName\":\"playPause\"}",
+                "{\"sourceObject\":\"global.transport\",\"sourceBindingPointName\":\"playing\"," + ToOnscreenKeyboard +
+                "\"targetBindingPointName\":\"Ch3\",\"targetMidiEventKind\":\"ControlChange\",\"targetParameter\":52}",
+                "{" + MainKeyboard + "\"sourceMidiEventKind\":\"ControlChange\",\"sourceController\":67,\"targetObject\":\"rackhost.Rack 1\",\"targetBindingPointName\":\"selectStateScaled\"}");
+            var osk = app.Environment.OnscreenKeyboardDevice;
+            Rack rack = null;
+            Action<int, int> press = (cc, value) => TestApp.Run(() => PlayOnMainKeyboard(app, MidiEvent.MakeController(0, cc, value)));
+            TestApp.Run(() =>
+            {
+                app.OpenSong(file, null);
+                rack = app.Song.Objects.OfType<RackHost>().Single().Rack;
+            });
+            try
+            {
+                press(66, 127);
+                press(66, 0);
+                Assert.True(WaitFor(() => app.Environment.MasterTransport.State == TransportState.Playing && Equals(osk.cc(52, 3).Value, 127)));
+                press(66, 127);
+                press(66, 0);
+                Assert.True(WaitFor(() => app.Environment.MasterTransport.State == TransportState.Paused && Equals(osk.cc(52, 3).Value, 0)));
+                press(67, 0);
+                Assert.True(WaitFor(() => rack.CurrentState.Name == "A"));
+                press(67, 64);
+                Assert.True(WaitFor(() => rack.CurrentState.Name == "B"));
+            }
+            finally
+            {
+                TestApp.Run(() =>
+                {
+                    app.Environment.MasterTransport.StopPlay();
+                    app.CloseSong();
+                });
+            }
+        }
+
+        // A continuous controller switches an on/off target on and off
+        [Fact]
+        public void ControllerSwitchesAnOnOffTargetOnAndOff()
+        {
+            var app = TestApp.App;
+            var file = WriteSong(Folder, "Switch",
+                "{" + MainKeyboard + "\"sourceMidiEventKind\":\"ControlChange\",\"sourceController\":17,\"targetObject\":\"plugin.Synth\",\"targetBindingPointName\":\"bypass\"}");
+            Plugin plugin = null;
+            TestApp.Run(() =>
+            {
+                app.OpenSong(file, null);
+                plugin = app.Song.Objects.OfType<Plugin>().Single();
+                PlayOnMainKeyboard(app, MidiEvent.MakeController(0, 17, 127));
+            });
+            try
+            {
+                Assert.True(WaitFor(() => plugin.AudioBypass));
+                TestApp.Run(() => PlayOnMainKeyboard(app, MidiEvent.MakeController(0, 17, 0)));
+                Assert.True(WaitFor(() => !plugin.AudioBypass));
+            }
+            finally
+            {
+                TestApp.Run(() => app.CloseSong());
+            }
+        }
+
+        // A note plays a media player, whose play point has no value to toggle from
+        [Fact]
+        public void NotePlaysTheMediaPlayer()
+        {
+            var app = TestApp.App;
+            var file = SaveSong("Media", song =>
+            {
+                var wav = Path.Combine(Folder, "Backing.wav");
+                File.WriteAllText(wav, "stand-in audio");
+                var p = new MediaPlayer { Name = "Player" };
+                p.CreateDefaultPorts();
+                song.Objects.Add(p);
+                p.AddFiles(new[] { new MediaFile { Name = "Backing", FileName = wav } });
+                p.SelectedFileIndex = 0;
+            },
+                "{" + MainKeyboard + "\"sourceMidiEventKind\":\"Note\",\"sourceController\":60,\"targetObject\":\"mediaPlayer.Player\",\"targetBindingPointName\":\"play\"}");
+            MediaPlayer player = null;
+            TestApp.Run(() =>
+            {
+                app.OpenSong(file, null);
+                player = app.Song.Objects.OfType<MediaPlayer>().Single();
+                PlayOnMainKeyboard(app, MidiEvent.MakeNoteOn(0, 60, 100));
+            });
+            try
+            {
+                Assert.True(WaitFor(() => player.TransportState == TransportState.Playing));
+            }
+            finally
+            {
+                TestApp.Run(() =>
+                {
+                    player.StopPlay();
+                    app.CloseSong();
+                });
+            }
+        }
+
+        // Over the web a program-kind point takes its integer and gives it back
+        [Fact]
+        public void ProgramPointIsInvokedAndQueriedOverTheWeb()
+        {
+            var app = TestApp.App;
+            var file = WriteSong(Folder, "WebProgram");
+            Plugin plugin = null;
+            TestApp.Run(() =>
+            {
+                app.OpenSong(file, null);
+                plugin = app.Song.Objects.OfType<Plugin>().Single();
+            });
+            try
+            {
+                Assert.Equal(200, WebRemoteTests.Post("/api/bindings/invoke", "{\"name\":\"global.indexedPlugin.selectPresetByProgram\",\"indicies\":[0,0],\"value\":2}").Code);
+                Assert.True(WaitFor(() => plugin.SelectedProgram == 2));
+                var body = WebRemoteTests.Post("/api/bindings/query", "{\"name\":\"global.indexedPlugin.selectedPresetIndex\",\"indicies\":[0,0]}").Body;
+                Assert.Equal(2, System.Text.Json.JsonDocument.Parse(body).RootElement.GetProperty("value").GetInt32());
+            }
+            finally
+            {
+                TestApp.Run(() => app.CloseSong());
             }
         }
     }

@@ -82,7 +82,7 @@ namespace Obvolio.Tests
             return ((int)r.StatusCode, r.Content.ReadAsStringAsync().Result);
         }
 
-        static (int Code, string Body) Post(string path, string json = "{}")
+        internal static (int Code, string Body) Post(string path, string json = "{}")
         {
             var r = Http.PostAsync(path, new StringContent(json, Encoding.UTF8, "application/json")).Result;
             return ((int)r.StatusCode, r.Content.ReadAsStringAsync().Result);

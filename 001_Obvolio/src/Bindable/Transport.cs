@@ -445,8 +445,8 @@ namespace Obvolio.Bindable
                 yield return new BindingPoint((int)ID.Play, "play", Translation.T("Play"), BindingPointKind.Value);
                 yield return new BindingPoint((int)ID.Pause, "pause", Translation.T("Pause"), BindingPointKind.Value);
                 yield return new BindingPoint((int)ID.Stop, "stop", Translation.T("Stop"), BindingPointKind.Value);
-                yield return new BindingPoint((int)ID.PlayPause, "playPause", Translation.T("Play/Pause"));
-                yield return new BindingPoint((int)ID.PlayStop, "playStop", Translation.T("Play/Stop"));
+                yield return new BindingPoint((int)ID.PlayPause, "playPause", Translation.T("Play/Pause"), BindingPointKind.Toggle);
+                yield return new BindingPoint((int)ID.PlayStop, "playStop", Translation.T("Play/Stop"), BindingPointKind.Toggle);
             }
 
             if (sources)
@@ -460,12 +460,12 @@ namespace Obvolio.Bindable
                 yield return new BindingPoint((int)ID.TriggerPosition, "triggerPosition", Translation.T("On Position"), BindingPointKind.Value) { ParameterKind = BindingPointParameterKind.Transport, IsEvent = true };
                 yield return new BindingPoint((int)ID.TriggerCrossPosition, "triggerCrossPosition", Translation.T("On Cross Position"), BindingPointKind.Value) { ParameterKind = BindingPointParameterKind.Transport, IsEvent = true };
                 yield return new BindingPoint((int)ID.TriggerSection, "triggerInSection", Translation.T("On Section"), BindingPointKind.Value) { ParameterKind = BindingPointParameterKind.Transport, IsEvent= true };
-                yield return new BindingPoint((int)ID.TriggerAfterPosition, "triggerAfterPosition", Translation.T("Is After Position")) { ParameterKind = BindingPointParameterKind.Transport, IsEvent = true };
-                yield return new BindingPoint((int)ID.TriggerBeforePosition, "triggerBeforePosition", Translation.T("Is Before Position")) { ParameterKind = BindingPointParameterKind.Transport, IsEvent = true };
-                yield return new BindingPoint((int)ID.TriggerInRange, "triggerInRange", Translation.T("Is In Range")) { ParameterKind = BindingPointParameterKind.TransportRange, IsEvent = true };
-                yield return new BindingPoint((int)ID.Playing, "playing", Translation.T("Is Playing"));
-                yield return new BindingPoint((int)ID.Paused, "paused", Translation.T("Is Paused"));
-                yield return new BindingPoint((int)ID.Stopped, "stopped", Translation.T("Is Stopped"));
+                yield return new BindingPoint((int)ID.TriggerAfterPosition, "triggerAfterPosition", Translation.T("Is After Position"), BindingPointKind.Switch) { ParameterKind = BindingPointParameterKind.Transport, IsEvent = true };
+                yield return new BindingPoint((int)ID.TriggerBeforePosition, "triggerBeforePosition", Translation.T("Is Before Position"), BindingPointKind.Switch) { ParameterKind = BindingPointParameterKind.Transport, IsEvent = true };
+                yield return new BindingPoint((int)ID.TriggerInRange, "triggerInRange", Translation.T("Is In Range"), BindingPointKind.Switch) { ParameterKind = BindingPointParameterKind.TransportRange, IsEvent = true };
+                yield return new BindingPoint((int)ID.Playing, "playing", Translation.T("Is Playing"), BindingPointKind.Toggle);
+                yield return new BindingPoint((int)ID.Paused, "paused", Translation.T("Is Paused"), BindingPointKind.Toggle);
+                yield return new BindingPoint((int)ID.Stopped, "stopped", Translation.T("Is Stopped"), BindingPointKind.Toggle);
                 yield return new BindingPoint((int)ID.State, "state", Translation.T("State"), BindingPointKind.Range);
                 yield return new BindingPoint((int)ID.Tempo, "tempo", Translation.T("Tempo"), BindingPointKind.Continuous);
                 yield return new BindingPoint((int)ID.TimeSignatureNumerator, "timeSignatureNumerator", Translation.T("Time Signature Numerator"), BindingPointKind.Range);
@@ -473,9 +473,9 @@ namespace Obvolio.Bindable
                 yield return new BindingPoint((int)ID.TimeSignatureDenominator2Power, "timeSignatureDenominator2Power", Translation.T("Time Signature Denominator (2^n)"), BindingPointKind.Range);
                 yield return new BindingPoint((int)ID.TempoLeds, "tempoLeds", Translation.T("Tempo LEDs"), BindingPointKind.Range);
                 yield return new BindingPoint((int)ID.CurrentBeat, "currentBeat", Translation.T("Current Beat"), BindingPointKind.Range);
-                yield return new BindingPoint((int)ID.FlasherBeat, "flasherBeat", Translation.T("Beat Flasher"));
-                yield return new BindingPoint((int)ID.FlasherMeasure, "flasherMeasure", Translation.T("Measure Flasher"));
-                yield return new BindingPoint((int)ID.FlasherMeasureOrBeat, "flasherMeasureOrBeat", Translation.T("Measure Or Beat Flasher"));
+                yield return new BindingPoint((int)ID.FlasherBeat, "flasherBeat", Translation.T("Beat Flasher"), BindingPointKind.Toggle);
+                yield return new BindingPoint((int)ID.FlasherMeasure, "flasherMeasure", Translation.T("Measure Flasher"), BindingPointKind.Toggle);
+                yield return new BindingPoint((int)ID.FlasherMeasureOrBeat, "flasherMeasureOrBeat", Translation.T("Measure Or Beat Flasher"), BindingPointKind.Toggle);
             }
         }
 

@@ -588,6 +588,7 @@ namespace Obvolio.Network
                     }
 
                 case BindingPointKind.Integer:
+                case BindingPointKind.Program:
                 case BindingPointKind.ListItem:
                 case BindingPointKind.ListShow:
                 case BindingPointKind.ListShowIndex:
@@ -693,6 +694,7 @@ namespace Obvolio.Network
                     return ((IBindableValue)bpi).GetBindableValue(bp.Id);
 
                 case BindingPointKind.Integer:
+                case BindingPointKind.Program:
                 case BindingPointKind.ListItem:
                 case BindingPointKind.ListShow:
                 case BindingPointKind.ListShowIndex:

@@ -299,14 +299,14 @@ namespace Obvolio.Racks
                 yield return new BindingPoint((long)ID.Running, "running", Translation.T("Running/Suspended"), BindingPointKind.OnOff);
                 yield return new BindingPoint((long)ID.NextState, "nextState", Translation.T("Next State"), BindingPointKind.Trigger);
                 yield return new BindingPoint((long)ID.PreviousState, "previousState", Translation.T("Previous State"), BindingPointKind.Trigger);
-                yield return new BindingPoint((long)ID.SelectStateScaled, "selectStateScaled", Translation.T("Select State Scaled"));
+                yield return new BindingPoint((long)ID.SelectStateScaled, "selectStateScaled", Translation.T("Select State Scaled"), BindingPointKind.Scaled);
                 yield return new BindingPoint((long)ID.SelectStateByProgram, "selectStateByProgram", Translation.T("Select State By Program"), BindingPointKind.Program);
                 yield return new BindingPoint((long)ID.SelectStateByIndex, "selectStateByIndex", Translation.T("Select State By Index"), BindingPointKind.Program);
             }
 
             if (sources)
             {
-                yield return new BindingPoint((long)ID.SelectStateScaled, "selectStateScaled", Translation.T("Selected State Scaled"));
+                yield return new BindingPoint((long)ID.SelectStateScaled, "selectStateScaled", Translation.T("Selected State Scaled"), BindingPointKind.Scaled);
                 yield return new BindingPoint((long)ID.SelectStateByProgram, "selectStateByProgram", Translation.T("Selected State Program"), BindingPointKind.Program);
                 yield return new BindingPoint((long)ID.SelectStateByIndex, "selectStateByIndex", Translation.T("Selected State Index"), BindingPointKind.Program);
                 yield return new BindingPoint((long)ID.SelectedStateName, "selectedStateName", Translation.T("Selected State Name"), BindingPointKind.String);
