@@ -518,9 +518,9 @@ namespace Obvolio.Tests
                 press(66, 0);
                 Assert.True(WaitFor(() => app.Environment.MasterTransport.State == TransportState.Paused && Equals(osk.cc(52, 3).Value, 0)));
                 press(67, 0);
-                Assert.True(WaitFor(() => rack.CurrentState.Name == "A"));
+                Assert.True(WaitFor(() => rack.CurrentState?.Name == "A"));
                 press(67, 64);
-                Assert.True(WaitFor(() => rack.CurrentState.Name == "B"));
+                Assert.True(WaitFor(() => rack.CurrentState?.Name == "B"));
             }
             finally
             {
