@@ -19,10 +19,10 @@ namespace DarkView.ast
 
 		internal override void Dump(int iIndent)
 		{
-			DumpLine(iIndent, "{");
+			DumpLine(iIndent, "{{");
 			foreach (Statement s in m_statements)
 				s.Dump(iIndent+1);
-			DumpLine(iIndent, "}");
+			DumpLine(iIndent, "}}");
 		}
 
 		/// <summary>

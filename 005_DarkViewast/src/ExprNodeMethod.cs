@@ -45,9 +45,10 @@ namespace DarkView.ast
 				try
 				{
 					Type t = target.GetType();
-					// Calls through reflection directly, so an IDynamic target's own InvokeMethod
-					// is not consulted on this path.
-					result = t.InvokeMember(MethodName, BindingFlags.InvokeMethod, Type.DefaultBinder, target, Params);
+					// An IDynamic target gets first try; if it declines, reflection is used.
+					IDynamic id = target as IDynamic;
+					if (id == null || !id.InvokeMethod(MethodName, Params, out result))
+						result = t.InvokeMember(MethodName, BindingFlags.InvokeMethod, Type.DefaultBinder, target, Params);
 				}
 				catch (Exception x)
 				{

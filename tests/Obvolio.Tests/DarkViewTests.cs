@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using System.Linq;
 using DarkView;
 using DarkView.ast;
 using Xunit;
@@ -72,6 +74,46 @@ namespace Obvolio.Tests
             Assert.Throws<UndefinedError>(() => Var("Missing").Evaluate(r));
             // A call on a null value is a hard error, not an undefined one.
             Assert.Throws<CompileError>(() => new ExprNodeMethod(B, Lit(null), "ToString").EvaluateBool(r));
+        }
+
+        [Fact]
+        public void MethodThroughTheOuterScopeIsFound()
+        {
+            // The outer scope proxy is an IDynamic object
+            var greet = new ExprNodeMethod(B, new ExprNodeOuter(B, 1), "Greet");
+            greet.Arguments.Add(Lit("Bob"));
+            Assert.Equal("Hello Bob", greet.Evaluate(new Renderer(new StringWriter(), new Site(), new Page())));
+        }
+
+        [Fact]
+        public void IntComputedByAnOperatorPassesToAnIntParameter()
+        {
+            var r = new Renderer(new StringWriter(), new Page());
+            var substring = new ExprNodeMethod(B, Var("Name"), "Substring");
+            substring.Arguments.Add(new ExprNodeBinary(B, OperatorTypes.subtract, Var("Count"), Lit(2)));
+            Assert.Equal("orld", substring.Evaluate(r));
+        }
+
+        [Fact]
+        public void LazySequenceTestsTrueWhenItHasAnItem()
+        {
+            var r = new Renderer(new StringWriter(), new Page());
+            Assert.True(Lit(Enumerable.Range(0, 2).Where(x => x > 0)).EvaluateBool(r));
+            Assert.False(Lit(Enumerable.Range(0, 2).Where(x => x > 5)).EvaluateBool(r));
+        }
+
+        [Fact]
+        public void CodeBlockDumpsItsBraces()
+        {
+            var block = new CodeBlock(B);
+            block.AddStatement(new StatementContent(B, "Hi"));
+            var old = Console.Out;
+            var w = new StringWriter();
+            Console.SetOut(w);
+            try { block.Dump(1); }
+            finally { Console.SetOut(old); }
+            Assert.StartsWith("    {" + System.Environment.NewLine, w.ToString());
+            Assert.EndsWith("    }" + System.Environment.NewLine, w.ToString());
         }
     }
 }

@@ -52,11 +52,11 @@ namespace DarkView
 				long b = Convert.ToInt64(rhs);
 				switch (op)
 				{
-					case OperatorTypes.add: return a + b;
-					case OperatorTypes.subtract: return a - b;
-					case OperatorTypes.multiply: return a * b;
-					case OperatorTypes.divide: return a / b;
-					case OperatorTypes.modulus: return a % b;
+					case OperatorTypes.add: return IntOrLong(lhs, rhs, a + b);
+					case OperatorTypes.subtract: return IntOrLong(lhs, rhs, a - b);
+					case OperatorTypes.multiply: return IntOrLong(lhs, rhs, a * b);
+					case OperatorTypes.divide: return IntOrLong(lhs, rhs, a / b);
+					case OperatorTypes.modulus: return IntOrLong(lhs, rhs, a % b);
 				}
 			}
 			else
@@ -83,7 +83,7 @@ namespace DarkView
 					return !(bool)rhs;
 				case OperatorTypes.negate:
 					if (IsInteger(rhs))
-						return -Convert.ToInt64(rhs);
+						return IntOrLong(rhs, rhs, -Convert.ToInt64(rhs));
 					if (IsNumber(rhs))
 						return -Convert.ToDouble(rhs);
 					break;
@@ -122,6 +122,14 @@ namespace DarkView
 				return false;
 			var tc = Type.GetTypeCode(o.GetType());
 			return tc >= TypeCode.SByte && tc <= TypeCode.UInt64;
+		}
+
+		// As in C#, operands no wider than int give an int.
+		static object IntOrLong(object lhs, object rhs, long v)
+		{
+			if (Type.GetTypeCode(lhs.GetType()) <= TypeCode.Int32 && Type.GetTypeCode(rhs.GetType()) <= TypeCode.Int32)
+				return (int)v;
+			return v;
 		}
 
 		static Exception BadOperands(OperatorTypes op, object lhs, object rhs)

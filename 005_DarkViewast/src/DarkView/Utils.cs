@@ -190,9 +190,6 @@ namespace DarkView
 			if (e!=null)
 			{
 				IEnumerator es=e.GetEnumerator();
-				// Reset is called before MoveNext so a fresh enumerator starts at the first item;
-				// only one element is read.
-				es.Reset();
 				return es.MoveNext();
 			}
 
