@@ -319,7 +319,7 @@ static intptr_t dispatch(Obj* o, int id, Val* v)
         }
         return 0;
     case K_AudioPlayer: case K_MidiPlayer: return player_invoke(o, id, v);
-    case K_Track: return id == 0 ? (intptr_t)o : 0;
+    case K_Track: return track_invoke(o, id);
     case K_ExecutionGroup:
         if (id == 2 || id == 3) {                       /* AddNode / RemoveNode */
             Obj* n = live(v->p);

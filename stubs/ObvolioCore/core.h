@@ -136,5 +136,7 @@ intptr_t recorder_invoke(Obj* o, int id, Val* v);
 int read_activity(Obj* o, int engineOut);
 intptr_t handler_invoke(Obj* o, int id, Val* v);
 double curve_point(Obj* o, double x);
+intptr_t track_invoke(Obj* o, int id);
+void player_midi(Obj* player, int64_t from, int64_t to, int sr, double tempo);
 
 #endif

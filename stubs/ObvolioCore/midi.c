@@ -208,7 +208,7 @@ static int entry_matches(Obj* en, const CtlEvent* ce)
     return ctl < 0 || ce->controller < 0 || ctl == ce->controller;
 }
 
-static int g_stamp, g_stamps; /* one per sending: an object takes an event once */
+static int g_stamp, g_stamps; /* one per sending: marks the objects on its current path */
 static int g_depth;
 static int g_engineIn, g_engineOut;
 
@@ -361,10 +361,8 @@ static void forward(Obj* x, const MIDIEVENT* e)
 }
 
 /* o receives e: it acts on it, then passes it (or what it made of it) downstream. */
-void midi_receive(Obj* o, const MIDIEVENT* in)
+static void receive(Obj* o, const MIDIEVENT* in)
 {
-    if (!o || o->dead || g_depth > 32 || o->stamp == g_stamp) return;
-    o->stamp = g_stamp;
     MIDIEVENT ev = *in;
     int ch = ev.b1 & 0x0F, type = ev.b1 & 0xF0, chanMsg = ev.b1 >= 0x80 && ev.b1 < 0xF0;
     switch (o->kind) {
@@ -418,6 +416,16 @@ void midi_receive(Obj* o, const MIDIEVENT* in)
     g_depth++;
     forward(o, &ev);
     g_depth--;
+}
+
+/* An object on the current path is not entered again: that would be a loop. */
+void midi_receive(Obj* o, const MIDIEVENT* in)
+{
+    if (!o || o->dead || g_depth > 32 || o->stamp == g_stamp) return;
+    int prev = o->stamp;
+    o->stamp = g_stamp;
+    receive(o, in);
+    o->stamp = prev;
 }
 
 void midi_deliver(Obj* from, const MIDIEVENT* e)
@@ -633,5 +641,78 @@ intptr_t recorder_invoke(Obj* c, int id, Val* v)
     case 6: return (intptr_t)(rec_elapsed(c) * node_sample_rate(c) / node_buffer_size(c));   /* GetRecordedCycles */
     case 7: return c->recording;                                   /* GetIsRecording */
     default: return 0;
+    }
+}
+
+/* ---- MIDI file player: its one track is the whole file (every MTrk chunk), timed at the transport's tempo ---- */
+static uint32_t read_vlq(const uint8_t* b, long* q, long end)
+{
+    uint32_t v = 0;
+    while (*q < end) { uint8_t c = b[(*q)++]; v = v << 7 | (c & 0x7F); if (!(c & 0x80)) break; }
+    return v;
+}
+
+/* Counts the channel events of the track's file that fall in [from, to) samples, sending them when send is set. */
+static int file_events(Obj* track, int64_t from, int64_t to, int sr, double tempo, int send)
+{
+    char* path = c16utf8(track->parent ? vs(track->parent, 2000) : NULL);
+    FILE* f = fopen(path, "rb");
+    free(path);
+    if (!f) return 0;
+    fseek(f, 0, SEEK_END);
+    long len = ftell(f);
+    fseek(f, 0, SEEK_SET);
+    uint8_t* b = malloc(len > 0 ? len : 1);
+    len = (long)fread(b, 1, len > 0 ? len : 0, f);
+    fclose(f);
+    int n = 0, ppq = len >= 14 ? b[12] << 8 | b[13] : 0;
+    if (ppq <= 0 || ppq >= 0x8000) ppq = 480;
+    for (long p = len >= 14 && memcmp(b, "MThd", 4) == 0 ? 8 + (long)(b[4] << 24 | b[5] << 16 | b[6] << 8 | b[7]) : len; p + 8 <= len;) {
+        long end = p + 8 + (long)((uint32_t)b[p + 4] << 24 | b[p + 5] << 16 | b[p + 6] << 8 | b[p + 7]), q = p + 8;
+        if (end > len || end < q) end = len;
+        uint64_t tick = 0;
+        uint8_t status = 0;
+        while (memcmp(b + p, "MTrk", 4) == 0 && q < end) {
+            tick += read_vlq(b, &q, end);
+            if (q >= end) break;
+            uint8_t s = b[q] < 0x80 ? status : b[q++];
+            if (s == 0xFF || s == 0xF0 || s == 0xF7) {              /* meta and sysex: skipped */
+                if (s == 0xFF) q++;
+                uint32_t k = read_vlq(b, &q, end);
+                q += k;
+                status = 0;
+                continue;
+            }
+            if (s < 0x80 || s > 0xEF) break;
+            status = s;
+            int nb = (s & 0xE0) == 0xC0 ? 1 : 2;                    /* program change, channel pressure */
+            if (q + nb > end) break;
+            int64_t at = (int64_t)(tick * 60.0 * sr / (ppq * tempo));
+            if (at >= from && at < to) {
+                n++;
+                MIDIEVENT e = { s, b[q], nb > 1 ? b[q + 1] : 0, 0, 0, NULL, 0 };
+                if (send) midi_send(track, &e);
+            }
+            q += nb;
+        }
+        p = end;
+    }
+    free(b);
+    return n;
+}
+
+intptr_t track_invoke(Obj* o, int id)
+{
+    if (id == 0) return (intptr_t)o;                                /* AsIMidiSource */
+    if (id == 3) return file_events(o, 0, INT64_MAX, 48000, 120.0, 0) > 0;   /* GetShouldRoute: it holds events */
+    return 0;
+}
+
+/* The player's transport moved from 'from' to 'to' (samples): its tracks send the events in between. */
+void player_midi(Obj* player, int64_t from, int64_t to, int sr, double tempo)
+{
+    for (int i = 0; i < obj_count(); i++) {
+        Obj* t = obj_at(i);
+        if (!t->dead && t->kind == K_Track && t->parent == player) file_events(t, from, to, sr, tempo, 1);
     }
 }

@@ -244,7 +244,8 @@ static int load_chunk(Obj* o, const uint8_t* b, int len, int bank)
 {
     Plugin* p = P(o);
     if (len < 32 || memcmp(b, "CcnK", 4) != 0) return 1;
-    if (memcmp(b + 8, bank ? "FBCh" : "FPCh", 4) != 0) return 1;
+    if (memcmp(b + 8, "FPCh", 4) == 0) bank = 0;        /* a program given to a bank load: the current program */
+    else if (!bank || memcmp(b + 8, "FBCh", 4) != 0) return 1;
     int count = (int)get32(b + 24), program = (int)get32(b + 28), n = 32;
     if (count < 1 || count > MAXPROG || program < 0 || program >= MAXPROG) return 1;
     if (bank) {

@@ -103,6 +103,8 @@ static void check_triggers(Obj* t, int64_t pos)
             if (was != is) h(is);
         }
     }
+    Obj* c = client_of(t);                                     /* a MIDI player sends the events passed */
+    if (c && c->kind == K_MidiPlayer && t->tstate == 1) player_midi(c, pos < last ? 0 : last, pos, node_sample_rate(t), tempo_of(t));
     t->lastPos = pos;
 }
 

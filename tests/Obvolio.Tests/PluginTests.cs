@@ -148,6 +148,55 @@ namespace Obvolio.Tests
         }
 
         [Fact]
+        public void AMidiFileAddedToAMediaPlayerPlaysToItsDefaultPort()
+        {
+            var app = TestApp.App;
+            var received = new List<(int, int)>();
+            MediaPlayer player = null;
+            IObjectWithMidiMonitor port = null;
+            string portName = null;
+            TestApp.Run(() =>
+            {
+                Directory.CreateDirectory(Folder);
+                var mid = Path.Combine(Folder, "Bass.mid");
+                File.WriteAllBytes(mid, new byte[]
+                {
+                    0x4D, 0x54, 0x68, 0x64, 0, 0, 0, 6, 0, 0, 0, 1, 0x01, 0xE0,               // one track, 480 ticks a beat
+                    0x4D, 0x54, 0x72, 0x6B, 0, 0, 0, 12, 0, 0x90, 40, 100, 0x10, 0x80, 40, 0, 0, 0xFF, 0x2F, 0,
+                });
+                var song = new Song();
+                var p = new MediaPlayer { Name = "Player" };
+                p.CreateDefaultPorts();
+                song.Objects.Add(p);
+                p.AddFiles(MediaPlayer.CreateFiles(p, p.Files, new[] { mid }).ToList());
+                p.SelectedFileIndex = 0;
+                var file = Path.Combine(Folder, "MidiMedia.obvolioSong");
+                song.Save(file, true);
+                app.OpenSong(file, null);
+                player = app.Song.Objects.OfType<MediaPlayer>().Single();
+                portName = player.Files.Single().MidiPortAssignments.Single().PortName;
+                port = player.MidiPorts.Single();
+                port.StartMonitoring(port.DefaultProbePoint, e => received.Add((e.b1, e.b2)));
+                player.Play();
+            });
+            try
+            {
+                System.Threading.Thread.Sleep(100);
+                TestApp.Run(() => { var ti = player.ConnectedFile.FilePlayer.Transport.TimeInfo; });     // the stand-in plays as its position is read
+            }
+            finally
+            {
+                TestApp.Run(() =>
+                {
+                    port.StopMonitoring(port.DefaultProbePoint);
+                    app.CloseSong();
+                });
+            }
+            Assert.Equal("MIDI Out", portName);
+            Assert.Equal(new[] { (0x90, 40), (0x80, 40) }, received);
+        }
+
+        [Fact]
         public void ABankFileReplacesAPluginWithThePluginItWasSavedFrom()
         {
             var app = TestApp.App;

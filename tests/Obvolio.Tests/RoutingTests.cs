@@ -101,6 +101,32 @@ namespace Obvolio.Tests
         }
 
         [Fact]
+        public void EachRouteOfALayerDeliversItsCopyToThePlugin()
+        {
+            var app = TestApp.App;
+            var received = new List<int>();
+            TestApp.Run(() =>
+            {
+                try
+                {
+                    var song = OpenSongWithPlugins(app, "Layer", "Piano");
+                    song.InputPorts.Routes.Add(new MidiRoute { SourcePort = "Onscreen Keyboard", TargetKind = RoutableObjectKind.Plugin, TargetName = "Piano", TargetPort = "MIDI In", Transpose = 12 });
+                    song.InputPorts.Routes.Add(new MidiRoute { SourcePort = "Onscreen Keyboard", TargetKind = RoutableObjectKind.Plugin, TargetName = "Piano", TargetPort = "MIDI In" });
+                    var port = (IObjectWithMidiMonitor)song.Objects.OfType<Plugin>().Single().MidiPorts.OfType<PluginMidiPortIn>().Single();
+                    port.StartMonitoring(port.DefaultProbePoint, e => received.Add(e.b2));
+                    app.Environment.OnscreenKeyboardDevice.Injector.Inject(MidiEvent.MakeNoteOn(0, 60, 100));
+                    port.StopMonitoring(port.DefaultProbePoint);
+                }
+                finally
+                {
+                    app.CloseSong();
+                }
+            });
+
+            Assert.Equal(new[] { 60, 72 }, received.OrderBy(x => x));
+        }
+
+        [Fact]
         public void KeyRangesOfTheSongAreServedAndChangesAreCoalesced()
         {
             var app = TestApp.App;
