@@ -298,6 +298,165 @@ namespace Obvolio.Tests
         }
 
         [Fact]
+        public void WiringView_DroppingWireEndOnAnotherPortRetargetsIt()
+        {
+            var site = new WiringSite();
+            var view = new WiringView { Site = site, PortsVisible = false };
+            var host = new ViewHost(new FrameLayout { InitSubViews = new View[] { view } }, 800, 400);
+            var a = new Box("a") { Position = new Vector(120, 100) };
+            var b = new Box("b") { Position = new Vector(420, 60) };
+            var c = new Box("c") { Position = new Vector(420, 250) };
+            foreach (var x in new[] { a, b, c })
+                view.AddComponent(x);
+            var wire = new Wire(a, "Out", b, "In", "audio");
+            view.AddWire(wire);
+            view.SetSelection(wire);
+
+            // A collapsed box's input is the middle of its left side (boxes are 150 wide)
+            host.Drag(new Vector(345, 60), new Vector(360, 250));
+
+            Assert.Equal("c", site.Target?.Component.DisplayName);
+            using (var img = host.Render())
+            using (var bmp = SkiaSharp.SKBitmap.FromImage(img))
+                Assert.Equal(bmp.GetPixel(600, 350), bmp.GetPixel(335, 250));   // the dragged wire's overlay is gone
+        }
+
+        class WiringSite : IWiringViewSite
+        {
+            public PortSpec Target;
+            public void OnSelectionChanged() { }
+            public void OnCancelAutoLayout() { }
+            public void OnDoubleClick() { }
+            public bool OnCanAddWire(PortSpec from, PortSpec to) => true;
+            public void OnAddWire(PortSpec from, PortSpec to) { }
+            public bool OnEditWireSource(Wire wire, PortSpec from) => true;
+            public bool OnEditWireTarget(Wire wire, PortSpec to) { Target = to; return true; }
+            public void OnAddPopup(Rectangle addButtonRect) { }
+        }
+
+        [Fact]
+        public void SlotButton_SurvivesKeyDownAndUp()
+        {
+            var button = new SlotButton("Slot") { HasDisclosureArrow = true };
+            int clicks = 0;
+            button.DisclosureArrowClick = () => clicks++;
+            var host = new ViewHost(new FrameLayout { InitSubViews = new View[] { button } }, 200, 40);
+            button.TakeFocus(true);
+
+            host.PressKey(KeyCode.Space);
+            host.PressKey(KeyCode.Escape);
+
+            Assert.Equal(1, clicks);
+        }
+
+        class TimeScale : IMusicalTimeScale
+        {
+            public long Length => 32 * 3840;
+            public long DisplayLength => Length;
+            public long Position => 5 * 3840;
+            public long ShortestBarInOpaqueUnits => 3840;
+            public System.Collections.Generic.IReadOnlyList<TimeScaleSignature> TimeSignatures { get; } = new[] { new TimeScaleSignature { numerator = 4, opaqueUnitsPerBeat = 960 } };
+            public int FindTimeSigAtPosition(long position) => 0;
+            public MusicalPosition ConvertPositionToMusicalPosition(long position) => new MusicalPosition((int)(position / 3840), position % 3840 / 960.0);
+            public long ConvertMusicalPositionToPosition(MusicalPosition position) => (long)((position.barNumber * 4 + position.beat) * 960);
+            public long ConvertPositionToMicros(long position) => position * 500;
+            public long ConvertMicrosToPosition(long micros) => micros / 500;
+        }
+
+        class TimelineSite : ITimelineSite
+        {
+            public long Reported = -1;
+            public void OnSelectedValueChanged() { }
+            public void OnViewRangeChanged() { }
+            public void OnPlayRangeChanged() { }
+            public void OnPlayPositionChanged(long position) { Reported = position; }
+            public void OnStartedDraggingPlayPosition() { }
+            public void OnFinishedDraggingPlayPosition() { }
+        }
+
+        [Fact]
+        public void TimelineView_DraggingPlayMarkerMovesPlayPosition()
+        {
+            var site = new TimelineSite();
+            var timeline = new TimelineView { Timescale = new TimeScale(), Site = site };
+            var host = new ViewHost(new FrameLayout { InitSubViews = new View[] { timeline } }, 640, 100);
+            host.Layout();
+            double x = timeline.WorldToView(timeline.PlayPosition);
+            var content = timeline.SubViews.OfType<TimelineContentView>().Single();
+            var from = new Vector(timeline.ConvertCoordsTo(host.RootView, new Vector(x, 0)).X, content.ConvertCoordsTo(host.RootView, new Vector(0, 5)).Y);
+
+            // Grabbed by its top; the marker follows from the second movement (2 points in)
+            host.Drag(from, new Vector(from.X + 100, from.Y), 50);
+
+            Assert.InRange(timeline.PlayPosition, timeline.ViewToWorld(x + 90), timeline.ViewToWorld(x + 100));
+            Assert.Equal(timeline.PlayPosition, site.Reported);
+        }
+
+        class Songs : SimpleTickerView.IDataProvider
+        {
+            static readonly string[] Names = { "Intro", "Opener", "Ballad", "Encore", "Outro", "Bonus", "Finale" };
+            public int GetItemCount() => Names.Length;
+            public string GetItemText(int item) => Names[item];
+        }
+
+        [Fact]
+        public void SimpleTickerView_ClickReportsItemAndSelectedItemIsCentred()
+        {
+            var ticker = new SimpleTickerView { Provider = new Songs() };
+            int clicked = -1;
+            ticker.ItemClicked = i => clicked = i;
+            var host = new ViewHost(new FrameLayout { InitSubViews = new View[] { ticker } }, 300, 60);
+            host.Layout();
+
+            host.Click(ticker.List.ConvertCoordsTo(host.RootView, ticker.List.GetItemRect(3).Center));
+            Assert.Equal(3, clicked);
+
+            ticker.SelectedItem = 5;
+            var centre = ticker.List.ConvertCoordsTo(ticker, ticker.List.GetItemRect(5).Center);
+            Assert.Equal(ticker.VisibleBounds.Center.X, centre.X, 0.5);
+        }
+
+        class Row : TableRow
+        {
+            public Row(BasicColor color) : base("TableRow")
+            {
+                for (int i = 1; i <= 3; i++)
+                    SubViews.Add(new Button("cell " + i) { InternalId = i, Width = 60 });
+                SlotColor = color;
+            }
+
+            public override string OnGetClassName() => "Row";
+        }
+
+        class Table : TableViewUngrouped
+        {
+            public Table() : base(Enumerable.Range(0, 3).Select(i => new ColumnHeaders.Column { Title = "c" + i, Width = 100 }).ToArray()) { }
+            public override int GetItemCount() => 3;
+            public override View GetItemView(int row) => new Row(row == 1 ? BasicColor.Red : BasicColor.None);
+        }
+
+        [Fact]
+        public void TableRow_DrawsSlotColourAndArrowsMoveBetweenCells()
+        {
+            var table = new Table();
+            var host = new ViewHost(new FrameLayout { InitSubViews = new View[] { table } }, 360, 200);
+            host.Layout();
+            var row = table.VirtualList.FindActiveItem<View>(1);
+
+            var edge = row.ConvertCoordsTo(host.RootView, new Vector(row.Frame.Width - 5, row.Frame.Height / 2));
+            using (var img = host.Render())
+            using (var bmp = SkiaSharp.SKBitmap.FromImage(img))
+                Assert.Equal(BasicColors.BackgroundColors[(int)BasicColor.Red].ToARGB(), (uint)bmp.GetPixel((int)edge.X, (int)edge.Y));
+
+            row.SubViews[0].TakeFocus(true);
+            host.PressKey(KeyCode.Right);
+            Assert.Same(row.SubViews[1], host.FocusedView);
+            host.PressKey(KeyCode.Right);
+            host.PressKey(KeyCode.Left);
+            Assert.Same(row.SubViews[1], host.FocusedView);
+        }
+
+        [Fact]
         public void ControlCurve_MapsPositionsToLevelsAndBack()
         {
             var c = Curve();

@@ -4,7 +4,7 @@ namespace Obvolio
 {
     /// <summary>
     /// Names and colours of the BasicColor values, indexed by (int)BasicColor: a background
-    /// colour and a text colour readable on it.
+    /// colour and a foreground colour (the same hue, brighter, for things drawn in that colour).
     /// </summary>
     public static class BasicColors
     {
@@ -35,21 +35,21 @@ namespace Obvolio
 
         public static readonly Color[] ForegroundColors = new Color[]
         {
-            Color.White,   // None
-            Color.White,   // Red
-            Color.Black,   // Orange
-            Color.Black,   // Yellow
-            Color.Black,   // Lime
-            Color.White,   // Green
-            Color.White,   // Teal
-            Color.Black,   // Cyan
-            Color.White,   // Blue
-            Color.White,   // Indigo
-            Color.White,   // Purple
-            Color.White,   // Magenta
-            Color.Black,   // Pink
-            Color.White,   // Brown
-            Color.Black,   // White
+            Color.FromRGB(0xB0B4BC), // None
+            Color.FromRGB(0xF44336), // Red
+            Color.FromRGB(0xFF9800), // Orange
+            Color.FromRGB(0xFFEB3B), // Yellow
+            Color.FromRGB(0xCDDC39), // Lime
+            Color.FromRGB(0x4CAF50), // Green
+            Color.FromRGB(0x26A69A), // Teal
+            Color.FromRGB(0x4DD0E1), // Cyan
+            Color.FromRGB(0x2196F3), // Blue
+            Color.FromRGB(0x5C6BC0), // Indigo
+            Color.FromRGB(0xAB47BC), // Purple
+            Color.FromRGB(0xEC40A0), // Magenta
+            Color.FromRGB(0xF8BBD0), // Pink
+            Color.FromRGB(0xA1887F), // Brown
+            Color.FromRGB(0xFFFFFF), // White
         };
     }
 }

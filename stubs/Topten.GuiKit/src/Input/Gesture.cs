@@ -6,8 +6,14 @@ namespace Topten.GuiKit
     /// <summary>A recogniser the owning view feeds touches to with Update.</summary>
     public abstract class Gesture
     {
-        /// <summary>Called when the touch ends or is cancelled.</summary>
-        public Action<Touch> Finished;
+        Action<Touch> _finished;
+
+        /// <summary>Called when the touch ends or is cancelled. Setting it adds a handler: every one set runs.</summary>
+        public Action<Touch> Finished
+        {
+            get => _finished;
+            set => _finished += value;
+        }
 
         public abstract void Update(Touch touch);
     }

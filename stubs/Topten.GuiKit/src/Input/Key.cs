@@ -1,4 +1,6 @@
 // Plain stand-in for the maker's GUI toolkit (Topten.GuiKit), written from its callers in this tree.
+using System.Collections.Generic;
+
 namespace Topten.GuiKit
 {
     /// <summary>A key event: key down/up (KeyCode) or a typed character (Characters).</summary>
@@ -33,6 +35,9 @@ namespace Topten.GuiKit
 
         /// <summary>Set by a handler that used the event, so it goes no further.</summary>
         public bool Handled { get; set; }
+
+        /// <summary>The views whose OnKey this event has reached.</summary>
+        internal readonly HashSet<View> Reached = new HashSet<View>();
 
         public static Key Down(int keyCode, KeyModifier modifiers = KeyModifier.None) => new Key { EventKind = KeyEventKind.KeyDown, KeyCode = keyCode, Modifiers = modifiers };
         public static Key Up(int keyCode, KeyModifier modifiers = KeyModifier.None) => new Key { EventKind = KeyEventKind.KeyUp, KeyCode = keyCode, Modifiers = modifiers };

@@ -57,10 +57,12 @@ namespace Topten.GuiKit
             Scrolled?.Invoke();
         }
 
+        /// <summary>Scroll the content view's own ContentOffset to an offset (the animation ends at once).</summary>
         public void AnimatedScrollTo(Vector offset)
         {
             OnScrollStarted();
-            ScrollTo(offset);
+            if (_contentView != null)
+                _contentView.ContentOffset = offset;
             OnScrollFinished();
         }
 

@@ -113,7 +113,10 @@ namespace Topten.GuiKit
                 var v = _provider.GetItemView(i);
                 _itemViews.Add(v);
                 if (v != null)
+                {
+                    v.InternalId = i;
                     SubViews.Add(v);
+                }
             }
             _selected.RemoveWhere(x => x >= count);
             if (_currentItem >= count)
@@ -132,7 +135,10 @@ namespace Topten.GuiKit
             var v = _provider.GetItemView(item);
             _itemViews[item] = v;
             if (v != null)
+            {
+                v.InternalId = item;
                 SubViews.Insert(Math.Max(0, Math.Min(index, SubViews.Count)), v);
+            }
             UpdateItemStates();
             InvalidateLayout();
         }

@@ -128,6 +128,18 @@ namespace Topten.GuiKit
             t.Set("KeyRangeIndicator", "KeyRangeIndicator", new ShapeDrawable(t.AccentColor, null, 2));
             t.Set("KeyRangeIndicator", "TransposeIndicator", new ShapeDrawable(new Color(230, 170, 40), null, 2));
             t.Set("KeyRangeIndicator", "OctaveIndicatorColor", new Color(90, 90, 100));
+
+            // Table rows draw over their slot colour: no opaque background
+            t.Set("TableRow", "Background", new ShapeDrawable(Color.Clear, null, 0));
+
+            // Run mode: failed, waiting (checked and indeterminate), running; solo: solo, overridden
+            t.Set("RunModeButton", "Background", new ShapeDrawable(t.FaceColor, null, 3)
+                .With(ControlState.Error, new Color(220, 50, 50))
+                .With(ControlState.Checked | ControlState.Indeterminate, new Color(230, 170, 40))
+                .With(ControlState.Checked, new Color(60, 200, 90)));
+            t.Set("SoloModeButton", "Background", new ShapeDrawable(t.FaceColor, null, 3)
+                .With(ControlState.Checked, new Color(240, 210, 40))
+                .With(ControlState.Indeterminate, new Color(150, 110, 200)));
             return t;
         }
 

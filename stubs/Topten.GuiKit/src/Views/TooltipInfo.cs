@@ -13,7 +13,7 @@ namespace Topten.GuiKit
         public string Title { get; set; }
         public string Description { get; set; }
 
-        /// <summary>The tooltip as shown for a view (the base fills {name} placeholders from the view).</summary>
+        /// <summary>The tooltip as shown for a view (the base fills ${name} placeholders from the view).</summary>
         public virtual TooltipInfo Resolve(View view)
         {
             return new TooltipInfo(Fill(Title, view), Fill(Description, view));
@@ -27,7 +27,7 @@ namespace Topten.GuiKit
             int i = 0;
             while (i < text.Length)
             {
-                int open = text.IndexOf('{', i);
+                int open = text.IndexOf("${", i);
                 int close = open < 0 ? -1 : text.IndexOf('}', open);
                 if (open < 0 || close < 0)
                 {
@@ -35,7 +35,7 @@ namespace Topten.GuiKit
                     break;
                 }
                 sb.Append(text, i, open - i);
-                var name = text.Substring(open + 1, close - open - 1);
+                var name = text.Substring(open + 2, close - open - 2);
                 sb.Append(view.GetTooltipPlaceholder(name) ?? text.Substring(open, close - open + 1));
                 i = close + 1;
             }

@@ -104,13 +104,14 @@ namespace Topten.GuiKit
             return null;
         }
 
-        /// <summary>The next tab stop after this view within its local focus container.</summary>
+        /// <summary>The next tab stop after this view (or the focused view inside it) within its local focus container.</summary>
         public View FindNextTabStop(int direction, bool wrap)
         {
             var container = this;
             while (container.Superview != null && !container.IsLocalFocusContainer)
                 container = container.Superview;
-            return container.FindNextView(this, direction, x => x.TabStop && x.TakesFocus && x.Enabled, wrap);
+            var from = ContainsActiveFocus ? ActiveFocusedView : this;
+            return container.FindNextView(from, direction, x => x.TabStop && x.TakesFocus && x.Enabled, wrap);
         }
 
         internal void OnAdded(View superview)
@@ -737,34 +738,27 @@ namespace Topten.GuiKit
 
         #region Input
 
-        /// <summary>The deepest interactive view under a point (host pixels), this one included.</summary>
+        /// <summary>The deepest interactive view under a point (pixels, the superview's content coordinates; host pixels for the root), this one included.</summary>
         public virtual View HitTest(PointerKind pointerKind, VectorI pointPixels, bool excludeDisabled)
         {
             if (!IsSuperVisible || (excludeDisabled && !Enabled))
                 return null;
-            var local = FromHostPixelsFrame(pointPixels);
-            if (!FramePixelsLocal.Contains(local))
+            var frame = FramePixelsLocal;
+            if (!frame.Contains(pointPixels))
                 return null;
+            var off = DpiContent.ToPixels(ContentOffset);
+            var local = new VectorI(pointPixels.X - frame.Left - off.X, pointPixels.Y - frame.Top - off.Y);
             for (int i = SubViews.Count - 1; i >= 0; i--)
             {
-                var hit = SubViews[i].HitTest(pointerKind, pointPixels, excludeDisabled);
+                var hit = SubViews[i].HitTest(pointerKind, local, excludeDisabled);
                 if (hit != null)
                     return hit;
             }
             return this;
         }
 
-        // This view's frame in its superview's content pixels, and a host point in the same space
+        // This view's frame in its superview's content pixels
         RectangleI FramePixelsLocal => Superview == null ? new RectangleI(0, 0, FramePixels.Width, FramePixels.Height) : FramePixels;
-
-        VectorI FromHostPixelsFrame(VectorI pt)
-        {
-            if (Superview == null)
-                return pt;
-            var p = Superview.FromHostPixels(pt);
-            var dpi = DpiContent;
-            return new VectorI((int)Math.Floor(p.X * dpi.Value), (int)Math.Floor(p.Y * dpi.Value));
-        }
 
         /// <summary>
         /// A touch (pointer) event for this view. The base passes it on to the superview until
@@ -790,7 +784,9 @@ namespace Topten.GuiKit
         {
             if (key.Handled)
                 return;
-            Superview?.OnKey(key);
+            // A key a view forwarded to its own subview does not come back to it
+            if (Superview != null && key.Reached.Add(Superview))
+                Superview.OnKey(key);
         }
 
         /// <summary>A key seen by each superview of the focused view (outermost first) before it gets it.</summary>
@@ -803,6 +799,7 @@ namespace Topten.GuiKit
                 Keyboard.SetKeyPressed(key.KeyCode, true);
             else if (key.EventKind == KeyEventKind.KeyUp)
                 Keyboard.SetKeyPressed(key.KeyCode, false);
+            key.Reached.Add(this);
             var chain = new List<View>();
             for (var v = Superview; v != null; v = v.Superview)
                 chain.Insert(0, v);

@@ -156,9 +156,48 @@ namespace Topten.GuiKit
 
         VectorI ToScreen(Vector pt) => new VectorI(ScreenOrigin.X + Dpi.ToPixels(pt.X), ScreenOrigin.Y + Dpi.ToPixels(pt.Y));
 
-        /// <summary>Press a pointer at a point (points, host coordinates); returns the live touch.</summary>
+        View _hovered;
+
+        /// <summary>
+        /// Move the mouse, no button pressed, to a point (points, host coordinates): the view under
+        /// it gets the mouse presence (Active; its superviews Passive) and a mouse-move touch.
+        /// </summary>
+        public void PointerHover(Vector pt)
+        {
+            Layout();
+            var screen = ToScreen(pt);
+            var host = HostAt(this, screen);
+            var target = host.RootView.HitTest(PointerKind.Mouse, new VectorI(screen.X - host.ScreenOrigin.X, screen.Y - host.ScreenOrigin.Y), true);
+            var chain = new HashSet<View>();
+            for (var v = target; v != null; v = v.Superview)
+                chain.Add(v);
+            for (var v = _hovered; v != null; v = v.Superview)
+            {
+                if (!chain.Contains(v))
+                    v.MousePresence = Presence.None;
+            }
+            _hovered = target;
+            if (target == null)
+                return;
+            for (var v = target.Superview; v != null; v = v.Superview)
+                v.MousePresence = Presence.Passive;
+            target.MousePresence = Presence.Active;
+            Deliver(new Touch
+            {
+                PointerKind = PointerKind.Mouse,
+                Kind = TouchKind.Indirect,
+                IsMouseMove = true,
+                ScreenPixels = new Vector(screen.X, screen.Y),
+                TargetView = target,
+                State = TouchState.None,
+            });
+        }
+
+        /// <summary>Press a pointer at a point (points, host coordinates); returns the live touch. A mouse moves there first.</summary>
         public Touch PointerDown(Vector pt, PointerKind kind = PointerKind.Mouse, bool alternate = false, int tapCount = 1)
         {
+            if (kind == PointerKind.Mouse)
+                PointerHover(pt);
             Layout();
             var screen = ToScreen(pt);
             var host = HostAt(this, screen);
