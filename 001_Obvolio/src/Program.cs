@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Runtime.InteropServices;
 using Obvolio.Core;
+using Obvolio.Racks;
 using Obvolio.SetLists;
 using Topten.GuiKit;
 
@@ -12,6 +13,9 @@ namespace Obvolio
     /// </summary>
     public static class Program
     {
+        static Timer _transportTimer;
+        static Timer _timeBasedTimer;
+
         public static int Main(string[] args)
         {
             ObvolioApp app = null;
@@ -60,6 +64,13 @@ namespace Obvolio
                     app.SetList.LoadSong = loadSong;
             };
             app.ShellServer.OnOpenDocument = document => Application.Post(() => Open(app, document));
+            // No GUI: no commands, no preset lists, nothing to learn with
+            app.ProvideCommandList = () => new object[0];
+            Binding.InvokeGuiCommand = id => false;
+            app.ProvideTempoPresets = () => null;
+            app.ProvideTimeSignaturePresets = () => null;
+            MidiRoute.LearnKeyRange = route => { };
+            MidiRoute.LearnTranspose = route => { };
 
             if (!app.Init(null, null))
                 return null;
@@ -67,6 +78,10 @@ namespace Obvolio
             // A first run has no driver or ports chosen yet
             app.Environment.CreateDefaults();
             app.Start(true, false);
+            // The polled updates: transport finer than the ~100 ms tempo LED flash (the ~50 ms engine
+            // tick), time based variables once a second (the profiler's interval they stand in for)
+            _transportTimer = new Timer(0.05, app.UpdateTransportVariables, true);
+            _timeBasedTimer = new Timer(1.0, app.Environment.UpdateTimeBasedVariables, true);
             if (file != null)
                 Open(app, file);
             return app;
@@ -78,19 +93,30 @@ namespace Obvolio
         public static bool Open(ObvolioApp app, string file)
         {
             file = Path.GetFullPath(file);
-            switch (Path.GetExtension(file).ToLowerInvariant())
+            try
             {
-                case ".obvoliosetlist":
-                    return app.OpenSetList(file);
-                case ".obvoliorack":
-                    return app.OpenRackAsNewSong(file);
-                default:
-                    return app.OpenSong(file, null);
+                switch (Path.GetExtension(file).ToLowerInvariant())
+                {
+                    case ".obvoliosetlist":
+                        return app.OpenSetList(file);
+                    case ".obvoliorack":
+                        return app.OpenRackAsNewSong(file);
+                    default:
+                        return app.OpenSong(file, null);
+                }
+            }
+            catch (Exception x)
+            {
+                app.ShowError(string.Format(Translation.T("{0}\n\nFailed to open - {1}"), file, x.Message));
+                return false;
             }
         }
 
         public static void Shutdown(ObvolioApp app)
         {
+            _transportTimer.Dispose();
+            _timeBasedTimer.Dispose();
+            app.SaveSettings();
             app.Stop();
             app.Close();
         }

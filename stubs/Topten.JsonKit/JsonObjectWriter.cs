@@ -11,8 +11,8 @@ namespace Topten.JsonKit
 {
     /// <summary>
     /// Writes objects as JSON text through a Newtonsoft.Json text writer, by their runtime types.
-    /// No type information is written. Enums are written by name, DateTime as round-trip text,
-    /// byte[] as base64 and dictionary keys as strings.
+    /// No type information is written. Enums are written by name ([Flags] enums as numbers),
+    /// DateTime as round-trip text, byte[] as base64 and dictionary keys as strings.
     /// </summary>
     internal class JsonObjectWriter : IJsonWriter
     {
@@ -61,6 +61,9 @@ namespace Topten.JsonKit
                     return;
                 case bool b:
                     _writer.WriteValue(b);
+                    return;
+                case Enum e when e.GetType().IsDefined(typeof(FlagsAttribute), false):
+                    WriteValue(Convert.ChangeType(e, e.GetTypeCode()));
                     return;
                 case Enum e:
                     _writer.WriteValue(e.ToString());
