@@ -16,16 +16,9 @@ namespace Obvolio.Tests
         {
             var home = Path.Combine(Path.GetTempPath(), "obvolio-program-" + Guid.NewGuid().ToString("N"));
             var port = TestApp.FreePort();
-            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-            psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Obvolio.dll"));
-            psi.ArgumentList.Add(TestApp.WriteSongFile(home, "Opening Song"));
-            psi.Environment["HOME"] = home;
-            psi.Environment.Remove("XDG_CONFIG_HOME");
-            var oldHome = System.Environment.GetEnvironmentVariable("HOME");
-            var settingsFolder = TestApp.UseHome(home, port);
-            System.Environment.SetEnvironmentVariable("HOME", oldHome);
+            var settingsFolder = UseHome(home, port);
 
-            using (var process = Process.Start(psi))
+            using (var process = Start(home, TestApp.WriteSongFile(home, "Opening Song")))
             {
                 try
                 {
@@ -50,6 +43,90 @@ namespace Obvolio.Tests
             Assert.Contains("Application closed", log);
             Assert.True(File.Exists(Path.Combine(settingsFolder, "Background Rack.obvolioRack")));
         }
+
+        // A setting changed over the web remote is saved at exit (SIGTERM) and the next start, which
+        // reads the saved settings.json, comes back with it
+        [Fact]
+        public void SettingsSavedAtExitComeBackOnTheNextStart()
+        {
+            var home = Path.Combine(Path.GetTempPath(), "obvolio-program-" + Guid.NewGuid().ToString("N"));
+            var port = TestApp.FreePort();
+            UseHome(home, port);
+            const string secondsTotal = "{\"name\":\"global.countdownTimer.secondsTotal\"";
+            using (var http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + port) })
+            {
+                Run(home, null, () =>
+                {
+                    Get(http, "/api/engine/");
+                    Assert.True(http.PostAsync("/api/bindings/invoke", Json(secondsTotal + ",\"value\":77}")).Result.IsSuccessStatusCode);
+                });
+                Run(home, null, () =>
+                {
+                    Get(http, "/api/engine/");
+                    var reply = http.PostAsync("/api/bindings/query", Json(secondsTotal + "}")).Result.Content.ReadAsStringAsync().Result;
+                    Assert.Contains("\"value\": 77", reply);
+                });
+            }
+        }
+
+        // A set list that can't be opened is reported and the program goes on serving
+        [Fact]
+        public void MissingSetListGivenAtStartIsReportedAndTheProgramGoesOn()
+        {
+            var home = Path.Combine(Path.GetTempPath(), "obvolio-program-" + Guid.NewGuid().ToString("N"));
+            var port = TestApp.FreePort();
+            UseHome(home, port);
+            var errors = Run(home, Path.Combine(home, "Missing.obvolioSetList"), () =>
+            {
+                using (var http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + port) })
+                    Assert.Contains("\"isStarted\": true", Get(http, "/api/engine/"));
+            });
+            Assert.Contains("Missing.obvolioSetList\n\nFailed to open - Could not find file", errors);
+        }
+
+        // Writes settings.json enabling the web remote into home, leaving this process's HOME as it was
+        static string UseHome(string home, int port)
+        {
+            var oldHome = System.Environment.GetEnvironmentVariable("HOME");
+            var settingsFolder = TestApp.UseHome(home, port);
+            System.Environment.SetEnvironmentVariable("HOME", oldHome);
+            return settingsFolder;
+        }
+
+        static Process Start(string home, string file)
+        {
+            var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+            psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Obvolio.dll"));
+            if (file != null)
+                psi.ArgumentList.Add(file);
+            psi.Environment["HOME"] = home;
+            psi.Environment.Remove("XDG_CONFIG_HOME");
+            return Process.Start(psi);
+        }
+
+        // Starts the program, runs the checks, stops it with SIGTERM; it must exit 0. Returns its stderr.
+        static string Run(string home, string file, Action checks)
+        {
+            using (var process = Start(home, file))
+            {
+                var errors = process.StandardError.ReadToEndAsync();
+                try
+                {
+                    checks();
+                    Process.Start("kill", new[] { "-TERM", process.Id.ToString() }).WaitForExit();
+                    Assert.True(process.WaitForExit(30000));
+                }
+                finally
+                {
+                    if (!process.HasExited)
+                        process.Kill();
+                }
+                Assert.Equal(0, process.ExitCode);
+                return errors.Result;
+            }
+        }
+
+        static StringContent Json(string json) => new StringContent(json, System.Text.Encoding.UTF8, "application/json");
 
         // The program starts asynchronously: retry until its web remote answers (bounded)
         static string Get(HttpClient http, string url)

@@ -371,6 +371,35 @@ namespace Obvolio.Tests
             Assert.Equal(500, Post("/api/bindings/query", "{\"name\":\"midiInputPort.Onscreen Keyboard\"}").Code);
         }
 
+        // The headless program has no GUI commands and no preset lists
+        [Fact]
+        public void CommandsEndpointsAndPresetBindingsAnswerWithoutAGui()
+        {
+            TestApp.Run(() => App.OpenSong(SongFile("Alpha"), null));
+            Assert.Equal((200, "[]"), Get("/api/commands/availableCommands"));
+            Assert.Contains("\"failed\"", Post("/api/commands/invoke", "{\"id\":\"x\"}").Body);
+            Assert.Equal(200, Post("/api/bindings/invoke", "{\"name\":\"global.metronome.nextTempoPreset\",\"value\":1}").Code);
+        }
+
+        // The program polls the transport and the time based variables: their watches fire on their own
+        [Fact]
+        public void PolledTransportAndPerformanceVariablesPushTheirChanges()
+        {
+            TestApp.Run(() => App.OpenSong(SongFile("Alpha"), null));
+            using (var socket = new SocketClient())
+            {
+                int variables = socket.Call("OPEN", "/api/variables").GetProperty("epid").GetInt32();
+                int count = socket.Call("POST", "/watch", variables, "{\"pattern\":\"$(CoreObjectCount)\"}").GetProperty("data").GetProperty("id").GetInt32();
+                int position = socket.Call("POST", "/watch", variables, "{\"pattern\":\"$(TransportPosition)\"}").GetProperty("data").GetProperty("id").GetInt32();
+                TestApp.Run(() => App.OpenSong(BindingTests.WriteSong(Folder, "Objects"), null));
+                socket.Event(variables, "patternChanged", d => d.GetProperty("id").GetInt32() == count);
+                Post("/api/transport/play");
+                WaitFor(() => socket.Count(m => m.TryGetProperty("eventName", out var e) && e.GetString() == "patternChanged" &&
+                    m.GetProperty("data").GetProperty("id").GetInt32() == position) >= 3);
+                Post("/api/transport/stop");
+            }
+        }
+
         [Fact]
         public void OnscreenKeyboardEndpointsInjectMidiAndQueryControllers()
         {
