@@ -22,7 +22,7 @@ namespace Obvolio.Tests
             {
                 try
                 {
-                    using (var http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + port) })
+                    using (var http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + port), Timeout = TimeSpan.FromSeconds(10) })
                     {
                         Assert.Contains("\"isStarted\": true", Get(http, "/api/engine/"));
                         Assert.Contains("\"productName\": \"Obvolio\"", Get(http, "/api/application/"));
@@ -53,7 +53,7 @@ namespace Obvolio.Tests
             var port = TestApp.FreePort();
             UseHome(home, port);
             const string secondsTotal = "{\"name\":\"global.countdownTimer.secondsTotal\"";
-            using (var http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + port) })
+            using (var http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + port), Timeout = TimeSpan.FromSeconds(10) })
             {
                 Run(home, null, () =>
                 {
@@ -78,7 +78,7 @@ namespace Obvolio.Tests
             UseHome(home, port);
             var errors = Run(home, Path.Combine(home, "Missing.obvolioSetList"), () =>
             {
-                using (var http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + port) })
+                using (var http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + port), Timeout = TimeSpan.FromSeconds(10) })
                     Assert.Contains("\"isStarted\": true", Get(http, "/api/engine/"));
             });
             Assert.Contains("Missing.obvolioSetList\n\nFailed to open - Could not find file", errors);
@@ -93,15 +93,22 @@ namespace Obvolio.Tests
             return settingsFolder;
         }
 
+        // Returns once the program has logged its start: a connection that comes while the web remote's
+        // listener is starting can leave it serving nothing, so none is made before
         static Process Start(string home, string file)
         {
+            var log = Path.Combine(home, ".config", Edition.CompanyName, "Obvolio 4.0 (x64)", "log.txt");
+            File.Delete(log);
             var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
             psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Obvolio.dll"));
             if (file != null)
                 psi.ArgumentList.Add(file);
             psi.Environment["HOME"] = home;
             psi.Environment.Remove("XDG_CONFIG_HOME");
-            return Process.Start(psi);
+            var process = Process.Start(psi);
+            for (int i = 0; i < 300 && !process.HasExited && !(File.Exists(log) && File.ReadAllText(log).Contains("Application started")); i++)
+                Thread.Sleep(100);
+            return process;
         }
 
         // Starts the program, runs the checks, stops it with SIGTERM; it must exit 0. Returns its stderr.
