@@ -96,6 +96,23 @@ int file_exists_c16(const c16* path)
     return ok;
 }
 
+/* The whole file, malloc'd (NULL if it can't be opened); its length in *len. */
+uint8_t* file_read(const c16* path, long* len)
+{
+    char* p = c16utf8(path);
+    FILE* f = fopen(p, "rb");
+    free(p);
+    *len = 0;
+    if (!f) return NULL;
+    fseek(f, 0, SEEK_END);
+    long n = ftell(f);
+    fseek(f, 0, SEEK_SET);
+    uint8_t* b = malloc(n > 0 ? n : 1);
+    *len = (long)fread(b, 1, n > 0 ? n : 0, f);
+    fclose(f);
+    return b;
+}
+
 void call_str(ActionStr cb, const c16* s) { if (cb) cb(s); }
 
 void call_ascii(ActionStr cb, const char* s)
@@ -277,6 +294,13 @@ static intptr_t player_invoke(Obj* o, int id, Val* v)
 {
     if (id == 2000) {                                   /* OpenFile */
         if (!file_exists_c16(v->s)) { set_error("The file could not be found"); return 2; }
+        if (o->kind == K_MidiPlayer) {                  /* its track plays from the bytes read here */
+            Val* fv = val_put(o, PLAYER_FILE, 0);
+            long len;
+            clear_val(fv);
+            fv->b = file_read(v->s, &len);
+            fv->blen = (int)len;
+        }
         return 0;
     }
     if (o->kind == K_AudioPlayer) {

@@ -99,6 +99,7 @@ c16* c16from(const char* s);
 char* c16utf8(const c16* s);
 double now_s(void);
 int file_exists_c16(const c16* path);
+uint8_t* file_read(const c16* path, long* len);
 
 /* system.c */
 int engine_sample_rate(void);
@@ -106,6 +107,7 @@ int engine_buffer_size(void);
 int node_sample_rate(Obj* o);
 int node_buffer_size(Obj* o);
 #define NODE_GROUP (-100)       /* value id where a node keeps the execution group it is in */
+#define PLAYER_FILE (-101)      /* value id where a MIDI player keeps the bytes of the file it opened */
 void set_error(const char* msg);
 
 /* transport.c */

@@ -655,16 +655,10 @@ static uint32_t read_vlq(const uint8_t* b, long* q, long end)
 /* Counts the channel events of the track's file that fall in [from, to) samples, sending them when send is set. */
 static int file_events(Obj* track, int64_t from, int64_t to, int sr, double tempo, int send)
 {
-    char* path = c16utf8(track->parent ? vs(track->parent, 2000) : NULL);
-    FILE* f = fopen(path, "rb");
-    free(path);
-    if (!f) return 0;
-    fseek(f, 0, SEEK_END);
-    long len = ftell(f);
-    fseek(f, 0, SEEK_SET);
-    uint8_t* b = malloc(len > 0 ? len : 1);
-    len = (long)fread(b, 1, len > 0 ? len : 0, f);
-    fclose(f);
+    Val* fv = track->parent ? val_find(track->parent, PLAYER_FILE, 0) : NULL;
+    if (!fv || !fv->b) return 0;
+    const uint8_t* b = fv->b;
+    long len = fv->blen;
     int n = 0, ppq = len >= 14 ? b[12] << 8 | b[13] : 0;
     if (ppq <= 0 || ppq >= 0x8000) ppq = 480;
     for (long p = len >= 14 && memcmp(b, "MThd", 4) == 0 ? 8 + (long)(b[4] << 24 | b[5] << 16 | b[6] << 8 | b[7]) : len; p + 8 <= len;) {
@@ -697,7 +691,6 @@ static int file_events(Obj* track, int64_t from, int64_t to, int sr, double temp
         }
         p = end;
     }
-    free(b);
     return n;
 }
 

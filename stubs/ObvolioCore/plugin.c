@@ -274,16 +274,9 @@ static int file_save(Obj* o, const c16* file, int bank)
 
 static int file_load(Obj* o, const c16* file, int bank)
 {
-    char* path = c16utf8(file);
-    FILE* f = fopen(path, "rb");
-    free(path);
-    if (!f) { set_error("The file could not be found"); return 2; }
-    fseek(f, 0, SEEK_END);
-    long len = ftell(f);
-    fseek(f, 0, SEEK_SET);
-    uint8_t* b = malloc(len > 0 ? len : 1);
-    size_t got = fread(b, 1, len > 0 ? len : 0, f);
-    fclose(f);
+    long got;
+    uint8_t* b = file_read(file, &got);
+    if (!b) { set_error("The file could not be found"); return 2; }
     int r = load_chunk(o, b, (int)got, bank);
     if (r) set_error("The file is not a bank or program of this plugin");
     free(b);
