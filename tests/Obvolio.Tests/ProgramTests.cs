@@ -18,27 +18,16 @@ namespace Obvolio.Tests
             var port = TestApp.FreePort();
             var settingsFolder = UseHome(home, port);
 
-            using (var process = Start(home, TestApp.WriteSongFile(home, "Opening Song")))
+            Run(home, TestApp.WriteSongFile(home, "Opening Song"), () =>
             {
-                try
+                using (var http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + port), Timeout = TimeSpan.FromSeconds(10) })
                 {
-                    using (var http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:" + port), Timeout = TimeSpan.FromSeconds(10) })
-                    {
-                        Assert.Contains("\"isStarted\": true", Get(http, "/api/engine/"));
-                        Assert.Contains("\"productName\": \"Obvolio\"", Get(http, "/api/application/"));
-                        Assert.Contains("\"name\": \"Opening Song\"", Get(http, "/api/song/"));
-                        Assert.Contains("<title>Obvolio Remote</title>", Get(http, "/"));
-                    }
-                    Process.Start("kill", new[] { "-INT", process.Id.ToString() }).WaitForExit();
-                    Assert.True(process.WaitForExit(30000));
+                    Assert.Contains("\"isStarted\": true", Get(http, "/api/engine/"));
+                    Assert.Contains("\"productName\": \"Obvolio\"", Get(http, "/api/application/"));
+                    Assert.Contains("\"name\": \"Opening Song\"", Get(http, "/api/song/"));
+                    Assert.Contains("<title>Obvolio Remote</title>", Get(http, "/"));
                 }
-                finally
-                {
-                    if (!process.HasExited)
-                        process.Kill();
-                }
-                Assert.Equal(0, process.ExitCode);
-            }
+            }, "-INT");
             var log = File.ReadAllText(Path.Combine(settingsFolder, "log.txt"));
             Assert.Contains("Application closed", log);
             Assert.True(File.Exists(Path.Combine(settingsFolder, "Background Rack.obvolioRack")));
@@ -111,8 +100,9 @@ namespace Obvolio.Tests
             return process;
         }
 
-        // Starts the program, runs the checks, stops it with SIGTERM; it must exit 0. Returns its stderr.
-        static string Run(string home, string file, Action checks)
+        // Starts the program, runs the checks, stops it with the signal (SIGTERM unless given); it must
+        // exit 0. Returns its stderr.
+        static string Run(string home, string file, Action checks, string signal = "-TERM")
         {
             using (var process = Start(home, file))
             {
@@ -120,7 +110,7 @@ namespace Obvolio.Tests
                 try
                 {
                     checks();
-                    Process.Start("kill", new[] { "-TERM", process.Id.ToString() }).WaitForExit();
+                    Process.Start("kill", new[] { signal, process.Id.ToString() }).WaitForExit();
                     Assert.True(process.WaitForExit(30000));
                 }
                 finally
