@@ -128,7 +128,8 @@ namespace Obvolio
             for (int i = 0; i < _entries.Count && updateCount < maxUpdatesPerCycle; i++)
             {
                 // Round robin through the entries
-                var entry = _entries[_roundRobin++ % _entries.Count];
+                _roundRobin %= _entries.Count;
+                var entry = _entries[_roundRobin++];
 
                 // Calculate new peaks
                 entry.peaks.CalculatePeaks(tickId);
