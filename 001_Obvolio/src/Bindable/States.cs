@@ -583,9 +583,9 @@ namespace Obvolio.Bindable
 			{
 				case ID.SelectedStateName:
 					{
-						// Returns the name of the delayed state, not the current one. An empty
-						// string stands in when none is pending.
-						return target.CurrentStateDelayed == null ? "" : target.CurrentStateDelayed.Name;
+						// Returns the name of the current state. An empty
+						// string stands in when there is none.
+						return target.CurrentState == null ? "" : target.CurrentState.Name;
 					}
 			}
 
