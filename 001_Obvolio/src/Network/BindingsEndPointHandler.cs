@@ -438,12 +438,12 @@ namespace Obvolio.Network
             {
                 // Is value bytes?
                 byte[] bytes;
-                // Null and blank values also succeed here with a null array, so the Length check
-                // below runs on null for those inputs.
+                // Null and blank values also succeed here with a null array, which counts as
+                // empty data below.
                 if (TryConvertToByteArray(value, out bytes))
                 {
                     // Ignore empty data
-                    if (bytes.Length == 0)
+                    if (bytes == null || bytes.Length == 0)
                         return;
 
                     // Send
