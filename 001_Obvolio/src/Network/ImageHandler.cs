@@ -15,8 +15,8 @@ namespace Obvolio.Network
         // random GUID and the file on disk
         static Dictionary<Guid, string> _imageUrlMap = new Dictionary<Guid, string>();
         /// <summary>
-        /// This is the reverse map, so the same file always gets the same id. It is read outside
-        /// the lock, while additions are made under the lock on _imageUrlMap.
+        /// This is the reverse map, so the same file always gets the same id. It is read and
+        /// written under the lock on _imageUrlMap.
         /// </summary>
         static Dictionary<string, Guid> _imageFileMap = new Dictionary<string, Guid>();
 
@@ -51,9 +51,10 @@ namespace Obvolio.Network
             if (string.IsNullOrWhiteSpace(imageFile))
                 return null;
 
-            if (!_imageFileMap.TryGetValue(imageFile, out Guid id))
+            Guid id;
+            lock (_imageUrlMap)
             {
-                lock (_imageUrlMap)
+                if (!_imageFileMap.TryGetValue(imageFile, out id))
                 {
                     id = Guid.NewGuid();
                     _imageFileMap.Add(imageFile, id);
