@@ -153,6 +153,7 @@ namespace Obvolio.Network
                     message = string.Format(Translation.T("\n\nUsing prefixes: {0}"), string.Join(", ", _prefixes));
                 }
                 Log.Exception("Failed to start network server. " + message, x);
+                _server = null;
                 ObvolioApp.Instance.ShowError(string.Format(Translation.T("Failed to start network server - {0}{1}"), x.Message, message));
             }
 
