@@ -166,8 +166,8 @@ namespace Obvolio.Racks
                 }
             }
 
-            // Assumes the routers list is non-null, so Disconnect must follow a start.
-            for (int i = 0; i < _trackRouters.Count; i++)
+            // The routers list is null if the file was never started, so there is nothing to remove.
+            for (int i = 0; _trackRouters != null && i < _trackRouters.Count; i++)
             {
                 _trackRouters[i].MidiSource = null;
                 _trackRouters[i].Dispose();
@@ -202,7 +202,7 @@ namespace Obvolio.Racks
         {
             // Only entries built by the last start exist here, so before a start or after a stop
             // this changes nothing.
-            _trackRouteEntries.ForEach(x => x.Transpose = transpose);
+            _trackRouteEntries?.ForEach(x => x.Transpose = transpose);
         }
 
     }
