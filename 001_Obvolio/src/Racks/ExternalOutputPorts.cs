@@ -265,9 +265,9 @@ namespace Obvolio.Racks
                 else
                 {
                     var p = (EnvironmentAudioOutputPort)FindPort(Environment.AudioOutputPorts, name);
-                    // Unlike the MIDI path, this indexer throws KeyNotFoundException for a port
-                    // that has no proxy yet.
-                    if (p != null)
+                    // As in the MIDI path, a port with no proxy yet is checked for before
+                    // indexing.
+                    if (p != null && _audioOutProxies.ContainsKey(p))
                         return _audioOutProxies[p].AudioMixer;
                 }
             }
