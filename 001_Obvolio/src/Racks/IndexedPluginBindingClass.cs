@@ -82,13 +82,13 @@ namespace Obvolio.Racks
                 }
                 else
                 {
-                    // The name lookup below has no null check on Song, unlike this branch.
+                    // Like the name lookup below, this returns null when no song is loaded.
                     return _application.Song?.Objects.OfType<RackHost>().GetAtOrDefault(ii - 1)?.Rack;
                 }
             }
             else
             {
-                return ((RackHost)_application.Song.FindObject(RoutableObjectKind.RackHost, index.ToString()))?.Rack;
+                return ((RackHost)_application.Song?.FindObject(RoutableObjectKind.RackHost, index.ToString()))?.Rack;
             }
         }
 
