@@ -234,7 +234,7 @@ namespace Obvolio.Racks
                 if (SelectedFile != null)
                 {
                     var pr = SelectedFile.PlayRanges.FirstOrDefault(x => x.Name == value);
-                    if (pr != null)
+                    if (pr != null || value == null)
                     {
                         SelectedFile.CurrentPlayRange = pr;
                     }
@@ -584,10 +584,9 @@ namespace Obvolio.Racks
         /// </summary>
         public void AddFiles(IEnumerable<MediaFile> files)
         {
-            _files.ForEach(x => x.Owner = this);
-
             int oldCount = _files.Count;
             _files.AddRange(files);
+            _files.ForEach(x => x.Owner = this);
             if (_files.Count > oldCount)
             {
                 SelectedFileIndex = oldCount;
@@ -606,9 +605,10 @@ namespace Obvolio.Racks
 
             // Remap all preset state saved entries
             var oldName = SelectedFile.Name;
-            // This sets the list element directly, bypassing the Files setter, so ownership and
-            // the rename remap in that setter do not run here.
+            // This sets the list element directly, bypassing the Files setter, so ownership is
+            // assigned here and the rename remap in that setter does not run.
             _files[SelectedFileIndex] = file;
+            file.Owner = this;
             if (file.Name != oldName)
             {
                 foreach (var sf in _stateManager.SavedStates.Where(x => x.SelectedFileName == oldName))
