@@ -149,6 +149,7 @@ namespace Obvolio.Racks
             else
             {
                 ObvolioApp.Instance.RevokeIndexedBindable(this);
+                Disconnect();
             }
         }
 
