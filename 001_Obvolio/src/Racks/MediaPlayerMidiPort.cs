@@ -205,8 +205,8 @@ namespace Obvolio.Racks
 
         /// <summary>
         /// Each pending assignment takes the port's current name, so a rename made while editing is
-        /// carried through. Files that have no list take the pending list itself, and the rest get
-        /// the items appended. The pending map is not cleared, so a second call adds the entries
+        /// carried through. Files that have no list take a copy of the pending list, and the rest get
+        /// the items appended. The pending map is cleared afterwards, so a second call adds nothing
         /// again.
         /// </summary>
         internal void ApplyMidiAssignmentsAfterEditing()
@@ -221,13 +221,15 @@ namespace Obvolio.Racks
                 var f = kv.Key;
                 if (f.MidiPortAssignments == null)
                 {
-                    f.MidiPortAssignments = kv.Value;
+                    f.MidiPortAssignments = new List<MediaPlayerMidiPortAssignment>(kv.Value);
                 }
                 else
                 {
                     f.MidiPortAssignments.AddRange(kv.Value);
                 }
             }
+
+            _assignments = null;
         }
 
 
