@@ -164,7 +164,7 @@ namespace Obvolio.Racks
                 // With an override in place the clamped value goes to the override, and the song's
                 // own stored tempo is left unchanged.
                 if (_tempoOverride == null)
-                    _tempo = value;
+                    defaultTempo = value;
                 else
                     _tempoOverride.Tempo = value;
                 ApplyTempo();
