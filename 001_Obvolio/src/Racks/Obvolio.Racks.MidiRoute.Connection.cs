@@ -61,6 +61,7 @@ namespace Obvolio.Racks
 				this.midiFilter = Topten.JsonKit.Json.Clone(oldFilter);
 				this.midiFilter.DebugName = "MIDI Route";
 				midiFilter.Group = oldFilter.Group;
+				this.midiFilter.MidiSource = midiRoute;
 
 				if (outputMidiMonitor != null)
 				{
@@ -108,12 +109,15 @@ namespace Obvolio.Racks
 
 			public void Disconnect()
 			{
-				// Assumes targetObject and targetMuxer are set, and undoes every hookup made in
-				// Activate.
+				// Undoes every hookup made in Activate; targetObject and targetMuxer may be null.
 				sourceRouter.Entries.Remove(midiRoute);
-				targetMuxer.Inputs.Remove(midiFilter);
-				targetObject.ProcessingWillStop -= OnTargetWillStop;
-				targetObject.ProcessingDidStop -= OnTargetDidStop;
+				if (targetMuxer != null)
+					targetMuxer.Inputs.Remove(midiFilter);
+				if (targetObject != null)
+				{
+					targetObject.ProcessingWillStop -= OnTargetWillStop;
+					targetObject.ProcessingDidStop -= OnTargetDidStop;
+				}
 
 				midiFilter.Group = null;
 				if (outputMidiMonitor!=null)
