@@ -380,8 +380,10 @@ namespace Obvolio.Racks
                 // Cleanup from audio input
                 _plugin.AudioSource = null;
 
-                // Detach output
-                _audioOutputMixer.DisconnectSource(_plugin, true);
+                // Detach output (a plugin stopped by being disabled is stopped only after
+                // OnRoutesDidDisconnectFinal has already disposed the output mixer)
+                if (_audioOutputMixer != null)
+                    _audioOutputMixer.DisconnectSource(_plugin, true);
             }
 
             // Notify MIDI ports
@@ -699,6 +701,12 @@ namespace Obvolio.Racks
                 _dryMixerEntries = null;
             }
             _peakReader.AudioSource = null;
+            if (_audioOutputMixer != null)
+            {
+                _audioOutputMixer.DisconnectAll();
+                _audioOutputMixer.Dispose();
+                _audioOutputMixer = null;
+            }
 
             base.OnRoutesDidDisconnectFinal();
         }
@@ -3253,7 +3261,7 @@ namespace Obvolio.Racks
 				throw new InvalidOperationException("The saved bank was for a different plugin to this one");
 
 			// Restore
-			_morphSets = bs.MorphSets == null ? null : Json.Clone(bs.MorphSets);
+			_morphSets = bs.MorphSets == null ? new Dictionary<int, MorphSet>() : Json.Clone(bs.MorphSets);
 			// Suppression stops the parameter changes caused by loading the bank from changing the
 			// restored morph sets.
 			_suppressMorphParameterUpdates = true;
