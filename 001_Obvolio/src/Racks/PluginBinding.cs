@@ -133,6 +133,7 @@ namespace Obvolio.Racks
 			else
 			{
 				ObvolioApp.Instance.RevokeIndexedBindable(this);
+				Disconnect();
 			}
 		}
 
