@@ -79,7 +79,7 @@ namespace Obvolio.Racks
             switch ((ID)index)
             {
                 case ID.Suspend:
-                    _owner.RunMode = value >= 0.5 ? RunMode.Run : RunMode.Suspend;
+                    _owner.RunMode = value >= 0.5 ? RunMode.Suspend : RunMode.Run;
                     break;
 
                 case ID.Bypass:
