@@ -224,7 +224,7 @@ namespace Obvolio.Racks
         /// </summary>
         internal override void OnDidStopFinal()
         {
-            base.OnDidStop();
+            base.OnDidStopFinal();
             _audioPorts.ForEach(x => x.Stopped());
             _midiPorts.ForEach(x => x.Stopped());
         }
