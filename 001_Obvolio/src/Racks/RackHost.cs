@@ -945,7 +945,7 @@ namespace Obvolio.Racks
 			if (differentRack)
 			{
 				_exportedRackState = null;
-				_rack.LoadStateDirect(_rack.FindState(_rackState), LoadStateFlags.AutoSave);
+				_rack?.LoadStateDirect(_rack.FindState(_rackState), LoadStateFlags.AutoSave);
 			}
 
 			MakePrimary(true);
