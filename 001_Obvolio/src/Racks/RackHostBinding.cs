@@ -408,12 +408,12 @@ namespace Obvolio.Racks
                     break;
 
                 case ID.NextState:
-                    // Unlike the select cases, this uses rack without a null check.
-                    rack.NextState(1, DelayLoadMode.InstantWithPopup, ObvolioApp.Instance.WrapAtEndOfRackStates);
+                    // Like the select cases, this does nothing when no rack is loaded.
+                    rack?.NextState(1, DelayLoadMode.InstantWithPopup, ObvolioApp.Instance.WrapAtEndOfRackStates);
                     break;
 
                 case ID.PreviousState:
-                    rack.NextState(-1, DelayLoadMode.InstantWithPopup, ObvolioApp.Instance.WrapAtEndOfRackStates);
+                    rack?.NextState(-1, DelayLoadMode.InstantWithPopup, ObvolioApp.Instance.WrapAtEndOfRackStates);
                     break;
 
                 case ID.Gain:
@@ -477,15 +477,15 @@ namespace Obvolio.Racks
                 case ID.RefireLoadBindings:
                     // The trigger names and numbers identify the rack's own load-event bindings to
                     // re-fire.
-                    rack.Bindings.InvokeTrigger("rack", 3, 0);
+                    rack?.Bindings.InvokeTrigger("rack", 3, 0);
                     break;
 
                 case ID.RefireStateLoadBindings:
-                    rack.Bindings.InvokeTrigger("rack.states", 24, 0);
+                    rack?.Bindings.InvokeTrigger("rack.states", 24, 0);
                     break;
 
                 case ID.ResendAll:
-                    rack.Bindings.ResendAll();
+                    rack?.Bindings.ResendAll();
                     break;
 
             }
