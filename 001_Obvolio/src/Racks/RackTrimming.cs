@@ -142,10 +142,11 @@ namespace Obvolio.Racks
 
             // Return port list
             var ret = new List<IPluginPort>();
-            // Only audio ports are returned; the MIDI sets are gathered but not included in the
-            // result.
+            // Both the audio and the MIDI sets are included in the result.
             ret.AddRange(audioInPorts);
             ret.AddRange(audioOutPorts);
+            ret.AddRange(midiInPorts);
+            ret.AddRange(midiOutPorts);
             return ret;
         }
 
