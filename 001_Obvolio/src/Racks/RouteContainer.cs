@@ -506,10 +506,16 @@ namespace Obvolio.Racks
 
 			var rm = _routeManager;
 			// Processing is stopped around the changes so routes are not used while half-changed;
-			// if the callback throws, Start is not called.
+			// Start is called even if the callback throws.
 			rm.Stop();
-			callbackMakeChanges();
-			rm.Start();
+			try
+			{
+				callbackMakeChanges();
+			}
+			finally
+			{
+				rm.Start();
+			}
 		}
 
 		// Started state
