@@ -130,6 +130,7 @@ namespace Obvolio.Racks
             {
                 // Clears the primary view so that it no longer points at a removed plugin.
                 PrimaryView = null;
+                _primaryViewName = null;
             }
         }
 
@@ -378,7 +379,7 @@ namespace Obvolio.Racks
         {
             // Saved as the qualified name so it can be resolved again after loading. Until
             // activation, a loaded name is held only in _primaryViewName.
-            get { return PrimaryView == null ? null : PrimaryView.QualifiedName; }
+            get { return PrimaryView == null ? _primaryViewName : PrimaryView.QualifiedName; }
             set { _primaryViewName=value; }
         }
 
