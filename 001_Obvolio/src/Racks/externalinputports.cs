@@ -502,7 +502,7 @@ namespace Obvolio.Racks
 		{
 			// Stopping only detaches proxies from execution and from their sources. Disposal waits
 			// for OnRoutesDidDisconnectFinal.
-			base.OnRoutesWillDisconnect();
+			base.OnRoutesDidDisconnect();
 
 			// Stop audio sources...
 			_audioInProxies.Values.ForEach(x => x.Stop());
