@@ -104,7 +104,7 @@ namespace Obvolio.Recordings
 
             if (IsRecording)
             {
-                StopRecording();
+                _recorderController.StopRecording();
                 // Gives the engine a cycle to process the stop before the execution group itself
                 // is stopped.
                 engine.WaitOneCycle();
