@@ -79,6 +79,7 @@ namespace Obvolio.SetLists
             }
             catch
             {
+                return Enumerable.Empty<string>();
             }
 
             _entries.Add(rackfile, entry);
