@@ -304,7 +304,7 @@ namespace Obvolio.SetLists
                 return;
 
             // Disable previous song navigation when there's a delayed song change in progress
-            if (ObvolioApp.Instance.SetList._currentDelayedSong != null)
+            if (direction < 0 && ObvolioApp.Instance.SetList._currentDelayedSong != null)
                 return;
 
             // Load next/previous song
