@@ -393,7 +393,7 @@ namespace Obvolio.ShowNotes
             // ForeColor and BackColor split Colors so that text color and background color can
             // vary independently in the export.
             int beh = Behaviour.Hidden | Behaviour.Text | Behaviour.Image | Behaviour.ForeColor | Behaviour.BackColor;
-            if (!_stateManager.GetBehaviour(Behaviour.Hidden) || allStates.All(x => x.Hidden))
+            if (!_stateManager.GetBehaviour(Behaviour.Hidden) || allStates.All(x => x.Hidden == Hidden))
             {
                 if (Hidden)
                     sw.WriteLine("{note-hidden}");
