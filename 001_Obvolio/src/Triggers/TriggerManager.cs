@@ -801,7 +801,7 @@ namespace Obvolio.Triggers
 
             smb.SetExternalBehaviour(1, sm.GetExternalBehaviour(Trigger.Behaviour.Enabled));
             smb.SetExternalBehaviour(4, sm.GetExternalBehaviour(Trigger.Behaviour.SlotColor));
-            smb.SetExternalBehaviour(8, sm.GetExternalBehaviour(Trigger.Behaviour.Target) || sm.GetBehaviour(Trigger.Behaviour.Action));
+            smb.SetExternalBehaviour(8, sm.GetExternalBehaviour(Trigger.Behaviour.Target) || sm.GetExternalBehaviour(Trigger.Behaviour.Action));
             smb.SetExternalBehaviour(2, sm.GetExternalBehaviour(Trigger.Behaviour.UserNotes));
             smb.SetExternalBehaviour(16, sm.GetExternalBehaviour(Trigger.Behaviour.Delays));
 
