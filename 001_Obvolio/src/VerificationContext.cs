@@ -752,6 +752,8 @@ namespace Obvolio
                     return;
 
                 r = Load<Rack>(rh.RackFile);
+                if (r == null)
+                    return;
             }
             else
             {
