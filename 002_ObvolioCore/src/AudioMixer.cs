@@ -201,13 +201,14 @@ namespace Obvolio.Core
         float _blockGain = 1.0f;
 
         /// <summary>
-        /// Both block methods silence the mixer by zeroing the block gain; the callback is not
-        /// invoked.
+        /// Both block methods silence the mixer by zeroing the block gain; the notify variant then
+        /// invokes the callback.
         /// </summary>
         void IBlockable.BlockAndNotify(Action callback)
         {
             _blockGain = 0;
             UpdateControlLevels();
+            callback?.Invoke();
         }
 
         void IBlockable.BlockAndRelease()
