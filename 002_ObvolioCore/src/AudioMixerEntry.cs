@@ -206,8 +206,8 @@ namespace Obvolio.Core
 
 		public override void Dump(IndentedWriter w)
 		{
-            // Source must not be null here, or ToString throws.
-            w.WriteLine("AudioMixerEntry {0}, source:{1}({2}), mix:{3}, gain:{4}, control:{5}, soft:{6}", DebugName, Source.ToString(), Channel, MixLevel, GainLevel, _controlLevel, SoftGainLevel);
+            // Source may be null here; it is then written as empty.
+            w.WriteLine("AudioMixerEntry {0}, source:{1}({2}), mix:{3}, gain:{4}, control:{5}, soft:{6}", DebugName, Source?.ToString(), Channel, MixLevel, GainLevel, _controlLevel, SoftGainLevel);
 		}
 	}
 }
