@@ -45,8 +45,9 @@ namespace Obvolio.Core
 
         public void RemoveSource(IAudioPeaks source)
         {
-            // The removed source is not sent StopMonitoring, even while monitoring is enabled.
-            _sources.Remove(source);
+            // The removed source is sent StopMonitoring when this reader had enabled it.
+            if (_sources.Remove(source) && _enabled)
+                source.StopMonitoring();
             _entries.RemoveAll(x => x.source == source);
             if (_entries.Any())
             {
