@@ -344,7 +344,7 @@ namespace Obvolio.Core
 
         /// <summary>
         /// Saved as a numeric string; text that does not parse as an int leaves the mode unchanged.
-        /// This setter does not pass the mode to the native side, unlike SuppressNotesMode.
+        /// This setter passes the mode to the native side through SuppressNotesMode.
         /// </summary>
         [JsonAttribute("suppressNotesMode")]
 		public string SuppressNotesMode_json
@@ -354,7 +354,7 @@ namespace Obvolio.Core
 			{ 
 				int v;
 				if (int.TryParse(value, out v))
-					_suppressNotesMode = (SuppressNotesMode)v;
+					SuppressNotesMode = (SuppressNotesMode)v;
 			}
 			
 		}
@@ -824,6 +824,7 @@ namespace Obvolio.Core
         public MidiFilterItemSysexEncoder()
             : base(MidiFilterItemType.SysexEncoder)
         {
+            ChannelMask = MidiEvent.ChannelAll;
         }
 
         [JsonAttribute("sysexPattern")]
@@ -870,8 +871,8 @@ namespace Obvolio.Core
             set { ModInvoke(NativeCode.ObvolioCoreSetChannelMask, _channelMask = value); }
         }
         /// <summary>
-        /// The default is set on the field, not through the property, so the native side is not
-        /// told about it until ChannelMask is assigned.
+        /// The default is set on the field and is also assigned through the property in the
+        /// constructor, so the native side is told about it.
         /// </summary>
         private uint _channelMask = MidiEvent.ChannelAll;
 
