@@ -66,7 +66,9 @@ namespace Obvolio.Core
         /// </summary>
         public void BlockAndNotify(Action callback)
         {
-            _unblockedCallback = () => { callback(); _unblockedCallback = null; };
+            Action wrapper = null;
+            wrapper = () => { callback(); if (ReferenceEquals(_unblockedCallback, wrapper)) _unblockedCallback = null; };
+            _unblockedCallback = wrapper;
             Invoke(InvokeID.BlockAndNotify, (Delegate)_unblockedCallback);
         }
 
