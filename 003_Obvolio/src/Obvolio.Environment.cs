@@ -376,10 +376,10 @@ namespace Obvolio
                 {
                     // A negative result is treated as "no valid driver channel".
                     int index = HashNumber.Parse(a.AssignedChannel);
-                    // Returns rather than skips, so one bad assignment leaves every later
-                    // assignment of this port without its driver channel enabled.
+                    // Skips just this assignment; later assignments still get their driver
+                    // channels enabled.
                     if (index < 0 || index >= driver.InputChannels.Length)
-                        return;
+                        continue;
 
                     driver.InputChannels[index].Enabled = true;
 
@@ -439,11 +439,10 @@ namespace Obvolio
                 foreach (var a in c.GetDriverAssignments(env.DriverKey))
                 {
                     int index = HashNumber.Parse(a.AssignedChannel);
-                    // An out-of-range driver channel aborts the whole setup, not just this
-                    // assignment; later channels get no mixer channels, so the mixer, loopback
-                    // mixer and port channel counts can end up shorter than Channels.
+                    // An out-of-range driver channel skips just this assignment; the port channel
+                    // still gets its mixer and loopback channels.
                     if (index < 0 || index >= driverChannels.Length)
-                        return;
+                        continue;
 
                     // EnabledIndex is the channel's position among enabled driver channels
                     // (negative when not enabled), which is the index used into the input audio
@@ -574,7 +573,7 @@ namespace Obvolio
                 {
                     int index = HashNumber.Parse(a.AssignedChannel);
                     if (index < 0 || index >= driver.OutputChannels.Length)
-                        return;
+                        continue;
 
                     driver.OutputChannels[index].Enabled = true;
                     Core.Log.WriteLine($"Audio Output Port: '{Name}' channel #{count} '{c.Name}' mapped to driver channel #{index} '{driver.OutputChannels[index].Name}'");
@@ -621,7 +620,7 @@ namespace Obvolio
                 foreach (var a in c.GetDriverAssignments(_preparedEnvironment.DriverKey))
                 {
                     int index = HashNumber.Parse(a.AssignedChannel);
-                    // Unlike the input port, an invalid driver channel is skipped here and setup
+                    // As in the input port, an invalid driver channel is skipped here and setup
                     // continues with the remaining assignments.
                     if (index >= 0 && index < driverChannels.Length)
                     {
