@@ -487,6 +487,7 @@ namespace Obvolio.Plugins
                         Technology = "VST3"
                     };
                     DidScanPlugin(c);
+                    WillScanPlugin(pi);
                 });
 
                 // Only set when enumeration completes; a throw leaves the file entry as NotFound
