@@ -109,12 +109,13 @@ namespace Obvolio
 
 
         /// <summary>
-        /// Raises a text change after assigning so listeners see programmatic updates.
+        /// When fire is true, raises a text change after assigning so listeners see programmatic updates.
         /// </summary>
         public void SetValue(int value, bool fire = true)
         {
             Value = value;
-            OnTextChanged();
+            if (fire)
+                OnTextChanged();
         }
 
         protected override void OnFocusPresenceChanged()
