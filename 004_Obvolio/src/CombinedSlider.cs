@@ -116,8 +116,8 @@ namespace Obvolio
 
         protected override void OnControlStateChanged(ControlState oldState)
         {
-            // Assumes the theme has loaded before state changes; Handle must not be null here.
-            if (_themeData.Handle.DoesNeedRedraw(oldState, ControlState))
+            // Assumes the theme has loaded before state changes; Handle may be null.
+            if (_themeData.Handle != null && _themeData.Handle.DoesNeedRedraw(oldState, ControlState))
                 Invalidate();
 
             base.OnControlStateChanged(oldState);
