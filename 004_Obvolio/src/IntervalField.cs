@@ -25,7 +25,8 @@ namespace Obvolio
         public void SetValue(int value, bool fire = true)
         {
             Value = value;
-            OnTextChanged();
+            if (fire)
+                OnTextChanged();
         }
 
 
