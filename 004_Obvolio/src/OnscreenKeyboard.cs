@@ -1773,14 +1773,14 @@ namespace Obvolio
                 // Row allocated?
                 var r = _keyRanges[i];
                 if (r.Row != -1)
-                    break;
+                    continue;
 
                 // Allocate
                 int row = 0;
                 // Give each range the lowest row not already holding a range it overlaps. Overlap
-                // is strict, so ranges 10..20 and 20..30 can share a row. The loop stops at the
-                // first range that already has a row, so after a call with reallocateRows false
-                // only a leading run of unassigned ranges gets rows.
+                // is strict, so ranges 10..20 and 20..30 can share a row. Ranges that already
+                // have a row are skipped, so after a call with reallocateRows false
+                // only the unassigned ranges get rows.
                 while (_keyRanges.Any(x => x.Row == row && r.Max > x.Min && r.Min < x.Max))
                     row++;
                 r.Row = row;
