@@ -64,8 +64,8 @@ namespace Obvolio
             _list.Provider = _provider = new Provider(this);
 
             var hLayout = _list.ListLayout as VirtualListVerticalLayout;
-            // The content width is computed once here, so items added later do not change the
-            // width.
+            // The content width is computed here and again when the menu opens, so items added
+            // before opening are measured.
             hLayout.ContentWidth = hLayout.CalculateWidth();
         }
 
@@ -224,6 +224,9 @@ namespace Obvolio
             // list stays at -1.
             if (_list.CurrentItem<0 && Items.Count>0)
                 _list.CurrentItem = 0;
+
+            var hLayout = _list.ListLayout as VirtualListVerticalLayout;
+            hLayout.ContentWidth = hLayout.CalculateWidth();
 
             base.OnWillOpen();
         }
