@@ -26,25 +26,26 @@ namespace Obvolio
                 switch (_soloState)
                 {
                     case SoloState.NoSolo:
-                        // NoSolo hides the button only when GoneWhenHidden is set. Otherwise it
-                        // stays visible and keeps its earlier check flags.
-                        Visibility = GoneWhenHidden ? Topten.GuiKit.Visibility.Gone : Topten.GuiKit.Visibility.Visible;
+                        // NoSolo hides the button; it is made gone only when GoneWhenHidden is set.
+                        Visibility = GoneWhenHidden ? Topten.GuiKit.Visibility.Gone : Topten.GuiKit.Visibility.Hidden;
+                        StateChecked = false;
+                        StateIndeterminate = false;
                         break;
 
                     case SoloState.NotSolo:
-                        Visible = true;
+                        Visibility = Topten.GuiKit.Visibility.Visible;
                         StateChecked = false;
                         StateIndeterminate = false;
                         break;
 
                     case SoloState.Solo:
-                        Visible = true;
+                        Visibility = Topten.GuiKit.Visibility.Visible;
                         StateChecked = true;
                         StateIndeterminate = false;
                         break;
 
                     case SoloState.SoloOverride:
-                        Visible = true;
+                        Visibility = Topten.GuiKit.Visibility.Visible;
                         StateIndeterminate = true;
                         StateChecked = false;
                         break;
