@@ -81,8 +81,10 @@ namespace Obvolio
             {
                 // Get the button at the requested index
                 var tabs = AllSubViews(false).OfType<Button>().ToList();
-                // An index out of range falls back to the first tab. This still throws when there
-                // are no tabs at all.
+                // An index out of range falls back to the first tab. With no tabs at all, nothing
+                // is selected.
+                if (tabs.Count == 0)
+                    return;
                 if (value < 0 || value >= tabs.Count)
                     value = 0;
                 var button = tabs[value];
