@@ -340,7 +340,7 @@ namespace Obvolio
             }
             else if (majorTimeStep <= MicrosPerMillisecond*50)
             {
-                LabelFormat = BaseFormat + @"\.f";
+                LabelFormat = BaseFormat + @"\.ff";
                 majorTimeStep = MicrosPerMillisecond*50;
                 minorTimeStep = MicrosPerMillisecond*10;
             }
