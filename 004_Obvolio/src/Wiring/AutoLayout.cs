@@ -261,8 +261,11 @@ namespace Obvolio.Wiring
             {
                 if (node.Area == 0)
                 {
+                    while (IsPositionClaimed(col, bottom + 1))
+                        col++;
                     node.Column = col++;
                     node.Row = bottom + 1;
+                    ClaimPosition(node.Column, node.Row);
                 }
                 else
                 {
