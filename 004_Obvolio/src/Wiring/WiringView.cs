@@ -2233,7 +2233,7 @@ namespace Obvolio.Wiring
             {
                 ContinueDrag = (t) =>
                 {
-                    box = Rectangle.FromCoords(box.TopLeft, t.ViewPoint(this));
+                    box = Rectangle.FromCoords(topLeft, t.ViewPoint(this));
                     Invalidate();
                 },
 
