@@ -205,7 +205,7 @@ namespace Ease
 					_finishedEvent.Set();
 				}
 
-			}, _cancellationTokenSource.Token);
+			});
 		}
 
 		/// <summary>
