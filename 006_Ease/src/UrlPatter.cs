@@ -23,7 +23,7 @@ namespace Ease
         /// <summary>
         /// Builds an anchored regex from a pattern: letters and digits are literal, "(...)" is a
         /// raw regex group, ":name" or ":name(...)" is a named capture, and everything else is
-        /// escaped. Example: "/user/:id" gives ^\/user\/(?&lt;id&gt;[^/]*).
+        /// escaped where needed. Example: "/user/:id" gives ^/user/(?&lt;id&gt;[^/]*).
         /// </summary>
         public static Regex RegexFromString(string str)
         {
@@ -88,9 +88,8 @@ namespace Ease
                     }
                 }
 
-                // Unrecognised, just stick an escape in front of it
-                sb.Append(@"\");
-                sb.Append(ch);
+                // Unrecognised, escape it if needed
+                sb.Append(Regex.Escape(ch.ToString()));
 
             }
 
