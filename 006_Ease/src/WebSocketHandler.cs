@@ -79,6 +79,8 @@ namespace Ease
 
 				// Process web socket messages
 				var receiveBuffer = new byte[_handler.ReceiveBufferSize];
+				var textBuffer = new List<byte>();
+				var binaryBuffer = new List<byte>();
 				while (_webSocket.State == WebSocketState.Open)
 				{
 					var result = await _webSocket.ReceiveAsync(new ArraySegment<byte>(receiveBuffer), _cancellationTokenSource.Token);
@@ -89,15 +91,23 @@ namespace Ease
 							break;
 
 						case WebSocketMessageType.Binary:
-							// The segment points into the shared receive buffer, which the next
-							// receive overwrites, so handlers must copy the data if they keep it.
-							// Messages bigger than ReceiveBufferSize arrive in several pieces with
-							// no EndOfMessage check.
-							await OnReceiveBinary(new ArraySegment<byte>(receiveBuffer, 0, result.Count));
+							// Pieces are collected until EndOfMessage, so the handler gets the
+							// whole message in an array of its own.
+							binaryBuffer.AddRange(new ArraySegment<byte>(receiveBuffer, 0, result.Count));
+							if (result.EndOfMessage)
+							{
+								await OnReceiveBinary(new ArraySegment<byte>(binaryBuffer.ToArray()));
+								binaryBuffer.Clear();
+							}
 							break;
 
 						case WebSocketMessageType.Text:
-							await OnReceiveText(Encoding.UTF8.GetString(receiveBuffer, 0, result.Count));
+							textBuffer.AddRange(new ArraySegment<byte>(receiveBuffer, 0, result.Count));
+							if (result.EndOfMessage)
+							{
+								await OnReceiveText(Encoding.UTF8.GetString(textBuffer.ToArray()));
+								textBuffer.Clear();
+							}
 							break;
 					}
 				}
@@ -162,11 +172,10 @@ namespace Ease
 		/// <summary>
 		/// Dedicated thread function for sending data back to the client
 		/// </summary>
-		private async void SendThreadProc()
+		private void SendThreadProc()
 		{
-			// async void running on a raw thread: the thread's start method returns at the first
-			// await, so Join in Process waits only until then. Exceptions other than the two
-			// caught below would go unobserved.
+			// Runs synchronously on a dedicated thread, so Join in Process waits until the loop
+			// has ended. Exceptions other than the two caught below are unhandled on this thread.
 			try
 			{
 				while (true)
@@ -180,7 +189,7 @@ namespace Ease
 					while (_sendQueue.TryDequeue(out var data))
 					{
 						var encoded = Encoding.UTF8.GetBytes(data);
-						await _webSocket.SendAsync(new ArraySegment<byte>(encoded), WebSocketMessageType.Text, true, _cancellationTokenSource.Token);
+						_webSocket.SendAsync(new ArraySegment<byte>(encoded), WebSocketMessageType.Text, true, _cancellationTokenSource.Token).GetAwaiter().GetResult();
 					}
 				}
 			}
