@@ -68,6 +68,43 @@ namespace Obvolio.Tests
             }
         }
 
+        // Stopping the engine mid-recording ends the recording and saves the take
+        [Fact]
+        public void StoppingTheEngineWhileRecordingSavesTheTake()
+        {
+            var app = TestApp.App;
+            var folder = Path.Combine(Folder, "EngineStop");
+            Directory.CreateDirectory(folder);
+            var setFile = Path.Combine(folder, "Stop.obvolioRecSet");
+            File.WriteAllText(setFile, "{\"recordingFolder\":" + Newtonsoft.Json.JsonConvert.ToString(folder) +
+                ",\"recordingFilename\":\"Stop $(##)\",\"recordPorts\":[\"in:midi:Main Keyboard\"]}");
+            float minimumLength = 0;
+            RecordingSet previous = null;
+            TestApp.Run(() =>
+            {
+                previous = app.RecordingSet;
+                minimumLength = app.Recorder.MinimumRecordingLength;
+                app.Recorder.MinimumRecordingLength = 0;
+                Assert.True(app.OpenRecordingSet(setFile, false));
+                app.Recorder.StartRecording();
+                BindingTests.PlayOnMainKeyboard(app, MidiEvent.MakeNoteOn(0, 60, 100));
+            });
+            try
+            {
+                TestApp.Run(() => app.StopEngine());
+                Assert.True(BindingTests.WaitFor(() => !app.Recorder.Controller.IsRecording && app.RecordingSet.Recordings.Count == 1));
+            }
+            finally
+            {
+                TestApp.Run(() =>
+                {
+                    app.StartEngine();
+                    app.RecordingSet = previous;
+                    app.Recorder.MinimumRecordingLength = minimumLength;
+                });
+            }
+        }
+
         // MIDI on an auto-record port of an armed set starts a recording, which ends and is saved
         // after the timeout with no more
         [Fact]
