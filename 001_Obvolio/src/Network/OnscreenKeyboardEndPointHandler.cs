@@ -165,11 +165,11 @@ namespace Obvolio.Network
         [HttpPost, HttpRoute("/injectMidi")]
         private void injectMidi(object value)
         {
-			// Byte-array payloads are sent as a single sysex message; an empty array is dropped
-			// without sending anything.
+			// Byte-array payloads are sent as a single sysex message; an empty array, or a null or
+			// blank value (converted to a null array), is dropped without sending anything.
 			if (BindingsEndPointHandler.TryConvertToByteArray(value, out var bin))
 			{
-				if (bin.Length == 0)
+				if (bin == null || bin.Length == 0)
 					return;
 
 				var inputMidi = MidiEvent.MakeSysex(bin);
