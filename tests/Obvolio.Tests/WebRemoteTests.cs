@@ -369,6 +369,7 @@ namespace Obvolio.Tests
             Assert.Equal(97, JsonDocument.Parse(body).RootElement.GetProperty("value").GetDouble());
             Assert.Equal(500, Post("/api/bindings/invoke", "{\"name\":\"global.metronome.tempo\",\"indicies\":[1],\"value\":90}").Code);
             Assert.Equal(500, Post("/api/bindings/query", "{\"name\":\"midiInputPort.Onscreen Keyboard\"}").Code);
+            Assert.Equal(200, Post("/api/bindings/invoke", "{\"name\":\"midiOutputPort.External Synth\",\"value\":\" \"}").Code);   // blank: nothing sent
         }
 
         // The headless program has no GUI commands and no preset lists
@@ -404,6 +405,7 @@ namespace Obvolio.Tests
         public void OnscreenKeyboardEndpointsInjectMidiAndQueryControllers()
         {
             Assert.Equal(200, Post("/api/onscreenKeyboard/injectMidi", "{\"value\":{\"channel\":2,\"kind\":\"Controller\",\"controller\":11,\"value\":77}}").Code);
+            Assert.Equal(200, Post("/api/onscreenKeyboard/injectMidi", "{\"value\":\" \"}").Code);   // blank: nothing sent
             var (code, body) = Post("/api/onscreenKeyboard/queryController", "{\"channel\":2,\"kind\":\"Controller\",\"controller\":11}");
             Assert.Equal(200, code);
             Assert.Equal(77, JsonDocument.Parse(body).RootElement.GetProperty("value").GetProperty("Value").GetInt32());
