@@ -207,6 +207,29 @@ namespace Obvolio.Tests
             });
         }
 
+        // Repeated delayed next-song-or-part presses step on from the queued song; previous is ignored meanwhile
+        [Fact]
+        public void DelayedNextSongPartPressesStepFromTheQueuedSong()
+        {
+            TestApp.Run(() =>
+            {
+                Open(Entry("Step One"), Entry("Step Two"), Entry("Step Three"));
+                App.SetList.LoadFirstSong(SwitchSongReason.General, DelayLoadMode.Instant);
+            });
+            TestApp.Run(() =>
+            {
+                var songs = App.SetList.JustSongs;
+                Assert.Same(songs[0], App.SetList.CurrentSong);
+                SetList.LoadNextSongPart(SwitchSongReason.General, 1, DelayLoadMode.Delayed);
+                SetList.LoadNextSongPart(SwitchSongReason.General, 1, DelayLoadMode.Delayed);
+                SetList.LoadNextSongPart(SwitchSongReason.General, -1, DelayLoadMode.Delayed);
+                Assert.Same(songs[2], App.SetList.CurrentSongDelayed);
+                App.CompleteDelayLoad();
+                Assert.Same(songs[2], App.SetList.CurrentSong);
+                Close();
+            });
+        }
+
         [Fact]
         public void PreloadedSongsStayLoadedUntilPreloadIsTurnedOff()
         {
