@@ -51,6 +51,27 @@ namespace Obvolio.Tests
         }
 
         [Fact]
+        public void SettingTheTempoMarksTheSongModified()
+        {
+            var app = TestApp.App;
+            var file = TestApp.WriteSongFile(Folder, "Tempo");
+            TestApp.Run(() =>
+            {
+                app.OpenSong(file, null);
+                try
+                {
+                    Assert.False(app.Song.Modified);
+                    app.Song.Metronome.Tempo = 100;
+                    Assert.True(app.Song.Modified);
+                }
+                finally
+                {
+                    app.CloseSong();
+                }
+            });
+        }
+
+        [Fact]
         public void TappedButtonSetsTheMetronomeTempo()
         {
             var app = TestApp.App;
