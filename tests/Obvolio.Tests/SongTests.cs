@@ -198,6 +198,26 @@ namespace Obvolio.Tests
         }
 
         [Fact]
+        public void StoppingTheEngineDisconnectsTheInputPorts()
+        {
+            TestApp.Run(() =>
+            {
+                App.NewSong(null);
+                try
+                {
+                    Assert.True(App.Song.InputPorts.RoutesConnected);
+                    App.StopEngine();
+                    Assert.False(App.Song.InputPorts.RoutesConnected);
+                }
+                finally
+                {
+                    App.StartEngine();
+                    App.CloseSong();
+                }
+            });
+        }
+
+        [Fact]
         public void EngineStopsStartsRestartsAndResetAllReloadsTheState()
         {
             int stops = 0, starts = 0, resets = 0, soundsOff = 0;
