@@ -55,8 +55,8 @@ namespace Obvolio.Racks
 
         /// <summary>
         /// Registers with the app index and connects while either value listeners or audio-peak
-        /// listeners exist. Otherwise it revokes from the index, but the existing host connection
-        /// is left as it is. Fixed instances skip this entirely because they stay connected from
+        /// listeners exist. Otherwise it revokes from the index and disconnects from the host.
+        /// Fixed instances skip this entirely because they stay connected from
         /// construction.
         /// </summary>
         private void OnAnyListenersChanged()
@@ -78,6 +78,7 @@ namespace Obvolio.Racks
             {
                 // Cease notificaitons
                 ObvolioApp.Instance.RevokeIndexedBindable(this);
+                Disconnect();
             }
         }
 
