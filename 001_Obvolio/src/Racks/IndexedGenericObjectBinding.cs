@@ -60,6 +60,7 @@ namespace Obvolio.Racks
             else
             {
                 ObvolioApp.Instance.RevokeIndexedBindable(this);
+                Disconnect();
             }
         }
 
