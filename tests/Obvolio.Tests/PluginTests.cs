@@ -278,5 +278,39 @@ namespace Obvolio.Tests
             Assert.Equal(0.3, values[0], 6);
             Assert.Equal(0.5, values[1], 6);
         }
+
+        [Fact]
+        public void ABankWithoutMorphSetsAndTheSuspendControlLeaveThePluginUsable()
+        {
+            var app = TestApp.App;
+            var seen = new List<string>();
+            TestApp.Run(() =>
+            {
+                try
+                {
+                    Directory.CreateDirectory(Folder);
+                    var song = new Song();
+                    song.Objects.Add(new Plugin { Name = "Lead", PluginPath = Path.Combine(Folder, "Lead.dll") });
+                    File.WriteAllText(Path.Combine(Folder, "Lead.dll"), "stand-in plugin");
+                    var file = Path.Combine(Folder, "Lead.obvolioSong");
+                    song.Save(file, true);
+                    app.OpenSong(file, null);
+                    var lead = app.Song.Objects.OfType<Plugin>().Single();
+                    var bank = lead.CaptureBankState();
+                    bank.MorphSets = null;      // as in a bank file saved without morph sets
+                    lead.RestoreBankState(bank);
+                    seen.Add(lead.MorphMode.ToString());
+
+                    new PluginMidiFilterAutomationTarget(lead).OnAutomationEventById(-1, 1);
+                    seen.Add(lead.RunMode == RunMode.Suspended ? "Suspended" : "Running");
+                }
+                finally
+                {
+                    app.CloseSong();
+                }
+            });
+
+            Assert.Equal(new[] { "False", "Suspended" }, seen);
+        }
     }
 }
