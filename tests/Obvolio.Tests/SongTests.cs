@@ -632,5 +632,20 @@ namespace Obvolio.Tests
                 App.CloseSong();
             });
         }
+
+        [Fact]
+        public void ALoadedPrimaryViewIsKeptWhenTheSongIsSavedUnopened()
+        {
+            var file = WriteSong("Primary");
+            File.WriteAllText(file, File.ReadAllText(file).TrimEnd('}') + ",\"primaryView\":\"Synth\"}");
+            var copy = Path.Combine(Folder, "PrimaryCopy.obvolioSong");
+            TestApp.Run(() =>
+            {
+                var song = new Song();
+                song.Load(file);
+                song.Save(copy, true);
+            });
+            Assert.Equal("Synth", (string)Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(copy))["primaryView"]);
+        }
     }
 }
