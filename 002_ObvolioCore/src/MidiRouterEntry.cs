@@ -199,7 +199,9 @@ namespace Obvolio.Core
         {
             // The wrapper clears itself after running the callback so it fires at most once; the
             // field also holds the delegate so it stays referenced while native code may call it.
-            _onFinishedRouting = () => { callback(); _onFinishedRouting = null; };
+            Action wrapper = null;
+            wrapper = () => { callback(); if (ReferenceEquals(_onFinishedRouting, wrapper)) _onFinishedRouting = null; };
+            _onFinishedRouting = wrapper;
             Invoke((int)InvokeID.BlockAndNotify, _onFinishedRouting);
         }
 
