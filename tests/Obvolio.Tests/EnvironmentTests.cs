@@ -53,6 +53,22 @@ namespace Obvolio.Tests
         }
 
         [Fact]
+        public void InputPortSkipsAnOutOfRangeDriverChannel()
+        {
+            using (var env = CreateEnvironment())
+            {
+                var mic = env.AudioInputPorts.Single();
+                mic.Channels[0].GetDriverAssignments(env.DriverKey).Add(new EnvironmentAudioPortChannelAssignment { AssignedChannel = "#9" });
+                mic.Channels[1].GetDriverAssignments(env.DriverKey).Add(new EnvironmentAudioPortChannelAssignment { AssignedChannel = "#1" });
+
+                env.Start();
+                Assert.True(env.Engine.AudioDriver.InputChannels[1].Enabled);
+                Assert.Equal(2, ((AudioMixer)mic.AudioSource).Channels.Count);
+                env.Stop();
+            }
+        }
+
+        [Fact]
         public void TimerUpdateCallsBackMonitoredPerformanceVariables()
         {
             using (var env = new Environment())
