@@ -53,8 +53,8 @@ namespace Obvolio
         public void SetValue(int value, bool fire = true)
         {
             Value = value;
-            // The fire argument is ignored, so a TextChanged notification always follows.
-            OnTextChanged();
+            if (fire)
+                OnTextChanged();
         }
 
         public bool HasNone
