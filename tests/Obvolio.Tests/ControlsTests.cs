@@ -321,6 +321,31 @@ namespace Obvolio.Tests
                 Assert.Equal(bmp.GetPixel(600, 350), bmp.GetPixel(335, 250));   // the dragged wire's overlay is gone
         }
 
+        [Fact]
+        public void WiringView_BoxSelectDraggedUpLeftSpansFromPressPoint()
+        {
+            var view = new WiringView { Site = new WiringSite(), PortsVisible = false };
+            var host = new ViewHost(new FrameLayout { InitSubViews = new View[] { view } }, 800, 400);
+            var a = new Box("a") { Position = new Vector(400, 200) };
+            view.AddComponent(a);
+
+            host.Drag(new Vector(700, 380), new Vector(100, 20));
+
+            Assert.True(view.IsSelected(a));
+        }
+
+        [Fact]
+        public void SoloModeButton_NoSoloHidesAndClearsFlags_LaterStatesShowIt()
+        {
+            var button = new SoloModeButton { GoneWhenHidden = true, SoloState = SoloState.Solo };
+            button.SoloState = SoloState.NoSolo;
+            Assert.Equal(Visibility.Gone, button.Visibility);
+            Assert.False(button.StateChecked);
+
+            button.SoloState = SoloState.NotSolo;
+            Assert.Equal(Visibility.Visible, button.Visibility);
+        }
+
         class WiringSite : IWiringViewSite
         {
             public PortSpec Target;
