@@ -94,6 +94,13 @@ namespace Obvolio.Tests
         }
 
         [Fact]
+        public void Server_StopRightAfterStartReturns()
+        {
+            var run = Task.Run(() => new Host((s, c) => Task.CompletedTask).Dispose());
+            Assert.True(run.Wait(5000));
+        }
+
+        [Fact]
         public async Task Mount_StripsPrefix_AndRedirectsMissingSlash()
         {
             var api = new Router();
@@ -122,6 +129,12 @@ namespace Obvolio.Tests
             Assert.Null(UrlPattern.MatchUrlPattern("/n/:num([0-9]+)", "/n/12ab"));
             Assert.NotNull(UrlPattern.MatchUrlPattern("/v(\\d+)/x", "/V2/x"));
             Assert.Null(UrlPattern.MatchUrlPattern("/api", "/apix"));
+        }
+
+        [Fact]
+        public void UrlPattern_MatchesUnderscoreLiterally()
+        {
+            Assert.Equal("/set_list", UrlPattern.MatchUrlPattern("/set_list", "/set_list/1").UrlBase);
         }
 
         [Fact]
@@ -292,6 +305,30 @@ namespace Obvolio.Tests
 
             // A plain request to the socket end point is refused.
             Assert.Equal(HttpStatusCode.BadRequest, (await Get(host.Url + "/socket/")).code);
+        }
+
+        [Fact]
+        public async Task WebSocketHandler_GetsATextMessageBiggerThanItsBufferWhole()
+        {
+            var router = new Router();
+            router.Mount("/socket/", new WebSocketHandler<EchoConnection>());
+            using var host = new Host(WithErrorHandlers(router));
+
+            using var ws = new ClientWebSocket();
+            using var cts = new CancellationTokenSource(10000);
+            await ws.ConnectAsync(new Uri(host.Url.Replace("http:", "ws:") + "/socket/"), cts.Token);
+            var big = new string('é', 3000);
+            await ws.SendAsync(Encoding.UTF8.GetBytes(big), WebSocketMessageType.Text, true, cts.Token);
+            var all = new MemoryStream();
+            var buf = new byte[1000];
+            WebSocketReceiveResult got;
+            do
+            {
+                got = await ws.ReceiveAsync(new ArraySegment<byte>(buf), cts.Token);
+                all.Write(buf, 0, got.Count);
+            } while (!got.EndOfMessage);
+            Assert.Equal("echo " + big, Encoding.UTF8.GetString(all.ToArray()));
+            await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "", cts.Token);
         }
     }
 }
