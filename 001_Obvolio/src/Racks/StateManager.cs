@@ -253,11 +253,11 @@ namespace Obvolio.Racks
 
                 // Only behaviours both selected and present in that state's SavedBehaviour are
                 // taken.
-                var c_rainmaker = behavioursToMerge.Filtered(stateToMerge.SavedBehaviour);
+                var savedBehavioursToMerge = behavioursToMerge.Filtered(stateToMerge.SavedBehaviour);
                 if (finalState == null)
                 {
                     finalState = stateToMerge;
-                    finalBehaviours = c_rainmaker;
+                    finalBehaviours = savedBehavioursToMerge;
                 }
                 else
                 {
@@ -266,8 +266,8 @@ namespace Obvolio.Racks
                         finalState = Json.Clone(finalState);
                         cloned = true;
                     }
-                    _site.MergeStates(finalState, stateToMerge, c_rainmaker);
-                    finalBehaviours.Merge(c_rainmaker);
+                    _site.MergeStates(finalState, stateToMerge, savedBehavioursToMerge);
+                    finalBehaviours.Merge(savedBehavioursToMerge);
                 }
             });
 
