@@ -9,7 +9,7 @@ namespace Obvolio.Racks
         /// Marks a behaviour id as indexed; the mask below keeps the parameter bits.
         /// </summary>
         public const long IndexedBehaviour        = 0x4000000000000000L;      // Bit 62
-        public const long IndexedBahaviourMask    = 0x3FFFFFFFFFFFFFFFL;
+        public const long IndexedBehaviourMask    = 0x3FFFFFFFFFFFFFFFL;
 
         /// <summary>
         /// Which behaviours a saved state holds; only these can be merged out of it.

@@ -113,7 +113,7 @@ namespace Obvolio.Racks
         {
             get
             {
-                var param = _behaviours.Where(x => (x & StateBase.IndexedBehaviour) != 0).Select(x => x & StateBase.IndexedBahaviourMask).ToArray();
+                var param = _behaviours.Where(x => (x & StateBase.IndexedBehaviour) != 0).Select(x => x & StateBase.IndexedBehaviourMask).ToArray();
                 if (param.Length == 0)
                     return null;
                 else
