@@ -42,7 +42,7 @@ namespace Obvolio.Racks
             if (sameIdCount == 2)
             {
                 var first = context.States.FirstOrDefault(x => x.id == _state.id);
-                context.CollpaseNonLinkedState(first);
+                context.CollapseNonLinkedState(first);
             }
         }
 
@@ -119,14 +119,14 @@ namespace Obvolio.Racks
             _state.id = _newId;
 
             // Promote non-linked state to be our actual state
-            context.CollpaseNonLinkedState(_state);
+            context.CollapseNonLinkedState(_state);
 
             // If our id is now not used, then delete the state
             if (context.StateUsage(_oldId) == 1)
             {
                 var first = context.States.FirstOrDefault(x => x.id == _oldId);
                 _otherNonLinkedState = context.ExportStateID(first.idNonLinked);
-                context.CollpaseNonLinkedState(first);
+                context.CollapseNonLinkedState(first);
             }
         }
 

@@ -1098,7 +1098,7 @@ namespace Obvolio.Racks
         }
 
         // Collapse a non-state linked state
-        internal void CollpaseNonLinkedState(State state)
+        internal void CollapseNonLinkedState(State state)
         {
             // Objects merge their non-linked data back into the linked id before idNonLinked is
             // set to 0, because they need both ids to do it.
