@@ -2850,20 +2850,20 @@ namespace Obvolio
         #region Recording
 
         [JsonAttribute("usePerSongRecordingSets")]
-        private bool _usePerSonRecordingSets = false;
+        private bool _usePerSongRecordingSets = false;
 
         public bool UsePerSongRecordingSets
         {
-            get => _usePerSonRecordingSets;
+            get => _usePerSongRecordingSets;
             set
             {
-                if (_usePerSonRecordingSets != value)
+                if (_usePerSongRecordingSets != value)
                 {
-                    _usePerSonRecordingSets = value;
+                    _usePerSongRecordingSets = value;
 
                     // Turning per-song sets on loads one for the current song at once. Turning
                     // them off drops the active set.
-                    if (_usePerSonRecordingSets)
+                    if (_usePerSongRecordingSets)
                     {
                         LoadPerSongRecSet();
                     }
