@@ -95,10 +95,10 @@ namespace Obvolio.Core
             get { return _timeSignatureNumerator; }
         }
 
-        private int _timeSignatuerDenominator;
+        private int _timeSignatureDenominator;
         public int TimeSignatureDenominator
         {
-            get { return _timeSignatuerDenominator; }
+            get { return _timeSignatureDenominator; }
         }
 
         /// <summary>
@@ -108,7 +108,7 @@ namespace Obvolio.Core
         public void SetTimeSignature(int numerator, int denominator)
         {
             _timeSignatureNumerator = numerator;
-            _timeSignatuerDenominator = denominator;
+            _timeSignatureDenominator = denominator;
 
             Invoke((int)InvokeID.SetTimeSignature, ((int)(numerator << 16)) | (denominator & 0xFFFF));
         }
