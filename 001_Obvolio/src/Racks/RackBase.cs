@@ -546,7 +546,7 @@ namespace Obvolio.Racks
 
         }
 
-        internal bool ProgramaticallyConstructed
+        internal bool ProgrammaticallyConstructed
         {
             get;
             set;
@@ -557,7 +557,7 @@ namespace Obvolio.Racks
             // Without the scene feature, or for racks built in code, states are never written.
             if (!Edition.Has(Feature.FeatureSceneManager))
                 return;
-            if (ProgramaticallyConstructed)
+            if (ProgrammaticallyConstructed)
                 return;
 
             // Resave current state
