@@ -94,7 +94,7 @@ namespace Obvolio.Core
         /// <summary>
         /// Must read in exactly the order Write writes.
         /// </summary>
-        public void Read(BinaryReader b, int verion)
+        public void Read(BinaryReader b, int version)
         {
             SystemIdleTime = b.ReadUInt64();
             SystemKernelTime = b.ReadUInt64();
