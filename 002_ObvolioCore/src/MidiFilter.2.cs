@@ -97,7 +97,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(3, _channelMask = value);
+                ModInvoke((int)InvokeID.ChannelMask, _channelMask = value);
             }
         }
         [JsonAttribute("inputMin")]
@@ -109,7 +109,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(22, _inputMin = value);
+                ModInvoke((int)InvokeID.InputMin, _inputMin = value);
             }
         }
         [JsonAttribute("inputMax")]
@@ -121,7 +121,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(23, _inputMax = value);
+                ModInvoke((int)InvokeID.InputMax, _inputMax = value);
             }
         }
         [JsonAttribute("outputMin")]
@@ -133,7 +133,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(24, _outputMin = value);
+                ModInvoke((int)InvokeID.OutputMin, _outputMin = value);
             }
         }
         [JsonAttribute("outputMax")]
@@ -145,7 +145,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(25, _outputMax = value);
+                ModInvoke((int)InvokeID.OutputMax, _outputMax = value);
             }
         }
         [JsonAttribute("curve")]
@@ -162,7 +162,7 @@ namespace Obvolio.Core
                 // key is read first.
                 if (!_newCurveSet)
                 { 
-                    ModInvoke(26, _curve = -value);
+                    ModInvoke((int)InvokeID.Curve, _curve = -value);
                 }
             }
         }
@@ -177,7 +177,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(26, _curve = value);
+                ModInvoke((int)InvokeID.Curve, _curve = value);
                 // Set after forwarding the value so that any later legacy "curve" assignment is
                 // skipped.
                 _newCurveSet = true;
@@ -193,7 +193,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(27, _mode = value);
+                ModInvoke((int)InvokeID.Mode, _mode = value);
             }
         }
 
@@ -259,7 +259,7 @@ namespace Obvolio.Core
             set
             {
                 // This uses Invoke rather than ModInvoke, unlike the range and curve settings.
-                Invoke(76, (int)(_eventKind = value));
+                Invoke((int)InvokeID.SetEventKind, (int)(_eventKind = value));
             }
         }
 
@@ -275,7 +275,7 @@ namespace Obvolio.Core
             }
             set
             {
-                Invoke(77, _eventController = value);
+                Invoke((int)InvokeID.SetEventController, _eventController = value);
             }
         }
 
@@ -363,7 +363,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(29, _sourceChannels = value);
+                ModInvoke((int)InvokeID.SourceChannels, _sourceChannels = value);
             }
         }
 
@@ -379,7 +379,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(30, _targetChannels = value);
+                ModInvoke((int)InvokeID.TargetChannels, _targetChannels = value);
             }
         }
 
@@ -428,7 +428,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(29, _sourceChannels = value);
+                ModInvoke((int)InvokeID.SourceChannels, _sourceChannels = value);
             }
         }
 
@@ -483,7 +483,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(3, _channelMask = value);
+                ModInvoke((int)InvokeID.ChannelMask, _channelMask = value);
             }
         }
 
@@ -499,7 +499,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(31, _keyRangeMin = value);
+                ModInvoke((int)InvokeID.KeyRangeMin, _keyRangeMin = value);
             }
         }
 
@@ -516,7 +516,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(32, _keyRangeMax = value);
+                ModInvoke((int)InvokeID.KeyRangeMax, _keyRangeMax = value);
             }
         }
 
@@ -532,7 +532,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(33, _transpose = value);
+                ModInvoke((int)InvokeID.Transpose, _transpose = value);
             }
         }
 
@@ -548,7 +548,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(6, _newChannel = value);
+                ModInvoke((int)InvokeID.NewChannel, _newChannel = value);
             }
         }
 
@@ -623,7 +623,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(3, _channelMask = value);
+                ModInvoke((int)InvokeID.ChannelMask, _channelMask = value);
             }
         }
 
@@ -639,7 +639,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(34, _splitPoint = value);
+                ModInvoke((int)InvokeID.SplitPoint, _splitPoint = value);
             }
         }
 
@@ -656,7 +656,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(35, _lowerChannel = value);
+                ModInvoke((int)InvokeID.LowerChannel, _lowerChannel = value);
             }
         }
 
@@ -672,7 +672,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(36, _upperChannel = value);
+                ModInvoke((int)InvokeID.UpperChannel, _upperChannel = value);
             }
         }
 
@@ -688,7 +688,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(37, _upperTranspose = value);
+                ModInvoke((int)InvokeID.UpperTranspose, _upperTranspose = value);
             }
         }
 
@@ -704,7 +704,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(38, _lowerTranspose = value);
+                ModInvoke((int)InvokeID.LowerTranspose, _lowerTranspose = value);
             }
         }
 
@@ -721,7 +721,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(39, _notesOnly = value);
+                ModInvoke((int)InvokeID.NotesOnly, _notesOnly = value);
             }
         }
 
@@ -782,7 +782,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(3, _channelMask = value);
+                ModInvoke((int)InvokeID.ChannelMask, _channelMask = value);
             }
         }
 
@@ -798,7 +798,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(40, _keyRangeLow = value);
+                ModInvoke((int)InvokeID.KeyRangeLow, _keyRangeLow = value);
             }
         }
 
@@ -815,7 +815,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(41, _keyRangeHigh = value);
+                ModInvoke((int)InvokeID.KeyRangeHigh, _keyRangeHigh = value);
             }
         }
 
@@ -831,7 +831,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(6, _newChannel = value);
+                ModInvoke((int)InvokeID.NewChannel, _newChannel = value);
             }
         }
 
@@ -848,7 +848,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(33, _transpose = value);
+                ModInvoke((int)InvokeID.Transpose, _transpose = value);
             }
         }
 
@@ -864,7 +864,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(39, _notesOnly = value);
+                ModInvoke((int)InvokeID.NotesOnly, _notesOnly = value);
             }
         }
 
@@ -880,7 +880,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(42, _suppressOutOfRangeNotes = value);
+                ModInvoke((int)InvokeID.SuppressOutOfRangeNotes, _suppressOutOfRangeNotes = value);
             }
         }
 
@@ -902,7 +902,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(43, _passthroughOriginalEvent = value);
+                ModInvoke((int)InvokeID.PassthroughOriginalEvent, _passthroughOriginalEvent = value);
             }
         }
 
@@ -981,7 +981,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(3, _channelMask = value);
+                ModInvoke((int)InvokeID.ChannelMask, _channelMask = value);
             }
         }
 
@@ -997,7 +997,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(44, _velocityMin = value);
+                ModInvoke((int)InvokeID.VelocityMin, _velocityMin = value);
             }
         }
 
@@ -1014,7 +1014,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(45, _velocityMax = value);
+                ModInvoke((int)InvokeID.VelocityMax, _velocityMax = value);
             }
         }
 
@@ -1030,7 +1030,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(6, _newChannel = value);
+                ModInvoke((int)InvokeID.NewChannel, _newChannel = value);
             }
         }
 
@@ -1047,7 +1047,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(46, _velocityDelta = value);
+                ModInvoke((int)InvokeID.VelocityDelta, _velocityDelta = value);
             }
         }
 
@@ -1063,7 +1063,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(39, _notesOnly = value);
+                ModInvoke((int)InvokeID.NotesOnly, _notesOnly = value);
             }
         }
 
@@ -1079,7 +1079,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(42, _suppressOutOfRangeNotes = value);
+                ModInvoke((int)InvokeID.SuppressOutOfRangeNotes, _suppressOutOfRangeNotes = value);
             }
         }
 
@@ -1095,7 +1095,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(43, _passthroughOriginalEvent = value);
+                ModInvoke((int)InvokeID.PassthroughOriginalEvent, _passthroughOriginalEvent = value);
             }
         }
 
@@ -1177,7 +1177,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(3, _channelMask = value);
+                ModInvoke((int)InvokeID.ChannelMask, _channelMask = value);
             }
         }
 
@@ -1193,7 +1193,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(31, _keyRangeMin = value);
+                ModInvoke((int)InvokeID.KeyRangeMin, _keyRangeMin = value);
             }
         }
 
@@ -1210,7 +1210,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(32, _keyRangeMax = value);
+                ModInvoke((int)InvokeID.KeyRangeMax, _keyRangeMax = value);
             }
         }
 
@@ -1226,7 +1226,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(47, _velocityScaleMin = value);
+                ModInvoke((int)InvokeID.VelocityScaleMin, _velocityScaleMin = value);
             }
         }
 
@@ -1242,7 +1242,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(48, _velocityScaleMax = value);
+                ModInvoke((int)InvokeID.VelocityScaleMax, _velocityScaleMax = value);
             }
         }
 
@@ -1258,7 +1258,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(49, _adjustNotesAbove = value);
+                ModInvoke((int)InvokeID.AdjustNotesAbove, _adjustNotesAbove = value);
             }
         }
 
@@ -1275,7 +1275,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(50, _adjustNotesBelow = value);
+                ModInvoke((int)InvokeID.AdjustNotesBelow, _adjustNotesBelow = value);
             }
         }
 
@@ -1338,7 +1338,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(3, _channelMask = value);
+                ModInvoke((int)InvokeID.ChannelMask, _channelMask = value);
             }
         }
 
@@ -1356,7 +1356,7 @@ namespace Obvolio.Core
             {
                 // The enum travels to the engine as its integer value, 0 for Variable and 1 for
                 // Buttons.
-                ModInvoke(27, (int)(_mode = value));
+                ModInvoke((int)InvokeID.Mode, (int)(_mode = value));
             }
         }
 
@@ -1372,7 +1372,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(51, _modifierController = value);
+                ModInvoke((int)InvokeID.ModifierController, _modifierController = value);
             }
         }
 
@@ -1388,7 +1388,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(52, _noteMin = value);
+                ModInvoke((int)InvokeID.NoteMin, _noteMin = value);
             }
         }
 
@@ -1405,7 +1405,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(53, _noteMax = value);
+                ModInvoke((int)InvokeID.NoteMax, _noteMax = value);
             }
         }
 
@@ -1422,7 +1422,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(5, _targetController = value);
+                ModInvoke((int)InvokeID.TargetController, _targetController = value);
             }
         }
 
@@ -1438,7 +1438,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(54, _targetChannel = value);
+                ModInvoke((int)InvokeID.TargetChannel, _targetChannel = value);
             }
         }
 
@@ -1455,7 +1455,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(55, _minValue = value);
+                ModInvoke((int)InvokeID.MinValue, _minValue = value);
             }
         }
 
@@ -1471,7 +1471,7 @@ namespace Obvolio.Core
             }
             set
             {
-                ModInvoke(56, _maxValue = value);
+                ModInvoke((int)InvokeID.MaxValue, _maxValue = value);
             }
         }
 
