@@ -1,6 +1,5 @@
-// Tests of issue 8's classes in 001_Obvolio (undo, countdown timer, tap tempo, relative paths,
-// transport ranges, plugin data blobs, verification report). Drop into tests/Obvolio.Tests when
-// 001 joins the test project (the report test uses TestApp).
+// Tests of application-model classes in 001_Obvolio: undo, countdown timer, tap tempo, relative
+// paths, transport ranges, plugin data blobs and the verification report (on TestApp).
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Obvolio.Tests
 {
-    // Set lists (jobs F) on the shared application: files, entries edited with undo, navigation,
+    // Set lists on the shared application: files, entries edited with undo, navigation,
     // preloading and per-song overrides. The program's PrepareSetList opens songs with OpenSong.
     public class SetListTests
     {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Obvolio.Tests
 {
-    // Songs, racks, states and the application's lifecycle (jobs D, E and G) on the shared application.
+    // Songs, racks, states and the application's lifecycle on the shared application.
     public class SongTests
     {
         static readonly string Folder = Path.Combine(Path.GetTempPath(), "obvolio-song-tests-" + Guid.NewGuid().ToString("N"));
