@@ -320,7 +320,7 @@ namespace Obvolio
 						SourceRangeMin = _sourceRangeMinResolved,
 						TargetRangeMax = _targetRangeMaxResolved,
 						TargetRangeMin = _targetRangeMinResolved,
-						Curve = ((InteropObject)_curve).Handle,
+						Curve = _curve.Handle,
 						OutOfRangeMode = _outOfRangeMode,
 						ConditionOp1 = _condition.op1,
 						ConditionOperand1 = (float)_condition.operand1,
@@ -2010,7 +2010,7 @@ namespace Obvolio
 			if (index < 0)
 				return 0;
 
-			return (float)index / (float)(count - 1);
+			return (float)index / (count - 1);
 		}
 
 		/// <summary>
@@ -2571,7 +2571,7 @@ namespace Obvolio
 					// _lastTriggerTime to 0, so the first event always passes, and dropped events
 					// don't move the window. With a period of 100, events at 1000, 1050 and 1120
 					// are delivered, dropped and delivered.
-					if ((uint)(time-_lastTriggerTime) < _triggerPeriod && _lastTriggerTime > 0)
+					if (time-_lastTriggerTime < _triggerPeriod && _lastTriggerTime > 0)
 						return;
 					_lastTriggerTime = time;
 				}

@@ -334,7 +334,7 @@ namespace Obvolio
                 {
                     // ConvertPositionToMicros returns microseconds. Dividing by 1,000,000 gives
                     // seconds for RealTime.Format.
-                    return RealTime.Format((double)Environment.MasterTransport.ConvertPositionToMicros(ti.nativePosition) / 1000000.0);
+                    return RealTime.Format(Environment.MasterTransport.ConvertPositionToMicros(ti.nativePosition) / 1000000.0);
                 }
             });
 
@@ -352,7 +352,7 @@ namespace Obvolio
                 if (Environment.MasterTransport == null)
                     return "-";
                 var ti = Environment.MasterTransport.TimeInfo;
-                return RealTime.Format((double)Environment.MasterTransport.ConvertPositionToMicros(ti.nativePosition) / 1000000.0);
+                return RealTime.Format(Environment.MasterTransport.ConvertPositionToMicros(ti.nativePosition) / 1000000.0);
             });
 
             v.Register("TransportPositionBeat", () =>
@@ -376,7 +376,7 @@ namespace Obvolio
                 }
                 else
                 {
-                    return RealTime.FormatShort((double)Environment.MasterTransport.ConvertPositionToMicros(ti.nativePosition) / 1000000.0);
+                    return RealTime.FormatShort(Environment.MasterTransport.ConvertPositionToMicros(ti.nativePosition) / 1000000.0);
                 }
             });
 

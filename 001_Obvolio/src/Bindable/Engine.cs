@@ -240,7 +240,7 @@ namespace Obvolio.Bindable
 					{
 						// A colour of 0 is used when the route's target object can't be found, so
 						// the three-byte layout stays intact.
-						data.Add((byte)0);
+						data.Add(0);
 					}
 				}
 				else

@@ -464,7 +464,7 @@ namespace Obvolio.Bindable
                     var currentSong = setList.CurrentSong;
                     if (currentSong == null)
                         return 2097151f;
-                    return (float)currentSong.ProgramNumber;
+                    return currentSong.ProgramNumber;
                 }
 
                 case ID.LoadSongByProgramDelayed:
@@ -473,7 +473,7 @@ namespace Obvolio.Bindable
                     var currentSong = setList.CurrentSongDelayed;
                     if (currentSong == null)
                         return -1;
-                    return (float)currentSong.ProgramNumber;
+                    return currentSong.ProgramNumber;
                 }
 
                 case ID.LoadSongByIndexDelayed:

@@ -347,13 +347,13 @@ namespace Obvolio.Bindable
                     return (float)t.TimeInfo.tempo;
 
                 case ID.TimeSignatureDenominator:
-                    return (float)t.TimeInfo.timeSigDenominator;
+                    return t.TimeInfo.timeSigDenominator;
 
                 case ID.TimeSignatureDenominator2Power:
-                    return (float)TimeSignature.DenomPower2FromDenom(t.TimeInfo.timeSigDenominator);
+                    return TimeSignature.DenomPower2FromDenom(t.TimeInfo.timeSigDenominator);
 
                 case ID.TimeSignatureNumerator:
-                    return (float)t.TimeInfo.timeSigNumerator;
+                    return t.TimeInfo.timeSigNumerator;
 
                 case ID.TriggerPosition:
                 case ID.TriggerCrossPosition:

@@ -219,7 +219,7 @@ namespace Obvolio.Racks
         [Topten.JsonKit.Json("stateBehaviour", Deprecated = true)]
         int UpdatedStateBehaviour
         {
-            set { _stateManager.Upgrade((long)value); }
+            set { _stateManager.Upgrade(value); }
         }
 
 

@@ -709,7 +709,7 @@ namespace Obvolio.Racks
 		Dictionary<long, SavedState> UpdatedSavedStates { set {  _stateManager.Upgrade(value); } }
 
 		[Topten.JsonKit.JsonAttribute("stateBehaviour", Deprecated = true)]
-		int UpdatedStateBehaviour { set { _stateManager.Upgrade((long)value); } }
+		int UpdatedStateBehaviour { set { _stateManager.Upgrade(value); } }
 
 		// State Manager Interface
 		string IStateManagerSite<SavedState>.ObjectKindName => "MidiRoute";

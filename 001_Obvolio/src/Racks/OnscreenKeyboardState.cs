@@ -141,7 +141,7 @@ namespace Obvolio.Racks
         int UpdatedStateBehaviour
         {
             // Widened to long to match the upgrade call's argument.
-            set { _stateManager.Upgrade((long)value); }
+            set { _stateManager.Upgrade(value); }
         }
 
         // IObjectWithState

@@ -85,7 +85,7 @@ namespace Obvolio.Racks
                 {
                     // true builds an input port and false an output port; the literal is cast
                     // straight to bool.
-                    return ((bool)literal) ? (object)(new PluginMidiPortIn()) : (object)(new PluginMidiPortOut());
+                    return ((bool)literal) ? new PluginMidiPortIn() : new PluginMidiPortOut();
                 });
             });
         }

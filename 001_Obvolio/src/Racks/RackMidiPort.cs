@@ -218,7 +218,7 @@ namespace Obvolio.Racks
         {
             if (sources)
             {
-                yield return new BindingPoint((int)-1, "omni", Translation.T("Omni"), BindingPointKind.MidiChannel);
+                yield return new BindingPoint(-1, "omni", Translation.T("Omni"), BindingPointKind.MidiChannel);
                 for (int i = 0; i < 16; i++)
                 {
                     yield return new BindingPoint(i, string.Format("Ch{0}", i + 1), string.Format("Ch: {0}", i + 1), BindingPointKind.MidiChannel);
