@@ -13,7 +13,7 @@ namespace Obvolio.Core
         {
             // The field keeps the delegate alive while native code holds it.
             _internalCallback = e => OnControllerEvent?.Invoke(e);
-            Invoke(InvokeID.SetCallback, (Delegate)_internalCallback);
+            Invoke(InvokeID.SetCallback, _internalCallback);
         }
 
         private enum InvokeID

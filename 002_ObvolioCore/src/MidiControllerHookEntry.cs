@@ -91,7 +91,7 @@ namespace Obvolio.Core
                 if (_internalCallback == null)
                 {
                     _internalCallback = e => _callback?.Invoke(e);
-                    Invoke(InvokeID.SetCallback, (Delegate)_internalCallback);
+                    Invoke(InvokeID.SetCallback, _internalCallback);
                 }
             }
         }

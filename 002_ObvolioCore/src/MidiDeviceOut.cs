@@ -99,7 +99,7 @@ namespace Obvolio.Core
 
         IntPtr IMidiClockTarget.Handle
         {
-            get { return (IntPtr)Invoke((int)InvokeID.AsIMidiClockTarget); }
+            get { return Invoke((int)InvokeID.AsIMidiClockTarget); }
         }
 
         MidiClockGenerator IMidiClockTarget.Generator { get; set; }
@@ -115,7 +115,7 @@ namespace Obvolio.Core
         IntPtr IMidiSource.SetTarget(object target)
         {
             _midiTarget = target;
-            return (IntPtr)Invoke((int)InvokeID.AsIMidiSource);
+            return Invoke((int)InvokeID.AsIMidiSource);
         }
 
         void IMidiSource.ClearTarget()
@@ -131,7 +131,7 @@ namespace Obvolio.Core
 
         IntPtr IMidiTarget.ItfHandle
         {
-            get { return (IntPtr)Invoke((int)InvokeID.AsIMidiTarget); }
+            get { return Invoke((int)InvokeID.AsIMidiTarget); }
         }
 
         #endregion

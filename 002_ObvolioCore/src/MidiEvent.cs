@@ -191,7 +191,7 @@ namespace Obvolio.Core
         {
             // 14-bit value with b3 as the high 7 bits. For example b2=0x00 and b3=0x40 give 8192,
             // the centre position.
-            get { return (int)((b3 & 0x7F) << 7 | (b2 & 0x7F)); }
+            get { return (b3 & 0x7F) << 7 | (b2 & 0x7F); }
             set 
             { 
                 // The kind is set first so that the status nibble is correct before the data bytes

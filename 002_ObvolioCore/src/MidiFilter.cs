@@ -198,7 +198,7 @@ namespace Obvolio.Core
         IntPtr IMidiSource.SetTarget(object target)
         {
             _midiTarget = target;
-            return (IntPtr)Invoke((uint)InvokeID.AsMidiSource);
+            return Invoke((uint)InvokeID.AsMidiSource);
         }
 
         void IMidiSource.ClearTarget()

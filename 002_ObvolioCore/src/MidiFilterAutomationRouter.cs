@@ -26,7 +26,7 @@ namespace Obvolio.Core
         #region IMidiFilterAutomationTarget
         IntPtr IMidiFilterAutomationTarget.ItfHandle
         {
-            get { return (IntPtr)Invoke((uint)InvokeID.AsIMidiFilterAutomationTarget); }
+            get { return Invoke((uint)InvokeID.AsIMidiFilterAutomationTarget); }
         }
         #endregion
 

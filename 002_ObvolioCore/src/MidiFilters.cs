@@ -442,7 +442,7 @@ namespace Obvolio.Core
                 {
                     _noteMap[i] = value[i];
                     Invoke(InvokeID.NoteMapItemChanged, i);
-                    Invoke(InvokeID.NoteMapValueChanged, (int)value[i]);
+                    Invoke(InvokeID.NoteMapValueChanged, value[i]);
                 }
                 OnModified();
             }
@@ -455,8 +455,8 @@ namespace Obvolio.Core
         public void SetMapping(byte sourceNote, byte targetNote)
         {
             _noteMap[sourceNote] = targetNote;
-            Invoke(InvokeID.NoteMapItemChanged, (int)sourceNote);
-            Invoke(InvokeID.NoteMapValueChanged, (int)targetNote);
+            Invoke(InvokeID.NoteMapItemChanged, sourceNote);
+            Invoke(InvokeID.NoteMapValueChanged, targetNote);
             OnModified();
         }
 

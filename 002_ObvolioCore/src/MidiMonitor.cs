@@ -53,7 +53,7 @@ namespace Obvolio.Core
             set
             {
                 _internalCallback = value;
-                Invoke(InvokeID.SetCallback, (Delegate)value);
+                Invoke(InvokeID.SetCallback, value);
             }
         }
 

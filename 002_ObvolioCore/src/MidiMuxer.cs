@@ -174,7 +174,7 @@ namespace Obvolio.Core
             }
             set
             {
-                Invoke(InvokeID.SetChannelMask, (long)(_channelMask = value));
+                Invoke(InvokeID.SetChannelMask, _channelMask = value);
             }
         }
 

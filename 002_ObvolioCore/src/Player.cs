@@ -110,7 +110,7 @@ namespace Obvolio.Core
             _timeSignatureNumerator = numerator;
             _timeSignatureDenominator = denominator;
 
-            Invoke((int)InvokeID.SetTimeSignature, ((int)(numerator << 16)) | (denominator & 0xFFFF));
+            Invoke((int)InvokeID.SetTimeSignature, (numerator << 16) | (denominator & 0xFFFF));
         }
 
         private int _loopCount;

@@ -22,7 +22,7 @@ namespace Obvolio.Core
             return (uint)data[offset] << 24
                 | ((uint)data[offset + 1] << 16)
                 | ((uint)data[offset + 2] << 8)
-                | (byte)data[offset + 3];
+                | data[offset + 3];
         }
 
         /// <summary>

@@ -26,7 +26,7 @@ namespace Obvolio.Core
             using (BinaryWriter bw = new BinaryWriter(ds))
             {
                 bw.Write(Signature);
-                bw.Write((int)CurrentVersion);
+                bw.Write(CurrentVersion);
 
                 bw.Write(This.timeFactorNum);
                 bw.Write(This.timeFactorDen);

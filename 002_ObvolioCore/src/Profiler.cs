@@ -60,7 +60,7 @@ namespace Obvolio.Core
                 // Setting the level may start or stop native profiling, so StartStop runs
                 // afterwards to bring the managed worker thread into line with it.
                 _level = value;
-                Interop.SetProfileLevel((int)_level);
+                Interop.SetProfileLevel(_level);
                 StartStop();
             }
         }

@@ -135,7 +135,7 @@ namespace Obvolio.Core
                 // taken in OnWillStart. Example: 1000 cycles at 512 samples and 48000 Hz is about
                 // 10.67 s. Before any start the sample rate is 0 and the result is not a finite
                 // number.
-                return (float)(ptr.ToInt32() * _bufferSize) / (float)_sampleRate;
+                return (float)(ptr.ToInt32() * _bufferSize) / _sampleRate;
             }
         }
 

@@ -79,7 +79,7 @@ namespace Obvolio.Core
 			{
 				// A zero numerator stands for "no time signature change" at this entry and is
 				// reported as null.
-				get {  return _tse.TimeSignature.Numerator == 0 ? (TimeSignature?)null : (TimeSignature?)_tse.TimeSignature; }
+				get {  return _tse.TimeSignature.Numerator == 0 ? null : _tse.TimeSignature; }
 				set
 				{ 
                     if (value == null)

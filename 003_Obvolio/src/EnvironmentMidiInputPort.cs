@@ -115,7 +115,7 @@ namespace Obvolio
                 _channelFilter = new MidiFilter();
                 _channelFilter.Items.Add(new MidiFilterItemChannelSelect
                 {
-                    SourceChannels = (uint)_channelMask,
+                    SourceChannels = _channelMask,
                 });
                 _channelFilter.MidiSource = _deviceMuxer;
                 MidiFilter.MidiSource = _channelFilter;

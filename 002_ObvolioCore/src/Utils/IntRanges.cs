@@ -90,7 +90,7 @@ namespace Obvolio.Utils
         /// </summary>
         public string Format(bool noteNames)
         {
-            Func<int, string> fmt = noteNames ? MusicalNote.Format : (Func<int, string>)(x => x.ToString(CultureInfo.InvariantCulture));
+            Func<int, string> fmt = noteNames ? MusicalNote.Format : x => x.ToString(CultureInfo.InvariantCulture);
             return string.Join(",", _ranges.Select(r => r.from == r.to ? fmt(r.from) : fmt(r.from) + "-" + fmt(r.to)));
         }
     }
