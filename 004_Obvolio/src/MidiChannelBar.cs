@@ -94,7 +94,7 @@ namespace Obvolio
                 for (int i = 0; i < 16; i++)
                 {
                     if (FindViewByInternalId(1000 + i).StateChecked)
-                        mask |= (uint)(1u << i);
+                        mask |= 1u << i;
                 }
                 return mask;
             }
@@ -281,11 +281,11 @@ namespace Obvolio
                     // the mask with that single channel.
                     if (Keyboard.IsKeyPressed(KeyCode.Control))
                     {
-                        ChannelMask ^= (uint)(1u << (b.InternalId - 1000));
+                        ChannelMask ^= 1u << (b.InternalId - 1000);
                     }
                     else
                     {
-                        ChannelMask = (uint)(1u << (b.InternalId - 1000));
+                        ChannelMask = 1u << (b.InternalId - 1000);
                     }
                 }
 

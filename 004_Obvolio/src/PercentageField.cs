@@ -87,7 +87,7 @@ namespace Obvolio
         /// </summary>
         protected override void OnSpinner(int delta)
         {
-            Value += (double)delta/100.0;
+            Value += delta/100.0;
         }
     }
 }

@@ -504,7 +504,7 @@ namespace Obvolio
             var vbPixels = ToHostPixels(new Vector(vb, 0)).X;
 
             // Calculate how much to zoom by
-            var factor = (double)Math.Abs(ptA.HostPixels.X - ptB.HostPixels.X) / (double)(Math.Abs(vaPixels - vbPixels));
+            var factor = Math.Abs(ptA.HostPixels.X - ptB.HostPixels.X) / (double)(Math.Abs(vaPixels - vbPixels));
 
             // Scale content size
             double newContentWidth = ContentSize.Width * factor;

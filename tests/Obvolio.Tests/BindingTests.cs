@@ -53,7 +53,7 @@ namespace Obvolio.Tests
         // Plays an event on the Main Keyboard environment port (into its loop input, ahead of its controller hook)
         internal static void PlayOnMainKeyboard(ObvolioApp app, MidiEvent e)
         {
-            var port = (EnvironmentMidiInputPort)app.Environment.MidiInputPorts.First(x => x.Name == "Main Keyboard");
+            var port = app.Environment.MidiInputPorts.First(x => x.Name == "Main Keyboard");
             app.Environment.MidiInjector.Inject(port.LoopMuxer, true, e);
         }
 
