@@ -818,7 +818,6 @@ namespace Obvolio
                     object val;
                     if (_settings.TryGetValue(kv.Key, out val))
                     {
-                        var json = Json.Format(val);
                         Json.ReparseInto(kv.Value, val);
                     }
                 }

@@ -24,7 +24,7 @@ namespace Obvolio
                 if (string.IsNullOrEmpty(Text))
                     return DefaultValue;
 
-                double dbvalue = DefaultValue;
+                double dbvalue;
                 if (!Decibel.TryParse(Text, out dbvalue))
                     return DefaultValue;
 

@@ -143,8 +143,6 @@ namespace Obvolio
         {
             base.OnDraw(ctx);
 
-            var knobSize = _themeData.Knob.PointSize ?? ContentBounds.Size;
-
             // This colossal kludge supports both vertical strip and horizontal strip knobs
             var tileCount = _themeData.Knob.TryGetSizeInTiles() ?? new SizeI(1, 1);
 

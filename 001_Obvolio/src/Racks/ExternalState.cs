@@ -52,7 +52,7 @@ namespace Obvolio.Racks
             if (id.StartsWith("midiAssignment."))
                 id = "binding." + id.Substring(15);
 
-            object state = null;
+            object state;
             if (!TryGetValue(id, out state))
                 state = null;
             return state;

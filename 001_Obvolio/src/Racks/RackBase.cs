@@ -1358,9 +1358,8 @@ namespace Obvolio.Racks
         {
             get
             {
-                // The "untitled" default is always replaced, by the file name or else by
-                // DisplayName, which can itself be null.
-                string fileName = "untitled";
+                // The file name, or else DisplayName, which can itself be null.
+                string fileName;
                 if (_fileName != null)
                 {
                     fileName = Path.GetFileNameWithoutExtension(_fileName);

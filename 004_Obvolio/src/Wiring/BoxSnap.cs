@@ -280,7 +280,7 @@ namespace Obvolio.Wiring
                     };
                 }
 
-                double center = 0;
+                double center;
 
                 // Horizontal spacing between 
                 if (DoRectangleVIntersect(staticRectangle, userRectangle, out center))
@@ -369,7 +369,7 @@ namespace Obvolio.Wiring
             double bestVertSnap = double.MaxValue;
 
             // Default X and Y positions
-            double defaultHorzCenter = 0;
+            double defaultHorzCenter;
 
             double defaultLeft = Math.Round((userRectangle.Left - LeftGap) / (HorizontalSize + HorizontalSpacing)) * (HorizontalSize + HorizontalSpacing) + LeftGap;
             double defaultTop = Math.Round((userRectangle.Top - TopGap) / (VerticalSize + VerticalSpacing)) * (VerticalSize + VerticalSpacing) + TopGap;
