@@ -168,7 +168,7 @@ namespace Obvolio
 
             // View x of world position zero. Taking it away from WorldToView(n) gives the
             // on-screen width of n units, whatever the scroll offset.
-            var lastBarQuarters = _owner.WorldToView(0);
+            var viewXOfWorldZero = _owner.WorldToView(0);
 
             // Work out the minimum gap between major ticks
             long minUnits = timeScale.ShortestBarInOpaqueUnits;
@@ -181,7 +181,7 @@ namespace Obvolio
             int majorMultiplier = 1;
             int minorMultiplier = 0;
             int div = 0;
-            while (_owner.WorldToView(minUnits * majorMultiplier) - lastBarQuarters <= labelWidth + 10)
+            while (_owner.WorldToView(minUnits * majorMultiplier) - viewXOfWorldZero <= labelWidth + 10)
             {
                 // double and go for another go
                 div++;
@@ -204,7 +204,7 @@ namespace Obvolio
                 }
 
                 // Check if there's room for minor ticks
-                if (_owner.WorldToView(minUnits * minorMultiplier) - lastBarQuarters < labelWidth)
+                if (_owner.WorldToView(minUnits * minorMultiplier) - viewXOfWorldZero < labelWidth)
                     minorMultiplier = 0;
             }
 
@@ -230,19 +230,19 @@ namespace Obvolio
             for (int i = startBar; i < endMusicPos.barNumber; i += majorMultiplier)
             {
                 var worldX = timeScale.ConvertMusicalPositionToPosition(new MusicalPosition(i, 0));
-                bool tofu = false;
+                bool labelBeats = false;
                 // Beat detail is only drawn when every bar gets its own label.
                 if (majorMultiplier == 1)
                 {
                     // Get time sig for this bar
                     var ts = timeScale.TimeSignatures[timeScale.FindTimeSigAtPosition(worldX)];
-                    var perBeat = _owner.WorldToView(ts.opaqueUnitsPerBeat) - lastBarQuarters;
+                    var perBeat = _owner.WorldToView(ts.opaqueUnitsPerBeat) - viewXOfWorldZero;
                     // When a beat is wider than 80 pixels, each beat gets a "bar:beat" label, and
                     // the bar label becomes "bar:1" to match.
-                    tofu = perBeat > 80;
+                    labelBeats = perBeat > 80;
 
                     // Draw minor ticks
-                    if (_owner.WorldToView(ts.opaqueUnitsPerBeat / 2) - lastBarQuarters > 15)
+                    if (_owner.WorldToView(ts.opaqueUnitsPerBeat / 2) - viewXOfWorldZero > 15)
                     {
                         for (int j = 0; j < ts.numerator; j++)
                         {
@@ -260,7 +260,7 @@ namespace Obvolio
                             var px = _owner.WorldToView(worldX + ts.opaqueUnitsPerBeat * j);
                             ctx.FillRectangle(new Rectangle(px, bounds.Height / 2 + 10, 1, bounds.Height / 2 - 10).Snap(DpiContent), _themeData.MinorTickColor);
 
-                            if (tofu)
+                            if (labelBeats)
                             {
                                 // Draw little tick label
                                 var str = string.Format("{0}:{1}", i + 1, j + 1);
@@ -275,7 +275,7 @@ namespace Obvolio
                 // Draw big tick
                 var xx = _owner.WorldToView(worldX);
                 // Bars are stored 0-based and shown 1-based.
-                var strW = string.Format(tofu ? "{0}:1" : "{0}", i + 1);
+                var strW = string.Format(labelBeats ? "{0}:1" : "{0}", i + 1);
                 var txtWidth = _themeData.MajorTickFont.MeasureString(strW).Width;
                 ctx.DrawText(strW, new Rectangle(xx, bounds.Height / 2 - 2, txtWidth + 4, bounds.Height / 2), _themeData.MajorTickFont, _themeData.MajorTickTextColor, Gravity.Left | Gravity.CenterV);
                 ctx.FillRectangle(new Rectangle(xx, bounds.Height / 2, 1, bounds.Height / 2).Snap(DpiContent), _themeData.MajorTickColor);
