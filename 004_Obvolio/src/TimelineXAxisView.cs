@@ -312,7 +312,7 @@ namespace Obvolio
                 LabelFormat += @"\.f";
 
             // work out text size
-            var txt = TimeSpan.FromMilliseconds(endMicros/1000).ToString(LabelFormat);
+            var txt = TimeSpan.FromMilliseconds(endMicros/MicrosPerMillisecond).ToString(LabelFormat);
             var sz = _themeData.MajorTickFont.MeasureString(txt);
 
             // Example: a 600 pixel view with 40 pixel labels gives 10 steps. At least one step is
@@ -435,7 +435,7 @@ namespace Obvolio
                 if (x >= lastX)
                 {
                     // Draw the tick
-                    var label = TimeSpan.FromMilliseconds(iTime/1000).ToString(LabelFormat);
+                    var label = TimeSpan.FromMilliseconds(iTime/MicrosPerMillisecond).ToString(LabelFormat);
                     var textWidth = _themeData.MajorTickFont.MeasureString(label).Width;
                     ctx.DrawText(label, new Rectangle(x, bounds.Height / 2 - 2, textWidth + 4, bounds.Height / 2), _themeData.MajorTickFont, _themeData.MajorTickTextColor, Gravity.Left | Gravity.CenterV);
                     ctx.FillRectangle(new Rectangle(x, bounds.Height / 2, 1, bounds.Height / 2).Snap(DpiContent), _themeData.MajorTickColor);
