@@ -749,8 +749,7 @@ namespace Obvolio.Core
         public int SourceProgram
         {
             get { return _sourceProgram; }
-            // The source program is sent with a bare numeric code rather than a named one.
-            set { ModInvoke(79, _sourceProgram = value); }
+            set { ModInvoke((int)InvokeID.SourceProgram, _sourceProgram = value); }
         }
         private int _sourceProgram;
 
@@ -1079,9 +1078,8 @@ namespace Obvolio.Core
             _decodePattern.Pattern = decode;
 
             _coreDecodePattern = new CoreSysexPattern(_decodePattern);
-            // The decode handle goes out under a bare numeric code, before the encode pattern is
-            // parsed.
-            ModInvoke(89, _coreDecodePattern.Handle);
+            // The decode handle goes out before the encode pattern is parsed.
+            ModInvoke((int)InvokeID.DecodePattern, _coreDecodePattern.Handle);
 
             _encodePattern.Pattern = encode;
 
