@@ -956,7 +956,7 @@ namespace Obvolio
         private double _keySeparation;
         private double _blackKeyOffset;
         private double _scrollOffset;
-        private ushort[] _externallyPressedNotes = new ushort[128];
+        private ushort[] _externallyPressedNotes = new ushort[KeyCount];
         // Octaves selected on screen keyboard
         // These are the octave numbers (eg: 3,4) not the note number (36,48)
         private int _activeOctaveA;
@@ -1006,7 +1006,7 @@ namespace Obvolio
         ThemeData _themeData;
 
         private List<Gesture> _activeGestures = new List<Gesture>();
-        private int[] _notePressCount = new int[128];
+        private int[] _notePressCount = new int[KeyCount];
 
         enum KeyRangePart
         {
