@@ -331,10 +331,10 @@ namespace Obvolio
 
             value = value.Trim();
 
-            int newint;
-            if (value.StartsWith("#") && int.TryParse(value.Substring(1), out newint))
+            int shownNumber;
+            if (value.StartsWith("#") && int.TryParse(value.Substring(1), out shownNumber))
             {
-                return newint - intBase;
+                return shownNumber - intBase;
             }
             else
                 return value;
