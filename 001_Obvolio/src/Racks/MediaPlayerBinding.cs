@@ -1071,7 +1071,7 @@ namespace Obvolio.Racks
 
         #endregion
 
-        #region IBindableWithparameters Members
+        #region IBindableWithParameters Members
 
         /// <summary>
         /// Only the marker-with-number point takes a parameter; every other point has none.
