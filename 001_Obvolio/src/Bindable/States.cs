@@ -482,7 +482,7 @@ namespace Obvolio.Bindable
 						// Maps 0 to 1 across the states, rounding close to the nearest. With 5
 						// states, 0.5 gives (4 × 0.5) + 0.49 = 2.49, so index 2. Out-of-range
 						// results are ignored.
-						int lsIndex = (int)(((float)(target.States.Count - 1) * value) + 0.49f);
+						int lsIndex = (int)(((target.States.Count - 1) * value) + 0.49f);
 						if (lsIndex >= 0 && lsIndex < target.States.Count)
 							target.LoadStateInteractive(target.States[lsIndex], loadMode);
 						break;

@@ -606,7 +606,7 @@ namespace Obvolio.Network
 
                         // Integer-like kinds are sent as whole-number floats; e.g. "3" becomes
                         // 3.0.
-                        bpi.SetBindableValue(bp.Id, (float)intValue, CoreEngine.SystemTimeMS(), rawParam);
+                        bpi.SetBindableValue(bp.Id, intValue, CoreEngine.SystemTimeMS(), rawParam);
                         break;
                     }
 

@@ -47,7 +47,7 @@ namespace Obvolio.Network
                 _owner.FireEvent("controllerChanged", new
                 {
                     id = _id,
-                    value = (object)value.Value,
+                    value = value.Value,
                 });
             }
 
@@ -142,7 +142,7 @@ namespace Obvolio.Network
             return new
             {
                 id = watcher.id,
-                value = (object)value.Value,
+                value = value.Value,
             };
         }
 
@@ -185,7 +185,7 @@ namespace Obvolio.Network
                 if (value is string)
                     ev = Topten.JsonKit.Json.Parse<MidiControllerEventPacket>((string)value);
                 else
-                    ev = Topten.JsonKit.Json.Reparse<MidiControllerEventPacket>((object)value);
+                    ev = Topten.JsonKit.Json.Reparse<MidiControllerEventPacket>(value);
                 ObvolioApp.Instance.Environment.OnscreenKeyboardDevice.Injector.Inject(null,
                         false,
                         ev.channel,

@@ -1235,7 +1235,7 @@ namespace Obvolio.Racks
         {
             set
             {
-                _stateManager.Upgrade((long)value);
+                _stateManager.Upgrade(value);
             }
         }
 

@@ -385,7 +385,7 @@ namespace Obvolio.Racks
         [JsonAttribute("stateBehaviour", Deprecated = true)]
         int UpdatedStateBehaviour
         {
-            set { _stateManager.Upgrade((long)value); }
+            set { _stateManager.Upgrade(value); }
         }
 
 		#endregion

@@ -1624,7 +1624,7 @@ namespace Obvolio.Racks
             if (AudioPorts == null)
                 return null;
 
-            var source = AudioPorts.FirstOrDefault(x => (!x.IsInput) && x.Name == name) as PluginAudioPort;
+            var source = AudioPorts.FirstOrDefault(x => (!x.IsInput) && x.Name == name);
             if (source != null)
                 return source;
 
@@ -1646,7 +1646,7 @@ namespace Obvolio.Racks
             if (AudioPorts == null)
                 return null;
 
-            return AudioPorts.FirstOrDefault(x => x.IsInput && x.Name == name) as PluginAudioPort;
+            return AudioPorts.FirstOrDefault(x => x.IsInput && x.Name == name);
         }
 
         public override AudioMixer GetAudioTarget(string name)
@@ -1830,7 +1830,7 @@ namespace Obvolio.Racks
 		Dictionary<long, SavedState> UpdatedSavedStates { set { _stateManager.Upgrade(value); } }
 
 		[JsonAttribute("stateBehaviour", Deprecated=true)]
-		int UpdatedStateBehaviour { set { _stateManager.Upgrade((long)value); } }
+		int UpdatedStateBehaviour { set { _stateManager.Upgrade(value); } }
 
 		[JsonAttribute("stateBahaviourParameters", Deprecated=true)]
 		public long[] StateBehaviourParameters { set { _stateManager.Upgrade(value); } }

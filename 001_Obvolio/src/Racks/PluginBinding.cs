@@ -554,7 +554,7 @@ namespace Obvolio.Racks
 						// Maps 0..1 onto 0..ProgramCount-1, with 0.49 added before truncation as
 						// rounding. With 10 programs, 0.5 gives 9*0.5+0.49=4.99, which becomes 4;
 						// 1.0 gives 9.49, which becomes 9.
-						int index = (int)(((float)(ph.ProgramCount - 1) * value) + 0.49);
+						int index = (int)(((ph.ProgramCount - 1) * value) + 0.49);
 						ph.SelectedProgram = index;
 						break;
 					}

@@ -591,7 +591,7 @@ namespace Obvolio.Racks
 
 				_mixerEntries.Clear();
 
-				((InteropObject)_mixer).Dispose();
+				_mixer.Dispose();
 				_mixer = null;
 			}
 
@@ -611,9 +611,9 @@ namespace Obvolio.Racks
 			public MidiInPortGate()
 			{
 				_muxer = new MidiMuxer(true);
-				((InteropObject)_muxer).DebugName = "Rack Host Midi-In Gate";
+				_muxer.DebugName = "Rack Host Midi-In Gate";
 				_gate = new MidiGate();
-				((InteropObject)_gate).DebugName = "Rack Host Midi-In Gate";
+				_gate.DebugName = "Rack Host Midi-In Gate";
 				// MIDI arriving at the muxer passes through the gate, which IBlockable can block,
 				// before FinishConnectToRack adds the gate to the rack port's muxer.
 				_gate.MidiSource = _muxer;
@@ -680,14 +680,14 @@ namespace Obvolio.Racks
 			    _midiControllerHook.MidiSource = _gate;
                 _router = new MidiRouter();
 			    _router.MidiSource = _midiControllerHook;
-				((InteropObject)_router).DebugName = "RackHost MidiOutGate Router";
+				_router.DebugName = "RackHost MidiOutGate Router";
 
 			}
 
 			public void ConnectToRack(Rack rack, RackMidiPort port)
 			{
-				((InteropObject)_gate).DebugName = "Rack Host Midi-Out Gate - " + rack.DebugName;
-				((InteropObject)_midiControllerHook).DebugName = "Rack Host Midi-Out Hook - " + rack.DebugName;
+				_gate.DebugName = "Rack Host Midi-Out Gate - " + rack.DebugName;
+				_midiControllerHook.DebugName = "Rack Host Midi-Out Hook - " + rack.DebugName;
 
 				_port = port;
 				port.MidiRouter.Entries.Add(_routerEntry);

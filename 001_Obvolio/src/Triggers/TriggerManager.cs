@@ -290,7 +290,7 @@ namespace Obvolio.Triggers
         [Json("stateBehaviour", Deprecated = true)]
         int UpdatedStateBehaviour
         {
-            set { _stateManager.Upgrade((long)value); }
+            set { _stateManager.Upgrade(value); }
         }
 
         string IStateManagerSite<SavedState>.ObjectKindName
