@@ -1087,7 +1087,7 @@ namespace Obvolio.Core
             ModInvoke(NativeCode.ObvolioCoreSetSysexPatternEncode, _coreEncodePattern.Handle);
             // The count passed is nextRegister itself, which is one more than the highest register
             // handed out; with no variables it stays 1.
-            ModInvoke(NativeCode.ObvolioCoreSetSysexPatternRegisterCount, (int)nextRegister);
+            ModInvoke(NativeCode.ObvolioCoreSetSysexPatternRegisterCount, nextRegister);
 
             // Clear out the event handler
             _decodePattern.ProvideVariable = null;

@@ -69,7 +69,7 @@ namespace Obvolio.Core
             Action wrapper = null;
             wrapper = () => { callback(); if (ReferenceEquals(_unblockedCallback, wrapper)) _unblockedCallback = null; };
             _unblockedCallback = wrapper;
-            Invoke(InvokeID.BlockAndNotify, (Delegate)_unblockedCallback);
+            Invoke(InvokeID.BlockAndNotify, _unblockedCallback);
         }
 
         public void BlockAndRelease()
