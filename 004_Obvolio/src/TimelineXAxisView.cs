@@ -163,8 +163,6 @@ namespace Obvolio
             // Moves the end one bar past the last visible bar, so the loops below cover the bar
             // that is cut off at the right edge.
             endMusicPos.barNumber++;
-            var barStart = timeScale.ConvertMusicalPositionToPosition(startMusicPos);
-            var barEnd = timeScale.ConvertMusicalPositionToPosition(endMusicPos);
 
             // View x of world position zero. Taking it away from WorldToView(n) gives the
             // on-screen width of n units, whatever the scroll offset.
@@ -173,7 +171,6 @@ namespace Obvolio
             // Work out the minimum gap between major ticks
             long minUnits = timeScale.ShortestBarInOpaqueUnits;
             double labelWidth = _themeData.MajorTickFont.MeasureString(endMusicPos.barNumber.ToString()).Width;
-            double barLabelWidth = _themeData.MajorTickFont.MeasureString(endMusicPos.barNumber.ToString("N1")).Width;
 
             // Widens the major step through the sequence 1, 2, 5, 10, 20, 50... bars until a bar
             // label plus 10 pixels fits between major ticks. Example: 1 becomes 2, then 5 (minor
@@ -325,7 +322,7 @@ namespace Obvolio
             // the step size.
             LabelFormat = BaseFormat;
             long majorTimeStep = totalMicros / steps;
-            long minorTimeStep = 0;
+            long minorTimeStep;
             if (majorTimeStep <= MicrosPerMillisecond*5)
             {
                 LabelFormat = BaseFormat + @"\.fff";

@@ -1295,8 +1295,6 @@ namespace Obvolio.Racks
         /// </summary>
         void IStateManagerSite<SavedState>.LoadState(SavedState state, StateBehaviourSet behaviours)
         {
-            var start = CoreEngine.SystemTimeMS();
-
             if (behaviours.Contains(Behaviour.SelectedFile))
             {
                 SelectedFileName = state.SelectedFileName;

@@ -3303,7 +3303,7 @@ namespace Obvolio.Racks
 		// Capture all state from this plugin
 		public ProgramState CaptureProgramState()
 		{
-			MorphSet ms = null;
+			MorphSet ms;
 			if (_morphSets.TryGetValue(SelectedProgram, out ms))
 			{
 				ms = Json.Clone(ms);

@@ -594,8 +594,6 @@ namespace Obvolio.Racks
             if (rackHost == null)
                 return "";
 
-            var rack = rackHost.Rack;
-
             var id = (ID)bindingPoint;
             switch (id)
             {
