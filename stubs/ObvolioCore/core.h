@@ -1,6 +1,6 @@
 /*
  * ObvolioCore stand-in: a plain stand-in for the native audio engine, written from the managed
- * callers in 002_ObvolioCore (see ../../README.md "Stand-ins"). No real audio or MIDI device: one
+ * callers in Obvolio.Core (see ../../README.md "Stand-ins"). No real audio or MIDI device: one
  * stand-in driver, one stand-in MIDI device, a stand-in plugin. Objects keep what is set on them,
  * the transport runs on the wall clock, injected MIDI walks the object graph.
  */

@@ -1,4 +1,4 @@
-// Tests of application-model classes in 001_Obvolio: undo, countdown timer, tap tempo, relative
+// Tests of application-model classes in Obvolio: undo, countdown timer, tap tempo, relative
 // paths, transport ranges, plugin data blobs and the verification report (on TestApp).
 using System.Collections.Generic;
 using System.IO;

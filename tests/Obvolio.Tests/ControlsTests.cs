@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Obvolio.Tests
 {
-    /// <summary>The controls library (part 004) on the GuiKit stand-in.</summary>
+    /// <summary>The controls library (Obvolio.Controls) on the GuiKit stand-in.</summary>
     public class ControlsTests
     {
         const string CurveJson = @"{

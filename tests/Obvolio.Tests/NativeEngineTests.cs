@@ -10,7 +10,7 @@ using Xunit;
 namespace Obvolio.Tests
 {
     /// <summary>
-    /// The engine wrappers of 002 on the engine stand-in (stubs/ObvolioCore).
+    /// The engine wrappers of Obvolio.Core on the engine stand-in (stubs/ObvolioCore).
     /// </summary>
     public class NativeEngineTests
     {

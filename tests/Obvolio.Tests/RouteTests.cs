@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Obvolio.Tests
 {
-    // Routes, the plugin database, sys-ex expressions and bindings of part 001, on an application
+    // Routes, the plugin database, sys-ex expressions and bindings, on an application
     // initialised over a temporary settings folder (engine stand-in, engine not started).
     public class RouteTests
     {

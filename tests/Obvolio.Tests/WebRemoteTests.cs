@@ -14,7 +14,7 @@ using Xunit;
 
 namespace Obvolio.Tests
 {
-    // The web remote (001_Obvolio/src/Network) as a client sees it: REST calls with HttpClient and
+    // The web remote (Obvolio/src/Network) as a client sees it: REST calls with HttpClient and
     // the socket API with ClientWebSocket, against TestApp's server. Songs and the set list are
     // made and saved through the application's own code.
     public class WebRemoteTests : IDisposable
