@@ -108,9 +108,9 @@ namespace Ease
 
 			// Remember requested main-thread dispatch contexts
 			MainSynchronizationContext = SynchronizationContext.Current;
-			// Throws InvalidOperationException when Start is called on a thread with no
+			// Falls back to the default scheduler when Start is called on a thread with no
 			// SynchronizationContext, such as a console or thread-pool thread.
-			MainTaskScheduler = TaskScheduler.FromCurrentSynchronizationContext();
+			MainTaskScheduler = MainSynchronizationContext != null ? TaskScheduler.FromCurrentSynchronizationContext() : TaskScheduler.Default;
 
 			// Create a pool of semaphores
 			SemaphoreSlim sem = new SemaphoreSlim(Accepts, Accepts);
