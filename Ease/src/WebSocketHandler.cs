@@ -79,8 +79,7 @@ namespace Ease
 
 				// Process web socket messages
 				var receiveBuffer = new byte[_handler.ReceiveBufferSize];
-				var textBuffer = new List<byte>();
-				var binaryBuffer = new List<byte>();
+				var messageBuffer = new List<byte>();
 				while (_webSocket.State == WebSocketState.Open)
 				{
 					var result = await _webSocket.ReceiveAsync(new ArraySegment<byte>(receiveBuffer), _cancellationTokenSource.Token);
@@ -92,21 +91,22 @@ namespace Ease
 
 						case WebSocketMessageType.Binary:
 							// Pieces are collected until EndOfMessage, so the handler gets the
-							// whole message in an array of its own.
-							binaryBuffer.AddRange(new ArraySegment<byte>(receiveBuffer, 0, result.Count));
+							// whole message in an array of its own. All pieces of a message are of
+							// one type, so one buffer serves both kinds.
+							messageBuffer.AddRange(new ArraySegment<byte>(receiveBuffer, 0, result.Count));
 							if (result.EndOfMessage)
 							{
-								await OnReceiveBinary(new ArraySegment<byte>(binaryBuffer.ToArray()));
-								binaryBuffer.Clear();
+								await OnReceiveBinary(new ArraySegment<byte>(messageBuffer.ToArray()));
+								messageBuffer.Clear();
 							}
 							break;
 
 						case WebSocketMessageType.Text:
-							textBuffer.AddRange(new ArraySegment<byte>(receiveBuffer, 0, result.Count));
+							messageBuffer.AddRange(new ArraySegment<byte>(receiveBuffer, 0, result.Count));
 							if (result.EndOfMessage)
 							{
-								await OnReceiveText(Encoding.UTF8.GetString(textBuffer.ToArray()));
-								textBuffer.Clear();
+								await OnReceiveText(Encoding.UTF8.GetString(messageBuffer.ToArray()));
+								messageBuffer.Clear();
 							}
 							break;
 					}
