@@ -301,27 +301,12 @@ namespace Obvolio.Tests
             var buf = new byte[100];
             var got = await ws.ReceiveAsync(new ArraySegment<byte>(buf), cts.Token);
             Assert.Equal("echo hi", Encoding.UTF8.GetString(buf, 0, got.Count));
-            await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "", cts.Token);
 
-            // A plain request to the socket end point is refused.
-            Assert.Equal(HttpStatusCode.BadRequest, (await Get(host.Url + "/socket/")).code);
-        }
-
-        [Fact]
-        public async Task WebSocketHandler_GetsATextMessageBiggerThanItsBufferWhole()
-        {
-            var router = new Router();
-            router.Mount("/socket/", new WebSocketHandler<EchoConnection>());
-            using var host = new Host(WithErrorHandlers(router));
-
-            using var ws = new ClientWebSocket();
-            using var cts = new CancellationTokenSource(10000);
-            await ws.ConnectAsync(new Uri(host.Url.Replace("http:", "ws:") + "/socket/"), cts.Token);
+            // A text message bigger than the receive buffer reaches the handler whole.
             var big = new string('é', 3000);
             await ws.SendAsync(Encoding.UTF8.GetBytes(big), WebSocketMessageType.Text, true, cts.Token);
             var all = new MemoryStream();
-            var buf = new byte[1000];
-            WebSocketReceiveResult got;
+            buf = new byte[1000];
             do
             {
                 got = await ws.ReceiveAsync(new ArraySegment<byte>(buf), cts.Token);
@@ -329,6 +314,9 @@ namespace Obvolio.Tests
             } while (!got.EndOfMessage);
             Assert.Equal("echo " + big, Encoding.UTF8.GetString(all.ToArray()));
             await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "", cts.Token);
+
+            // A plain request to the socket end point is refused.
+            Assert.Equal(HttpStatusCode.BadRequest, (await Get(host.Url + "/socket/")).code);
         }
     }
 }
