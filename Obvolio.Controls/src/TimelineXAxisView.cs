@@ -158,8 +158,6 @@ namespace Obvolio
             long endPos = _owner.ViewToWorld(bounds.Right);
             var startMusicPos = timeScale.ConvertPositionToMusicalPosition(startPos);
             var endMusicPos = timeScale.ConvertPositionToMusicalPosition(endPos);
-            startMusicPos.beat = 0;
-            endMusicPos.beat = 0;
             // Moves the end one bar past the last visible bar, so the loops below cover the bar
             // that is cut off at the right edge.
             endMusicPos.barNumber++;
