@@ -21,6 +21,7 @@ namespace Obvolio.Core
                 item.Generator = null;
                 RemoveItem(pos);
             };
+            _targets.onItemMoved = (from, to) => MoveItem(from, to);
         }
 
         private enum InvokeID

@@ -58,6 +58,7 @@ namespace Obvolio.Core
                     RemoveItem(pos);
                 };
             }
+            _inputs.onItemMoved = (from, to) => MoveItem(from, to);
         }
 
         private bool _executeMidiInputs = true;

@@ -24,6 +24,7 @@ namespace Obvolio.Core
                 item.Owner = null;
                 RemoveItem(pos);
             };
+            _entries.onItemMoved = (from, to) => MoveItem(from, to);
         }
 
         private enum InvokeID

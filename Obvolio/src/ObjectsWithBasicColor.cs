@@ -43,11 +43,13 @@ namespace Obvolio
 
             set
             {
-                // OnApply is never raised here; only the will/did pair brackets the loop.
+                // OnApply is raised for each target as it is recoloured; the will/did pair brackets the loop.
                 if (OnWillApply != null)
                     OnWillApply();
                 _targets.ForEach(x => {
                     x.Color = value;
+                    if (OnApply != null)
+                        OnApply(x);
                 });
                 if (OnDidApply != null)
                     OnDidApply();

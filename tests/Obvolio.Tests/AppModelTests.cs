@@ -195,6 +195,23 @@ namespace Obvolio.Tests
         }
     }
 
+    public class ObjectsWithBasicColorTests
+    {
+        [Fact]
+        public void SettingTheColourRecoloursEachTargetAndReportsIt()
+        {
+            var markers = new[] { new MediaMarker(), new MediaMarker() };
+            var selection = new ObjectsWithBasicColor(markers);
+            var applied = new List<IObjectWithBasicColor>();
+            selection.OnApply = x => applied.Add(x);
+
+            selection.Color = BasicColor.Red;
+
+            Assert.Equal(BasicColor.Red, selection.Color);
+            Assert.Equal(markers, applied);
+        }
+    }
+
     public class VerificationReportTests
     {
         public VerificationReportTests()

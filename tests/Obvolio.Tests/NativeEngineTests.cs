@@ -94,6 +94,27 @@ namespace Obvolio.Tests
         }
 
         [Fact]
+        public void RouterEntryMovedThenAnotherRemovedStillRoutes()
+        {
+            var injector = new MidiInjector();
+            var router = new MidiRouter();
+            router.MidiSource = injector;
+            var kept = new MidiRouterEntry();
+            router.Entries.Add(kept);
+            router.Entries.Add(new MidiRouterEntry());
+            var monitor = new MidiMonitor();
+            var received = new List<MidiEvent>();
+            monitor.Callback = e => received.Add(e);
+            monitor.MidiSource = kept;
+
+            router.Entries.Move(0, 1);
+            router.Entries.RemoveAt(0);
+            injector.Inject(MidiEvent.MakeNoteOn(0, 60, 100));
+
+            Assert.Equal(60, Assert.Single(received).b2);
+        }
+
+        [Fact]
         public void ControllerHookEntryTakesAndSuppressesItsController()
         {
             var injector = new MidiInjector();

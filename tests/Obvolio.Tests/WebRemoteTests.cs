@@ -413,7 +413,8 @@ namespace Obvolio.Tests
             Assert.Equal(42, JsonDocument.Parse(Post("/api/onscreenKeyboard/queryController", "{\"channel\":0,\"kind\":\"RpnCoarse\",\"controller\":5}").Body).RootElement.GetProperty("value").GetProperty("Value").GetInt32());
             Assert.Equal(200, Post("/api/onscreenKeyboard/injectMidi", "{\"value\":[240,67,16,247]}").Code);
             Assert.Equal(500, Post("/api/onscreenKeyboard/injectMidi", "{\"value\":\"junk\"}").Code);
-            Assert.Equal(500, Post("/api/onscreenKeyboard/queryController", "{\"channel\":0,\"kind\":\"ChannelPressure\"}").Code);
+            Post("/api/onscreenKeyboard/injectMidi", "{\"value\":{\"channel\":0,\"kind\":\"ChannelPressure\",\"value\":55}}");
+            Assert.Equal(55, JsonDocument.Parse(Post("/api/onscreenKeyboard/queryController", "{\"channel\":0,\"kind\":\"ChannelPressure\"}").Body).RootElement.GetProperty("value").GetProperty("Value").GetInt32());
             Assert.Equal(500, Post("/api/onscreenKeyboard/watchController", "{\"channel\":0,\"kind\":\"PitchBend\"}").Code);  // socket only
         }
 

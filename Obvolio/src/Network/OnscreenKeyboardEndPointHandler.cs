@@ -97,6 +97,9 @@ namespace Obvolio.Network
                 case OnscreenKeyboardControllerKind.PitchBend:
                     return _osk.pitchBend(channel + 1);
 
+                case OnscreenKeyboardControllerKind.ChannelPressure:
+                    return _osk.channelPressure(channel + 1);
+
                 case OnscreenKeyboardControllerKind.RpnCoarse:
                     return _osk.rpnCoarse(controllerNumber, channel + 1);
 
